@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using Telmeria.Hubic.Sync.Json;
+
+namespace Telmeria.Hubic.Sync.Miscellaneous
+{
+    /// <summary>
+    /// A pipeline stage maps one change to zero or more resulting changes.
+    /// </summary>
+    public interface IPipelineElement
+    {
+        IEnumerable<Telmeria.Hubic.Sync.Json.Change> ProcessChange(Telmeria.Hubic.Sync.Json.Change ch);
+    }
+
+    /// <summary>
+    /// Matches either a change object or a bare path.
+    /// </summary>
+    public interface IChangeFilter
+    {
+        bool IsMatch(Change c);
+        bool IsMatch(string path);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Telmeria.Hubic.Sync.Option
+{
+    /// <summary>
+    /// Implementers return themselves to an initial state through Reset.
+    /// </summary>
+    interface IResetable
+    {
+        void Reset();
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Windows.Data;
+using System.Globalization;
+
+namespace Telmeria.Hubic.Sync.WPF.View
+{
+    /// <summary>
+    /// Applies one arithmetic step given as "&lt;op&gt;&lt;number&gt;", e.g. "-10" subtracts 10.
+    /// The value must be a boxed double.
+    /// </summary>
+    class MathConverter: IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            double doubleValue = (double)value;
+            string stringParam = (string)parameter;
+            char operation = stringParam[0];
+            // Parsed with the current culture, not the binding culture, so the decimal separator
+            // follows the system settings.
+            double operande = Double.Parse(stringParam.Substring(1));
+            // An unknown operator leaves the value unchanged.
+            switch (operation)
+            {
+                case '+':
+                    doubleValue += operande;
+                    break;
+
+                case '-':
+                    doubleValue -= operande;
+                    break;
+
+                case '*':
+                    doubleValue *= operande;
+                    break;
+
+                case '/':
+                    doubleValue /= operande;
+                    break;
+            }
+            return doubleValue;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}
