@@ -1,13 +1,13 @@
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Sysatia.Sync.Logger;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Sync.Logger;
+using Telmeria.Hubic.Sync.Miscellaneous;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-namespace Telmeria.Sysatia.Sync
+namespace Telmeria.Hubic.Sync
 {
     /// <summary>
     /// Tracks, per container name, the objects changed locally that have not yet synced. All access

@@ -1,7 +1,7 @@
-using Telmeria.Sysatia.Interface;
+using Telmeria.Hubic.Interface;
 using System;
 
-namespace Telmeria.Sysatia.Sync
+namespace Telmeria.Hubic.Sync
 {
     /// <summary>
     /// Cache with no storage. Every lookup returns the account's dummy hash whatever the path or

@@ -1,7 +1,7 @@
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Sync.Miscellaneous;
 using System;
 
-namespace Telmeria.Sysatia.Sync
+namespace Telmeria.Hubic.Sync
 {
     public class GreetingEventArgs : EventArgs
     {

@@ -1,13 +1,13 @@
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Sync.Database;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Sysatia.Sync.Logger;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Sync.Database;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Sync.Logger;
+using Telmeria.Hubic.Sync.Miscellaneous;
 using PetaPoco;
 using System;
 using System.Linq;
 
-namespace Telmeria.Sysatia.Sync
+namespace Telmeria.Hubic.Sync
 {
     /// <summary>
     /// Base of the persisted file records. Only members marked with Column are stored by PetaPoco.

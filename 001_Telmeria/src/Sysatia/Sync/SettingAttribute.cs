@@ -1,4 +1,4 @@
-namespace Telmeria.Sysatia.Sync
+namespace Telmeria.Hubic.Sync
 {
     using System;
 

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Interface.Exceptions;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Interface.Exceptions;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Utility;
 
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     /// <summary>
     /// Pipeline stage that consumes change conflicts by renaming the local copy aside, and passes
@@ -46,7 +46,7 @@ namespace Telmeria.Sysatia.Sync.AI
                     // nothing to delete.
                     Model.Instance.PathController.GetFile(f).Delete();
                 }
-                catch (RootPathController.SysatiaFileNotFoundException)
+                catch (RootPathController.HubicFileNotFoundException)
                 {
                 }
                 // Both the original path and the renamed copy are queued, so the server version

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Sync.Miscellaneous;
 
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     /// <summary>
     /// Emits a SetSyncTag change for a container at most once per MARK_INTERVAL, before the change

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Utility;
 
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     /// <summary>
     /// Turns an upload into a server-side copy when the same content already exists remotely.

@@ -3,12 +3,12 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Interface.Exceptions;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Interface.Exceptions;
+using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Utility;
 
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     /// <summary>
     /// Runs buffered changes on three slot pools (uploads, downloads, everything else) and

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Sync.Miscellaneous;
 
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     sealed class FilterHandler : IPipelineElement
     {

@@ -1,9 +1,9 @@
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     using System;
     using System.Collections.Generic;
 
-    using Telmeria.Sysatia.Sync.Miscellaneous;
+    using Telmeria.Hubic.Sync.Miscellaneous;
     using Telmeria.Utility;
 
     /// <summary>

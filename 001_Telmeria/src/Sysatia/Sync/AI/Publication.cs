@@ -8,15 +8,15 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Telmeria.API.Account;
-using Telmeria.API.Sysatia;
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Interface.Exceptions;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.API.Hubic;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Interface.Exceptions;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Utility;
 using Telmeria.WS;
 
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     public sealed class Publication : IDisposable
     {
@@ -70,7 +70,7 @@ namespace Telmeria.Sysatia.Sync.AI
                     // This write is not taken under _lockable, unlike every other access to
                     // _publishedFiles. It can race with the dictionary swap in GetPublicationList.
                     _publishedFiles[MakeIdentifier(file)] = published;
-                    _messagesSubject.OnNext(CoreMessage.Info(string.Format(Telmeria.Sysatia.Translations.PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectPublished, file));
+                    _messagesSubject.OnNext(CoreMessage.Info(string.Format(Telmeria.Hubic.Translations.PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectPublished, file));
                     return true;
                 }
             }
@@ -79,17 +79,17 @@ namespace Telmeria.Sysatia.Sync.AI
                 switch (ex.Status)
                 {
                     case WebserviceStatus.ALREADY_PUBLISHED:
-                        _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Sysatia.Translations.ALREADY_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectAlreadyPublished, file));
+                        _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Hubic.Translations.ALREADY_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectAlreadyPublished, file));
                         // The server already knows this file as published, so the list is reloaded
                         // synchronously to bring the local cache in line.
                         GetPublicationList();
                         break;
                     case WebserviceStatus.NOT_ACTIVATE:
-                        _messagesSubject.OnNext(CoreMessage.Warning(Telmeria.Sysatia.Translations.ACCOUNT_NOT_ACTIVATED, CoreMessage.WellKnownMessages.PublicationNotAvailable));
+                        _messagesSubject.OnNext(CoreMessage.Warning(Telmeria.Hubic.Translations.ACCOUNT_NOT_ACTIVATED, CoreMessage.WellKnownMessages.PublicationNotAvailable));
                         break;
                     default:
                         Log.Main.Error("When publishing {0}: {1}", file.GetFullPath(), ex);
-                        _messagesSubject.OnNext(CoreMessage.Error(string.Format(Telmeria.Sysatia.Translations.PUBLISH_ERROR, localFilename), CoreMessage.WellKnownMessages.PublicationError, file));
+                        _messagesSubject.OnNext(CoreMessage.Error(string.Format(Telmeria.Hubic.Translations.PUBLISH_ERROR, localFilename), CoreMessage.WellKnownMessages.PublicationError, file));
                         break;
                 }
             }
@@ -112,7 +112,7 @@ namespace Telmeria.Sysatia.Sync.AI
                 }
 
                 Log.Main.Info("Can't publish `{0}` because it is not (yet?) sync.", absolutePath);
-                _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Sysatia.Translations.PUB_FILE_NOT_FOUND_ERROR, PathUtils.GetFileName(absolutePath)), CoreMessage.WellKnownMessages.PublicationError, null));
+                _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Hubic.Translations.PUB_FILE_NOT_FOUND_ERROR, PathUtils.GetFileName(absolutePath)), CoreMessage.WellKnownMessages.PublicationError, null));
             }
             catch (Exception ex)
             {
@@ -141,7 +141,7 @@ namespace Telmeria.Sysatia.Sync.AI
                 else
                 {
                     Log.Main.Info("Can't publish `{0}` because it is not (yet?) sync.", absolutePath);
-                    _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Sysatia.Translations.PUB_FILE_NOT_FOUND_ERROR, PathUtils.GetFileName(absolutePath)), CoreMessage.WellKnownMessages.PublicationError, null));
+                    _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Hubic.Translations.PUB_FILE_NOT_FOUND_ERROR, PathUtils.GetFileName(absolutePath)), CoreMessage.WellKnownMessages.PublicationError, null));
                     return;
                 }
             }
@@ -168,7 +168,7 @@ namespace Telmeria.Sysatia.Sync.AI
                 lock (_lockable)
                     _publishedFiles.Remove(MakeIdentifier(file));
 
-                message = CoreMessage.Info(String.Format(Telmeria.Sysatia.Translations.UNPUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectUnpublished, file);
+                message = CoreMessage.Info(String.Format(Telmeria.Hubic.Translations.UNPUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectUnpublished, file);
             }
             catch (Exception ex)
             {
@@ -177,12 +177,12 @@ namespace Telmeria.Sysatia.Sync.AI
                 // is scheduled on the default scheduler so the caller does not wait for it.
                 if (se != null && se.Kind == StorageError.ErrorKind.ALREADY_EXISTS)
                 {
-                    message = CoreMessage.Warning(String.Format(Telmeria.Sysatia.Translations.NOT_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectWasNotPublished, file);
+                    message = CoreMessage.Warning(String.Format(Telmeria.Hubic.Translations.NOT_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectWasNotPublished, file);
                     System.Reactive.Concurrency.Scheduler.Default.Schedule(() => GetPublicationList());
                 }
                 else
                 {
-                    message = CoreMessage.Error(String.Format(Telmeria.Sysatia.Translations.PUBLISH_ERROR, localFilename), CoreMessage.WellKnownMessages.PublicationError, file);
+                    message = CoreMessage.Error(String.Format(Telmeria.Hubic.Translations.PUBLISH_ERROR, localFilename), CoreMessage.WellKnownMessages.PublicationError, file);
 
                     Log.Main.Error("When unpublishing {0}: {1}", file.GetFullPath(), ex);
                 }

@@ -1,15 +1,15 @@
 using System.Linq;
 using System.Reactive.Concurrency;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Sync.Miscellaneous;
 
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     using System;
     using System.Collections.Generic;
     using System.Reactive;
     using System.Reactive.Linq;
     using System.Reactive.Subjects;
-    using Telmeria.Sysatia.Interface;
+    using Telmeria.Hubic.Interface;
 
     /// <summary>
     /// This queue implements an optimization scheme when synchronization operations are submitted

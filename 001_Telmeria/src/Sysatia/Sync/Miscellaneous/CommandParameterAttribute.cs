@@ -1,4 +1,4 @@
-namespace Telmeria.Sysatia.Sync.Miscellaneous
+namespace Telmeria.Hubic.Sync.Miscellaneous
 {
     using System;
 

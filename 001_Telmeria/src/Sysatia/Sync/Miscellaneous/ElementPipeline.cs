@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Telmeria.Sysatia.Sync.Miscellaneous
+namespace Telmeria.Hubic.Sync.Miscellaneous
 {
     internal class ElementPipeline
     {

@@ -1,14 +1,14 @@
-namespace Telmeria.Sysatia.Sync.Option
+namespace Telmeria.Hubic.Sync.Option
 {
     using System;
     using System.Reactive.Linq;
     using System.Security.Cryptography;
     using System.Text;
 
-    using Telmeria.Sysatia.Interface;
-    using Telmeria.Sysatia.Sync;
-    using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
-    using Telmeria.Sysatia.Sync.Miscellaneous;
+    using Telmeria.Hubic.Interface;
+    using Telmeria.Hubic.Sync;
+    using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
+    using Telmeria.Hubic.Sync.Miscellaneous;
     using Telmeria.Utility;
 
     /// <summary>
@@ -17,7 +17,7 @@ namespace Telmeria.Sysatia.Sync.Option
     /// </summary>
     public sealed class Option : RegistryOptions, IDisposable
     {
-        public const string REGISTRY_DIRECTORY = @"Software\TELMERIA\sysaTia-sync";
+        public const string REGISTRY_DIRECTORY = @"Software\TELMERIA\hubiC-sync";
 
         public const string ORGANIZATION_REGISTRY_DIRECTORY = REGISTRY_DIRECTORY + @"\OrganizationDefaults";
 

@@ -1,11 +1,11 @@
 using IWshRuntimeLibrary;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
 using Telmeria.Utility;
 using System;
 using System.IO;
 using System.Windows.Forms;
 
-namespace Telmeria.Sysatia.Sync.Windows
+namespace Telmeria.Hubic.Sync.Windows
 {
   public class WinLink : ILink
   {
@@ -81,12 +81,12 @@ namespace Telmeria.Sysatia.Sync.Windows
     /// </summary>
     private void RemoveLegacyLink()
     {
-      string path = Path.Combine(FAVOURITE_PATH, "Mon sysaTia.lnk");
+      string path = Path.Combine(FAVOURITE_PATH, "Mon hubiC.lnk");
       if (File.Exists(path))
       {
         File.Delete(path);
       }
-      path = Path.Combine(FAVOURITE_PATH, "My sysaTia.lnk");
+      path = Path.Combine(FAVOURITE_PATH, "My hubiC.lnk");
       if (File.Exists(path))
       {
         File.Delete(path);

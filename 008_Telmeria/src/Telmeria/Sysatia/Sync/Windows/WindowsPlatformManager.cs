@@ -1,5 +1,5 @@
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
 using Telmeria.EvriLix;
 using System;
 using System.Collections.Generic;
@@ -9,11 +9,11 @@ using System.Net;
 using System.Reflection;
 using System.Security;
 using System.Windows.Forms;
-using Telmeria.Sysatia.Sync.FileSystem;
+using Telmeria.Hubic.Sync.FileSystem;
 using Core.Windows;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Sync.Miscellaneous;
 
-namespace Telmeria.Sysatia.Sync.Windows
+namespace Telmeria.Hubic.Sync.Windows
 {
   public class WindowsPlatformManager : PlatformManager
   {
@@ -72,7 +72,7 @@ namespace Telmeria.Sysatia.Sync.Windows
       _fs = new WindowsFileSystem();
       // One account handler is built here and MakeBackend hands back that same instance on every
       // call.
-      _accountHandler = new SysatiaAccountHandler(API_APPLICATION_KEY);
+      _accountHandler = new HubicAccountHandler(API_APPLICATION_KEY);
     }
 
     public override IFSWatcher MakeFSWatcher(string path)
@@ -129,11 +129,11 @@ namespace Telmeria.Sysatia.Sync.Windows
     {
       if (install)
       {
-        Registry.Export("sysaTia", Application.ExecutablePath, @"Software\Microsoft\Windows\CurrentVersion\Run");
+        Registry.Export("hubiC", Application.ExecutablePath, @"Software\Microsoft\Windows\CurrentVersion\Run");
       }
       else
       {
-        Registry.Delete("sysaTia", @"Software\Microsoft\Windows\CurrentVersion\Run");
+        Registry.Delete("hubiC", @"Software\Microsoft\Windows\CurrentVersion\Run");
       }
     }
   }

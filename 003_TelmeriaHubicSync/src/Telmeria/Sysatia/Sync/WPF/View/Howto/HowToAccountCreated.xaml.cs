@@ -1,4 +1,4 @@
-namespace Telmeria.Sysatia.Sync.WPF.View.HowTo
+namespace Telmeria.Hubic.Sync.WPF.View.HowTo
 {
     using System.Windows.Controls;
 

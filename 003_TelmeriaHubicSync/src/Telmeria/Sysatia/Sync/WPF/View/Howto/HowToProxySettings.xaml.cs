@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Telmeria.Sysatia.Sync.WPF.View.Howto
+namespace Telmeria.Hubic.Sync.WPF.View.Howto
 {
     /// <summary>
     /// Logique d'interaction pour HowToProxySettings.xaml

@@ -15,23 +15,23 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Animation;
-using Telmeria.Sysatia.Sync.Database;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Sysatia.Sync.Miscellaneous;
-using Telmeria.Sysatia.Sync.ViewModel.ProxySettings;
-using Telmeria.Sysatia.Sync.WPF.UserControls;
-using Telmeria.Sysatia.Sync.WPF.View;
-using Telmeria.Sysatia.Sync.WPF.View.Howto;
-using Telmeria.Sysatia.Sync.WPF.View.HowTo;
-using Telmeria.Sysatia.Sync.WPF.View.SelectiveSync;
-using Telmeria.Sysatia.Sync.WPF.ViewModel.Howto;
-using Telmeria.Sysatia.Sync.ViewModel.SelectiveSync;
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Interface.Exceptions;
+using Telmeria.Hubic.Sync.Database;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Sync.Miscellaneous;
+using Telmeria.Hubic.Sync.ViewModel.ProxySettings;
+using Telmeria.Hubic.Sync.WPF.UserControls;
+using Telmeria.Hubic.Sync.WPF.View;
+using Telmeria.Hubic.Sync.WPF.View.Howto;
+using Telmeria.Hubic.Sync.WPF.View.HowTo;
+using Telmeria.Hubic.Sync.WPF.View.SelectiveSync;
+using Telmeria.Hubic.Sync.WPF.ViewModel.Howto;
+using Telmeria.Hubic.Sync.ViewModel.SelectiveSync;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Interface.Exceptions;
 using Telmeria.Utility;
 using UserControl = System.Windows.Controls.UserControl;
 
-namespace Telmeria.Sysatia.Sync.WPF.ViewModel.HowTo
+namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
 {
     public class HowToWindowViewModel : AViewModel
     {
@@ -334,16 +334,16 @@ namespace Telmeria.Sysatia.Sync.WPF.ViewModel.HowTo
             }
         }
 
-        private ICommand _openSysatiaWebsite;
-        public ICommand OpenSysatiaWebsite
+        private ICommand _openHubicWebsite;
+        public ICommand OpenHubicWebsite
         {
             get
             {
-                if (this._openSysatiaWebsite == null)
+                if (this._openHubicWebsite == null)
                 {
-                    this._openSysatiaWebsite = new RelayCommand<object>(this.ActionOpenSysatiaWebsite);
+                    this._openHubicWebsite = new RelayCommand<object>(this.ActionOpenHubicWebsite);
                 }
-                return this._openSysatiaWebsite;
+                return this._openHubicWebsite;
             }
         }
 
@@ -586,7 +586,7 @@ namespace Telmeria.Sysatia.Sync.WPF.ViewModel.HowTo
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        private void ActionOpenSysatiaWebsite(object o)
+        private void ActionOpenHubicWebsite(object o)
         {
             var ps = new ProcessStartInfo("http://sysatia.com");
 
@@ -906,7 +906,7 @@ namespace Telmeria.Sysatia.Sync.WPF.ViewModel.HowTo
             var tosWindow = new ToSWindow();
             // The agreement is fetched lazily through a delegate, for the country selected at the
             // moment the window asks for it.
-            new TosWindowViewModel(tosWindow, () => _ws.GetSysatiaAgreements(Country).Agreement);
+            new TosWindowViewModel(tosWindow, () => _ws.GetHubicAgreements(Country).Agreement);
             tosWindow.ShowDialog();
         }
 

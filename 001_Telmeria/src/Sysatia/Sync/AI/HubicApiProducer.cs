@@ -1,20 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telmeria.Sysatia.Interface;
-using Telmeria.Sysatia.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Sysatia.Sync.Miscellaneous;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
+using Telmeria.Hubic.Sync.Miscellaneous;
 
-namespace Telmeria.Sysatia.Sync.AI
+namespace Telmeria.Hubic.Sync.AI
 {
     /// <summary>
     /// Builds the ordered change pipeline that feeds the change buffer.
     /// </summary>
-    class SysatiaApiProducer
+    class HubicApiProducer
     {
         internal static readonly IChangeFilter SystemFilters;
 
-        static SysatiaApiProducer()
+        static HubicApiProducer()
         {
             // Client metadata paths are always filtered, on every platform.
             List<IChangeFilter> sysFilters = new List<IChangeFilter>() { new RelativePathFilter("*/.thumbnails.sysatia/*"), new RelativePathFilter("*/.telmeria*") };
@@ -40,7 +40,7 @@ namespace Telmeria.Sysatia.Sync.AI
         public readonly IList<IChangeFilter> TempFilter;
         public readonly RecentServerWritesFilter RecentFilter;
 
-        public SysatiaApiProducer(ChangeBuffer buffer, IObserver<CoreMessage> messageDispatcher)
+        public HubicApiProducer(ChangeBuffer buffer, IObserver<CoreMessage> messageDispatcher)
         {
             TempFilter = new List<IChangeFilter>();
             RecentFilter = new RecentServerWritesFilter();
