@@ -4,6 +4,7 @@ set -uo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 BUILD="${BUILD:-Telmeria.sln}"
+mkdir -p stubs/winapi/bin && gcc -shared -fPIC -O2 -o stubs/winapi/bin/libwinapi.so stubs/winapi/winapi.c || exit 1
 dotnet build $BUILD -v q -nologo || exit 1
 [ "${1:-}" = test ] || exit 0
 out=$(mktemp); rc=0

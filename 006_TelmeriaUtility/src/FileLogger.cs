@@ -62,7 +62,7 @@ namespace Telmeria.Utility
             string rotateFile = Path.Combine(Path.GetDirectoryName(_path), Path.GetFileNameWithoutExtension(_path) + ".1" + Path.GetExtension(_path));
 
             // The stream must be closed before File.Move can move the file. If rotation fails,
-            // both fields stay null and later calls return at the null check.
+            // the current file is opened again so logging goes on.
             _writer.Dispose();
             _writer = null;
             _file.Dispose();
@@ -81,6 +81,7 @@ namespace Telmeria.Utility
                 // Just plain not possible to log this...
 
                 Console.WriteLine("Failed to rotate log: " + e);
+                try { OpenLogger(); } catch (Exception) { }
             }
         }
 

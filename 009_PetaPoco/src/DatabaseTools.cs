@@ -27,7 +27,7 @@ namespace PetaPoco
 		/// <param name="migrationMethodContainer">Container wherefrom to find method to migrate the database if not found in sqlScriptContainer</param>
 		/// <param name="migrationMethodPattern">MethodName pattern to find migration method</param>
 		/// <returns>An Open-Opened PetaPoco database object.</returns>
-		public static Database InitializeSchema(string dbPath, DbProviderFactory factory, int expectedVersion, Assembly sqlScriptContainer, string creationScript, string migrationScriptPattren, Type migrationMethodContainer, string migrationMethodPattern)
+		public static Database InitializeSchema(string dbPath, DbProviderFactory factory, int expectedVersion, Assembly sqlScriptContainer, string creationScript, string migrationScriptPattren, Type migrationMethodContainer = null, string migrationMethodPattern = null)
 		{
 			Database db = new Database("Data Source=" + dbPath + ";Version=3", factory);
 			#region check version and migrate
@@ -46,7 +46,7 @@ namespace PetaPoco
 				db.KeepConnectionAlive = true;
 				// DateTime values are forced to UTC only when running on Mono.
 				db.ForceDateTimesToUtc = Type.GetType("Mono.Runtime") != null;
-				// SQLite reports user_version 0 for a new empty file, so this path must set
+				// SQLite reports user_version 0 for a new empty file, so this path sets
 				// user_version itself for later startups to see it.
 				if (version == 0) // Missing Database
 				{
@@ -54,6 +54,7 @@ namespace PetaPoco
 					{
 						db.Execute(sr.ReadToEnd());
 					}
+					db.Execute("PRAGMA user_version = " + expectedVersion);
 				}
 				else if (version < expectedVersion) // Migrate Database
 				{

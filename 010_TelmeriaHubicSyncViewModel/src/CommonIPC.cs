@@ -56,7 +56,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
         {
             IPC.SyncStatus status = IPC.SyncStatus.Unknown;
             IPC.BackupStatus backupStatus = IPC.BackupStatus.None;
-            bool isPublished = false, canBePublished = false;
+            bool isPublished = false, canBePublished = false, unmanaged = false;
             try
             {
                 // The order matters because status is overwritten each pass; the container sorted
@@ -64,7 +64,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
                 foreach (var file in Model.Instance.PathController.GetFrozenFiles(absolutePath).OrderBy(f => f.Container, ContainerComparer.Instance))
                 {
                     LocalContainer cont = Model.Instance.PathController.GetContainerByName(file.IContainer.Name);
-                    if (cont.Kind == ContainerKind.Backup)
+                    if (cont.Kind == ContainerKind.DesktopBackup)
                     {
                         // An empty relative path means the path is the container root itself.
                         if (String.IsNullOrEmpty(file.RelativePath))
@@ -75,14 +75,14 @@ namespace Telmeria.Hubic.Sync.ViewModel
                             backupStatus = IPC.BackupStatus.BackupFile;
                         status = IPC.SyncStatus.None;
                     }
-                    else if (cont.Kind == ContainerKind.Synchronized)
+                    else if (cont.Kind == ContainerKind.Synchronization)
                     {
                         var c = (SynchronizedDir)cont;
                         if (!c.IsActive)
                             status = IPC.SyncStatus.None;
                         else if (Model.Instance.SystemFilters.IsMatch(file.RelativePath))
                             status = IPC.SyncStatus.None;
-                        else if (cont.Kind == ContainerKind.Synchronized && ((SynchronizedDir)cont).UserFilters.IsMatch(file.RelativePath))
+                        else if (cont.Kind == ContainerKind.Synchronization && ((SynchronizedDir)cont).UserFilters.IsMatch(file.RelativePath))
                             status = IPC.SyncStatus.None;
                         else if (Model.Instance.DirtyObjects.IsDirty(file))
                             status = IPC.SyncStatus.Synchronizing;
@@ -123,6 +123,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
                     status = IPC.SyncStatus.None;
                     canBePublished = false;
                     backupStatus = IPC.BackupStatus.None;
+                    unmanaged = true;
                 }
 
                 if (backupStatus == IPC.BackupStatus.None)
@@ -130,9 +131,12 @@ namespace Telmeria.Hubic.Sync.ViewModel
                     var info = PlatformManager.Instance.FileSystem.Info(absolutePath);
                     var state = Model.Instance.StateManager.CurrentState;
                     // Only existing folders get a pending-changes badge, and only while the state
-                    // manager is busy beyond Idle.
+                    // manager is busy beyond Idle; an idle folder outside any container can be
+                    // backed up.
                     if (state > StateManager.State.Idle && info.Exists && info.Folder)
-                        backupStatus = state == StateManager.State.Backup ? IPC.BackupStatus.BackupHasChanges : IPC.BackupStatus.SyncHasChanges;
+                        backupStatus = IPC.BackupStatus.SyncHasChanges;
+                    else if (unmanaged && state == StateManager.State.Idle && info.Exists && info.Folder)
+                        backupStatus = IPC.BackupStatus.CanCreateBackup;
                 }
             }
             catch (Exception ex)
@@ -164,28 +168,31 @@ namespace Telmeria.Hubic.Sync.ViewModel
 
         /// <summary>
         /// Holds only the result of the latest GetOlderVersions call; the ids it returned are
-        /// indexes into this list.
+        /// _versionIdBase plus the indexes into this list.
         /// </summary>
         IList<Tuple<FrozenFile, FrozenFile>> _lastOlderVersions;
+        long _versionIdBase;
 
         /// <summary>
-        /// Returns (id, valid-from) pairs where id is the position in _lastOlderVersions. Example:
-        /// two backups with 2 and 1 old versions give ids 0, 1, 2. On failure an empty array is
-        /// returned.
+        /// Returns (id, valid-from) pairs where id is _versionIdBase plus the position in
+        /// _lastOlderVersions. Example: two backups with 2 and 1 old versions give ids base,
+        /// base + 1, base + 2. On failure an empty array is returned.
         /// </summary>
         public Tuple<long, DateTime>[] GetOlderVersions(string absolutePath)
         {
             try
             {
-                // Replaced at the start so ids from an earlier call never point into this listing.
+                // Replaced at the start, and numbered past every id given before, so ids from an
+                // earlier call never point into this listing.
+                _versionIdBase += _lastOlderVersions == null ? 0 : _lastOlderVersions.Count;
                 _lastOlderVersions = new List<Tuple<FrozenFile, FrozenFile>>();
                 var res = new List<Tuple<long, DateTime>>();
 
-                foreach (var file in Model.Instance.PathController.GetFrozenFiles(absolutePath).Where(f => f.Container.Kind == ContainerKind.Backup))
+                foreach (var file in Model.Instance.PathController.GetFrozenFiles(absolutePath).Where(f => f.Container.Kind == ContainerKind.DesktopBackup))
                 {
                     foreach (var v in ((BackupDir)Model.Instance.PathController.GetContainerByName(file.Container.Name)).GetOldVersions(file.RelativePath))
                     {
-                        res.Add(Tuple.Create((long)res.Count, v.ValidFrom));
+                        res.Add(Tuple.Create(_versionIdBase + res.Count, v.ValidFrom));
                         _lastOlderVersions.Add(Tuple.Create(file, v.Freeze()));
                     }
                 }
@@ -199,13 +206,13 @@ namespace Telmeria.Hubic.Sync.ViewModel
         }
 
         /// <summary>
-        /// The id must come from the latest GetOlderVersions call; any later call renumbers the
-        /// list. Returns null for unknown ids.
+        /// The id must come from the latest GetOlderVersions call; ids of earlier calls are no
+        /// longer valid. Returns null for unknown ids.
         /// </summary>
         public Tuple<FrozenFile, FrozenFile> GetOlderVersioDescriptor(long id)
         {
-            if (_lastOlderVersions != null && id < _lastOlderVersions.Count)
-                return _lastOlderVersions[(int)id];
+            if (_lastOlderVersions != null && id >= _versionIdBase && id - _versionIdBase < _lastOlderVersions.Count)
+                return _lastOlderVersions[(int)(id - _versionIdBase)];
             
             Log.Main.Error("Got an invalid file ID {0}.", id);
             return null;
@@ -227,17 +234,18 @@ namespace Telmeria.Hubic.Sync.ViewModel
 
         public void Publish(string absolutePath)
         {
-            Model.Instance.Publication.WebPublish(absolutePath);
+            // Publication is null while logged out.
+            Model.Instance.Publication?.WebPublish(absolutePath);
         }
 
         public void Unpublish(string absolutePath)
         {
-            Model.Instance.Publication.Unpublish(absolutePath);
+            Model.Instance.Publication?.Unpublish(absolutePath);
         }
 
         public string GetPublishUrl(string absolutePath)
         {
-            return Model.Instance.Publication.GetPublishUrl(absolutePath);
+            return Model.Instance.Publication?.GetPublishUrl(absolutePath);
         }
     }
 }

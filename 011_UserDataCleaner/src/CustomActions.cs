@@ -24,34 +24,28 @@ namespace UserDataCleaner
         public static ActionResult CleanUserData(Session session)
         {
             session.Log("Begin CleanUserData");
-            // Any exception escaping the per-user steps lands in the outer catch, which ends the
-            // loop for all remaining users but still reports success.
+            // Each user is cleaned on his own: a failure is logged and the next user follows.
             try
             {
                 foreach (var user in UserData.GetUsers())
+                try
                 {
                     using(var userKey = user.GetRegistry(true))
+                    if (userKey != null)
                     {
                         session.Log("Clear registry for user {0}.", userKey.Name);
                         try
                         {
-                            // OpenSubKey returns null when the app key is absent, so GetValueNames
-                            // then throws and the local catch only logs it. Values are removed but
-                            // the key itself stays.
-                            using(var appKey = userKey.OpenSubKey(AppRegistryPath, true))
-                            {
-                                foreach (var value in appKey.GetValueNames())
-                                    appKey.DeleteValue(value);
-                            }
+                            // The key goes with its values and subkeys; an absent key is no error.
+                            userKey.DeleteSubKeyTree(AppRegistryPath, false);
                         }
                         catch (Exception e)
                         {
                             session.Log(@"Failed to delete user registry key {0}\{1}: {2}", userKey.Name, AppRegistryPath, e);
                         }
 
-                        // If the Run key is missing, startupKey is null and the Log call below
-                        // throws outside the inner try, reaching the outer catch.
                         using (var startupKey = userKey.OpenSubKey(RegistryStartup, true))
+                        if (startupKey != null)
                         {
                             session.Log("Delete value {0} in {1}", StartupValue, startupKey.Name);
                             try
@@ -66,7 +60,7 @@ namespace UserDataCleaner
                     }
                     // Each path is rebuilt from the user's own folders, not the installer's. For
                     // example, a profile at C:\Users\a gives C:\Users\a\Links\hubiC.lnk.
-                    foreach (var file in FilesToDelete.Select(f => Path.Combine(user.GetSpecialFolder(f.Item1), f.Item2)))
+                    foreach (var file in FilesToDelete.Where(f => user.GetSpecialFolder(f.Item1) != null).Select(f => Path.Combine(user.GetSpecialFolder(f.Item1), f.Item2)))
                         if (File.Exists(file))
                         {
                             session.Log("Delete user file {0}", file);
@@ -79,6 +73,10 @@ namespace UserDataCleaner
                                 session.Log("Failed to delete {0}, ignore it: {1}", file, e);
                             }
                         }
+                }
+                catch (Exception e)
+                {
+                    session.Log("Failed to clean user data of {0}: {1}", user.RegistryKey, e);
                 }
             }
             catch (Exception e)

@@ -64,9 +64,8 @@ namespace UserDataCleaner
             using (var key = Registry.Users.OpenSubKey(this.RegistryKey + @"\Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders"))
             {
                 // Reads the raw unexpanded value and substitutes only %USERPROFILE%, so other
-                // variables stay literal. A value that is missing gives null, and ToString then
-                // throws.
-                return key.GetValue(value, null, RegistryValueOptions.DoNotExpandEnvironmentNames).ToString().Replace("%USERPROFILE%", this.ProfilePath);
+                // variables stay literal. A missing key or value gives null.
+                return key?.GetValue(value, null, RegistryValueOptions.DoNotExpandEnvironmentNames)?.ToString().Replace("%USERPROFILE%", this.ProfilePath);
             }
         }
     }

@@ -97,9 +97,9 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             flags = 0u;
             iconIndex = 0;
 
-            // iconFileBufferSize is compared in bytes here, and the UTF-16 path needs 2 more bytes
-            // for its terminating null character.
-            if (iconPathBytes.Length + 2 > iconFileBufferSize)
+            // iconFileBufferSize counts characters, and the path needs one more for its
+            // terminating null character.
+            if (iconPath.Length + 1 > iconFileBufferSize)
             {
                 return CSShellExtContextMenuHandler.WinError.E_FAIL;
             }

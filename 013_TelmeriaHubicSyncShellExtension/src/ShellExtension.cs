@@ -47,6 +47,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
         }
 
         private static Bitmap[] RenderedIcons;
+        private static IntPtr[] IconHandles;
         /// <summary>
         /// Four-byte values written into plResult as the message result; on little-endian Windows
         /// TRUE is read as a large nonzero value, not as 1.
@@ -102,6 +103,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             try
             {
                 ContextMenuHandler.RenderedIcons = new Bitmap[3];
+                ContextMenuHandler.IconHandles = new IntPtr[3];
                 using (Bitmap bmp = Properties.Resources.hubic)
                 {
                     ContextMenuHandler.RenderedIcons[(int)Icons.Hubic] = ContextMenuHandler.MakeIcon(bmp);
@@ -114,6 +116,10 @@ namespace Telmeria.Hubic.Sync.ShellExtension
                 {
                     ContextMenuHandler.RenderedIcons[(int)Icons.Unpublish] = ContextMenuHandler.MakeIcon(bmp);
                 }
+                // One GDI bitmap per icon, made once and shared by every menu of the process.
+                for (int i = 0; i < RenderedIcons.Length; i++)
+                    if (RenderedIcons[i] != null)
+                        IconHandles[i] = RenderedIcons[i].GetHbitmap();
             }
             catch (Exception ex)
             {
@@ -225,6 +231,8 @@ namespace Telmeria.Hubic.Sync.ShellExtension
 
         private void SetItemIcon(ref CSShellExtContextMenuHandler.MENUITEMINFO info, Icons icon)
         {
+            if (RenderedIcons[(int)icon] == null)
+                return;
             info.fMask |= CSShellExtContextMenuHandler.MIIM.MIIM_BITMAP;
             // Before Windows 6, hbmpItem is set to -1 (HBMMENU_CALLBACK) and the icon is drawn in
             // WM_DRAWITEM; later systems take a real bitmap handle.
@@ -235,8 +243,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             }
             else
             {
-                // GetHbitmap makes a new GDI bitmap each time it is called.
-                info.hbmpItem = RenderedIcons[(int)icon].GetHbitmap();
+                info.hbmpItem = IconHandles[(int)icon];
             }
         }
 

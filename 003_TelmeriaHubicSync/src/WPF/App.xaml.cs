@@ -1,8 +1,5 @@
 using Telmeria.Hubic.Sync.Library.Interface.Constant;
 using Telmeria.Hubic.Sync.Miscellaneous;
-using Telmeria.Hubic.Sync.Properties;
-using Telmeria.Hubic.Sync.ViewModel.Application;
-using Telmeria.Hubic.Sync.WPF.View.Settings;
 using Telmeria.Hubic.Sync.Windows;
 using Telmeria.Utility;
 using System;
@@ -27,9 +24,9 @@ namespace Telmeria.Hubic.Sync.WPF
 		private Telmeria.Hubic.Sync.Miscellaneous.ArgParse Parser;
 
 		[CommandAction("run", Description = "OPT_RUN_DESC")]
-		public void RunApplication([CommandParameter(Kind = ParamKind.Boolean, Description = "OPT_RUN_DEBUG")] int debug = 0, 
-			[CommandParameter(Kind = ParamKind.Boolean, Description = "OPT_RUN_CULTURE")] string culture = null, 
-			[CommandParameter(Kind = ParamKind.Normal, Description = "OPT_RUN_SHOWSYNC")] bool showsync = false)
+		public void RunApplication([CommandParameter(Kind = ParamKind.Option, Description = "OPT_RUN_DEBUG")] int debug = 0, 
+			[CommandParameter(Kind = ParamKind.Option, Description = "OPT_RUN_CULTURE")] string culture = null, 
+			[CommandParameter(Kind = ParamKind.Flag, Description = "OPT_RUN_SHOWSYNC")] bool showsync = false)
 		{
 			if (IsInitialized) {
 				if (culture != null) {
@@ -100,8 +97,8 @@ namespace Telmeria.Hubic.Sync.WPF
 		}
 
 		[CommandAction("speed", Description = "OPT_SPEED_DESC")]
-		public void SetSpeed([CommandParameter(Kind = ParamKind.Boolean, Description = "OPT_SPEED_UPLOAD")] long? upload = null, 
-			[CommandParameter(Kind = ParamKind.Boolean, Description = "OPT_SPEED_DOWNLOAD")] long? download = null)
+		public void SetSpeed([CommandParameter(Kind = ParamKind.Option, Description = "OPT_SPEED_UPLOAD")] long? upload = null, 
+			[CommandParameter(Kind = ParamKind.Option, Description = "OPT_SPEED_DOWNLOAD")] long? download = null)
 		{
 			Action f = () =>
 			{

@@ -1,5 +1,4 @@
 using System.Windows;
-using Telmeria.Hubic.Sync.Log;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Hubic.Sync.WPF.ViewModel;
 

@@ -37,6 +37,7 @@ namespace Telmeria.Hubic.Sync
     private Version _lastNotifiedUpdate;
     private string _updateToClear;
     private string _updateChannel;
+    private string _accountApiUrl;
     private int _changeBufferSize;
     private int _parallelUploads;
     private int _parallelDownloads;
@@ -163,12 +164,23 @@ namespace Telmeria.Hubic.Sync
       set { ChangeProperty("UpdateChannel", ref _updateChannel, value); }
     }
 
+    /// <summary>
+    /// Base address of the account API (sign-in, account calls). Read from the registry, never
+    /// written back.
+    /// </summary>
+    [Setting("https://api.storage.example", false)]
+    public string AccountApiUrl
+    {
+      get { return _accountApiUrl; }
+      set { ChangeProperty("AccountApiUrl", ref _accountApiUrl, value); }
+    }
+
     [Setting(2000, false)]
     public int ChangeBufferSize
     {
       get { return _changeBufferSize; }
-      // Clamped to at least 1, so 0 or a negative value becomes 1.
-      set { ChangeProperty("ChangeBufferSize", ref _changeBufferSize, Bound(value, 1, int.MaxValue)); }
+      // Clamped to at least 2, the smallest size ChangeBuffer accepts.
+      set { ChangeProperty("ChangeBufferSize", ref _changeBufferSize, Bound(value, 2, int.MaxValue)); }
     }
 
     [Setting(3, false)]

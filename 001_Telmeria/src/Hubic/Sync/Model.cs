@@ -352,6 +352,7 @@ namespace Telmeria.Hubic.Sync
             #region Updates
             // A channel set in the global options overrides the platform default.
             string updateChannel = GlobalOptions.Instance.UpdateChannel ?? PlatformManager.Instance.UpdateChannel;
+            UpdateNotifications = Observable.Never<NewVersionDescriptor>();
             Assembly a = Assembly.GetEntryAssembly();
             // Updates need both a channel and an entry assembly, whose version is compared against
             // published releases.
@@ -396,7 +397,7 @@ namespace Telmeria.Hubic.Sync
             return OnLogin(() => AccountHandler.Reconnect(Option.AccountEmail, Option.AuthToken))
                 .ContinueWith(task =>
                     {
-                        // Switching to Idle can run OnLogin() and OnActivate() through the state
+                        // Switching to Idle runs OnLogin() and OnActivate() through the state
                         // handler. An exception there faults this continuation and is handled by
                         // the next one.
                         if (task.Status == TaskStatus.RanToCompletion && task.Result)
@@ -564,7 +565,7 @@ namespace Telmeria.Hubic.Sync
                 AccountStatistics stats = CurrentAccount.GetAccountStatistics(_loginCancelTokenSrc.Token);
                 // A negative quota marks an unlimited account, so a quota of -1 is published as
                 // UNLIMITED. Errors are only logged, and the previous CurrentQuota stays.
-                RaiseQuotaEvent(this, new QuotaEventArgs(stats.Quota >= 0 ? QuotaEventArgs.AccountType.STANDARD : QuotaEventArgs.AccountType.UNLIMITED, Convert.ToDouble(stats.BytesUsed), Convert.ToDouble(stats.Quota)));
+                RaiseQuotaEvent(this, new QuotaEventArgs(stats.Quota >= 0 ? QuotaEventArgs.AccountType.Limited : QuotaEventArgs.AccountType.Unlimited, Convert.ToDouble(stats.BytesUsed), Convert.ToDouble(stats.Quota)));
             }
             catch (Exception e)
             {
@@ -813,6 +814,7 @@ namespace Telmeria.Hubic.Sync
             _synchronizer = new Synchronizer();
 
             BackupScheduler = new BackupScheduler();
+            _runningDisposables.Add(BackupScheduler);
 
             _runningDisposables.Add(_synchronizer.IndexationStatus.Subscribe(s => StateManager.IsIndexing = s));
             _runningDisposables.Add(_synchronizer.SynchronizationStatus.Subscribe(s => StateManager.IsSynchronizing = s));
@@ -841,11 +843,11 @@ namespace Telmeria.Hubic.Sync
 
             // Each finished backup reschedules its next run. A Frequency change below reschedules
             // that backup directly.
-            _runningDisposables.Add(_synchronizer.BackupsDone.SubscribeHideErrors(BackupScheduler.SheduleNextBackup));
+            _runningDisposables.Add(_synchronizer.BackupsDone.SubscribeHideErrors(BackupScheduler.ScheduleNextBackup));
 
             _runningDisposables.Add(PathController.ContainerChanges
                 .Where(e => (e.Container as BackupDir) != null && e.Kind == ContainerChangedEvent.EventKind.Changed && e.Field == "Frequency")
-                .Subscribe(e => BackupScheduler.SheduleNextBackup(e.Container as BackupDir)));
+                .Subscribe(e => BackupScheduler.ScheduleNextBackup(e.Container as BackupDir)));
 
             // Version indexation of a finished backup is delayed three minutes after the backup
             // completes.
@@ -944,17 +946,17 @@ namespace Telmeria.Hubic.Sync
         /// <summary>Connects, activates or deactivates the model according to state transitions</summary>
         void StateManager_StateChangedEvent(object sender, StateChangedEventArgs e)
         {
-            // States are ordered. Rising past Connecting runs OnLogin(), and rising past Idle runs
-            // OnActivate(). A single jump from below Connecting to above Idle runs both, in that
+            // States are ordered. Rising past Connecting runs OnLogin(), and rising past Paused runs
+            // OnActivate(). A single jump from below Connecting to Idle or Busy runs both, in that
             // order, which OnActivate() relies on because it uses FSHandler.
             if (e.OldState <= StateManager.State.Connecting && e.NewState > StateManager.State.Connecting)
                 OnLogin();
 
-            // Falling back to Idle or below only deactivates. Tearing down the connection is left
+            // Falling back to Paused or below only deactivates. Tearing down the connection is left
             // to OnLogout.
-            if (e.OldState <= StateManager.State.Idle && e.NewState > StateManager.State.Idle)
+            if (e.OldState <= StateManager.State.Paused && e.NewState > StateManager.State.Paused)
                 OnActivate();
-            else if (e.OldState > StateManager.State.Idle && e.NewState <= StateManager.State.Idle)
+            else if (e.OldState > StateManager.State.Paused && e.NewState <= StateManager.State.Paused)
                 OnDeactivate();
         }
 
@@ -977,12 +979,12 @@ namespace Telmeria.Hubic.Sync
         {
             if (_synchronizer != null)
             { 
-                // Only bucket and backup containers can be queued. Other kinds are logged and
+                // Only sync and backup containers can be queued. Other kinds are logged and
                 // dropped.
                 switch (file.IContainer.Kind)
                 { 
-                    case ContainerKind.Bucket:
-                    case ContainerKind.Backup:
+                    case ContainerKind.Synchronization:
+                    case ContainerKind.DesktopBackup:
                         _synchronizer.QueueSynchronization(file);
                         break;
                     default:
@@ -1026,7 +1028,7 @@ namespace Telmeria.Hubic.Sync
                 StorageError storageErr = e as StorageError;
                 // A missing object or container means the local list is stale, so containers are
                 // resynced after the error is reported.
-                if (storageErr != null && (storageErr.Kind == StorageError.ErrorKind.ObjectNotFound || storageErr.Kind == StorageError.ErrorKind.ContainerNotFound))
+                if (storageErr != null && (storageErr.Kind == StorageError.ErrorKind.FileNotFound || storageErr.Kind == StorageError.ErrorKind.ContainerMissing))
                 {
                     Log.Main.Warn("Got error while downloading {0} to {1}: {2}", backup.Name, localPath, e);
                     _coreMessages.OnNext(CoreMessage.Error(String.Format(Translations.BACKUP_MISSING_CONTAINER, backup.DisplayName), CoreMessage.WellKnownMessages.SynchronizationError, backup.File));
@@ -1058,12 +1060,15 @@ namespace Telmeria.Hubic.Sync
         // - In sync mode, delete remote directory to keep sync going
         public void DeleteBackup(BackupDir backup)
         {
-            // Refused while the backup still has operations in progress. Requires an active
-            // synchronizer.
+            // Refused while the backup still has operations in progress. Without an active
+            // synchronizer the remote deletion waits in BackupDeletionQueue for the next activation.
             if (DirtyObjects.IsDirty(backup.File))
                 throw new InvalidOperationException("Operations in progress");
             PathController.DeleteBackup(backup);
-            _synchronizer.DeleteBackup(backup);
+            if (_synchronizer != null)
+                _synchronizer.DeleteBackup(backup);
+            else
+                PathController.BackupDeletionQueue.Add(backup);
         }
 
         /// <summary>Force local changes scan</summary>
@@ -1080,8 +1085,7 @@ namespace Telmeria.Hubic.Sync
         public void SynchronizeNow()
         {
             QueueEverything();
-            // Unlike TriggerSynchronization, this requires an active synchronizer.
-            _synchronizer.TriggerSynchronization();
+            TriggerSynchronization();
         }
     }
 }

@@ -7,12 +7,10 @@ using Reactive = System.Reactive.Linq;
 using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Interface.Constant;
 using Telmeria.Hubic.Interface.Exceptions;
-using Telmeria.Hubic.Interface.PlatformSpecific;
 using Telmeria.Hubic.Sync;
 using Telmeria.Hubic.Sync.Database;
 using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
 using Telmeria.Hubic.Sync.Miscellaneous;
-using Telmeria.Hubic.Sync.Miscellaneous.Env;
 using System.Collections.Concurrent;
 using PetaPoco;
 using System.Reactive.Linq;
@@ -108,7 +106,7 @@ namespace Telmeria.Hubic.Sync
             // Only Changed events on owned backups reach this point. They are gathered for 3
             // seconds, so several edits to one backup become a single metadata request. An empty
             // window gives an empty list and nothing is sent.
-            _disposables.Add(ContainerChanges.Where(e => e.Kind == ContainerChangedEvent.EventKind.Changed && e.Container.Kind == ContainerKind.Backup && ((BackupDir)e.Container).Owned)
+            _disposables.Add(ContainerChanges.Where(e => e.Kind == ContainerChangedEvent.EventKind.Changed && e.Container.Kind == ContainerKind.DesktopBackup && ((BackupDir)e.Container).Owned)
                 .Buffer(TimeSpan.FromSeconds(3)).Subscribe(eList =>
                 {
                     // The events are grouped per backup and each group has its own try. A failure
@@ -122,10 +120,10 @@ namespace Telmeria.Hubic.Sync
                         }
                         catch (StorageError storageError)
                         {
-                            // NotFound means the remote container no longer exists. It is logged
+                            // ContainerMissing means the remote container no longer exists. It is logged
                             // as a warning with its own user message instead of the generic
                             // apply-option error.
-                            if (storageError.Kind == StorageError.ErrorKind.NotFound)
+                            if (storageError.Kind == StorageError.ErrorKind.ContainerMissing)
                             {
                                 Telmeria.Utility.Log.Main.Warn("Cannot update meta for {0}: {1}", group.Key.Name, storageError);
                                 _coreMessagesSource.OnNext(CoreMessage.Error(string.Format(Translations.BACKUP_MISSING_CONTAINER, group.Key.DisplayName), CoreMessage.WellKnownMessages.Unknown, group.Key.File));
@@ -199,7 +197,7 @@ namespace Telmeria.Hubic.Sync
         {
             switch (cont.Kind)
             {
-                case ContainerKind.Synchronized:
+                case ContainerKind.Synchronization:
                     // A row already in the local database takes precedence. The remote metadata is
                     // read, and a new row saved, only when no row with this name exists.
                     SynchronizedDir synDir = Model.Instance.DBHandler.SelectOne<SynchronizedDir>(Sql.Builder.Where("Name = @0", cont.Name)) ?? this.SyncFromRemoteContainer(cont, token);
@@ -207,7 +205,7 @@ namespace Telmeria.Hubic.Sync
                     _containers[synDir.Name] = synDir;
                     RaiseContainerChangedEvent(synDir, ContainerChangedEvent.EventKind.Added);
                     break;
-                case ContainerKind.Backup:
+                case ContainerKind.DesktopBackup:
                     try {
                     // The database row may be null; BackupFromRemoteContainer then builds a new
                     // BackupDir.
@@ -222,6 +220,23 @@ namespace Telmeria.Hubic.Sync
                      BackupDeletionQueue.Add(e.Backup);
                     }
                     break;
+            }
+        }
+
+        /// <summary>
+        /// Throws NestedSyncException when a registered sync folder would be moved into another
+        /// sync folder, or around one.
+        /// </summary>
+        internal void CheckNestedSync(LocalContainer cont, string path)
+        {
+            LocalContainer registered;
+            if (!_containers.TryGetValue(cont.Name, out registered) || registered != cont)
+                return;
+            var comparison = PlatformManager.Instance.FileSystem.PathComparer.Equals("a", "A") ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            foreach (SynchronizedDir other in SynchronizedDirs.Where(d => d != cont && !string.IsNullOrEmpty(d.LocalPath)))
+            {
+                if (path.StartsWith(other.LocalPath, comparison) || other.LocalPath.StartsWith(path, comparison))
+                    throw new NestedSyncException(path);
             }
         }
 
@@ -314,9 +329,13 @@ namespace Telmeria.Hubic.Sync
                         }
                     })
                 .Where(t => t != null)
-                .ToDictionary(t => t.Item1, t => t.Item2);
+                .GroupBy(t => t.Item1)
+                .ToDictionary(g => g.Key, g => g.Last().Item2);
 
             Telmeria.Utility.Log.Main.Debug("Going to update {0} metadata values on container {1}", metasToUpdate.Count, backup.Name);
+            // Events such as InProgress or Owned map to no metadata: nothing to send.
+            if (metasToUpdate.Count == 0)
+                return;
 
             Model.Instance.CurrentAccount.AddContainerMetadata(backup, CancellationToken.None, metasToUpdate);
 
@@ -492,11 +511,13 @@ namespace Telmeria.Hubic.Sync
 
                 // The old index is deleted and rebuilt inside one transaction. If listing or
                 // saving throws, the transaction is not completed and the previous rows remain.
+                // The listing is read before the transaction, which holds the database lock.
+                var versionLists = acc.ListVersions(backup, CancellationToken.None).Select(l => new KeyValuePair<string, List<VersionDescriptor>>(l.Key, l.Value.ToList())).ToList();
                 using (Transaction transaction = Model.Instance.DBHandler.BeginTransaction())
                 {
                     Model.Instance.DBHandler.Delete<BackupVersionedFile>(Sql.Builder.Where("BackupId=@0", backup.Id));
 
-                    foreach (var metaVersionsList in acc.ListVersions(backup, CancellationToken.None))
+                    foreach (var metaVersionsList in versionLists)
                     {
                         foreach (var version in metaVersionsList.Value)
                         {
@@ -620,7 +641,7 @@ namespace Telmeria.Hubic.Sync
             return f;
         }
 
-        public File GetFile(IStorableObject obj, bool allowCreate = false, bool allowQuery = true)
+        public File GetFile(IStorableObject obj, bool create = false, bool allowQuery = true)
         {
             var c = GetContainerByName(obj.IContainer.Name);
             // With allowQuery false the lookup is skipped, so the call either creates the file or
@@ -631,7 +652,7 @@ namespace Telmeria.Hubic.Sync
                 return f;
             }
 
-            if (allowCreate)
+            if (create)
             {
                 // The file is created with DateTime.MinValue as its date.
                 return c.CreateFile(obj.RelativePath, DateTime.MinValue, obj.Size, obj.Hash, obj.Folder);

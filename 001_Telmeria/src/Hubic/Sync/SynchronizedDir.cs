@@ -70,16 +70,17 @@ namespace Telmeria.Hubic.Sync
             }
             set
             {
+                string old = base.LocalPath;
                 base.LocalPath = value;
 
                 // The getter may not return what was set, so this compares the stored path with
-                // the new value and returns when they match.
-                if (LocalPath == value)
+                // the previous one and returns when they match.
+                if (LocalPath == old)
                     return;
 
                 // Any other outcome drops all stored file records for this container, since they
                 // describe files under the previous folder.
-                if (!String.IsNullOrEmpty(LocalPath))
+                if (!String.IsNullOrEmpty(LocalPath) && !IsLoading)
                 {
                     FlushFiles();
                 }
@@ -151,7 +152,7 @@ namespace Telmeria.Hubic.Sync
         {
             get
             {
-                return ContainerKind.Local;
+                return ContainerKind.Synchronization;
             }
         }
 
@@ -185,7 +186,7 @@ namespace Telmeria.Hubic.Sync
         {
             get
             {
-                IDictionary<string, string> metadata = Model.Instance.CurrentAccount.Metadata(this);
+                IDictionary<string, string> metadata = Model.Instance.CurrentAccount.Metadata(this, System.Threading.CancellationToken.None);
                 // Consistent once the account metadata holds any key starting with this prefix,
                 // ignoring case.
                 return metadata.Keys.Any(n => n.StartsWith("hubic-syncfolder-lastsync-", StringComparison.InvariantCultureIgnoreCase));

@@ -1,7 +1,6 @@
 using System;
 using Telmeria.Hubic.Interface;
 using System.Reactive.Linq;
-using Logger;
 using System.Reactive.Subjects;
 namespace Telmeria.Hubic.Sync
 {

@@ -1,6 +1,5 @@
 using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Hubic.Sync.Logger;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using System;
 using System.Collections.Generic;

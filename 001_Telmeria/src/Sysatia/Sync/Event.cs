@@ -79,7 +79,7 @@ namespace Telmeria.Hubic.Sync
         public readonly FrozenFile Target;
         public readonly WellKnownMessages MessageKind;
 
-        public CoreMessage(eLevel level, string message, WellKnownMessages messageKind, FrozenFile target)
+        public CoreMessage(eLevel level, string message, WellKnownMessages messageKind, FrozenFile target = null)
         {
             this.Level = level;
             // The text is normalised to sentence form on creation, so callers may pass raw

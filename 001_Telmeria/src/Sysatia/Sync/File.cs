@@ -1,7 +1,6 @@
 using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Sync.Database;
 using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
-using Telmeria.Hubic.Sync.Logger;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using PetaPoco;
 using System;
@@ -158,12 +157,12 @@ namespace Telmeria.Hubic.Sync
         }
 
         /// <summary>
-        /// Folders never need an update. A file needs one when it has no hash or its size differs,
-        /// and otherwise as decided by the date comparison with its one-second tolerance.
+        /// Folders never need an update. A file needs one when it has no hash, its size differs or
+        /// its date differs by one second or more.
         /// </summary>
         public bool NeedsUpdate(DateTime lastWriteDate, long size)
         {
-            return !Folder && (Hash == null || Size != size || lastWriteDate.IsSameAs(LastModifiedDate, toleranceSecs: 1));
+            return !Folder && (Hash == null || Size != size || !lastWriteDate.IsSameAs(LastModifiedDate, 1));
         }
     }
 

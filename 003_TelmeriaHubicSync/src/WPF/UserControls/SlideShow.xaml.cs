@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Hubic.Sync.WPF.ViewModel;
-using Logger = Telmeria.Hubic.Sync.Log.Logger;
 using Timer = System.Timers.Timer;
 
 namespace Telmeria.Hubic.Sync.WPF.UserControls
@@ -88,13 +87,14 @@ namespace Telmeria.Hubic.Sync.WPF.UserControls
 
       CurrentImage.Source = _slideshowImages[_currentImageIndex].Bitmap; image.Source = CurrentImage.Source;
 
-      // Time is cut to whole seconds, so 2.7 becomes 2 s, an interval of 2000 ms. The timer is
-      // created but not started here.
+      // Time is cut to whole seconds, so 2.7 becomes 2 s, an interval of 2000 ms. The timer
+      // starts here.
       Timer = new Timer
       {
         Interval = new TimeSpan(0, 0, (int)_slideshowImages[_currentImageIndex].Time).TotalMilliseconds
       };
       Timer.Elapsed += TimerOnElapsed;
+      Timer.Start();
     }
 
     private void CurrentImageOnMouseDown(object sender, MouseButtonEventArgs e)

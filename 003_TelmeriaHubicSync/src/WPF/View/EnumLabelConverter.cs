@@ -54,10 +54,9 @@ namespace Telmeria.Hubic.Sync.WPF.View
         /// </summary>
         public double GetWidth<T>(Typeface typeface, double fontSize, CultureInfo culture)
         {
-            // The parameter passed is null, so the resource name here is built from a null format
-            // string.
+            // The resource name is the upper-cased member name itself.
             return Enum.GetValues(typeof(T)).Cast<T>().Select((member) => new FormattedText(
-                Convert(member, null, null, culture).ToString(), culture, FlowDirection.LeftToRight, typeface, fontSize, Brushes.Black).Width).Max();
+                Convert(member, null, "{0}", culture).ToString(), culture, FlowDirection.LeftToRight, typeface, fontSize, Brushes.Black).Width).Max();
         }
 
         public double GetWidth<T>(Control control, CultureInfo culture)

@@ -1,5 +1,3 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
-using Telmeria.Hubic.Sync.Core;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Hubic.Sync.WPF.ViewModel;
 using Telmeria.Utility;
@@ -149,24 +147,23 @@ namespace Telmeria.Hubic.Sync.WPF.View
             bool allowSleep = false;
             switch (newState)
             {
-                case StateManager.State.Disconnected:
-                case StateManager.State.Inital:
+                case StateManager.State.NotConnected:
                     _animatedIcon.StopAnimation();
                     _animatedIcon.Icon.Text = Translations.BALLOON_DISCONNECTED;
                     _animatedIcon.MasterIcon = IconNotConnected;
                     break;
-                case StateManager.State.SynchronizationStopped:
+                case StateManager.State.Paused:
                     _animatedIcon.StopAnimation();
                     _animatedIcon.Icon.Text = Translations.BALLOON_SYNC_STOP;
                     _animatedIcon.MasterIcon = IconPause;
                     break;
-                case StateManager.State.Synchronized:
+                case StateManager.State.Idle:
                     _animatedIcon.StopAnimation();
                     _animatedIcon.Icon.Text = Translations.APP_NAME;
                     _animatedIcon.MasterIcon = IconConnected;
                     break;
                 // The master icon stays as it was; only the animation frames change.
-                case StateManager.State.Synchronizing:
+                case StateManager.State.Busy:
                     allowSleep = true;
                     _animatedIcon.StartAnimation();
                     _animatedIcon.Icon.Text = Translations.SYNCHRONIZING;
@@ -197,11 +194,11 @@ namespace Telmeria.Hubic.Sync.WPF.View
 			string title = Translations.APP_NAME;
 			switch (m.MessageKind)
 			{
-			    case CoreMessage.WellKnownMessages.ConflictCaseChanged:
-			    case CoreMessage.WellKnownMessages.ConflictOfFile:
+			    case CoreMessage.WellKnownMessages.SolvedConflict:
+			    case CoreMessage.WellKnownMessages.UnsolvedConflict:
 			        title = Translations.CONFLICT_DETECTED;
 			        break;
-			    case CoreMessage.WellKnownMessages.ActivationRequired:
+			    case CoreMessage.WellKnownMessages.PublicationNotAvailable:
                     action = ResendActivationMail_Clicked;
                     break;
 			    default: break;
@@ -332,11 +329,8 @@ namespace Telmeria.Hubic.Sync.WPF.View
                 {
                     switch (Model.Instance.StateManager.CurrentState)
                     {
-                        case StateManager.State.Disconnected:
+                        case StateManager.State.NotConnected:
                             HowTo.HowToWindow.SpawnWindow();
-                            break;
-                        // Nothing to open while still in the initial state.
-                        case StateManager.State.Inital:
                             break;
                         default:
                             Model.Instance.ShowSynchronizedDir(true);

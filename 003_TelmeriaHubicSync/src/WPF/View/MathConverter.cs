@@ -15,9 +15,8 @@ namespace Telmeria.Hubic.Sync.WPF.View
             double doubleValue = (double)value;
             string stringParam = (string)parameter;
             char operation = stringParam[0];
-            // Parsed with the current culture, not the binding culture, so the decimal separator
-            // follows the system settings.
-            double operande = Double.Parse(stringParam.Substring(1));
+            // Parsed with the invariant culture, as XAML writes it.
+            double operande = Double.Parse(stringParam.Substring(1), CultureInfo.InvariantCulture);
             // An unknown operator leaves the value unchanged.
             switch (operation)
             {

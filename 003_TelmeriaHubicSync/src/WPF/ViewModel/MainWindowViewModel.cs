@@ -63,8 +63,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel
                 Observable.FromEventPattern<StateChangedEventArgs>
                     (h => Model.Instance.StateManager.StateChangedEvent += h,
                      h => Model.Instance.StateManager.StateChangedEvent -= h)
-                          .Where(e => e.EventArgs.NewState == State.Status.Uploading ||
-                                      e.EventArgs.NewState == State.Status.Downloading)
+                          .Where(e => e.EventArgs.NewState == StateManager.State.Busy)
                           .ObserveOn(DispatcherScheduler.Current)
                           .Subscribe(e =>
                           {

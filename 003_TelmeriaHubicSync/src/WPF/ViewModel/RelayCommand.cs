@@ -34,6 +34,14 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel
             _canExecute = canExecute;
         }
 
+        /// <summary>
+        /// Create a RelayCommand whose availability does not depend on the parameter
+        /// </summary>
+        public RelayCommand(Action<T> execute, Func<bool> canExecute)
+            : this(execute, _ => canExecute())
+        {
+        }
+
         public bool CanExecute(object parameter)
         {
             return _canExecute((T) parameter);

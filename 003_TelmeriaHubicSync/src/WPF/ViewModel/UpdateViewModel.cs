@@ -141,15 +141,15 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel
             {
                 switch(ex.Status)
                 {
-                    case UpdateException.UpdateStatus.ChecksumMismatch:
-                    case UpdateException.UpdateStatus.RequestException:
+                    case UpdateException.UpdateStatus.SignatureCheckFailed:
+                    case UpdateException.UpdateStatus.DownloadFailed:
                         lock(this)
                         {
                             _message = Translations.UPDATE_DOWNLOAD_FAILURE;
                         }
                         return;
                     // A cancelled download sets no message, so the dialog shows no error.
-                    case UpdateException.UpdateStatus.Cancelled:
+                    case UpdateException.UpdateStatus.Canceled:
                         return;
                 }
             }

@@ -26,6 +26,7 @@ namespace EvriLix.API
     {
         private readonly JsonSerializer _serializer;
         private readonly string _applicationKey;
+        private readonly string _apiBase;
         private string _currentEmail;
         private Token _currentToken;
 
@@ -41,9 +42,10 @@ namespace EvriLix.API
         /// </summary>
         public event EventHandler OnDisconnected;
 
-        public OAuth(string applicationKey)
+        public OAuth(string applicationKey, string apiBase)
         {
             this._applicationKey = applicationKey;
+            this._apiBase = apiBase.TrimEnd('/');
             this._serializer = new JsonSerializer();
             // String enum converter makes enums read and write as their names, matching the
             // server's error codes and JSON bodies.
@@ -73,7 +75,7 @@ namespace EvriLix.API
             {
                 // The token is stored before the account check, so a failed check still leaves
                 // this token in place.
-                this._currentToken = this.InternalCallApi<Token>("POST", new Uri("https://api.storage.example/oauth/token/"), headers, body, BodyEncoding.UrlEncoded, CancellationToken.None);
+                this._currentToken = this.InternalCallApi<Token>("POST", new Uri(this._apiBase + "/oauth/token/"), headers, body, BodyEncoding.UrlEncoded, CancellationToken.None);
             }
             catch (OAuthError e)
             {
@@ -124,14 +126,13 @@ namespace EvriLix.API
 
             try
             {
-                var newToken = this.InternalCallApi<Token>("POST", new Uri("https://api.storage.example/oauth/token/"), headers, body, BodyEncoding.UrlEncoded, CancellationToken.None);
+                var newToken = this.InternalCallApi<Token>("POST", new Uri(this._apiBase + "/oauth/token/"), headers, body, BodyEncoding.UrlEncoded, CancellationToken.None);
 
-                // The response's refresh token is dropped and the one passed in is kept, so later
-                // renewals reuse it.
+                // A refresh token returned with the new access token replaces the one passed in.
                 this._currentToken = new Token(
                     newToken.TokenType,
                     newToken.AccessToken,
-                    refreshToken,
+                    newToken.RefreshToken ?? refreshToken,
                     newToken.ExpiresIn);
 
                 this._currentEmail = username;
@@ -262,9 +263,9 @@ namespace EvriLix.API
         // See : http://www.mono-project.com/docs/faq/known-issues/urifuncconfusion/
         private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
 
-        private static Uri GetUriForCall(string path)
+        private Uri GetUriForCall(string path)
         {
-            var target = new Uri(string.Format("{0}/{1}/{2}", "https://api.storage.example", "1.0", path));
+            var target = new Uri(string.Format("{0}/{1}/{2}", this._apiBase, "1.0", path));
 
             // Only paths with an escaped slash are affected, and only on Mono.
             if (IsMono && path.Contains("%2f"))
@@ -329,7 +330,7 @@ namespace EvriLix.API
                 {
                     Log.Main.Error("Got server error {0} {1}: reponse {2}, expected JSON, got {3}",
                         method, path, resp.StatusCode, SwiftUtils.GetHeaderOrDefault(resp.Headers, "Content-Type"));
-                    throw new NetworkError(NetworkError.ErrorKind.Server, "Unexpected server response (not json).", Translations.SERVICE_UNAVAILABLE);
+                    throw new NetworkError(NetworkError.ErrorKind.Unknown, "Unexpected server response (not json).", Translations.SERVICE_UNAVAILABLE);
                 }
                 return;
             }
@@ -342,7 +343,7 @@ namespace EvriLix.API
                         method, path, resp.StatusCode, resp.StatusDescription,
                         string.Join("\n", resp.Headers.Select(h => $"{h.Key}: {h.Value}")),
                         respStream.ReadToEnd());
-                    throw new NetworkError(NetworkError.ErrorKind.Header, resp.StatusDescription, Translations.SERVICE_UNAVAILABLE);
+                    throw new NetworkError(NetworkError.ErrorKind.Unavailable, resp.StatusDescription, Translations.SERVICE_UNAVAILABLE);
                 }
             }
             // if an error response, see if we can deserialize the returned error (if any).
@@ -380,10 +381,8 @@ namespace EvriLix.API
                         ErrorCode errcode = unchecked((ErrorCode)(-1));
                         if (errorMsg.TryGetValue("code", out code))
                         {
-                            // A non-numeric code throws FormatException here rather than an API
-                            // error.
-                            int errcodeint = int.Parse(code);
-                            if (Enum.IsDefined(typeof(ErrorCode), errcodeint))
+                            int errcodeint;
+                            if (int.TryParse(code, out errcodeint) && Enum.IsDefined(typeof(ErrorCode), errcodeint))
                             {
                                 errcode = (ErrorCode)errcodeint;
                             }
@@ -396,7 +395,7 @@ namespace EvriLix.API
             Log.Main.Error("Unexpected server response {0} {1}:\n{2} {3}\n{4}",
                 method, path, resp.StatusCode, resp.StatusDescription,
                 string.Join("\n", resp.Headers.Select(h => $"{h.Key}: {h.Value}")));
-            throw new NetworkError(NetworkError.ErrorKind.Server, "Unexpected server response", null);
+            throw new NetworkError(NetworkError.ErrorKind.Unknown, "Unexpected server response", null);
         }
 
         private T InternalCallApi<T>(string method, Uri target,

@@ -82,8 +82,7 @@ namespace Telmeria.EvriLix
             // one finishes.
             lock (this._reportLock)
             {
-                // A reference is sent at most once per instance. A report is also dropped while
-                // the flag is set.
+                // A reference is sent at most once per instance.
                 if (this._reportedReferences.Contains(reference)
                     || this._reportInProgress)
                 {
@@ -94,6 +93,8 @@ namespace Telmeria.EvriLix
                 // The reference is recorded before sending, so a failed send is not retried.
                 this._reportedReferences.Add(reference);
 
+                try
+                {
                 this.CallBK("r", new[]
                 {
                     new KeyValuePair<string, string>("plateform", platform),
@@ -109,6 +110,11 @@ namespace Telmeria.EvriLix
                     new KeyValuePair<string, string>("customerComment", customerComment),
                     new KeyValuePair<string, string>("reportDate", ((long)(DateTime.UtcNow - SwiftConstants.EPOCH).TotalMilliseconds).ToString()),
                 });
+                }
+                finally
+                {
+                    this._reportInProgress = false;
+                }
             }
         }
     }

@@ -21,23 +21,30 @@ namespace Telmeria.EvriLix
 		private readonly OAuth UnconnectedApi;
 		private readonly string ApplicationKey;
 		private readonly BugKiller Reporter;
+		private readonly string ApiBaseAddress;
 
-		public HubicAccountHandler(string applicationKey) {
+		/// <summary>
+		/// The address of the account service the program uses unless told otherwise.
+		/// </summary>
+		public const string DEFAULT_API_BASE_ADDRESS = "https://api.storage.example";
+
+		public HubicAccountHandler(string applicationKey, string apiBaseAddress = DEFAULT_API_BASE_ADDRESS) {
 			Log.Main.Info("Initialize backend: Application={0}, Version={1}, OS={2} {3}", PlatformUtils.ApplicationName, PlatformUtils.ApplicationVersionString, PlatformUtils.OSName, PlatformUtils.OSVersion);
 
 			ApplicationKey = applicationKey;
-			UnconnectedApi = new OAuth(ApplicationKey);
+			ApiBaseAddress = apiBaseAddress;
+			UnconnectedApi = new OAuth(ApplicationKey, ApiBaseAddress);
 			Reporter = new BugKiller();
 			EnableAnonymousReports = true;
 
 			// Both service points are configured once, at construction, before any request is
 			// sent.
-			HttpFactory.ConfigureServicePoint(new Uri("https://api.storage.example"));
-			HttpFactory.ConfigureServicePoint(new Uri("https://reports.storage.example:9000/"));
+			HttpFactory.ConfigureServicePoint(new Uri(ApiBaseAddress));
+			HttpFactory.ConfigureServicePoint(new Uri("https://reports.example:9000/"));
 		}
 
 		public IAccount Connect(string login, string password) {
-			OAuth api = new OAuth(ApplicationKey);
+			OAuth api = new OAuth(ApplicationKey, ApiBaseAddress);
 			var account = new HubicSwiftAccount(api, api.Login(login, password), this);
 			// The cache is cleared on a fresh password login only. Reconnect keeps it.
 			account.ClearCache();
@@ -53,7 +60,7 @@ namespace Telmeria.EvriLix
 		}
 
 		public IAccount Reconnect(string login, string refreshToken) {
-			OAuth api = new OAuth(ApplicationKey);
+			OAuth api = new OAuth(ApplicationKey, ApiBaseAddress);
 			var account = new HubicSwiftAccount(api, api.RenewToken(login, refreshToken), this);
 
 			// Report a login event with that account remote id
@@ -72,14 +79,13 @@ namespace Telmeria.EvriLix
 			}
 			catch (APIException e) {
 				switch (e.ErrorCode) {
-					case ErrorCode.ALREADY_EXIST:
+					case ErrorCode.ALREADY_EXISTS:
 						throw new ServiceError(ServiceError.ErrorKind.AlreadyExists, e.Message, Translations.ACCOUNT_ALREADY_EXISTS, e);
-					case ErrorCode.MAIL_INVALID:
-						// An invalid mail is reported to the user with the weak-password message.
-						throw new ServiceError(ServiceError.ErrorKind.InvalidArgument, e.Message, Translations.PASSWORD_TOO_WEAK, e);
+					case ErrorCode.INVALID_PARAMETERS:
+						throw new ServiceError(ServiceError.ErrorKind.InvalidArgument, e.Message, Translations.INVALID_EMAIL, e);
 					default:
 						Log.Main.Error("Unexpected API response code: {0}", e);
-						throw new ServiceError(ServiceError.ErrorKind.Unexpected, e.Message, null, e);
+						throw new ServiceError(ServiceError.ErrorKind.Unknown, e.Message, null, e);
 				}
 			}
 		}
@@ -90,10 +96,10 @@ namespace Telmeria.EvriLix
 			}
 			catch (APIException e) {
 				switch (e.ErrorCode) {
-					case ErrorCode.ACCOUNT_NOTFOUND:
+					case ErrorCode.NOT_FOUND:
 						// The original exception is not passed on as the inner error, so its
 						// details stay only in e.Message.
-						throw new ServiceError(ServiceError.ErrorKind.General, e.Message, Translations.PASSWORD_SEND_FAILURE, null);
+						throw new ServiceError(ServiceError.ErrorKind.NotFound, e.Message, Translations.PASSWORD_SEND_FAILURE, null);
 					default:
 						Log.Main.Error("Got unexpected error code {0}: {1}", e.ResponseCode, e.Message);
 						// Any other code rethrows the raw APIException instead of wrapping it in
@@ -146,7 +152,7 @@ namespace Telmeria.EvriLix
 							return response.AsMemoryStream();
 
 						default:
-							throw new NetworkError(NetworkError.ErrorKind.Server, String.Format("Unknown response code {0} for {1}", response.StatusCode, url), null, null);
+							throw new NetworkError(NetworkError.ErrorKind.Unknown, String.Format("Unknown response code {0} for {1}", response.StatusCode, url), null, null);
 						case 404:
 							continue;
 					}
@@ -161,7 +167,7 @@ namespace Telmeria.EvriLix
 					if (response.StatusCode == 200) {
 						return response.AsMemoryStream();
 					}
-					throw new NetworkError(NetworkError.ErrorKind.Server, String.Format("Unknown response code {0} for {1}", response.StatusCode, url), null, null);
+					throw new NetworkError(NetworkError.ErrorKind.Unknown, String.Format("Unknown response code {0} for {1}", response.StatusCode, url), null, null);
 				}
 			}
 
@@ -199,15 +205,15 @@ namespace Telmeria.EvriLix
 		/// <param name="timeoutSecs">Timeout in seconds.</param>
 		public Boolean TestInternetConnection(int timeoutSecs, CancellationToken token) {
 			try {
-				using (var response = HttpFactory.RequestResponse ("GET", new Uri("https://api.storage.example"), Enumerable.Empty<KeyValuePair<string, string>>(), token, false, timeoutSecs)) {
+				using (var response = HttpFactory.RequestResponse ("GET", new Uri(ApiBaseAddress), Enumerable.Empty<KeyValuePair<string, string>>(), token, false, timeoutSecs)) {
 					return true;
 				}
 			} catch (NetworkError e) {
-				if (e.Kind == NetworkError.ErrorKind.Proxy) {
+				if (e.Kind == NetworkError.ErrorKind.ProxyError) {
 					// Proxy error assume connection is up
 					Log.Main.Info("Got a proxy error. Assume connection is up.");
 					return true;
-				} else if (e.Kind == NetworkError.ErrorKind.Server) {
+				} else if (e.Kind == NetworkError.ErrorKind.Unknown) {
 					// Remote connection is alive, no proxy there.
 					Log.Main.Info("Got an unexpected connection error. Assume connection is up.");
 					return true;

@@ -33,7 +33,8 @@ namespace Telmeria.Hubic.Interface
         Unknown,
         Synchronization,
         MobileBackup,
-        DesktopBackup
+        DesktopBackup,
+        Segment
     }
 
     /// <summary>

@@ -38,12 +38,12 @@ namespace Core.Windows
       {
         info = new DirectoryInfo(internalPath);
       }
-      _info = info.Exists ? info.SystemInfo : null;
+      _info = info.Exists ? info.EntryInfo : null;
       if (_info != null)
       {
         // For a UNC entry the prefix is removed from the full path so it can be matched against
         // the end of the long-form internal path.
-        var infoPathPart = Path.IsUnc(_info.FullPath) ? _info.FullPath.Substring(Path.UncPrefix.Length) : _info.FullPath;
+        var infoPathPart = Path.IsUncPath(_info.FullPath) ? _info.FullPath.Substring(Path.UncPrefix.Length) : _info.FullPath;
         // If the path found on disk does not end the requested path, the entry is treated as
         // missing. Because the comparison is case-sensitive, a request whose case differs from the
         // disk reports Exists as false.
@@ -219,12 +219,11 @@ namespace Core.Windows
     /// </summary>
     private static bool IsADrive(string absPath)
     {
-      if (absPath.Length > 3)
+      if (absPath.Length < 2 || absPath.Length > 3)
       {
         return false;
       }
 
-      // Expects at least two characters; a one-character string fails on the index below.
       char firstChar = absPath[0];
       if (absPath[1] == ':')
       {
@@ -263,7 +262,7 @@ namespace Core.Windows
         /// Already a long path.
         sanitizedPath = absPath;
       }
-      else if (Path.IsUnc(absPath))
+      else if (Path.IsUncPath(absPath))
       {
         /// UNC path, convert it to long path.
         sanitizedPath = Path.LongPathUncPrefix + absPath.Substring(Path.UncPrefix.Length);
@@ -289,7 +288,7 @@ namespace Core.Windows
         string fileNameOnly = sanitizedPath.Substring(sanitizedPath.LastIndexOf('\\') + 1);
         if (fileNameOnly.LastIndexOf(':') >= 0)
         {
-          throw new FileSystemError(FileSystemError.ErrorKind.BadName);
+          throw new FileSystemError(FileSystemError.ErrorKind.IllegalFileName);
         }
       }
       // Windows silently strips a trailing dot or space from any path segment, so such names are
@@ -297,7 +296,7 @@ namespace Core.Windows
       if (sanitizedPath.EndsWith(".") || sanitizedPath.Contains(".\\") ||
         sanitizedPath.EndsWith(" ") || sanitizedPath.Contains(" \\"))
       {
-        throw new FileSystemError(FileSystemError.ErrorKind.BadName);
+        throw new FileSystemError(FileSystemError.ErrorKind.IllegalFileName);
       }
     }
 
@@ -322,7 +321,7 @@ namespace Core.Windows
       }
       else if (e is DirectoryNotEmptyException)
       {
-        throw new FileSystemError(FileSystemError.ErrorKind.NotEmptyDir);
+        throw new FileSystemError(FileSystemError.ErrorKind.DirectoryNotEmpty);
       }
       else
       {
@@ -344,20 +343,20 @@ namespace Core.Windows
         case 3:
           /// ERROR_FILE_NOT_FOUND 2L (0x2)
           /// ERROR_PATH_NOT_FOUND 3L (0x3)
-          throw new FileSystemError(FileSystemError.ErrorKind.NotFound);
+          throw new FileSystemError(FileSystemError.ErrorKind.ObjectNotExists);
         case 32:
           /// ERROR_SHARING_VIOLATION (0x20)
-          throw new FileSystemError(FileSystemError.ErrorKind.AccessDenied);
+          throw new FileSystemError(FileSystemError.ErrorKind.FileInUse);
         case 123:
           /// ERROR_INVALID_NAME 123L (0x7B)
-          throw new FileSystemError(Math.Max(GetFileNameLength(pathA ?? string.Empty), GetFileNameLength(pathB ?? string.Empty)) > 255 ? FileSystemError.ErrorKind.NameTooLong : FileSystemError.ErrorKind.BadName);
+          throw new FileSystemError(Math.Max(GetFileNameLength(pathA ?? string.Empty), GetFileNameLength(pathB ?? string.Empty)) > 255 ? FileSystemError.ErrorKind.TooLongFilName : FileSystemError.ErrorKind.IllegalFileName);
         case 87:
           /// ERROR_INVALID_PARAMETER 87L (0x57)
           /// Seen this error when creating item with bad character in name with long path...
-          throw new FileSystemError(FileSystemError.ErrorKind.BadName);
+          throw new FileSystemError(FileSystemError.ErrorKind.IllegalFileName);
         case 145:
           /// ERROR_DIR_NOT_EMPTY 145L (0x91)
-          throw new FileSystemError(FileSystemError.ErrorKind.NotEmptyDir);
+          throw new FileSystemError(FileSystemError.ErrorKind.DirectoryNotEmpty);
         default:
           return;
       }
@@ -462,7 +461,7 @@ namespace Core.Windows
       DirectoryInfo info = new DirectoryInfo(folderPath);
       if (!info.Exists)
       {
-        throw new FileSystemError(FileSystemError.ErrorKind.NotFound);
+        throw new FileSystemError(FileSystemError.ErrorKind.ObjectNotExists);
       }
 
       try
@@ -503,7 +502,7 @@ namespace Core.Windows
       IFileInfo info = Info(sourcePath);
       if (!info.Exists)
       {
-        throw new FileSystemError(FileSystemError.ErrorKind.NotFound);
+        throw new FileSystemError(FileSystemError.ErrorKind.ObjectNotExists);
       }
 
       // Runs before the destination lookup, so a bad target name is reported even when nothing
@@ -514,7 +513,7 @@ namespace Core.Windows
       // Move and Copy overwrite a file at the destination but refuse a folder.
       if (destInfo.Exists && destInfo.Folder)
       {
-        throw new FileSystemError(FileSystemError.ErrorKind.IsFolder);
+        throw new FileSystemError(FileSystemError.ErrorKind.ObjectAlreadyExists);
       }
     }
 
@@ -735,7 +734,7 @@ namespace Core.Windows
       // would move the whole tree.
       if (!recursive && Directory.Exists(path) && Directory.EnumerateFileSystemEntries(path).Any())
       {
-        throw new FileSystemError(FileSystemError.ErrorKind.NotEmptyDir);
+        throw new FileSystemError(FileSystemError.ErrorKind.DirectoryNotEmpty);
       }
 
       /// Retrieve path with read format for API interaction and also
@@ -821,14 +820,18 @@ namespace Core.Windows
       // Native notification works with backslash...
       filesystemPath = filesystemPath.Replace('/', Path.DirectorySeparatorChar);
       IntPtr pathPtr = Marshal.StringToHGlobalUni(filesystemPath);
-      NativeMethods.SHChangeNotify(
-          NativeMethods.ShellChangeNotificationEvents.SHCNE_UPDATEDIR,
-          NativeMethods.ShellChangeNotificationFlags.SHCNF_PATHW | NativeMethods.ShellChangeNotificationFlags.SHCNF_FLUSHNOWAIT,
-          pathPtr,
-          IntPtr.Zero);
-      // There is no try/finally here, unlike NotifyItem, so an exception from the call leaks the
-      // buffer.
-      Marshal.FreeHGlobal(pathPtr);
+      try
+      {
+        NativeMethods.SHChangeNotify(
+            NativeMethods.ShellChangeNotificationEvents.SHCNE_UPDATEDIR,
+            NativeMethods.ShellChangeNotificationFlags.SHCNF_PATHW | NativeMethods.ShellChangeNotificationFlags.SHCNF_FLUSHNOWAIT,
+            pathPtr,
+            IntPtr.Zero);
+      }
+      finally
+      {
+        Marshal.FreeHGlobal(pathPtr);
+      }
     }
 
     /// <summary>

@@ -123,7 +123,7 @@ namespace Telmeria.Hubic.Sync.AI
 			// time; hence the minimum of 2.
 			_capacity = capacity - 1;
 			_limit = new SemaphoreSlim(_capacity);
-			removeOrders = _queuedChanges.Changes.Where(c => ((c.Item1 & (ChangeGraph.ChangeKind.Removed | ChangeGraph.ChangeKind.RemovedWithoutDeps)) != 0));
+			removeOrders = _queuedChanges.Changes.Where(c => ((c.Item1 & (ChangeGraph.ChangeKind.Removed | ChangeGraph.ChangeKind.Done)) != 0));
 			// Failed removals stay in the path index so later duplicates still find them until
 			// FlushPending.
 			_disposables.Add(removeOrders.Where(c => !c.Item1.HasFlag(ChangeGraph.ChangeKind.FailureFlag)).Select(c => c.Item2).Subscribe(RemoveFromPathStore));
@@ -186,10 +186,6 @@ namespace Telmeria.Hubic.Sync.AI
 						}
 						else // Not waiting, cancel just this change
 						{
-							// The incoming change is dropped while the existing one runs; this
-							// releases one slot without a matching wait.
-							if (PROCESSABLE_MASK.HasFlag(baseChange.Action))
-								_limit.Release();
 							return;
 						}
 					}
@@ -391,7 +387,7 @@ namespace Telmeria.Hubic.Sync.AI
 			toRemove = null;
 			// Moves are only detected for non-empty files in remote containers; folders and
 			// zero-size files are never merged.
-			if (!ch.Source.Folder && ch.Source.Size > 0 && ch.Source.IContainer.Kind == ContainerKind.HubicContainer &&
+			if (!ch.Source.Folder && ch.Source.Size > 0 && ch.Source.IContainer.Kind == ContainerKind.Synchronization &&
 				this._byPath.TryGetValue(pathKey, out entries))
 			{
 				if ((ch.Action & (Change.ActionType.RemoteCopy | Change.ActionType.RemoteDelete)) != 0)

@@ -156,9 +156,8 @@ namespace Telmeria.Hubic.Sync.AI
                             break;
                         default:
                             Log.Main.Error("Change {0} on {1} has not associated handler !", _change.Action, _change.Source.GetFullPath());
-                            // The error is built with its silent flag set, yet returned directly
-                            // instead of being thrown, so it still reaches the caller as an error.
-                            return new Tuple<Exception, CoreMessage>(new UnrecoverableError(string.Format("Change {0} on {1} has not associated handler !", _change.Action, _change.Source.GetFullPath()), null, null, true), null);
+                            // Thrown silent, so the catch below only logs it.
+                            throw new UnrecoverableError(string.Format("Change {0} on {1} has not associated handler !", _change.Action, _change.Source.GetFullPath()), null, null, true);
                     }
 
                     // Reached only when the handler returns normally.
@@ -187,7 +186,7 @@ namespace Telmeria.Hubic.Sync.AI
                     Log.Main.Warn("Got a file system error on {0}: {1}", _change.Source.GetFullPath(), fsErr);
                     switch ((fsErr).Kind)
                     {
-                        case FileSystemError.ErrorKind.ConflictingName:
+                        case FileSystemError.ErrorKind.IllegalFileName:
                             // A virtual change has no real local item to rename, so the clash is
                             // only reported to the user.
                             if (_change.IsVirtual)
@@ -209,7 +208,7 @@ namespace Telmeria.Hubic.Sync.AI
                                 return new Tuple<Exception, CoreMessage>(
                                     new ConflictException(fsErr.Message, fsErr), null);
                             }
-                        case FileSystemError.ErrorKind.LongName:
+                        case FileSystemError.ErrorKind.TooLongFilName:
                             return new Tuple<Exception, CoreMessage>(fsErr,
                                 CoreMessage.Warning(
                                     string.Format(Translations.TOO_LONG_NAME_ERROR,
@@ -225,7 +224,7 @@ namespace Telmeria.Hubic.Sync.AI
                 }
                 catch (StorageError storErr)
                 {
-                    if (storErr.Kind == StorageError.ErrorKind.StorageCapabilityExceeded)
+                    if (storErr.Kind == StorageError.ErrorKind.QuotaExceeded)
                     {
                         Log.Main.Info("Cannot {0} {1} because quota is exceeded.", _change.Action, _change.Source.GetFullPath());
                         CoreMessage msg = null;
@@ -260,7 +259,7 @@ namespace Telmeria.Hubic.Sync.AI
                     if (code == 0x27 || code == 0x70)
                     {
                         return new Tuple<Exception, CoreMessage>(
-                            new FileSystemError(FileSystemError.ErrorKind.NotEnoughSpace), 
+                            new FileSystemError(FileSystemError.ErrorKind.DiskFull), 
                             CoreMessage.Error(string.Format(Translations.DISK_FULL, (_change.Destination ?? _change.Source).Container.LocalPath),
                                  CoreMessage.WellKnownMessages.LocalDiskFull, _change.Destination ?? _change.Source));
                     }
@@ -330,6 +329,9 @@ namespace Telmeria.Hubic.Sync.AI
                 if (!change.IsVirtual && !token.IsCancellationRequested)
                 {
                     var file = Model.Instance.PathController.GetFile(change.Source, create: true);
+                    // The stored hash and size describe the content now on both sides.
+                    file.Hash = change.Source.Hash;
+                    file.Size = change.Source.Size;
                     file.LastModifiedDate = localInfo.LastWriteTimeUtc;
                     file.LastUploadDate = DateTime.UtcNow;
                     Model.Instance.DBHandler.Update(file);
@@ -369,7 +371,7 @@ namespace Telmeria.Hubic.Sync.AI
                     {
                         Log.Main.Warn("Parent directory does not exist for {0}, create it and retry. (probably an orphan file).", change.Source.RelativePath);
                         var file = new FrozenFile(change.Source.RelativePath.GetDirectoryName(), change.Source.Container, null, 0, true, null, DateTime.Now, DateTime.MinValue);
-                        var newChange = new Change(Change.ActionType.RemoteMkdir, file, null, true);
+                        var newChange = new Change(Change.ActionType.LocalMkdir, file, null, true);
                         _buffer.Put(newChange);
                         throw new UnrecoverableError("Orphan file.", string.Format(Translations.ILLEGAL_NAME_ERROR, file.RelativePath));
                     }
@@ -411,6 +413,8 @@ namespace Telmeria.Hubic.Sync.AI
                         if (!change.IsVirtual && !token.IsCancellationRequested)
                         {
                             var file = Model.Instance.PathController.GetFile(change.Source, create: true);
+                            file.Hash = change.Source.Hash;
+                            file.Size = change.Source.Size;
                             file.LastModifiedDate = newLocal.LastWriteTimeUtc;
                             Model.Instance.DBHandler.Update(file);
                         }
@@ -421,8 +425,8 @@ namespace Telmeria.Hubic.Sync.AI
                 {
                     // An existing or inaccessible target is treated as a silent failure: logged
                     // only, not retried and not shown to the user.
-                    if (e.Kind == FileSystemError.ErrorKind.AlreadyExists ||
-                        e.Kind == FileSystemError.ErrorKind.AccessDenied)
+                    if (e.Kind == FileSystemError.ErrorKind.ObjectAlreadyExists ||
+                        e.Kind == FileSystemError.ErrorKind.FileInUse)
                     {
                         throw new UnrecoverableError(e, true);
                     }
@@ -460,7 +464,7 @@ namespace Telmeria.Hubic.Sync.AI
             {
                 // When the name is illegal locally, the download proceeds under the platform's
                 // sanitized form of the last path element.
-                if (e.Kind == FileSystemError.ErrorKind.ConflictingName)
+                if (e.Kind == FileSystemError.ErrorKind.IllegalFileName)
                 {
                     var items = change.Destination.LocalPath.SplitLastElement();
                     tempFile = new TempFile(items.Item1.Combine(fs.SanitizeFileName(items.Item2)));
@@ -531,7 +535,7 @@ namespace Telmeria.Hubic.Sync.AI
             else
             {
                 // Reached only for a real change whose local folder is missing.
-                throw new InvalidOperationException(string.Format("Cannot create {0} because it does exist locally.", change.Source.GetFullPath()));
+                throw new InvalidOperationException(string.Format("Cannot create {0} because it does not exist locally.", change.Source.GetFullPath()));
             }
         }
 
@@ -592,7 +596,7 @@ namespace Telmeria.Hubic.Sync.AI
             }
             catch (FileSystemError e)
             {
-                if (e.Kind == FileSystemError.ErrorKind.NotEmpty)
+                if (e.Kind == FileSystemError.ErrorKind.DirectoryNotEmpty)
                 {
                     var content = vfs.List(change.Source.LocalPath);
                     // A folder holding only system meta files (as listed by the platform) counts
@@ -644,7 +648,7 @@ namespace Telmeria.Hubic.Sync.AI
             {
                 // The source vanishing or a stale cache means the queued view is out of date;
                 // ResyncFile throws so the rethrow is then never reached.
-                if (e.Kind == StorageError.ErrorKind.NotFound ||
+                if (e.Kind == StorageError.ErrorKind.FileNotFound ||
                     e.Kind == StorageError.ErrorKind.CacheMiss)
                 {
                     Log.Main.Info("Source file {0} has changed, re-sync it", change.Source.GetFullPath());
@@ -663,7 +667,7 @@ namespace Telmeria.Hubic.Sync.AI
                 }
                 catch (RootPathController.HubicFileNotFoundException) { } //File must not exist in db, just ignore.
 
-                var file = Model.Instance.PathController.GetFile(change.Source, true);
+                var file = Model.Instance.PathController.GetFile(change.Destination, true);
                 file.LastModifiedDate = localInfo.LastWriteTimeUtc;
                 file.LastUploadDate = DateTime.Now;
                 Model.Instance.DBHandler.Insert(file, true);
@@ -689,7 +693,7 @@ namespace Telmeria.Hubic.Sync.AI
                     }
                     catch (RootPathController.HubicFileNotFoundException) { } //File must not exist in db, just ignore.
 
-                    var file = Model.Instance.PathController.GetFile(change.Source, create: true);
+                    var file = Model.Instance.PathController.GetFile(change.Destination, create: true);
                     file.LastModifiedDate = PlatformManager.Instance.FileSystem.Info(change.Destination.LocalPath).LastWriteTimeUtc;
                     file.LastUploadDate = DateTime.Now;
                     Model.Instance.DBHandler.Insert(file, true);
@@ -723,7 +727,7 @@ namespace Telmeria.Hubic.Sync.AI
             }
             catch (StorageError e)
             {
-                if (e.Kind == StorageError.ErrorKind.NotFound ||
+                if (e.Kind == StorageError.ErrorKind.FileNotFound ||
                     e.Kind == StorageError.ErrorKind.CacheMiss)
                 {
                     Log.Main.Info("Source file {0} has changed, re-sync it", change.Source.GetFullPath());
@@ -735,7 +739,7 @@ namespace Telmeria.Hubic.Sync.AI
 
             if (!change.IsVirtual && !_cancelToken.IsCancellationRequested)
             {
-                var file = Model.Instance.PathController.GetFile(change.Source, create: true);
+                var file = Model.Instance.PathController.GetFile(change.Destination, create: true);
                 file.LastModifiedDate = localInfo.LastWriteTimeUtc;
                 file.LastUploadDate = DateTime.Now;
                 Model.Instance.DBHandler.Insert(file, true);
@@ -763,7 +767,7 @@ namespace Telmeria.Hubic.Sync.AI
 
                 if (!change.IsVirtual && !_cancelToken.IsCancellationRequested)
                 {
-                    var file = Model.Instance.PathController.GetFile(change.Source, create: true);
+                    var file = Model.Instance.PathController.GetFile(change.Destination, create: true);
                     file.LastModifiedDate = PlatformManager.Instance.FileSystem.Info(change.Destination.LocalPath).LastWriteTimeUtc;
                     file.LastUploadDate = DateTime.Now;
                     Model.Instance.DBHandler.Insert(file, true);
@@ -782,18 +786,17 @@ namespace Telmeria.Hubic.Sync.AI
             var meta = new Dictionary<string, string>(2);
             switch (c.Source.IContainer.Kind)
             {
-                case ContainerKind.Default:
-                    meta[Constant.Backend.SYNCFOLDER_LASTSYNC] = DateTime.UtcNow.ToString("o");
+                case ContainerKind.Synchronization:
+                    meta[Interface.Constant.Backend.SYNCFOLDER_LASTSYNC_PREFIX + GlobalOptions.Instance.OrganizationUuid] = DateTime.UtcNow.ToString("o");
                     break;
-                case ContainerKind.DeskBackup:
+                case ContainerKind.DesktopBackup:
                     meta["Hubic-DeskBackup-StartDate"] = DateTime.UtcNow.ToString("o");
                     // A null value is passed for this key; how the backend treats it is up to
                     // AddContainerMetadata.
                     meta["Hubic-DeskBackup-LastBackupDate"] = null;
                     break;
-                case ContainerKind.DeskCloudRoot:
                 default:
-                    // Unknown container kinds are skipped as well as DeskCloudRoot.
+                    // Unknown container kinds are skipped.
                     return; //DeskBackupCloud root cannot be synchronized.
             }
 
@@ -948,7 +951,7 @@ namespace Telmeria.Hubic.Sync.AI
 
             // The subscription is made before Put so the completion of this exact change cannot be
             // missed; Take(1) reacts once, on either done or error.
-            _buffer.BufferModifications.Where(c => (c.Item1 & (ChangeGraph.ChangeKind.Done | ChangeGraph.ChangeKind.Error)) != 0 && c.Item2 == change).Take(1).Subscribe(
+            _buffer.BufferModifications.Where(c => (c.Item1 & (ChangeGraph.ChangeKind.Done | ChangeGraph.ChangeKind.FailureFlag)) != 0 && c.Item2 == change).Take(1).Subscribe(
                 c =>
                 {
                     // Releasing the reservation lets the renamed path be downloaded under the new

@@ -154,9 +154,9 @@ namespace Telmeria.Hubic.Sync.AI
 					return true;
 				}
 				catch (StorageError ex) {
-					// Only NotFound is handled here; other storage errors are rethrown to
+					// Only a missing container is handled here; other storage errors are rethrown to
 					// InternalIndex.
-					if (ex.Kind == StorageError.ErrorKind.NotFound) {
+					if (ex.Kind == StorageError.ErrorKind.ContainerMissing || ex.Kind == StorageError.ErrorKind.FileNotFound) {
 						Model.Instance.TriggerResyncContainers();
 
 						_messagesDispatcher.OnNext(CoreMessage.Error(
@@ -229,7 +229,7 @@ namespace Telmeria.Hubic.Sync.AI
 					cont.File));
 			}
 			catch (NetworkError ex) {
-				if (ex.Kind == NetworkError.ErrorKind.AuthenticationError) {
+				if (ex.Kind == NetworkError.ErrorKind.ProxyError) {
 					_messagesDispatcher.OnNext(CoreMessage.Warning(
 						String.Format(Translations.INDEX_WHOLE_FAILED_NO_RETRY, cont.LocalPath, ex.LocalizedMessage ?? Translations.PROXY_AUTH_ERROR), 
 						CoreMessage.WellKnownMessages.IndexationGeneralError, 
@@ -254,7 +254,7 @@ namespace Telmeria.Hubic.Sync.AI
 			}
 			catch (StorageError ex) {
 				// Failed to communicate with server
-				if (ex.Kind == StorageError.ErrorKind.BadProtocol) {
+				if (ex.Kind == StorageError.ErrorKind.OutdatedSoftware) {
 					_messagesDispatcher.OnNext(CoreMessage.Error(
 						Translations.VERSION_ERROR, 
 						CoreMessage.WellKnownMessages.UpgradeNeeded));
@@ -599,11 +599,11 @@ namespace Telmeria.Hubic.Sync.AI
 								var fse = ex as FileSystemError;
 
 								string warning = null;
-								if (fse != null && fse.Kind == FileSystemError.ErrorKind.IllegalName) {
+								if (fse != null && fse.Kind == FileSystemError.ErrorKind.IllegalFileName) {
 									warning = Translations.INDEX_ILLEGAL_NAME;
 								}
 								// Don't report anything for deleted files
-								else if (fse != null && (fse.Kind == FileSystemError.ErrorKind.LocalFileNotFound || fse.Kind == FileSystemError.ErrorKind.RedirectToHubic)) {
+								else if (fse != null && (fse.Kind == FileSystemError.ErrorKind.ObjectNotExists || fse.Kind == FileSystemError.ErrorKind.RedirectToHubic)) {
 								}
 								else if (ex is UnauthorizedAccessException) {
 									warning = Translations.INDEX_UNAUTHORIZED;
@@ -654,7 +654,7 @@ namespace Telmeria.Hubic.Sync.AI
 						this._localCacheHelper.Put(sync, fl.RelativePath, fl.LastModifiedDate, computedHash);
 					}
 
-					Log.Main.Message(LogLevel.Trace, "IndexLoop: [{0}{1}{2}] => {3}\t on {4}",
+					Log.Main.Message(LogLevel.DEBUG2, "IndexLoop: [{0}{1}{2}] => {3}\t on {4}",
 						fl == null ? '-' : 'L', fd == null ? '-' : 'D', fr == null ? '-' : 'R',
 						changeSet.Action, changeSet.Source.RelativePath);
 

@@ -3,9 +3,6 @@ using System.Linq;
 using System.Text;
 using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Sync.Database;
-using Telmeria.Hubic.Sync.Model;
-using Telmeria.Hubic.Sync.Model.Rest;
-using Telmeria.Hubic.Sync.Network;
 using Telmeria.Utility;
 
 namespace Telmeria.Hubic.Sync.AI
@@ -89,6 +86,8 @@ namespace Telmeria.Hubic.Sync.AI
                 if (localHash == null || !localHash.Equals(databaseHash) || local.Size != db.Size || local.LastModifiedDate != db.LastModifiedDate)
                 {
                     File newDB = Model.Instance.PathController.GetFile(local, true);
+                    newDB.Hash = local.Hash;
+                    newDB.Size = local.Size;
                     newDB.LastModifiedDate = local.LastModifiedDate;
                     newDB.LastUploadDate = DateTime.MinValue;
                     Model.Instance.DBHandler.Insert(newDB, true);
@@ -190,7 +189,7 @@ namespace Telmeria.Hubic.Sync.AI
             Change normalize = CheckLocalNormalization(local);
             if (normalize != null)
                 return normalize;
-            return new Change(IsFolder(local) ? Change.ActionType.NewFolder : Change.ActionType.Upload, local, null, false, local.Size);
+            return new Change(IsFolder(local) ? Change.ActionType.RemoteMkdir : Change.ActionType.Upload, local, null, false, local.Size);
         }
 
         /// <summary>
@@ -204,7 +203,7 @@ namespace Telmeria.Hubic.Sync.AI
                 return normalize;
             FrozenFile newR = new FrozenFile(remote.RelativePath, container, remote.Hash, remote.Size, remote.Folder,
                 remote.MimeType, DateTime.MinValue);
-            return new Change(IsFolder(remote) ? Change.ActionType.LocalNewFolder : Change.ActionType.Download, newR, null, false, remote.Size);
+            return new Change(IsFolder(remote) ? Change.ActionType.LocalMkdir : Change.ActionType.Download, newR, null, false, remote.Size);
         }
 
         /// <summary>

@@ -12,7 +12,6 @@ using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Utility;
 using System.Collections.Concurrent;
-using Telmeria.Hubic.Api;
 
 namespace Telmeria.Hubic.Sync.AI
 {
@@ -173,7 +172,7 @@ namespace Telmeria.Hubic.Sync.AI
 			var onBackupFinished =
 				_changeBuffer.BufferModifications
 				// It only mark backups as dirty if they have been created by a user action.
-				.Where(c => c.Item2.Source.IContainer.Kind == ContainerKind.Backup && (BACKUP_MODIFICATION_CHANGES).HasFlag(c.Item2.Action))
+				.Where(c => c.Item2.Source.IContainer.Kind == ContainerKind.DesktopBackup && (BACKUP_MODIFICATION_CHANGES).HasFlag(c.Item2.Action))
 				.GroupBy(c => c.Item2.Source.IContainer.Name)
 				.Select(modGroup => {
 					var cont = Model.Instance.PathController.GetContainerByName(modGroup.Key) as BackupDir;
@@ -182,7 +181,7 @@ namespace Telmeria.Hubic.Sync.AI
 					// Counts the number of times an operation has been queued and the number of times
 					// an operation has been finished.
 					var runningOpsCounter = modGroup
-						.Scan(0, (sum, c) => c.Item1 == ChangeGraph.ChangeKind.Added ? sum + 1 : (ChangeGraph.ChangeKind.Finished.HasFlag(c.Item1) ? sum - 1 : sum))
+						.Scan(0, (sum, c) => c.Item1 == ChangeGraph.ChangeKind.Added ? sum + 1 : ((c.Item1 & ChangeGraph.ChangeKind.Finished) != 0 ? sum - 1 : sum))
 						.Select(sum => sum > 0)
 						.DistinctUntilChanged();
 
@@ -270,10 +269,10 @@ namespace Telmeria.Hubic.Sync.AI
 
 			foreach (var file in toIndex) {
 				switch (file.IContainer.Kind) {
-					case ContainerKind.Sync:
+					case ContainerKind.Synchronization:
 						indexer.SyncIndex(file, _producer._pipeline, ct);
 						break;
-					case ContainerKind.Backup:
+					case ContainerKind.DesktopBackup:
 						indexer.BackupIndex(file, _backupPipeline._pipeline, ct);
 						break;
 					default:

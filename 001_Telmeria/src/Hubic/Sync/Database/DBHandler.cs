@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
-using IsolationLevel = PetaPoco.IsolationLevel;
 using Telmeria.Hubic.Sync.Library.Interface.Constant;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Utility;
@@ -15,8 +14,8 @@ namespace Telmeria.Hubic.Sync.Database
 {
     /// <summary>
     /// Thread-safe wrapper around the local database: every read and write runs under one static
-    /// lock, and DB errors are logged and swallowed so callers get an empty or default result
-    /// instead of an exception.
+    /// lock (query results are read inside it), and DB errors are logged and swallowed so callers
+    /// get an empty or default result instead of an exception.
     /// </summary>
     internal class DBHandler : IDisposable
     {
@@ -82,9 +81,43 @@ namespace Telmeria.Hubic.Sync.Database
         /// </summary>
         public Transaction BeginTransaction()
         {
-            // The transaction is not taken under _padlock, so other threads can still interleave
-            // statements on the same connection while it is open.
-            return _db.GetTransaction();
+            // _padlock is held until the transaction is disposed, so other threads cannot
+            // interleave statements on the same connection while it is open.
+            System.Threading.Monitor.Enter(_padlock);
+            try
+            {
+                return new LockedTransaction(_db);
+            }
+            catch
+            {
+                System.Threading.Monitor.Exit(_padlock);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// A transaction that releases _padlock when disposed, on the thread that began it.
+        /// </summary>
+        private sealed class LockedTransaction : Transaction, IDisposable
+        {
+            private bool _disposed;
+
+            public LockedTransaction(PetaPoco.Database db) : base(db) { }
+
+            public new void Dispose()
+            {
+                if (_disposed)
+                    return;
+                _disposed = true;
+                try
+                {
+                    base.Dispose();
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(_padlock);
+                }
+            }
         }
 
         /// <summary>
@@ -154,7 +187,7 @@ namespace Telmeria.Hubic.Sync.Database
                 // GetDBCaller is passed as a delegate, so the caller name is worked out on each
                 // log call rather than once here.
                 logger = new Log(GetDBCaller);
-                logger.AddLogger(LogLevel.Debug,
+                logger.AddLogger(LogLevel.DEBUG,
                   new FileLogger(PathUtils.Combine(Library.Interface.Constant.Miscellaneous.CONF_DIRECTORY, "sql.log")));
             }
 
@@ -266,7 +299,7 @@ namespace Telmeria.Hubic.Sync.Database
                 try
                 {
                     // An empty SQL string lets PetaPoco generate the full SELECT for T's table.
-                    result = _db.Query<T>("");
+                    result = Loaded(_db.Query<T>("").ToList());
                 }
                 catch (Exception e)
                 {
@@ -287,7 +320,7 @@ namespace Telmeria.Hubic.Sync.Database
             {
                 try
                 {
-                    result = _db.Query<T>(sql);
+                    result = Loaded(_db.Query<T>(sql).ToList());
                 }
                 catch (Exception e)
                 {
@@ -307,7 +340,7 @@ namespace Telmeria.Hubic.Sync.Database
                 try
                 {
                     // Throws, and so logs and returns default(T), if more than one row matches.
-                    return _db.SingleOrDefault<T>(sql);
+                    return Loaded(new[] { _db.SingleOrDefault<T>(sql) })[0];
                 }
                 catch (Exception e)
                 {
@@ -316,6 +349,16 @@ namespace Telmeria.Hubic.Sync.Database
             }
             // Reached only when the query failed.
             return default(T);
+        }
+
+        /// <summary>
+        /// Ends the loading state of the containers just read, so their later changes raise events.
+        /// </summary>
+        private static IList<T> Loaded<T>(IList<T> objects)
+        {
+            foreach (LocalContainer container in objects.OfType<LocalContainer>())
+                container.IsLoading = false;
+            return objects;
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace Telmeria.Hubic.Sync.FileSystem
                 var frozenFiles = Model.Instance.PathController.GetFrozenFiles(
                     physicalPath,
                     (fsinfo.Exists ? fsinfo.Folder : null as bool?)
-                ).Where(f => f.Container.Kind == ContainerKind.Directory);
+                ).Where(f => f.Container.Kind == ContainerKind.Synchronization);
                 foreach (var frozenFile in frozenFiles)
                 {
                     var userFilters = Model.Instance.PathController.GetSynchronizedDirByName(

@@ -105,9 +105,9 @@ namespace Telmeria.Hubic.Sync.FileSystem
                             _resumeTask.Cancel();
                         _resumeTask = null;
                     } catch {
-                        // Runs the same cleanup as CreateWatcher, which also cancels this timer,
-                        // so the retries can stop here too.
-                        DisposeWatcher();
+                        // Drops the half-built watcher but keeps this timer, so the next tick
+                        // tries again.
+                        DisposeWatcher(false);
                     }
                 }, _resumeTask.Token);
             }
@@ -123,8 +123,9 @@ namespace Telmeria.Hubic.Sync.FileSystem
 
         private void CreateWatcher()
         {
-            // Also cancels any pending resume timer, so only one watcher is ever active.
-            DisposeWatcher();
+            // Disposes any previous watcher, so only one is ever active; a pending resume timer is
+            // kept, since the retry calls this method.
+            DisposeWatcher(false);
             _watcher = new FileSystemWatcher
                     {
                         Filter = "*",
@@ -143,11 +144,12 @@ namespace Telmeria.Hubic.Sync.FileSystem
             _watcher.EnableRaisingEvents = true;
         }
 
-        private void DisposeWatcher()
+        private void DisposeWatcher(bool stopRetries = true)
         {
-            if (_resumeTask != null)
+            if (stopRetries && _resumeTask != null)
                 _resumeTask.Cancel();
-            _resumeTask = null;
+            if (stopRetries)
+                _resumeTask = null;
             if (_watcher != null)
             {
                 _watcher.Changed -= _watcher_Changed;

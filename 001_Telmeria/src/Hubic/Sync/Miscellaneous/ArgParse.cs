@@ -377,14 +377,18 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
             }
             catch (TargetInvocationException e)
             {
-                // Only format failures become usage errors. Other failures, such as overflow,
-                // propagate.
-                if (e.InnerException is FormatException)
+                // Format and overflow failures become usage errors. Other failures propagate.
+                if (e.InnerException is FormatException || e.InnerException is OverflowException)
                 {
                     throw new ArgumentException(string.Format(_tr("ARG_PARSEERROR"), value), pi.Name);
                 }
                 else
                     throw;
+            }
+            catch (OverflowException)
+            {
+                // Mono throws an overflow from Invoke without wrapping it.
+                throw new ArgumentException(string.Format(_tr("ARG_PARSEERROR"), value), pi.Name);
             }
         }
         private string _tr(string key)

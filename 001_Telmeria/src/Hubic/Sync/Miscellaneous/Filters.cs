@@ -61,7 +61,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
 
         public override bool IsMatch(Change c)
         {
-            IStorableObject obj = (c.Action == Change.ActionType.DownloadInto) ? c.Destination : c.Source;
+            FrozenFile obj = (c.Action == Change.ActionType.DownloadInto) ? c.Destination : c.Source;
 
             string path = obj.LocalPath;
             if (FolderPattern) path = path + '/';
@@ -204,6 +204,11 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
         public CompositeFilter(IEnumerable<IChangeFilter> filters)
         {
             Filters = filters;
+        }
+
+        public CompositeFilter(params IChangeFilter[] filters)
+            : this((IEnumerable<IChangeFilter>)filters)
+        {
         }
 
         public bool IsMatch(Change c)

@@ -10,7 +10,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
         /// <summary>
         /// "a/b/c.txt" gives "c.txt". A path with no slash is returned whole after normalizing.
         /// </summary>
-        public static string GetFileName(string path)
+        public static string GetFileName(this string path)
         {
             path = NormalizedPath(path);
             int idx = path.LastIndexOf('/');
@@ -24,7 +24,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
         /// <summary>
         /// "a/b/c" gives "a/b". A path with no slash gives "", and so does "/a".
         /// </summary>
-        public static string GetDirectoryName(string path)
+        public static string GetDirectoryName(this string path)
         {
             path = NormalizedPath(path);
             int idx = path.LastIndexOf('/');
@@ -39,7 +39,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
         /// Does not normalize. "a/b/c" gives ("a/b", "c"), "a/" gives ("a", ""), and "c" gives ("",
         /// "c").
         /// </summary>
-        public static Tuple<string, string> SplitLastElement(string path)
+        public static Tuple<string, string> SplitLastElement(this string path)
         {
             int idx = path.LastIndexOf('/', path.Length - 1);
             return idx < 0 ? new Tuple<string, string>("", path) : new Tuple<string, string>(path.Substring(0, idx), path.Substring(idx + 1, path.Length - idx - 1));
@@ -48,7 +48,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
         /// <summary>
         /// "a" and "b" give "a/b". An empty first part yields the second part normalized.
         /// </summary>
-        public static string Combine(string path1, string path2)
+        public static string Combine(this string path1, string path2)
         {
             path1 = NormalizedPath(path1);
             if (path1 != "" && !path1.EndsWith("/"))
@@ -79,7 +79,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
         /// dropped. A leading double slash is kept for UNC paths: "\\srv\share\" gives
         /// "//srv/share". "/" alone gives "".
         /// </summary>
-        public static string NormalizedPath(string path)
+        public static string NormalizedPath(this string path)
         {
             bool specialStart = path.StartsWith(@"\\") || path.StartsWith("//");
             path = _multipleSlash.Replace(path.Replace('\\', '/'), "/");

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Telmeria.Hubic.Sync.Json;
 
 namespace Telmeria.Hubic.Sync.Miscellaneous
 {
@@ -8,7 +7,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
     /// </summary>
     public interface IPipelineElement
     {
-        IEnumerable<Telmeria.Hubic.Sync.Json.Change> ProcessChange(Telmeria.Hubic.Sync.Json.Change ch);
+        IEnumerable<Change> ProcessChange(Change ch);
     }
 
     /// <summary>

@@ -35,14 +35,14 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
         }
 
         /// <summary>
-        /// Throws KeyNotFoundException when the value is absent. Any stored type is returned
+        /// Throws KeyNotFoundException when the value or its key is absent. Any stored type is returned
         /// through ToString.
         /// </summary>
         public static string Import(string key, string registryDirectory)
         {
             using (RegistryKey subkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryDirectory))
             {
-                object value = subkey.GetValue(key);
+                object value = subkey?.GetValue(key);
                 if (value != null)
                     return value.ToString();
                 throw new KeyNotFoundException(String.Format("Key {0} does not exist in {1}.", key, registryDirectory));

@@ -62,11 +62,11 @@ namespace Telmeria.Hubic.Sync.AI
 
             _localCacheHelper = localCacheHelper;
 
-            // Added changes wake only the channel for their own action. A removal or an action
-            // change frees or alters the work, so it passes -1 (all bits set) and wakes every
+            // Added changes wake only the channel for their own action. A removal or a completion
+            // frees work or unblocks dependents, so it passes -1 (all bits set) and wakes every
             // channel.
             _disposables.Add(_buffer.BufferModifications.Where(
-                c => c.Item1 == ChangeGraph.ChangeKind.Added || (c.Item1 & (ChangeGraph.ChangeKind.Removed | ChangeGraph.ChangeKind.ActionChanged)) != 0)
+                c => c.Item1 == ChangeGraph.ChangeKind.Added || (c.Item1 & (ChangeGraph.ChangeKind.Removed | ChangeGraph.ChangeKind.Done)) != 0)
                     .Subscribe(c => TryDispatchNextChange(c.Item1 == ChangeGraph.ChangeKind.Added ? c.Item2.Action : (Change.ActionType) (-1))));
         }
         
@@ -152,7 +152,7 @@ namespace Telmeria.Hubic.Sync.AI
             else if (_isRemoteFull && REMOTE_REQUIRES_SPACE.HasFlag(c.Action))
             {
                 Log.Main.Debug("Drop {0} on {1} because account is over quota.", c.Action, c.Source.GetFullPath());
-                progressObserver.OnError(new StorageError(StorageError.ErrorKind.OverQuota));
+                progressObserver.OnError(new StorageError(StorageError.ErrorKind.QuotaExceeded));
             }
             else
             {

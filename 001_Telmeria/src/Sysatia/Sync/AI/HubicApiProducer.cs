@@ -17,7 +17,7 @@ namespace Telmeria.Hubic.Sync.AI
         static HubicApiProducer()
         {
             // Client metadata paths are always filtered, on every platform.
-            List<IChangeFilter> sysFilters = new List<IChangeFilter>() { new RelativePathFilter("*/.thumbnails.sysatia/*"), new RelativePathFilter("*/.telmeria*") };
+            List<IChangeFilter> sysFilters = new List<IChangeFilter>() { new RelativePathFilter("*/.thumbnails.hubic/*"), new RelativePathFilter("*/.telmeria*") };
             sysFilters.AddRange(PlatformManager.Instance.SystemFilters.Select(patt => new RelativePathFilter(patt)));
 
             if (GlobalOptions.Instance.FilterApplicationData)

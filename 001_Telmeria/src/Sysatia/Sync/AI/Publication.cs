@@ -15,6 +15,7 @@ using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Utility;
 using Telmeria.WS;
+using JetBrains.Annotations;
 
 namespace Telmeria.Hubic.Sync.AI
 {
@@ -67,10 +68,9 @@ namespace Telmeria.Hubic.Sync.AI
 
                 if (published != null)
                 {
-                    // This write is not taken under _lockable, unlike every other access to
-                    // _publishedFiles. It can race with the dictionary swap in GetPublicationList.
-                    _publishedFiles[MakeIdentifier(file)] = published;
-                    _messagesSubject.OnNext(CoreMessage.Info(string.Format(Telmeria.Hubic.Translations.PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectPublished, file));
+                    lock (_lockable)
+                        _publishedFiles[MakeIdentifier(file)] = published;
+                    _messagesSubject.OnNext(CoreMessage.Info(string.Format(Translations.PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectPublished, file));
                     return true;
                 }
             }
@@ -78,18 +78,18 @@ namespace Telmeria.Hubic.Sync.AI
             {
                 switch (ex.Status)
                 {
-                    case WebserviceStatus.ALREADY_PUBLISHED:
-                        _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Hubic.Translations.ALREADY_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectAlreadyPublished, file));
+                    case WebserviceStatus.ALREADY_EXISTS:
+                        _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Translations.ALREADY_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectAlreadyPublished, file));
                         // The server already knows this file as published, so the list is reloaded
                         // synchronously to bring the local cache in line.
                         GetPublicationList();
                         break;
-                    case WebserviceStatus.NOT_ACTIVATE:
-                        _messagesSubject.OnNext(CoreMessage.Warning(Telmeria.Hubic.Translations.ACCOUNT_NOT_ACTIVATED, CoreMessage.WellKnownMessages.PublicationNotAvailable));
+                    case WebserviceStatus.FUNCTION_DISABLED:
+                        _messagesSubject.OnNext(CoreMessage.Warning(Translations.ACCOUNT_NOT_ACTIVATED, CoreMessage.WellKnownMessages.PublicationNotAvailable));
                         break;
                     default:
                         Log.Main.Error("When publishing {0}: {1}", file.GetFullPath(), ex);
-                        _messagesSubject.OnNext(CoreMessage.Error(string.Format(Telmeria.Hubic.Translations.PUBLISH_ERROR, localFilename), CoreMessage.WellKnownMessages.PublicationError, file));
+                        _messagesSubject.OnNext(CoreMessage.Error(string.Format(Translations.PUBLISH_ERROR, localFilename), CoreMessage.WellKnownMessages.PublicationError, file));
                         break;
                 }
             }
@@ -100,11 +100,11 @@ namespace Telmeria.Hubic.Sync.AI
         {
             try
             {
-                // Only the match from a HIDRIVE container is used. A local path may map to files
+                // Only the match from a synchronized container is used. A local path may map to files
                 // in several containers.
                 var file = Model.Instance.PathController
                                 .GetFiles(absolutePath)
-                                .FirstOrDefault(f => f.Container.Kind == ContainerKind.HIDRIVE);
+                                .FirstOrDefault(f => f != null && f.Container.Kind == ContainerKind.Synchronization);
                 if (file != null)
                 {
                     Log.Main.Info("Going to publish `{0}` ...", file.GetFullPath());
@@ -112,7 +112,7 @@ namespace Telmeria.Hubic.Sync.AI
                 }
 
                 Log.Main.Info("Can't publish `{0}` because it is not (yet?) sync.", absolutePath);
-                _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Hubic.Translations.PUB_FILE_NOT_FOUND_ERROR, PathUtils.GetFileName(absolutePath)), CoreMessage.WellKnownMessages.PublicationError, null));
+                _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Translations.PUB_FILE_NOT_FOUND_ERROR, PathUtils.GetFileName(absolutePath)), CoreMessage.WellKnownMessages.PublicationError, null));
             }
             catch (Exception ex)
             {
@@ -132,7 +132,7 @@ namespace Telmeria.Hubic.Sync.AI
             {
                  file = Model.Instance.PathController
                                 .GetFiles(absolutePath)
-                                .FirstOrDefault(f => f.Container.Kind == ContainerKind.HIDRIVE);
+                                .FirstOrDefault(f => f != null && f.Container.Kind == ContainerKind.Synchronization);
                 if (file != null)
                 {
                     Log.Main.Info("Going to publish `{0}` ...", file.GetFullPath());
@@ -141,7 +141,7 @@ namespace Telmeria.Hubic.Sync.AI
                 else
                 {
                     Log.Main.Info("Can't publish `{0}` because it is not (yet?) sync.", absolutePath);
-                    _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Telmeria.Hubic.Translations.PUB_FILE_NOT_FOUND_ERROR, PathUtils.GetFileName(absolutePath)), CoreMessage.WellKnownMessages.PublicationError, null));
+                    _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Translations.PUB_FILE_NOT_FOUND_ERROR, PathUtils.GetFileName(absolutePath)), CoreMessage.WellKnownMessages.PublicationError, null));
                     return;
                 }
             }
@@ -151,9 +151,8 @@ namespace Telmeria.Hubic.Sync.AI
                 return;
             }
             // The publish happens in the browser, so the list is polled every 30 seconds. Polling
-            // stops after six ticks (three minutes) or as soon as an ObjectPublished message for
-            // this same container and path arrives.
-            Observable.Interval(TimeSpan.FromSeconds(30)).Take(6).TakeUntil(PublicationMessages.Where(m=> m.MessageKind == CoreMessage.WellKnownMessages.ObjectPublished && m.Target != null && m.Target.IContainer.Name == file.IContainer.Name && m.Target.RelativePath == file.RelativePath)).Subscribe(_ => GetPublicationList(), _cts.Token);
+            // stops after six ticks (three minutes) or as soon as the list holds this file.
+            Observable.Interval(TimeSpan.FromSeconds(30)).Take(6).TakeWhile(_ => !IsPublished(file)).Subscribe(_ => GetPublicationList(), _cts.Token);
         }
 
 
@@ -168,21 +167,21 @@ namespace Telmeria.Hubic.Sync.AI
                 lock (_lockable)
                     _publishedFiles.Remove(MakeIdentifier(file));
 
-                message = CoreMessage.Info(String.Format(Telmeria.Hubic.Translations.UNPUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectUnpublished, file);
+                message = CoreMessage.Info(String.Format(Translations.UNPUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectUnpublished, file);
             }
             catch (Exception ex)
             {
                 var se = ex as StorageError;
                 // An ALREADY_EXISTS error here is treated as "was not published". The list refresh
                 // is scheduled on the default scheduler so the caller does not wait for it.
-                if (se != null && se.Kind == StorageError.ErrorKind.ALREADY_EXISTS)
+                if (se != null && se.Kind == StorageError.ErrorKind.AlreadyExists)
                 {
-                    message = CoreMessage.Warning(String.Format(Telmeria.Hubic.Translations.NOT_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectWasNotPublished, file);
+                    message = CoreMessage.Warning(String.Format(Translations.NOT_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectWasNotPublished, file);
                     System.Reactive.Concurrency.Scheduler.Default.Schedule(() => GetPublicationList());
                 }
                 else
                 {
-                    message = CoreMessage.Error(String.Format(Telmeria.Hubic.Translations.PUBLISH_ERROR, localFilename), CoreMessage.WellKnownMessages.PublicationError, file);
+                    message = CoreMessage.Error(String.Format(Translations.PUBLISH_ERROR, localFilename), CoreMessage.WellKnownMessages.PublicationError, file);
 
                     Log.Main.Error("When unpublishing {0}: {1}", file.GetFullPath(), ex);
                 }
@@ -198,7 +197,7 @@ namespace Telmeria.Hubic.Sync.AI
             {
                 var file = Model.Instance.PathController
                                 .GetFiles(absolutePath)
-                                .FirstOrDefault(f => f.Container.Kind == ContainerKind.HIDRIVE);
+                                .FirstOrDefault(f => f != null && f.Container.Kind == ContainerKind.Synchronization);
 
                 if (file != null)
                     Unpublish(file.Freeze());
@@ -227,7 +226,7 @@ namespace Telmeria.Hubic.Sync.AI
             {
                 var file = Model.Instance.PathController
                                 .GetFiles(absolutePath)
-                                .FirstOrDefault(f => f.Container.Kind == ContainerKind.HIDRIVE);
+                                .FirstOrDefault(f => f != null && f.Container.Kind == ContainerKind.Synchronization);
                 if (file != null)
                     return GetPublishUrl(file);
 

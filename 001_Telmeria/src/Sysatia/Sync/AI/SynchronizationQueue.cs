@@ -21,7 +21,25 @@ namespace Telmeria.Hubic.Sync.AI
     {
         private const int FLUSH_DELAY = 5000;
 
-        
+        /// <summary>
+        /// Adds obj to the paths queued for its container, unless it or a folder above it is
+        /// already queued; a queued folder replaces the items queued beneath it.
+        /// </summary>
+        private static IDictionary<string, PathSet> MergeItems(IDictionary<string, PathSet> acc, IStorableObject obj)
+        {
+            PathSet set;
+            if (!acc.TryGetValue(obj.IContainer.Name, out set))
+                acc[obj.IContainer.Name] = set = new PathSet();
+            // The container root sorts first and covers everything in the container.
+            if (set.Count > 0 && (set.Min.RelativePath.Length == 0 || set.Contains(obj) || set.FindAncestor(obj) != null))
+                return acc;
+            if (obj.RelativePath.Length == 0)
+                set.Clear();
+            else if (obj.Folder)
+                set.ExceptWith(set.PrefixSearch(obj).ToList());
+            set.Add(obj);
+            return acc;
+        }
 
         private Subject<IStorableObject> _pathSync;
         private Subject<Unit> _immediateSync;
@@ -65,9 +83,9 @@ namespace Telmeria.Hubic.Sync.AI
 
         public void QueueSynchronization (IStorableObject obj)
         {
-            // HIDRIVE objects whose synchronized folder is inactive or unknown are dropped.
+            // Synchronized-folder objects whose folder is inactive or unknown are dropped.
             // Objects of other kinds are always queued.
-            if (obj.IContainer.Kind == ContainerKind.HIDRIVE)
+            if (obj.IContainer.Kind == ContainerKind.Synchronization)
             {
                 try
                 {

@@ -16,6 +16,11 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
             _elements.Add(element);
         }
 
+        public bool PushChanges(params Change[] changes)
+        {
+            return PushChanges((IEnumerable<Change>)changes);
+        }
+
         public bool PushChanges(IEnumerable<Change> changes)
         {
             var elementsToProcessesChanges = changes.ToList();

@@ -16,11 +16,10 @@ namespace Telmeria.Hubic.Sync.WPF.View.SelectiveSync
         /// </summary>
         public SelectiveSync(SelectiveSyncViewModel vm)
         {
+            // Attached before InitializeComponent, which raises Initialized.
+            Initialized += SelectiveSync_Initialized;
             InitializeComponent();
             DataContext = vm;
-            // Attached after InitializeComponent, so this handler only runs if Initialized has not
-            // already fired.
-            Initialized += SelectiveSync_Initialized;
         }
         private void SelectiveSync_Initialized(object sender, EventArgs e)
         {

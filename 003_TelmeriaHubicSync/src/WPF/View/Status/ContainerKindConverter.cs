@@ -30,9 +30,9 @@ namespace Telmeria.Hubic.Sync.WPF.View.Status
             ContainerKind? kind = value as ContainerKind?;
             if (kind.HasValue)
             {
-                if (kind == ContainerKind.Synchronized)
+                if (kind == ContainerKind.Synchronization)
                     return SynchronizedIcon;
-                if (kind == ContainerKind.Backuped)
+                if (kind == ContainerKind.DesktopBackup)
                     return BackupIcon;
             }
             return null;

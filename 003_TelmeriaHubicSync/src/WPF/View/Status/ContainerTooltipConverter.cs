@@ -3,6 +3,7 @@ using System.Windows.Data;
 using System.Globalization;
 using System.ComponentModel;
 using Telmeria.Hubic.Interface;
+using IContainer = Telmeria.Hubic.Interface.IContainer;
 
 namespace Telmeria.Hubic.Sync.WPF.View.Status
 {
@@ -21,9 +22,9 @@ namespace Telmeria.Hubic.Sync.WPF.View.Status
             if (container == null)
                 return null;
 
-            if (container.Kind == ContainerKind.Synchronized)
+            if (container.Kind == ContainerKind.Synchronization)
                 return Translations.STATUS_SYNCHRONIZED_ITEM;
-            if (container.Kind == ContainerKind.Backuped)
+            if (container.Kind == ContainerKind.DesktopBackup)
                 return String.Format(Translations.STATUS_BACKUP_ITEM, container.DisplayName);
             return null;
         }

@@ -29,7 +29,7 @@ namespace Telmeria.Hubic.Sync.WPF.View.Status
             public IntPtr hIcon;
 
             // iIcon: The icon index.
-            public IntPtr iIcon;
+            public int iIcon;
             // dwAttributes: SFGAO_ flags.
             public uint dwAttributes;
             // szDisplayName: The display name of the file.

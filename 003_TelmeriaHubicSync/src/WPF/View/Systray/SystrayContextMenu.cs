@@ -180,7 +180,7 @@ namespace Telmeria.Hubic.Sync.WPF.View.Systray
     {
       switch (e.NewState)
       {
-        case StateManager.State.Disconnected:
+        case StateManager.State.NotConnected:
           this._connect.Visible = true;
           this._offlineMode.Enabled = false;
           this._syncNow.Enabled = false;
@@ -190,7 +190,7 @@ namespace Telmeria.Hubic.Sync.WPF.View.Systray
           this._status.Enabled = false;
           this._quota.Visible = false;
           break;
-        case StateManager.State.PendingConnection:
+        case StateManager.State.Connecting:
           this._connect.Visible = false;
           this._offlineMode.Enabled = false;
           this._syncNow.Enabled = false;
@@ -205,7 +205,7 @@ namespace Telmeria.Hubic.Sync.WPF.View.Systray
           this._connect.Visible = false;
           this._offlineMode.Enabled = true;
           // Sync Now is disabled while a synchronization is already running.
-          this._syncNow.Enabled = (e.NewState != StateManager.State.Synchronizing);
+          this._syncNow.Enabled = (e.NewState != StateManager.State.Busy);
           this._preferences.Enabled = true;
           this._backups.Enabled = true;
           this._upgrade.Enabled = true;
@@ -264,7 +264,7 @@ namespace Telmeria.Hubic.Sync.WPF.View.Systray
     private void QuitClick(object sender, EventArgs e)
     {
       // Asks for confirmation only when not disconnected; a disconnected client quits at once.
-      if (Model.Instance.StateManager.CurrentState == StateManager.State.Disconnected
+      if (Model.Instance.StateManager.CurrentState == StateManager.State.NotConnected
           || MessageBox.Show(Translations.ACTION_QUIT, Translations.APP_NAME, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
       {
         _viewModel.IsRunning = false;

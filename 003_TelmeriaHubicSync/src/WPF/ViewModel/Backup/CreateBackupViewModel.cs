@@ -100,14 +100,12 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Backup
             QuotaEventArgs quota = Model.Instance.CurrentQuota;
             // Free quota in the same unit as Total and Used; for example, a Total of 100 and Used
             // of 30 give 70.
-            FreeSpace = quota.Total - quota.Used;
+            FreeSpace = (long)(quota.Total - quota.Used);
             FolderSize = 0;
             BackupName = PathUtils.GetFileName(path);
             BackupPath = path;
-            // Starts as a value outside the enum, so no frequency is preselected. Both the enum
-            // check passed to ChangeProperty and any frequency rule see it as undefined until the
-            // user picks one.
-            Frequency = (BackupFrequency) (-1);
+            // Starts on a daily backup; the user may pick another frequency.
+            Frequency = BackupFrequency.Daily;
             VersionsKept = 3;
             KeepDeleted = true;
 
@@ -175,7 +173,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Backup
                                                                                                              ? BackupDeletedFilesHandling
                                                                                                                 .Keep
                                                                                                              : BackupDeletedFilesHandling
-                                                                                                                .Remove;
+                                                                                                                .Delete;
                                                              // Runs on a pool thread and reads the bound
                                                              // properties there; the token lets creation stop
                                                              // when the user cancels.
@@ -200,9 +198,9 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Backup
                                                                                  // Known storage errors replace the generic text; the
                                                                                  // later check overrides the earlier one when both
                                                                                  // match.
-                                                                                 if (e is StorageError && ((StorageError)e).Kind == StorageError.ErrorKind.ObjectAlreadyExist)
+                                                                                 if (e is StorageError && ((StorageError)e).Kind == StorageError.ErrorKind.AlreadyExists)
                                                                                      errorMsg = Translations.BACKUP_ALREADY_EXISTS;
-                                                                                 if (e is StorageError && ((StorageError)e).Kind == StorageError.ErrorKind.InvalidContainerName)
+                                                                                 if (e is StorageError && ((StorageError)e).Kind == StorageError.ErrorKind.IllegalName)
                                                                                      errorMsg = Translations.CONTAINER_NAME_ILLEGAL;
                                                                                  MessageBox.Show(windows, errorMsg, Translations.APP_NAME, MessageBoxButton.OK, MessageBoxImage.Error);
                                                                                  return true;

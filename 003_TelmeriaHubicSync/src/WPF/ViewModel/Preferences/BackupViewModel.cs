@@ -110,10 +110,10 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Preferences
 
             set
             {
-                // Asks only for a non-negative value lower than the stored count, or any such
-                // value when all versions are kept. Raising the count or choosing keep-all sets it
-                // with no question.
-                if ((value != _versionsKept || !_versionsKept.HasValue) && value >= 0 && (value < Backup.VersionsKept || Backup.VersionsKept < 0))
+                // Asks only for a non-negative value lower than the stored count, or any value
+                // below keep-all when all versions are kept. Raising the count or choosing
+                // keep-all sets it with no question.
+                if ((value != _versionsKept || !_versionsKept.HasValue) && value >= 0 && value < VersionsKeptConverter.KeepAllVersions && (value < Backup.VersionsKept || Backup.VersionsKept < 0))
                 {
                     if (!_userWarnedAboutLowerVersionsKept)
                     {
@@ -139,13 +139,13 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Preferences
         {
             get
             {
-                // Every handling other than DeleteOnLocal counts as keeping deleted files.
-                return (_deleteHandling ?? Backup.DeletedFileHandling) != BackupDeletedFilesHandling.DeleteOnLocal;
+                // Every handling other than Delete counts as keeping deleted files.
+                return (_deleteHandling ?? Backup.DeletedFileHandling) != BackupDeletedFilesHandling.Delete;
             }
 
             set
             {
-                ChangeProperty("KeepDeleted", ref _deleteHandling, value ? BackupDeletedFilesHandling.KeepOnRemote : BackupDeletedFilesHandling.DeleteOnLocal);
+                ChangeProperty("KeepDeleted", ref _deleteHandling, value ? BackupDeletedFilesHandling.Keep : BackupDeletedFilesHandling.Delete);
             }
         }
 

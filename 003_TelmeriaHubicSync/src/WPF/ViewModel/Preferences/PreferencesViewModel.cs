@@ -313,7 +313,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Preferences
             // Backup list updates from the model arrive on other threads and are moved to the UI
             // dispatcher before touching the collection.
             Model.Instance.PathController.ContainerChanges
-                .Where(c => c.Container.Kind == Interface.ContainerKind.Backuped)
+                .Where(c => c.Container.Kind == Interface.ContainerKind.DesktopBackup)
                 .ObserveOn(System.Windows.Application.Current.Dispatcher)
                 .Subscribe(c =>
                 {

@@ -12,7 +12,6 @@ using System.Transactions;
 
 
 
-using EvriLix.SQLite;
 
 
 
@@ -20,7 +19,6 @@ using Telmeria.EvriLix;
 
 using Telmeria.EvriLix.Swift;
 
-using Telmeria.Hubic.Interface.PlatformSpecific;
 
 using Telmeria.Hubic.Interface.Exceptions;
 
@@ -32,7 +30,6 @@ using PetaPoco;
 
 using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
 
-using Telmeria.Hubic.Sync.Library.Utility.ConfigurationManager;
 
 
 
@@ -74,7 +71,7 @@ namespace EvriLix.Swift.ObjectOperations
 
                 Telmeria.Utility.Log.Main.Error("Failed to parse backup segment name: '{0}'. Abort.", name);
 
-                throw new StorageError(StorageError.ErrorKind.ApplicationError,
+                throw new StorageError(StorageError.ErrorKind.Unknown,
 
                                        "Failed to parse backup segment name");
 

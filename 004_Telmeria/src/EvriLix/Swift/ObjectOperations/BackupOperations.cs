@@ -16,7 +16,6 @@ using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
 using Telmeria.Utility;
 using PetaPoco;
-using PetaPoco.Contracts;
 
 namespace EvriLix.Swift.ObjectOperations
 {
@@ -308,9 +307,9 @@ namespace EvriLix.Swift.ObjectOperations
                 return false;
 
             var movemultipart = false;
-            // With no headers there is no previous object to keep, yet true is still returned
-            // whenever versioning is on.
-            if (existingHeaders != null)
+            // With no headers there is no previous object to keep.
+            if (existingHeaders == null)
+                return false;
             {
                 movemultipart = StringComparer.InvariantCultureIgnoreCase.Equals(existingHeaders.GetHeaderOrDefault("X-Static-Large-Object"), "True");
                 
@@ -459,14 +458,14 @@ namespace EvriLix.Swift.ObjectOperations
                         break;
                     }
                     Log.Main.Info("Purge leftover versionned file {0}.", obj.GetFullPath());
-                    // The record is removed before the remote delete. If that delete fails, only a
-                    // log entry remains and the segments become collectable.
-                    lock (_db)
-                        _db.Execute("DELETE FROM Objects WHERE ContainerName=@0 AND ObjectName=@1",
-                            obj.Container.Name, obj.RelativePath);
+                    // The record is removed only after the remote delete, so a failed purge keeps
+                    // the segments of the version referenced.
                     try
                     {
                         PlainObjectOperation.Instance.Delete(obj, c, Enumerable.Empty<KeyValuePair<string, string>>());
+                        lock (_db)
+                            _db.Execute("DELETE FROM Objects WHERE ContainerName=@0 AND ObjectName=@1",
+                                obj.Container.Name, obj.RelativePath);
                     }
                     catch (Exception ex)
                     {
@@ -508,14 +507,15 @@ namespace EvriLix.Swift.ObjectOperations
                 {
                     List<BackupSegmentRecord> list = null;
                     int total = 0;
+                    int deletedThisPass;
                     long size = 0;
                     Log.Main.Info("Start GC on {0}...", cont.SegmentContainer.Name);
                     do
                     {
                         // Picks up to 100 segment rows that no mapping references. Rows deleted in
-                        // this pass drop out of the next query, so each fetch returns fresh
-                        // candidates, and the loop ends once a batch comes back with fewer than
-                        // 100.
+                        // this pass drop out of the next query; the loop ends once a batch comes
+                        // back with fewer than 100, or when none of a batch could be deleted.
+                        deletedThisPass = 0;
                         list =
                             _db.Fetch<BackupSegmentRecord>(@"SELECT * FROM Segments
                         WHERE NOT EXISTS (SELECT * FROM Mapping WHERE Mapping.SegmentId = Segments.SegmentId)
@@ -535,12 +535,13 @@ namespace EvriLix.Swift.ObjectOperations
                                     _db.Execute("DELETE FROM Segments WHERE SegmentId=@0", segment.SegmentId);
                                     Log.Main.Debug("Deleted unused segment {0}.", path);
                                     ++total;
+                                    ++deletedThisPass;
                                     size += segment.Size;
                                 }
                                 else
                                     Log.Main.Warn("Failed to delete {0}. Consider it still exists.", path);
                         }
-                    } while (list.Count >= 100);
+                    } while (list.Count >= 100 && deletedThisPass > 0);
                     Log.Main.Info("Finished GC on {0}. Deleted {1} unused segments, freed {2} bytes.", cont.SegmentContainer.Name, total, size);
                 }
         }

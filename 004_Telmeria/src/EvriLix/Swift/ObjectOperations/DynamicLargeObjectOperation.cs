@@ -49,7 +49,7 @@ namespace EvriLix.Swift.ObjectOperations
             // than cached.
             IEnumerable<KeyValuePair<string, string>> headers = obj.DoHead(c, cacheHelper);
             if (headers == null)
-                throw new StorageError(StorageError.ErrorKind.ObjectNotFound);
+                throw new StorageError(StorageError.ErrorKind.FileNotFound);
 
             string manifest = SwiftUtils.GetHeaderOrDefault(headers, "X-Object-Manifest");
             SwiftObjectSegments segments;
@@ -120,7 +120,7 @@ namespace EvriLix.Swift.ObjectOperations
                         Enumerable.Range(0, segments.Count).Any((i) => !segments[i].Segments.Segments[0].Equals(expectedSegmentsHash[i]))))
                 {
                     Log.Main.Warn("Copy of {0}: server hash for source is different.", ((IStorableObject)source).GetFullPath());
-                    throw new StorageError(StorageError.ErrorKind.CopyFailure);
+                    throw new StorageError(StorageError.ErrorKind.HashCheckFailed);
                 }
             }
 
@@ -247,7 +247,7 @@ namespace EvriLix.Swift.ObjectOperations
             IEnumerable<KeyValuePair<string, string>> head = obj.DoHead(c, null, true);
 
             // Get remote version state
-            string objManifest = (head != null ? head.FirstOrDefault((h) => h.Key == "x-object-manifest").Value : null);
+            string objManifest = (head != null ? SwiftUtils.GetHeaderOrDefault(head, "X-Object-Manifest") : null);
             SwiftStorableObject[] remoteSegments = null;
             SwiftContainer segmentContainer = null;
             if (objManifest != null)

@@ -84,7 +84,7 @@ namespace Telmeria.EvriLix.Swift
                     segmentSize = Math.Min(segmentSize, 5368709120L);
                     // Even at the cap the file would need more segments than allowed.
                     if (segmentSize * SwiftConstants.MAX_SEGMENTS_PER_SLO < inputSize)
-                        throw new StorageError(StorageError.ErrorKind.FileTooLarge, "File too large", null, null);
+                        throw new StorageError(StorageError.ErrorKind.IncorrectSize, "File too large", null, null);
                 }
             }
             bool endReached = false;

@@ -1,4 +1,3 @@
-using HttpFactory = EvriLix.API.HttpFactory;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -72,7 +71,7 @@ namespace Telmeria.EvriLix.Swift
 			var m = System.Text.RegularExpressions.Regex.Match(_credentials.Endpoint.AbsolutePath, @"/AUTH_(\w+)/?$");
 			if (!m.Success) {
 				Log.Main.Error("Failed to match project_id in {0}", _credentials.Endpoint);
-				throw new StorageError(StorageError.ErrorKind.ApiVersionIsTooOld, "This version is out of date, please upgrade it.");
+				throw new StorageError(StorageError.ErrorKind.OutdatedSoftware, "This version is out of date, please upgrade it.");
 			}
 
 			_cachePrefix = Path.Combine(Telmeria.Hubic.Sync.Library.Interface.Constant.Miscellaneous.CONF_DIRECTORY, string.Format("cache-{0}", m.Groups[1].Value.ToLowerInvariant()));
@@ -128,21 +127,21 @@ namespace Telmeria.EvriLix.Swift
 				// Only private and versioned containers are kept, plus the name the caller is
 				// looking for, so a lookup by name can still find a container of another kind
 				// once.
-				foreach (var container in containers.Values.Where(cont => cont.Kind == ContainerKind.ContainerPrivate || cont.Kind == ContainerKind.ContainerVersionned || cont.Name == additionalName)) {
+				foreach (var container in containers.Values.Where(cont => cont.Kind == ContainerKind.Synchronization || cont.Kind == ContainerKind.DesktopBackup || cont.Name == additionalName)) {
 					SwiftContainer seg;
 					// A container named "x" uses "x_segments" for its segments; when that exists
 					// it is linked both ways instead of being created.
 					if (containers.TryGetValue(container.Name + "_segments", out seg)) {
 						container.SegmentContainer = seg;
 						seg.ParentContainer = container;
-					} else if (container.Kind != ContainerKind.ContainerSegment) {
+					} else if (container.Kind != ContainerKind.Segment) {
 						try {
 							container.CreateSegmentContainer(c);
 						} catch (StorageError e) {
 							// Lack of space only leaves the container without its companion; any
 							// other storage error stops the whole refresh and the old map stays in
 							// place.
-							if (e.Kind == StorageError.ErrorKind.NoSpaceLeft) {
+							if (e.Kind == StorageError.ErrorKind.QuotaExceeded) {
 								Log.Main.Warn("Segement container for {0} is missing and cannot be created due to lack of space, continue without it.", container.Name);
 							} else {
 								throw;
@@ -150,7 +149,7 @@ namespace Telmeria.EvriLix.Swift
 						}
 					}
 
-					if (container.Kind == ContainerKind.ContainerVersionned) {
+					if (container.Kind == ContainerKind.DesktopBackup) {
 						SwiftContainer ver;
 						if (containers.TryGetValue(container.Name + "_versions", out ver)) {
 							container.VersionContainer = ver;
@@ -159,7 +158,7 @@ namespace Telmeria.EvriLix.Swift
 							try {
 								container.CreateVersionContainer(c);
 							} catch (StorageError e) {
-								if (e.Kind == StorageError.ErrorKind.NoSpaceLeft) {
+								if (e.Kind == StorageError.ErrorKind.QuotaExceeded) {
 									Log.Main.Warn("Version container for {0} is missing and cannot be created due to lack of space, continue without it.", container.Name);
 								} else {
 									throw;
@@ -190,7 +189,7 @@ namespace Telmeria.EvriLix.Swift
 			if (!_containers.TryGetValue(name, out cont)) {
 				UnprotectedInitializeContainers(c, name);
 				if (!_containers.TryGetValue(name, out cont)) {
-					throw new StorageError(StorageError.ErrorKind.ContainerNonExistent);
+					throw new StorageError(StorageError.ErrorKind.ContainerMissing);
 				}
 			}
 
@@ -207,7 +206,7 @@ namespace Telmeria.EvriLix.Swift
 					// Anything not valid after a metadata refresh and a migration attempt,
 					// including a failed migration, is reported as needing a newer version.
 					if (cont.Validity != ContainerState.Valid)
-						throw new StorageError(StorageError.ErrorKind.ApiVersionIsTooOld, "This software is not able to work on this account. Please upgrade");
+						throw new StorageError(StorageError.ErrorKind.OutdatedSoftware, "This software is not able to work on this account. Please upgrade");
 				}
 			}
 
@@ -330,6 +329,8 @@ namespace Telmeria.EvriLix.Swift
 			var c = _credentials.CreateClient(cancelToken);
 			var cont = UnprotectedGetContainer(c, container.Name, true);
 			// Only containers with a version container have versions to list.
+			if (cont.VersionContainer == null)
+				return Enumerable.Empty<KeyValuePair<string, IEnumerable<VersionDescriptor>>>();
 			return cont.VersionContainer.VersionList(c, cancelToken);
 		}
 
@@ -349,7 +350,7 @@ namespace Telmeria.EvriLix.Swift
 					metadata[kv.Key] = kv.Value;
 				}
 			} catch (StorageError e) {
-				if (e.Kind == StorageError.ErrorKind.ObjectNonExistent) {
+				if (e.Kind == StorageError.ErrorKind.FileNotFound) {
 					return null;
 				}
 
@@ -366,7 +367,7 @@ namespace Telmeria.EvriLix.Swift
 			}
 
 			// Segment containers are hidden; version containers stay in the result.
-			return (from p in _containers where p.Value.Kind != ContainerKind.ContainerSegment select p.Value).ToList();
+			return (from p in _containers where p.Value.Kind != ContainerKind.Segment select p.Value).ToList();
 		}
 
 		public void CreateContainer(IContainer cont, CancellationToken cancelToken, IDictionary<string, string> metadata = null)
@@ -378,14 +379,14 @@ namespace Telmeria.EvriLix.Swift
 			// The companion containers are made before the main one, so a listed main container
 			// never lacks them because of this method.
 			container.CreateSegmentContainer(c);
-			if (cont.Kind == ContainerKind.ContainerVersionned) {
+			if (cont.Kind == ContainerKind.DesktopBackup) {
 				container.CreateVersionContainer(c);
 			}
 
 			container.Create(c, metadata);
 			_containers[container.Name] = container;
 
-			if (cont.Kind == ContainerKind.ContainerVersionned) {
+			if (cont.Kind == ContainerKind.DesktopBackup) {
 				// A new versioned container starts with no backup state left from an earlier
 				// container of the same name.
 				_backupOpsPool.DeleteFor(container);
@@ -398,11 +399,11 @@ namespace Telmeria.EvriLix.Swift
 			try {
 				var container = UnprotectedGetContainer(c, cont.Name);
 				container.Delete(c);
-				if (cont.Kind == ContainerKind.ContainerVersionned) {
+				if (cont.Kind == ContainerKind.DesktopBackup) {
 					_backupOpsPool.DeleteFor(container);
 				}
 			} catch (StorageError e) {
-				if (e.Kind != StorageError.ErrorKind.ContainerNonExistent) {
+				if (e.Kind != StorageError.ErrorKind.ContainerMissing) {
 					throw;
 				}
 			}
@@ -420,11 +421,11 @@ namespace Telmeria.EvriLix.Swift
 				// too.
 				if (container.VersionContainer != null)
 					_containers.Remove(container.VersionContainer.Name);
-				if (cont.Kind == ContainerKind.ContainerVersionned) {
+				if (cont.Kind == ContainerKind.DesktopBackup) {
 					_backupOpsPool.DeleteFor(container);
 				}
 			} catch (StorageError e) {
-				if (e.Kind != StorageError.ErrorKind.ContainerNonExistent) {
+				if (e.Kind != StorageError.ErrorKind.ContainerMissing) {
 					throw;
 				}
 			}
@@ -483,7 +484,7 @@ namespace Telmeria.EvriLix.Swift
 		private IHash ComputeHash(IContainer owner, Stream input, CancellationToken cancelToken, IEnumerable<long> internalRef)
 		{
 			switch (owner.Kind) {
-				case ContainerKind.ContainerVersionned:
+				case ContainerKind.DesktopBackup:
 					// Versioned containers use the backup hash kind; every other kind uses the
 					// plain segment hash.
 					return new SwiftObjectSegments(BackupSegmentHash.GenerateFromStream(new NetworkTools.CancellableStream(input, cancelToken), internalRef));
@@ -546,7 +547,7 @@ namespace Telmeria.EvriLix.Swift
 				return _api.CallApi<API.Account.Link>("POST", "account/links", new {
 					comment = comment,
 					ttl = duration,
-					mode = PublicationModeEnum.ReadOnly,
+					mode = PublicationModeEnum.Ro,
 					type = obj.Folder ? PublicationTypeEnum.Dir : PublicationTypeEnum.File,
 					container = obj.IContainer.Name,
 					uri = '/' + obj.RelativePath.Trim('/')
@@ -554,7 +555,7 @@ namespace Telmeria.EvriLix.Swift
 			} catch (API.OAuth.APIException e) {
 				// Error code 213 from the link API is turned into a conflict.
 				if ((int)e.ErrorCode == 213) {
-					throw new StorageError(StorageError.ErrorKind.Conflict, e.Message, null, e);
+					throw new StorageError(StorageError.ErrorKind.AlreadyExists, e.Message, null, e);
 				}
 				throw;
 			}
@@ -568,7 +569,7 @@ namespace Telmeria.EvriLix.Swift
 				_api.CallApi<object>("DELETE", "account/links/" + HttpFactory.UrlEscape('/' + obj.RelativePath.Trim('/'), HttpFactory.EscapeRegularAndSlashAndSpace));
 			} catch (API.OAuth.APIException e) {
 				if (e.ResponseCode == 404) {
-					throw new StorageError(StorageError.ErrorKind.ObjectNonExistent, e.Message);
+					throw new StorageError(StorageError.ErrorKind.FileNotFound, e.Message);
 				}
 				throw;
 			}
@@ -631,16 +632,16 @@ namespace Telmeria.EvriLix.Swift
 			// Names ending in "_segments" or "_versions" are kept for companion containers, and
 			// "/" would split the object path.
 			if (cont.Name == string.Empty || cont.Name.Contains('/') || cont.Name.EndsWith("_segments")|| cont.Name.EndsWith("_versions")){
-				throw new StorageError(StorageError.ErrorKind.ContainerNameIsInvalid, "Container name is invalid: illegal chars or reserved words");
+				throw new StorageError(StorageError.ErrorKind.IllegalName, "Container name is invalid: illegal chars or reserved words");
 			}
 
 			var disp = cont.Name;
-			if (cont.Kind == ContainerKind.ContainerVersionned) {
+			if (cont.Kind == ContainerKind.DesktopBackup) {
 				if (!cont.Name.StartsWith("HubiC-DeskBackup_")) {
 					throw new ArgumentException("Illegal container name", "cont");
 				}
 				if (cont.Name == "HubiC-DeskBackup_") {
-					throw new StorageError(StorageError.ErrorKind.ContainerNameIsInvalid, "Container name is invalid: empty display name");
+					throw new StorageError(StorageError.ErrorKind.IllegalName, "Container name is invalid: empty display name");
 				}
 
 				// For "HubiC-DeskBackup_Photos" the display name is "Photos"; the length limits
@@ -650,7 +651,7 @@ namespace Telmeria.EvriLix.Swift
 
 			// The limit is 150 characters and 200 UTF-8 bytes, whichever is reached first.
 			if (disp.Length > 150 || Encoding.UTF8.GetByteCount(disp) > 200) {
-				throw new StorageError(StorageError.ErrorKind.ContainerNameIsInvalid, "Container name is invalid: too long");
+				throw new StorageError(StorageError.ErrorKind.IllegalName, "Container name is invalid: too long");
 			}
 		}
 	}

@@ -73,18 +73,18 @@ namespace Telmeria.EvriLix.Swift
                             ? "X-Account-Object-Count"
                             : "X-Container-Object-Count"))
                     {
-                        throw new StorageError(StorageError.ErrorKind.NotEnoughRights, "Wrong HTTP response. (0x00)");
+                        throw new StorageError(StorageError.ErrorKind.Unknown, "Wrong HTTP response. (0x00)");
                     }
                     return resp;
                 case (int)HttpStatusCode.NotFound:
                     // The response is disposed before throwing, because only successful responses
                     // reach the caller.
                     resp.Dispose();
-                    throw new StorageError(StorageError.ErrorKind.NoSuchFile);
+                    throw new StorageError(StorageError.ErrorKind.FileNotFound);
                 default:
                     resp.LogError("container listing");
                     resp.Dispose();
-                    throw new StorageError(StorageError.ErrorKind.NotEnoughRights,
+                    throw new StorageError(StorageError.ErrorKind.Unknown,
                         $"Got unexpected HTTP status: {resp.StatusCode}");
             }
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Telmeria.API.Hubic;
-using Telmeria.Hubic.Interface.Metadata;
 using Telmeria.Utility;
 
 namespace Telmeria.EvriLix.Swift

@@ -7,6 +7,11 @@ namespace Telmeria.EvriLix.Swift
 {
     class SwiftObjectSegments : Telmeria.Hubic.Interface.IHash
     {
+        public SwiftObjectSegments(params SwiftSegmentHash[] segments)
+            : this((IEnumerable<SwiftSegmentHash>)segments)
+        {
+        }
+
         public SwiftObjectSegments(IEnumerable<SwiftSegmentHash> segments)
         {
             Segments = new System.Collections.ObjectModel.ReadOnlyCollection<SwiftSegmentHash>(segments.ToList());

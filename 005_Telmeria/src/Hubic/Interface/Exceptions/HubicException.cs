@@ -94,6 +94,7 @@ namespace Telmeria.Hubic.Interface.Exceptions
             NotFound,
             AlreadyExists,
             TooWeakPassword,
+            InvalidArgument,
             Unknown, // Unrecoverable
         }
 
@@ -125,6 +126,7 @@ namespace Telmeria.Hubic.Interface.Exceptions
             FileNotFound,
             OutdatedSoftware,
             IllegalName,
+            CacheMiss, // the cached remote listing is stale
             Unknown, // Unrecoverable
         }
 
@@ -149,6 +151,7 @@ namespace Telmeria.Hubic.Interface.Exceptions
             FileInUse,
             DiskFull,
             BadFileEncoding,
+            RedirectToHubic,
             Unknown // Unrecoverable
         }
 

@@ -72,7 +72,7 @@ namespace Telmeria.Hubic.Sync.Windows
       _fs = new WindowsFileSystem();
       // One account handler is built here and MakeBackend hands back that same instance on every
       // call.
-      _accountHandler = new HubicAccountHandler(API_APPLICATION_KEY);
+      _accountHandler = new HubicAccountHandler(API_APPLICATION_KEY, GlobalOptions.Instance.AccountApiUrl);
     }
 
     public override IFSWatcher MakeFSWatcher(string path)

@@ -588,7 +588,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
 
         private void ActionOpenHubicWebsite(object o)
         {
-            var ps = new ProcessStartInfo("http://sysatia.com");
+            var ps = new ProcessStartInfo("https://www.storage.example");
 
             Process.Start(ps);
         }
@@ -667,7 +667,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
             var loadingOverride = StartLoading();
             // Only messages at error level or above are shown; each one replaces ErrorLabel, so
             // the last error before the task ends is the one the user sees.
-            var messages = Model.Instance.Messages.Where(m => m.Level >= Utility.LogLevel.__ERROR__).Subscribe(updateInfos);
+            var messages = Model.Instance.Messages.Where(m => m.Level >= CoreMessage.eLevel.Error).Subscribe(updateInfos);
             // With no identifiers this reuses the stored session (Reconnect path); with
             // identifiers it performs a first login, flagged as new when the user came through
             // account creation.
@@ -742,10 +742,10 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
                         InformationLabel = Translations.PASSWORD_SEND_SUCCESS;
                         ErrorLabel = string.Empty;
                         // Returns to the page that opened recovery; the success message stays on
-                        // InformationLabel there. An invalid address does nothing and shows no
-                        // error.
+                        // InformationLabel there. An invalid address shows an error.
                         this.CurrentUserControl = this._userControlStack.Pop();
                     }
+                    else ErrorLabel = Translations.INVALID_EMAIL;
                 }
                 catch (ServiceError e)
                 {
@@ -865,7 +865,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
                     this.InformationLabel = "";
                     // ArgumentException is logged as a warning rather than an error; the message
                     // is shown to the user either way.
-                    Log.Main.Message(e is ArgumentException ? LogLevel.__WARNING__ : LogLevel.__ERROR__, "Synchronization setup fail: {0}", e);
+                    Log.Main.Message(e is ArgumentException ? LogLevel.WARN : LogLevel.ERROR, "Synchronization setup fail: {0}", e);
                 }
             }
         }
@@ -940,7 +940,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
         {
             // Navigation to the application's own scheme is cancelled so the browser control never
             // tries to load it.
-            if (e.Uri.Scheme == "sysatia-app")
+            if (e.Uri.Scheme == "hubic-app")
                 e.Cancel = true;
         }
 

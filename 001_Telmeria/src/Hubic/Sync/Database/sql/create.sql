@@ -1,0 +1,26 @@
+-- Schema of the local database (hubiC.db), version 11.
+CREATE TABLE synchronizedDirs (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL UNIQUE,
+  LocalPath TEXT, IsActive BOOLEAN NOT NULL DEFAULT 0, Filters TEXT);
+CREATE TABLE files (Id INTEGER PRIMARY KEY AUTOINCREMENT,
+  SyncId INTEGER NOT NULL REFERENCES synchronizedDirs(Id) ON DELETE CASCADE,
+  RelativePath TEXT NOT NULL, LastModifiedDate DATETIME, LastUploadDate DATETIME,
+  Size INTEGER NOT NULL DEFAULT 0, Hash BLOB, Folder BOOLEAN NOT NULL DEFAULT 0);
+CREATE INDEX files_path ON files(SyncId, RelativePath);
+CREATE INDEX files_hash ON files(Hash);
+CREATE TABLE backupDirs (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL UNIQUE,
+  LocalPath TEXT, LastBackup DATETIME);
+CREATE TABLE backupFiles (Id INTEGER PRIMARY KEY AUTOINCREMENT,
+  BackupId INTEGER NOT NULL REFERENCES backupDirs(Id) ON DELETE CASCADE,
+  RelativePath TEXT NOT NULL, LastModifiedDate DATETIME, LastUploadDate DATETIME,
+  Size INTEGER NOT NULL DEFAULT 0, Hash BLOB, Folder BOOLEAN NOT NULL DEFAULT 0);
+CREATE INDEX backupFiles_path ON backupFiles(BackupId, RelativePath);
+CREATE TABLE backupVersions (Id INTEGER PRIMARY KEY AUTOINCREMENT,
+  BackupId INTEGER NOT NULL REFERENCES backupDirs(Id) ON DELETE CASCADE,
+  RelativePath TEXT NOT NULL, ValidFrom DATETIME NOT NULL, VersionContainer TEXT NOT NULL,
+  VersionPath TEXT NOT NULL, Size INTEGER NOT NULL DEFAULT 0, Hash BLOB);
+CREATE INDEX backupVersions_path ON backupVersions(BackupId, RelativePath);
+CREATE TABLE remoteCache (Id INTEGER PRIMARY KEY AUTOINCREMENT, ContainerName TEXT NOT NULL,
+  RelativePath TEXT NOT NULL, LastModified DATETIME NOT NULL, Hash BLOB, UNIQUE(ContainerName, RelativePath));
+CREATE TABLE localCache (Id INTEGER PRIMARY KEY AUTOINCREMENT, ContainerName TEXT NOT NULL,
+  RelativePath TEXT NOT NULL, LastModified DATETIME NOT NULL, Hash BLOB, UNIQUE(ContainerName, RelativePath));
+PRAGMA user_version = 11;
