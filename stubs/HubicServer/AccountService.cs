@@ -117,6 +117,8 @@ namespace HubicServer
                 return Token(Server.ParseQuery(Encoding.UTF8.GetString(body)).ToDictionary(p => p.Key, p => p.Value));
             }
             var call = path.Substring("/1.0/".Length);
+            if (call.StartsWith("apps/") && (!auth.StartsWith("Basic ") || auth.Length <= 6))
+                return OAuthError(401, "unauthorized_client", "Missing application key");
             switch (method + " " + call)
             {
                 case "GET agreement":

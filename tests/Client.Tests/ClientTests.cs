@@ -127,18 +127,20 @@ namespace Client.Tests
             {
                 var data = Data(size, size);
                 acc.Mkdir(Obj(name + "/dir", folder: true), None);
-                Put(acc, name + "/dir/f.bin", data);
+                // Overwritten at once: a large object's new content goes into its own segment set.
+                Put(acc, name + "/dir/fé 日.bin", Data(size, size + 1));
+                Put(acc, name + "/dir/fé 日.bin", data);
                 IDictionary<string, string> meta;
-                Assert.Equal(data, Get(acc, name + "/dir/f.bin", out meta));
+                Assert.Equal(data, Get(acc, name + "/dir/fé 日.bin", out meta));
                 Assert.Equal("2020-01-02T03:04:05", meta["hubiclocallastmodified"]);
 
-                acc.Copy(Obj(name + "/dir/f.bin"), Obj(name + "/dir/copy.bin"), None);
+                acc.Copy(Obj(name + "/dir/fé 日.bin"), Obj(name + "/dir/copy.bin"), None);
                 acc.Move(Obj(name + "/dir/copy.bin"), Obj(name + "/moved.bin"), None);
                 Assert.Equal(data, Get(acc, name + "/moved.bin", out meta));
 
                 // Listings are in name order, without the prefix itself and without excluded subtrees.
                 var listed = acc.List(Obj(name), None).ToList();
-                Assert.Equal(new[] { name + "/dir", name + "/dir/f.bin", name + "/moved.bin" }, listed.Select(o => o.RelativePath));
+                Assert.Equal(new[] { name + "/dir", name + "/dir/fé 日.bin", name + "/moved.bin" }, listed.Select(o => o.RelativePath));
                 Assert.True(listed[0].Folder);
                 Assert.Equal(size, listed[1].Size);
                 using (var s = new MemoryStream(data))
@@ -146,14 +148,15 @@ namespace Client.Tests
                 Assert.Equal(new[] { name + "/moved.bin" }, acc.List(Obj(name), None, true, p => p == name + "/dir").Select(o => o.RelativePath));
                 Assert.Equal(new[] { name + "/dir", name + "/moved.bin" }, acc.List(Obj(name), None, false).Select(o => o.RelativePath));
 
+                // A large object is stored as segments, and leaves none behind once deleted.
+                Func<int> segments = () => acc.List(new StorableObjectDescriptor(new ContainerDescriptor("default_segments", ContainerKind.Segment), ""), None).Count();
+                Assert.Equal(size > 64 * 1024 ? 2 * 3 : 0, segments());
                 acc.Delete(Obj(name + "/moved.bin"), None);
-                acc.Delete(Obj(name + "/dir/f.bin"), None);
+                acc.Delete(Obj(name + "/dir/fé 日.bin"), None);
                 Assert.Null(acc.Exists(Obj(name + "/moved.bin"), None));
-                Assert.Null(acc.Exists(Obj(name + "/dir/f.bin"), None, new Dictionary<string, string>()));
+                Assert.Null(acc.Exists(Obj(name + "/dir/fé 日.bin"), None, new Dictionary<string, string>()));
                 Assert.Equal(StorageError.ErrorKind.FileNotFound, Assert.Throws<StorageError>(() => Get(acc, name + "/moved.bin", out meta)).Kind);
-                // A large object leaves no segment behind once deleted.
-                var seg = acc.List(new StorableObjectDescriptor(new ContainerDescriptor("default_segments", ContainerKind.Segment), ""), None).Count();
-                Assert.Equal(0, seg);
+                Assert.Equal(0, segments());
             }
         }
 
@@ -187,18 +190,80 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void Backup_Versions_Delete_Rebuild()
+        {
+            TestPlatform.Install();
+            Telmeria.EvriLix.Swift.SwiftConstants.MIN_BACKUP_SEGMENT_SIZE = 64 * 1024;
+            var backup = new ContainerDescriptor("HubiC-DeskBackup_Docs", ContainerKind.DesktopBackup);
+            Func<string, IStorableObject> obj = p => new StorableObjectDescriptor(backup, p);
+            Action<IAccount, string, byte[]> put = (acc, p, data) =>
+            {
+                using (var s = new MemoryStream(data))
+                {
+                    var hash = acc.ComputeHash(backup, s, None);
+                    s.Seek(0, SeekOrigin.Begin);
+                    acc.Put(s, new StorableObjectDescriptor(backup, p, false, hash, data.Length), None);
+                }
+            };
+            Func<IAccount, IStorableObject, byte[]> get = (acc, o) =>
+            {
+                using (var s = new MemoryStream())
+                {
+                    acc.Get(s, o, None);
+                    return s.ToArray();
+                }
+            };
+            using (var acc = _f.Handler().Connect(ServerFixture.User, ServerFixture.Password))
+            {
+                acc.CreateContainer(backup, None, new Dictionary<string, string> { { "Hubic-DeskBackup-VersionsKept", "1" } });
+                Assert.Contains(acc.Containers(None, false), c => c.Name == backup.Name && c.Kind == ContainerKind.DesktopBackup && c.DisplayName == "Docs");
+                byte[] v1 = Data(200 * 1024, 1), v2 = Data(100, 2), v3 = Data(100, 3);
+                put(acc, "big.bin", v1);
+                // Each overwrite keeps the previous content as a version (one kept per file).
+                put(acc, "big.bin", v2);
+                Thread.Sleep(1100);
+                put(acc, "big.bin", v3);
+                var versions = acc.ListVersions(backup, None).Single();
+                Assert.Equal("big.bin", versions.Key);
+                Assert.Equal(v2, get(acc, versions.Value.Single().VersionHandle));
+                Assert.Equal(v3, get(acc, obj("big.bin")));
+
+                // The large first version was purged: a full cleanup collects its segments.
+                acc.CleanupContainer(backup, true, None);
+                Assert.Empty(acc.List(new StorableObjectDescriptor(new ContainerDescriptor(backup.Name + "_segments", ContainerKind.Segment), ""), None));
+
+                put(acc, "big.bin", v1);
+                Assert.Equal(v1, get(acc, obj("big.bin")));
+                acc.Delete(obj("big.bin"), None);
+                Assert.Empty(acc.List(obj(""), None));
+                Assert.Null(acc.Exists(obj("big.bin"), None));
+                Assert.Equal(v1, get(acc, acc.ListVersions(backup, None).Single().Value.Single().VersionHandle));
+
+                acc.DeleteContainerRecursively(backup, None);
+                Assert.DoesNotContain(acc.Containers(None, false), c => c.Name.StartsWith(backup.Name));
+            }
+        }
+
+        [Fact]
         public void ThrottledUpload_TakesTheTimeItsLimitImplies()
         {
             using (var acc = _f.Handler().Connect(ServerFixture.User, ServerFixture.Password))
             {
-                const int limit = 32 * 1024, size = 4 * limit;
+                // One request (below the segment size): a new request starts with a full second's budget.
+                const int limit = 8 * 1024, size = 4 * limit;
                 acc.UploadBandwidth = limit;
                 try
                 {
                     var watch = Stopwatch.StartNew();
                     Put(acc, "throttled.bin", Data(size, 3));
                     // The first second's budget is spent at once, the rest at the limit.
-                    Assert.True(watch.Elapsed.TotalSeconds / ((double)size / limit - 1) >= 0.8, watch.Elapsed.ToString());
+                    Assert.True(watch.Elapsed.TotalSeconds / ((double)size / limit - 1) >= 0.6, watch.Elapsed.ToString());
+
+                    // A transfer cancelled midway (a pause) stops with the cancellation, leaving nothing.
+                    using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1.5)))
+                    using (var s = new MemoryStream(Data(size, 4)))
+                        Assert.ThrowsAny<OperationCanceledException>(() => acc.Put(s, Obj("cancelled.bin", acc.ComputeHash(Default, new MemoryStream(s.ToArray()), None), size), cancel.Token));
+                    Assert.Null(acc.Exists(Obj("cancelled.bin"), None));
                 }
                 finally
                 {

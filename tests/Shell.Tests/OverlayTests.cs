@@ -7,7 +7,6 @@ using Xunit;
 
 namespace Shell.Tests
 {
-    [Collection("ipc")]
     public class OverlayTests
     {
         const int S_OK = 0, S_FALSE = 1;

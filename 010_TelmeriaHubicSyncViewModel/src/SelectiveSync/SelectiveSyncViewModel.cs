@@ -143,7 +143,8 @@ namespace Telmeria.Hubic.Sync.ViewModel.SelectiveSync
         {
             _activated = value;
             _node.Enabled = value == true || value == null;
-            if (_parent != null)
+            // A parent still being built has no children yet; it reads their states once they are.
+            if (_parent != null && _parent._children != null)
             {
                 if (_parent._children.Count(c => c._activated == value) != _parent._children.Count)
                     _parent.SetParentState(null);

@@ -146,7 +146,10 @@ namespace Telmeria.Hubic.Sync
         ~RootPathController()
         {
             // The indexation queue and the change stream are completed before the subscriptions
-            // are disposed, so subscribers get OnCompleted first.
+            // are disposed, so subscribers get OnCompleted first. Not at process exit, where the
+            // scheduler can no longer start the threads this needs.
+            if (Environment.HasShutdownStarted)
+                return;
             _backupIndexationQueueObserver.OnCompleted();
             _containerChangesSource.OnCompleted();
             _disposables.Dispose();

@@ -93,8 +93,6 @@ namespace Telmeria.EvriLix
                 // The reference is recorded before sending, so a failed send is not retried.
                 this._reportedReferences.Add(reference);
 
-                try
-                {
                 this.CallBK("r", new[]
                 {
                     new KeyValuePair<string, string>("plateform", platform),
@@ -110,11 +108,8 @@ namespace Telmeria.EvriLix
                     new KeyValuePair<string, string>("customerComment", customerComment),
                     new KeyValuePair<string, string>("reportDate", ((long)(DateTime.UtcNow - SwiftConstants.EPOCH).TotalMilliseconds).ToString()),
                 });
-                }
-                finally
-                {
-                    this._reportInProgress = false;
-                }
+                // CallBK swallows its errors, so the flag is always cleared for the next report.
+                this._reportInProgress = false;
             }
         }
     }

@@ -142,6 +142,18 @@ namespace Telmeria.EvriLix
                 string.Join("\n", r.Headers.Select(h => h.Key + ": " + h.Value)), body);
         }
 
+        /// <summary>
+        /// A transfer broken off while a body streams: cancelled by the caller, or cut by the
+        /// network.
+        /// </summary>
+        internal static Exception MapTransferException(Exception e, CancellationToken token)
+        {
+            if (token.IsCancellationRequested)
+                return new OperationCanceledException(token);
+            var we = e as WebException;
+            return we != null ? MapException(we, token) : new NetworkError(NetworkError.ErrorKind.Unavailable, e.Message, null, e);
+        }
+
         internal static Exception MapException(WebException e, CancellationToken token)
         {
             if (token.IsCancellationRequested)
@@ -161,6 +173,32 @@ namespace Telmeria.EvriLix
                 default:
                     return new NetworkError(NetworkError.ErrorKind.Unknown, e.Message, null, e);
             }
+        }
+
+        /// <summary>
+        /// Reads the body and releases the connection; the returned response keeps the status,
+        /// the headers and the body, so it can be handed on without being disposed.
+        /// </summary>
+        internal static IHttpResponse Buffer(IHttpResponse r)
+        {
+            using (r)
+            {
+                var body = new MemoryStream();
+                using (var s = r.ResponseStream)
+                    s.CopyTo(body);
+                body.Seek(0, SeekOrigin.Begin);
+                return new BufferedResponse { StatusCode = r.StatusCode, StatusDescription = r.StatusDescription, Headers = r.Headers.ToList(), ResponseStream = body };
+            }
+        }
+
+        private sealed class BufferedResponse : IHttpResponse
+        {
+            public int StatusCode { get; set; }
+            public string StatusDescription { get; set; }
+            public Stream ResponseStream { get; set; }
+            public IEnumerable<KeyValuePair<string, string>> Headers { get; set; }
+            public void Close() { }
+            public void Dispose() { }
         }
 
         private sealed class HttpRequest : IHttpRequest

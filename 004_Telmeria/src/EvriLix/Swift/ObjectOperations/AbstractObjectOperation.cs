@@ -48,29 +48,45 @@ namespace EvriLix.Swift.ObjectOperations
         }
 
         /// <summary>
-        /// PUTs the stream as one object; the response is checked and returned open.
+        /// PUTs the stream as one object; the response is checked and returned.
         /// </summary>
         protected internal static IHttpResponse UploadObject(SwiftClient c, string resourceName, Stream source, IEnumerable<KeyValuePair<string, string>> headers, IObserver<Progress> target, long progressOffset, long progressTotal)
         {
             using (var req = c.Request("PUT", resourceName, null, headers))
             {
-                using (var body = req.GetRequestStream())
+                try
                 {
-                    var buf = new byte[SwiftConstants.CHUNK_SIZE];
-                    long done = 0;
-                    int n;
-                    while ((n = source.Read(buf, 0, buf.Length)) > 0)
+                    using (var body = req.GetRequestStream())
                     {
-                        c.CancelToken.ThrowIfCancellationRequested();
-                        body.Write(buf, 0, n);
-                        done += n;
-                        if (target != null)
-                            target.OnNext(new Progress(progressOffset + done, progressTotal));
+                        var buf = new byte[SwiftConstants.CHUNK_SIZE];
+                        long done = 0;
+                        int n;
+                        while ((n = source.Read(buf, 0, buf.Length)) > 0)
+                        {
+                            c.CancelToken.ThrowIfCancellationRequested();
+                            try
+                            {
+                                body.Write(buf, 0, n);
+                            }
+                            catch (Exception e) when (e is IOException || e is WebException)
+                            {
+                                throw HttpFactory.MapTransferException(e, c.CancelToken);
+                            }
+                            done += n;
+                            if (target != null)
+                                target.OnNext(new Progress(progressOffset + done, progressTotal));
+                        }
                     }
+                }
+                catch (IOException e) when (c.CancelToken.IsCancellationRequested)
+                {
+                    // Closing the body of an aborted request.
+                    throw new OperationCanceledException(e.Message, e, c.CancelToken);
                 }
                 var r = req.GetResponse();
                 CheckUploadResponse(resourceName, r);
-                return r;
+                // Callers keep the answer without disposing it: its connection is released here.
+                return HttpFactory.Buffer(r);
             }
         }
 

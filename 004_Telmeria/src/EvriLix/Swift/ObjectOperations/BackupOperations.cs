@@ -383,7 +383,7 @@ namespace EvriLix.Swift.ObjectOperations
                     using (var response = c.RequestResponse("PUT", dest, null,
                             new[]
                             {
-                                new KeyValuePair<string, string>("X-Copy-From", "/" + obj.ResourceName),
+                                new KeyValuePair<string, string>("X-Copy-From", "/" + HttpFactory.UrlEscape(obj.ResourceName, HttpFactory.EscapeRegularAndSpace)),
                                 new KeyValuePair<string, string>("Content-Length", "0")
                             }))
                         CheckUploadResponse(obj.ResourceName, response);

@@ -397,7 +397,7 @@ namespace Telmeria.EvriLix.Swift
         public IEnumerable<KeyValuePair<string, IEnumerable<VersionDescriptor>>> VersionList(SwiftClient c, CancellationToken t)
         {
             var groups = new SortedDictionary<string, List<VersionDescriptor>>(StringComparer.Ordinal);
-            foreach (var obj in RawList(c))
+            foreach (var obj in RawList(c).Where(o => o.MimeType != SwiftConstants.TYPE_DELETED))
             {
                 t.ThrowIfCancellationRequested();
                 // "<length of path, 3+ hex digits><path>/<seconds since the epoch>"

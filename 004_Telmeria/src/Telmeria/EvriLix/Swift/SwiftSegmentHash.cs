@@ -37,7 +37,7 @@ namespace Telmeria.EvriLix.Swift
         {
             // The copy carries no body, so the length header is zero regardless of Length.
             KeyValuePair<string, string> lenHeader = new KeyValuePair<string, string>("Content-Length", "0");
-            KeyValuePair<string, string> srcHeader = new KeyValuePair<string, string>("X-Copy-From", "/" + srcContainer + "/" + srcObj);
+            KeyValuePair<string, string> srcHeader = new KeyValuePair<string, string>("X-Copy-From", "/" + HttpFactory.UrlEscape(srcContainer + "/" + srcObj, HttpFactory.EscapeRegularAndSpace));
             if (Hash != null)
                 return new[] { lenHeader, srcHeader, new KeyValuePair<string, string>("Etag", HexStringConverter.BytesToHexString(Hash)) };
             else

@@ -171,7 +171,8 @@ namespace Telmeria.EvriLix.Swift
         {
             var probe = new SwiftStorableObject(container, relativePath, 0, null, null, DateTime.MinValue, c, cacheHelper);
             var headers = probe.DoHead(c, cacheHelper);
-            if (headers == null)
+            // A backup marks a deleted file with an empty object of its own type.
+            if (headers == null || headers.GetHeaderOrDefault(SwiftConstants.HEADER_CONTENT_TYPE) == SwiftConstants.TYPE_DELETED)
                 return null;
             var ret = new SwiftStorableObject(container, relativePath,
                 long.Parse(headers.GetHeaderOrDefault(SwiftConstants.HEADER_CONTENT_LENGTH) ?? "0", CultureInfo.InvariantCulture),
@@ -202,7 +203,7 @@ namespace Telmeria.EvriLix.Swift
                 long done = 0;
                 int n;
                 using (var s = r.ResponseStream)
-                    while ((n = s.Read(buf, 0, buf.Length)) > 0)
+                    while ((n = ReadBody(c, s, buf)) > 0)
                     {
                         c.CancelToken.ThrowIfCancellationRequested();
                         destination.Write(buf, 0, n);
@@ -210,6 +211,18 @@ namespace Telmeria.EvriLix.Swift
                         target.OnNext(new Progress(done, total));
                     }
                 return r.Headers.ExtractMetadata();
+            }
+        }
+
+        private static int ReadBody(SwiftClient c, Stream s, byte[] buf)
+        {
+            try
+            {
+                return s.Read(buf, 0, buf.Length);
+            }
+            catch (Exception e) when (e is IOException || e is System.Net.WebException)
+            {
+                throw HttpFactory.MapTransferException(e, c.CancelToken);
             }
         }
 
@@ -280,7 +293,7 @@ namespace Telmeria.EvriLix.Swift
         public IEnumerable<KeyValuePair<string, string>> GetMetadata(SwiftClient c, ICacheHelper cacheHelper)
         {
             var headers = DoHead(c, cacheHelper, true);
-            if (headers == null)
+            if (headers == null || headers.GetHeaderOrDefault(SwiftConstants.HEADER_CONTENT_TYPE) == SwiftConstants.TYPE_DELETED)
                 throw new StorageError(StorageError.ErrorKind.FileNotFound, ResourceName + " does not exist");
             return headers.ExtractMetadata();
         }

@@ -7,6 +7,9 @@ using System.Windows.Forms;
 
 namespace Telmeria.Hubic.Sync.Windows
 {
+  // System.IO's File, not the engine's Telmeria.Hubic.Sync.File record.
+  using File = System.IO.File;
+
   public class WinLink : ILink
   {
     private static readonly string LINK_NAME = Translations.APP_NAME + ".lnk";

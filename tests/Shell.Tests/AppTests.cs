@@ -1,0 +1,306 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security;
+using System.Threading;
+using Telmeria.API.Hubic;
+using Telmeria.Hubic.Interface;
+using Telmeria.Hubic.Sync;
+using Telmeria.Hubic.Interface.Constant;
+using Telmeria.Hubic.Sync.Miscellaneous;
+using Telmeria.Hubic.Sync.ShellExtension;
+using Telmeria.Hubic.Sync.ViewModel;
+using Telmeria.Hubic.Sync.ViewModel.SelectiveSync;
+using Telmeria.Hubic.Sync.Windows;
+using Telmeria.Utility;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+using File = System.IO.File;
+using IPC = Telmeria.Hubic.Sync.IPC;
+
+namespace Shell.Tests
+{
+    /// <summary>
+    /// The program as it starts (WindowsPlatformManager.Setup, Model.Instance, the wizard's classic
+    /// sign-in) against the local server stand-in, with the app's IPC server on the channel the
+    /// extension calls; HOME is a scratch folder (test.runsettings). Same set-up as Sync.Tests.
+    /// </summary>
+    public sealed class App : IDisposable
+    {
+        const string Email = "user@example.com", Password = "secret";
+        public readonly HubicServer.Server Server;
+        public readonly AppSide Side = new AppSide();
+        readonly IpcServer _ipc;
+
+        public App()
+        {
+            Log.Main.AddLogger(LogLevel.INFO, new FileLogger(Path.Combine(Telmeria.Hubic.Sync.Library.Interface.Constant.Miscellaneous.CONF_DIRECTORY, "application.log")));
+            Server = new HubicServer.Server(0, Email, Password).Start();
+            GlobalOptions.Instance.AccountApiUrl = Server.BaseAddress;
+            WindowsPlatformManager.Setup();
+            _ipc = new IpcServer(Side);
+        }
+
+        public Model M { get { return Model.Instance; } }
+        public string Folder { get { return M.PathController.GetSynchronizedDirByName("default").LocalPath; } }
+        public string Home { get { return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); } }
+
+        public void EnsureSignedIn()
+        {
+            if (M.IsLogged)
+                return;
+            var password = new SecureString();
+            foreach (char c in Password)
+                password.AppendChar(c);
+            Assert.True(M.NewLogin(new Identifiers(Email, password), false).Result);
+            Directory.CreateDirectory(M.DefaultSynchronizationFolder);
+            var dir = M.PathController.GetSynchronizedDirByName("default");
+            dir.LocalPath = M.DefaultSynchronizationFolder;
+            dir.IsActive = true;
+            dir.Save();
+            M.FinishNewLogin();
+        }
+
+        /// <summary>Another client's PUT on the "default" container.</summary>
+        public void RemotePut(string name, string content)
+        {
+            var id = Server.Accounts.FindUser(Email).Id;
+            var req = (HttpWebRequest)WebRequest.Create(Server.BaseAddress + "/v1/AUTH_" + id + "/default/" + name);
+            req.Method = "PUT";
+            req.Headers["X-Auth-Token"] = Server.Store.IssueToken(id);
+            using (var w = new StreamWriter(req.GetRequestStream()))
+                w.Write(content);
+            req.GetResponse().Dispose();
+        }
+
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(90); !condition(); Thread.Sleep(250))
+                if (DateTime.UtcNow > end)
+                    throw new TimeoutException(what);
+        }
+
+        public void Dispose()
+        {
+            _ipc.Dispose();
+            M.Dispose();
+            Server.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The app's side of the channel, as the WPF program's ShellExtensionIPC forwards it to
+    /// CommonIPC; the save dialog of DownloadOlderVersion is replaced by a fixed target.
+    /// </summary>
+    public sealed class AppSide : IPC.IShellExtensionIPC
+    {
+        public readonly CommonIPC Ipc = new CommonIPC();
+        public string DownloadTarget;
+
+        public void GetItemStatus(string absolutePath, out int status, out int backupStatus, out bool published, out bool canBePublished)
+        {
+            var ret = Ipc.GetItemStatus(absolutePath);
+            status = (int)ret.Status;
+            backupStatus = (int)ret.BackupStatus;
+            published = ret.IsPublished;
+            canBePublished = ret.CanBePublished;
+        }
+
+        public Tuple<long, DateTime>[] GetOlderVersions(string absolutePath) { return Ipc.GetOlderVersions(absolutePath); }
+
+        public void DownloadOlderVersion(long versionId)
+        {
+            var version = Ipc.GetOlderVersioDescriptor(versionId);
+            if (version != null)
+                Model.Instance.DownloadOlderVersion(version.Item2, DownloadTarget);
+        }
+
+        public void Publish(string absolutePath) { Ipc.Publish(absolutePath); }
+        public void Unpublish(string absolutePath) { Ipc.Unpublish(absolutePath); }
+        public string GetPublishUrl(string absolutePath) { return Ipc.GetPublishUrl(absolutePath); }
+        public void CreateBackup(string absolutePath) { throw new NotSupportedException("a WPF dialog"); }
+        public void IncrementBackup(string absolutePath) { Ipc.IncrementBackup(absolutePath); }
+    }
+
+    public class ByName : ITestCaseOrderer
+    {
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
+        {
+            return testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
+        }
+    }
+
+    [TestCaseOrderer("Shell.Tests.ByName", "Shell.Tests")]
+    public class AppTests : IClassFixture<App>
+    {
+        readonly App _app;
+        Model M { get { return _app.M; } }
+        static ShellExtensionIPCProxy Proxy { get { return ShellExtensionIPCProxy.Instance; } }
+
+        public AppTests(App app)
+        {
+            _app = app;
+        }
+
+        string Local(string relative)
+        {
+            return Path.Combine(_app.Folder, relative);
+        }
+
+        string Synced(string relative, string content)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Local(relative)));
+            File.WriteAllText(Local(relative), content);
+            App.WaitFor(() => Proxy.GetItemStatus(Local(relative)).Value.Status == SyncStatus.inSync, relative + " synced");
+            return Local(relative);
+        }
+
+        [Fact]
+        public void A_PublicationRequestsWhileLoggedOutAreDropped()
+        {
+            Assert.Null(M.Publication);
+            _app.Side.Ipc.Publish(Path.Combine(_app.Home, "x.txt"));
+            _app.Side.Ipc.Unpublish(Path.Combine(_app.Home, "x.txt"));
+            Assert.Null(Proxy.GetPublishUrl(Path.Combine(_app.Home, "x.txt")));
+        }
+
+        [Fact]
+        public void B_PublishASyncedFileGetItsLinkAndUnpublishIt()
+        {
+            _app.EnsureSignedIn();
+            var path = Synced("pub/p.txt", "public text");
+
+            Assert.True(M.Publication.Publish(path, PublicationTtlEnum._1));
+            string url = Proxy.GetPublishUrl(path);
+            Assert.False(String.IsNullOrEmpty(url));
+            using (var client = new WebClient())
+                Assert.Equal("public text", client.DownloadString(url));
+            Assert.Contains(M.CurrentAccount.GetAllPublications(), l => l.Container == "default" && l.Uri == "/pub/p.txt");
+            var status = Proxy.GetItemStatus(path).Value;
+            Assert.True(status.Published && status.CanBePublished);
+
+            M.Publication.Unpublish(path);
+            Assert.DoesNotContain(M.CurrentAccount.GetAllPublications(), l => l.Uri == "/pub/p.txt");
+            Assert.Equal("", Proxy.GetPublishUrl(path));
+            Assert.False(Proxy.GetItemStatus(path).Value.Published);
+        }
+
+        [Fact]
+        public void C_ItemStatusOfSyncedPendingExcludedAndUnmanagedItems()
+        {
+            _app.EnsureSignedIn();
+            var dir = M.PathController.GetSynchronizedDirByName("default");
+            dir.ChangeFilters(new[] { "st/excluded" });
+            dir.Save();
+            Directory.CreateDirectory(Local("st/excluded"));
+            var synced = Synced("st/synced.txt", "synced");
+
+            File.WriteAllText(Local("st/pending.txt"), "pending");
+            var pending = Proxy.GetItemStatus(Local("st/pending.txt")).Value;
+            Assert.Equal(SyncStatus.notInSync, pending.Status);
+            Assert.True(pending.CanBePublished);
+
+            var excluded = Proxy.GetItemStatus(Local("st/excluded")).Value;
+            Assert.Equal(SyncStatus.none, excluded.Status);
+            Assert.False(excluded.CanBePublished);
+
+            var plain = Path.Combine(_app.Home, "plain");
+            Directory.CreateDirectory(plain);
+            App.WaitFor(() => M.StateManager.CurrentState == StateManager.State.Idle, "idle");
+            var unmanaged = Proxy.GetItemStatus(plain + "/").Value;
+            Assert.Equal(SyncStatus.none, unmanaged.Status);
+            Assert.Equal(BackupStatus.backup, unmanaged.BackupStatus);
+            Assert.False(unmanaged.CanBePublished);
+            dir.ChangeFilters(new string[0]);
+            dir.Save();
+        }
+
+        BackupDir BackupOf(BackupDir backup)
+        {
+            return (BackupDir)M.PathController.GetContainerByName(backup.Name);
+        }
+
+        /// <summary>
+        /// Waits for the backup run, then indexes its versions, which the program does three
+        /// minutes after a run.
+        /// </summary>
+        void BackedUp(BackupDir backup, DateTime? previous)
+        {
+            App.WaitFor(() => BackupOf(backup).LastBackup != previous && !BackupOf(backup).InProgress, "backed up");
+            M.PathController.QueueBackupVersionIndexation(BackupOf(backup));
+        }
+
+        [Fact]
+        public void D_BackupStatusesThenOlderVersionsDownloadedById()
+        {
+            _app.EnsureSignedIn();
+            var docs = Path.Combine(_app.Home, "docs");
+            Directory.CreateDirectory(docs);
+            var file = Path.Combine(docs, "v.txt");
+            File.WriteAllText(file, "first");
+            File.WriteAllText(Path.Combine(docs, "other.txt"), "other");
+            var backup = M.PathController.CreateBackup("docs", docs, BackupFrequency.Never, -1, BackupDeletedFilesHandling.Keep, CancellationToken.None);
+            M.QueueSynchronization(backup.File);
+            Assert.Equal(BackupStatus.root, Proxy.GetItemStatus(docs).Value.BackupStatus);
+            Assert.Equal(BackupStatus.version, Proxy.GetItemStatus(file).Value.BackupStatus);
+
+            BackedUp(backup, null);
+            Thread.Sleep(3000);
+            foreach (var kv in M.CurrentAccount.ListVersions(BackupOf(backup), CancellationToken.None)) Log.Main.Info("DEBUGV {0}: {1}", kv.Key, kv.Value.Count());
+            foreach (var f in M.PathController.GetFrozenFiles(file)) Log.Main.Info("DEBUGF {0} {1} {2}", f.Container.Name, f.Container.Kind, f.RelativePath);
+            Log.Main.Info("DEBUGO {0}", BackupOf(backup).GetOldVersions("v.txt").Count());
+            App.WaitFor(() => Proxy.GetOlderVersions(file).Length == 1, "first version");
+            var last = BackupOf(backup).LastBackup;
+            File.WriteAllText(file, "second");
+            File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(1));
+            Proxy.IncrementBackup(docs);
+            BackedUp(backup, last);
+            App.WaitFor(() => Proxy.GetOlderVersions(file).Length == 2, "second version");
+
+            var first = Proxy.GetOlderVersions(file).OrderBy(v => v.Item2).First();
+            Assert.Single(Proxy.GetOlderVersions(Path.Combine(docs, "other.txt")));
+            // An id from an earlier listing no longer names a version.
+            Assert.Null(_app.Side.Ipc.GetOlderVersioDescriptor(first.Item1));
+
+            first = Proxy.GetOlderVersions(file).OrderBy(v => v.Item2).First();
+            _app.Side.DownloadTarget = Path.Combine(_app.Home, "restored.txt");
+            Proxy.DownloadOlderVersion(first.Item1);
+            App.WaitFor(() => File.Exists(_app.Side.DownloadTarget) && File.ReadAllText(_app.Side.DownloadTarget) == "first", "older version downloaded");
+        }
+
+        [Fact]
+        public void E_SelectiveSyncTreeFromLocalAndRemoteFolders()
+        {
+            _app.EnsureSignedIn();
+            var dir = M.PathController.GetSynchronizedDirByName("default");
+            dir.ChangeFilters(new[] { "tree/off" });
+            dir.Save();
+            Directory.CreateDirectory(Local("tree/local/deep"));
+            Directory.CreateDirectory(Local("tree/off/under"));
+            _app.RemotePut("tree/remote/r.txt", "remote only");
+
+            var vm = new SelectiveSyncViewModel(dir);
+            App.WaitFor(() => vm.HasFinishedListing || vm.HasFailedListing, "listing");
+            Assert.True(vm.HasFinishedListing, vm.StatusMessage);
+            var nodes = new Dictionary<string, FolderViewModel>();
+            Action<FolderViewModel> walk = null;
+            walk = n => { nodes[n.Path] = n; foreach (var c in n.Children ?? Enumerable.Empty<FolderViewModel>()) walk(c); };
+            walk(vm.SynchronizationTree.Single());
+
+            Assert.True(nodes["tree/local/deep"].Activated);
+            Assert.True(nodes["tree/remote"].Activated);
+            Assert.False(nodes["tree/off"].Activated);
+            Assert.False(nodes["tree/off/under"].Activated);
+            Assert.Null(nodes["tree"].Activated);
+            nodes["tree/local"].Activated = false;
+            vm.Apply();
+            vm.Save();
+            Assert.Equal(new[] { "tree/local", "tree/local/deep", "tree/off", "tree/off/under" }, dir.Filters.OrderBy(f => f, StringComparer.Ordinal));
+            dir.ChangeFilters(new string[0]);
+            dir.Save();
+        }
+    }
+}
