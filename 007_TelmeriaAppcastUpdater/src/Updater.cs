@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -89,7 +90,11 @@ namespace Telmeria.AppcastUpdater
             Log.Main.Debug("Start update check. Will notify of update greater than {0}.", _minimumVersion);
             try
             {
-                var releaseNotes = AppcastParser.ParseFeed(new WebClient().OpenRead(_feedUrl), _currentVersion).ToList();
+                List<ReleaseDescriptor> releaseNotes;
+                // Disposing the feed stream gives its connection back; a leaked one blocks later
+                // requests to the same server once the connection limit is reached.
+                using (var feed = new WebClient().OpenRead(_feedUrl))
+                    releaseNotes = AppcastParser.ParseFeed(feed, _currentVersion).ToList();
 
                 if (releaseNotes.Any() && releaseNotes.First().Version > _minimumVersion)
                 {

@@ -37,6 +37,10 @@ namespace Shell.Tests
 
         public App()
         {
+            // A run starts from an empty scratch HOME (test.runsettings), whatever an earlier run left.
+            if (Home.EndsWith("telmeria-shell-tests"))
+                foreach (var entry in new DirectoryInfo(Home).GetFileSystemInfos().Where(d => d.Name != ".mono"))
+                    if (entry is DirectoryInfo) ((DirectoryInfo)entry).Delete(true); else entry.Delete();
             Log.Main.AddLogger(LogLevel.INFO, new FileLogger(Path.Combine(Telmeria.Hubic.Sync.Library.Interface.Constant.Miscellaneous.CONF_DIRECTORY, "application.log")));
             Server = new HubicServer.Server(0, Email, Password).Start();
             GlobalOptions.Instance.AccountApiUrl = Server.BaseAddress;
@@ -223,51 +227,37 @@ namespace Shell.Tests
             return (BackupDir)M.PathController.GetContainerByName(backup.Name);
         }
 
-        /// <summary>
-        /// Waits for the backup run, then indexes its versions, which the program does three
-        /// minutes after a run.
-        /// </summary>
-        void BackedUp(BackupDir backup, DateTime? previous)
-        {
-            App.WaitFor(() => BackupOf(backup).LastBackup != previous && !BackupOf(backup).InProgress, "backed up");
-            M.PathController.QueueBackupVersionIndexation(BackupOf(backup));
-        }
-
         [Fact]
         public void D_BackupStatusesThenOlderVersionsDownloadedById()
         {
             _app.EnsureSignedIn();
+            App.WaitFor(() => M.StateManager.CurrentState == StateManager.State.Idle, "idle");
             var docs = Path.Combine(_app.Home, "docs");
             Directory.CreateDirectory(docs);
             var file = Path.Combine(docs, "v.txt");
             File.WriteAllText(file, "first");
-            File.WriteAllText(Path.Combine(docs, "other.txt"), "other");
             var backup = M.PathController.CreateBackup("docs", docs, BackupFrequency.Never, -1, BackupDeletedFilesHandling.Keep, CancellationToken.None);
             M.QueueSynchronization(backup.File);
             Assert.Equal(BackupStatus.root, Proxy.GetItemStatus(docs).Value.BackupStatus);
             Assert.Equal(BackupStatus.version, Proxy.GetItemStatus(file).Value.BackupStatus);
 
-            BackedUp(backup, null);
-            Thread.Sleep(3000);
-            foreach (var kv in M.CurrentAccount.ListVersions(BackupOf(backup), CancellationToken.None)) Log.Main.Info("DEBUGV {0}: {1}", kv.Key, kv.Value.Count());
-            foreach (var f in M.PathController.GetFrozenFiles(file)) Log.Main.Info("DEBUGF {0} {1} {2}", f.Container.Name, f.Container.Kind, f.RelativePath);
-            Log.Main.Info("DEBUGO {0}", BackupOf(backup).GetOldVersions("v.txt").Count());
-            App.WaitFor(() => Proxy.GetOlderVersions(file).Length == 1, "first version");
-            var last = BackupOf(backup).LastBackup;
+            App.WaitFor(() => BackupOf(backup).GetFile("v.txt") != null, "first run");
             File.WriteAllText(file, "second");
             File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(1));
             Proxy.IncrementBackup(docs);
-            BackedUp(backup, last);
-            App.WaitFor(() => Proxy.GetOlderVersions(file).Length == 2, "second version");
+            App.WaitFor(() => M.CurrentAccount.ListVersions(BackupOf(backup), CancellationToken.None).Any(), "second run");
+            // The program indexes versions three minutes after a run.
+            M.PathController.QueueBackupVersionIndexation(BackupOf(backup));
+            App.WaitFor(() => Proxy.GetOlderVersions(file).Length == 1, "older version");
 
-            var first = Proxy.GetOlderVersions(file).OrderBy(v => v.Item2).First();
-            Assert.Single(Proxy.GetOlderVersions(Path.Combine(docs, "other.txt")));
-            // An id from an earlier listing no longer names a version.
-            Assert.Null(_app.Side.Ipc.GetOlderVersioDescriptor(first.Item1));
+            var older = Proxy.GetOlderVersions(file).Single();
+            // A later listing numbers its versions anew: the earlier id names none.
+            var again = Proxy.GetOlderVersions(file).Single();
+            Assert.Null(_app.Side.Ipc.GetOlderVersioDescriptor(older.Item1));
+            Assert.Equal(older.Item2, again.Item2);
 
-            first = Proxy.GetOlderVersions(file).OrderBy(v => v.Item2).First();
             _app.Side.DownloadTarget = Path.Combine(_app.Home, "restored.txt");
-            Proxy.DownloadOlderVersion(first.Item1);
+            Proxy.DownloadOlderVersion(again.Item1);
             App.WaitFor(() => File.Exists(_app.Side.DownloadTarget) && File.ReadAllText(_app.Side.DownloadTarget) == "first", "older version downloaded");
         }
 

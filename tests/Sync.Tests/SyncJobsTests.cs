@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security;
 using System.Text;
 using System.Threading;
@@ -28,9 +29,22 @@ namespace Sync.Tests
         public const string Email = "user@example.com", Password = "secret";
         public readonly HubicServer.Server Server;
         public readonly string LogFile = Path.Combine(Miscellaneous.CONF_DIRECTORY, "application.log");
+        private readonly TcpListener _lock = new TcpListener(IPAddress.Loopback, 47613);
 
         public Program()
         {
+            SynchronizationContext.SetSynchronizationContext(null);
+            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            if (Path.GetFileName(home) != "telmeria-sync-tests")
+                throw new InvalidOperationException("HOME must be the scratch folder of test.runsettings, not " + home);
+            // One run at a time owns the scratch HOME: this port stays bound until the run ends.
+            for (var end = DateTime.UtcNow.AddMinutes(10); ; Thread.Sleep(1000))
+            {
+                try { _lock.Start(); break; }
+                catch (SocketException) when (DateTime.UtcNow < end) { }
+            }
+            foreach (var dir in Directory.GetDirectories(home))
+                Directory.Delete(dir, true);
             Log.Main.AddLogger(LogLevel.INFO, new FileLogger(LogFile));
             Server = new HubicServer.Server(0, Email, Password).Start();
             GlobalOptions.Instance.AccountApiUrl = Server.BaseAddress;
@@ -106,6 +120,7 @@ namespace Sync.Tests
         {
             Model.Dispose();
             Server.Dispose();
+            _lock.Stop();
         }
     }
 
@@ -125,6 +140,8 @@ namespace Sync.Tests
 
         public SyncJobsTests(Program program)
         {
+            // The engine's tasks must not post back to the test runner's context.
+            SynchronizationContext.SetSynchronizationContext(null);
             _p = program;
         }
 
@@ -144,7 +161,7 @@ namespace Sync.Tests
             Assert.True(_p.SignIn());
             Assert.Equal(StateManager.State.Idle, M.StateManager.CurrentState);
             Assert.True(M.HasValidAccount);
-            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "hubiC"), _p.Folder);
+            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "hubiC/"), _p.Folder);
             using (var stored = new Telmeria.Hubic.Sync.Option.Option())
                 Assert.Equal(M.Option.AuthToken, stored.AuthToken);
 

@@ -1018,7 +1018,6 @@ namespace Telmeria.Hubic.Sync
             Task.Factory.StartNew(() => PathController.ResyncContainers(CancellationToken.None)).ContinueWith(t => t.HandleException(e => { Log.Main.Error("Got error while resyncing containers: {0}", e); return true; }));
         }
 
-        // If localTarget ends with a /, file is converted to : localTarget + filename
         public void DownloadBackup(BackupDir backup, string localPath)
         {
             // Needs an active synchronizer. Errors, including one when none exists, are reported
@@ -1065,6 +1064,7 @@ namespace Telmeria.Hubic.Sync
             if (DirtyObjects.IsDirty(backup.File))
                 throw new InvalidOperationException("Operations in progress");
             PathController.DeleteBackup(backup);
+            DBHandler.Delete(backup);
             if (_synchronizer != null)
                 _synchronizer.DeleteBackup(backup);
             else

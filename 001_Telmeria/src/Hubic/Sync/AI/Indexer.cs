@@ -330,7 +330,9 @@ namespace Telmeria.Hubic.Sync.AI
 				}
 			} else if (!String.IsNullOrEmpty(relativePath)) {
 				var split = PathUtils.SplitLastElement(relativePath);
-				var items = fs.List(PathUtils.Combine(sync.LocalPath, split.Item1));
+				// A missing parent (a whole folder deleted) means the item is gone as well.
+				var parentPath = PathUtils.Combine(sync.LocalPath, split.Item1);
+				var items = fs.Exists(parentPath) ? fs.List(parentPath) : Enumerable.Empty<IFileInfo>();
 				if (!items.Any(item => FileInfoUtils.GetFileName(item) == split.Item2)) {
 					return Enumerable.Empty<FrozenFile>();
 				}

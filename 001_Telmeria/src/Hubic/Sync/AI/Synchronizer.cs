@@ -175,8 +175,6 @@ namespace Telmeria.Hubic.Sync.AI
 				.Where(c => c.Item2.Source.IContainer.Kind == ContainerKind.DesktopBackup && (BACKUP_MODIFICATION_CHANGES).HasFlag(c.Item2.Action))
 				.GroupBy(c => c.Item2.Source.IContainer.Name)
 				.Select(modGroup => {
-					var cont = Model.Instance.PathController.GetContainerByName(modGroup.Key) as BackupDir;
-
 					// Counter of running operations for the current backup container.
 					// Counts the number of times an operation has been queued and the number of times
 					// an operation has been finished.
@@ -198,7 +196,10 @@ namespace Telmeria.Hubic.Sync.AI
 						.DistinctUntilChanged()
 						// The operation is finished after the dispatcher isn't busy.
 						.Where(busy => !busy)
-						.Select(_ => cont);
+						// Looked up when the run ends: a backup deleted and created again under the
+						// same name is a new object, and one deleted meanwhile is skipped.
+						.Select(_ => Model.Instance.PathController.BackupDirs.FirstOrDefault(b => b.Name == modGroup.Key))
+						.Where(b => b != null);
 					})
 				.Merge();
 
