@@ -92,10 +92,16 @@ namespace Backup.Tests
             return h["X-Container-Meta-" + key];
         }
 
+        /// <summary>An object's content as a GET gives it; null when absent.</summary>
+        public byte[] Read(string container, string name)
+        {
+            return Server.Store.Read(Server.Accounts.FindUser(Email).Id, container, name);
+        }
+
         public string Get(string container, string name)
         {
-            WebHeaderCollection h;
-            return Http("GET", container + "/" + name, out h);
+            byte[] data = Read(container, name);
+            return data == null ? null : Encoding.UTF8.GetString(data);
         }
 
         /// <summary>The names in a container (the account's containers for null).</summary>
@@ -208,7 +214,7 @@ namespace Backup.Tests
                 b.Frequency = BackupFrequency.Hourly;
             });
             Assert.Equal(segments + 1, _p.Names(c + "_segments").Length);
-            Assert.Equal(Encoding.UTF8.GetString(big), _p.Get(c, "big.bin"));
+            Assert.Equal(big, _p.Read(c, "big.bin"));
             Assert.Equal("k2", _p.Get(c, "keep.txt"));
             Assert.Equal("g", _p.Get(c, "gone.txt"));
             Assert.Equal(b.LastBackup.Value.ToString("o"), _p.Meta(c, "Hubic-DeskBackup-LastBackupDate"));

@@ -98,11 +98,12 @@ namespace Sync.Tests
         }
 
         /// <summary>Another client's PUT or DELETE on the "default" container.</summary>
-        public void RemoteCall(string method, string name, string content = null)
+        public void RemoteCall(string method, string name, string content = null, string contentType = null)
         {
             var req = (HttpWebRequest)WebRequest.Create(Server.BaseAddress + "/v1/AUTH_" + UserId + "/default/" + Uri.EscapeDataString(name).Replace("%2F", "/"));
             req.Method = method;
             req.Headers["X-Auth-Token"] = Server.Store.IssueToken(UserId);
+            req.ContentType = contentType;
             if (content != null)
                 using (var s = req.GetRequestStream())
                     s.Write(Encoding.UTF8.GetBytes(content), 0, Encoding.UTF8.GetByteCount(content));
@@ -197,6 +198,7 @@ namespace Sync.Tests
         public void Job3_CloudChangesReachTheFolder()
         {
             _p.EnsureSignedIn();
+            _p.RemoteCall("PUT", "job3", "", "application/directory");
             _p.RemoteCall("PUT", "job3/other.txt", "from another client");
             M.SynchronizeNow();
             Program.WaitFor(() => File.Exists(Local("job3/other.txt")) && File.ReadAllText(Local("job3/other.txt")) == "from another client", "downloaded");
