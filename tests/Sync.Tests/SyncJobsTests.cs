@@ -43,7 +43,7 @@ namespace Sync.Tests
                 try { _lock.Start(); break; }
                 catch (SocketException) when (DateTime.UtcNow < end) { }
             }
-            foreach (var dir in Directory.GetDirectories(home))
+            foreach (var dir in Directory.GetDirectories(Directory.CreateDirectory(home).FullName))
                 Directory.Delete(dir, true);
             Log.Main.AddLogger(LogLevel.INFO, new FileLogger(LogFile));
             Server = new HubicServer.Server(0, Email, Password).Start();

@@ -120,10 +120,11 @@ namespace Telmeria.Hubic.Sync.AI
 					RunIndexation(queue);
 					obs.OnNext(false);
 					return Disposable.Empty;
-				})).Switch().Publish();
+				})).Switch().Replay(1);
 
 			// Connected so indexation runs as sync events arrive, independent of subscribers to
-			// IndexationStatus.
+			// IndexationStatus; the last value is replayed to late subscribers such as a backup's
+			// completion tracker, which would otherwise miss the end of the pass.
 			_disposables.Add(((IConnectableObservable<bool>)IndexationStatus).Connect());
 
 			_synchronizationQueue.EnablePeriodicSynchronization(GlobalOptions.Instance.TimeBetweenSynchronization);
