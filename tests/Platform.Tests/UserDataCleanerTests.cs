@@ -38,7 +38,10 @@ namespace Platform.Tests
                 }
                 using (var k = Registry.Users.CreateSubKey(sid + @"\" + Run))
                     k.SetValue("hubiC", "/opt/app/hubiC.exe");
-                // The cleaner's relative names use Windows separators, part of the file name here.
+                // The cleaner's relative names use Windows separators: part of the file name here,
+                // or a folder where MONO_IOMAP maps them (build.sh).
+                Directory.CreateDirectory(Path.Combine(profile, "Links"));
+                Directory.CreateDirectory(Path.Combine(profile, "AppData", "hubiC"));
                 File.WriteAllText(Path.Combine(profile, @"Links\hubiC.lnk"), "link");
                 File.WriteAllText(Path.Combine(profile, "AppData", @"hubiC\hubiC.db"), "db");
             }
