@@ -3,86 +3,35 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Security;
-using System.Text;
 using System.Threading;
 using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Interface.Constant;
 using Telmeria.Hubic.Sync;
-using Telmeria.Hubic.Sync.Library.Interface.Constant;
 using Telmeria.Hubic.Sync.Miscellaneous;
-using Telmeria.Hubic.Sync.Windows;
 using Telmeria.Utility;
+using Tests.Shared;
 using Xunit;
 using File = System.IO.File;
 
 namespace Backup.Tests
 {
     /// <summary>
-    /// The program as it starts (debug log, WindowsPlatformManager.Setup, Model.Instance, the
-    /// wizard's default folder) against the local server stand-in; HOME is a scratch folder
-    /// (test.runsettings), emptied first.
+    /// The program as it starts (Tests.Shared.ProgramFixture, with the debug log), HOME
+    /// /tmp/telmeria-backup-tests, signed in from the start.
     /// </summary>
-    public sealed class Program : IDisposable
+    public sealed class Program : ProgramFixture
     {
-        public const string Email = "user@example.com", Password = "secret";
-        public static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        public readonly HubicServer.Server Server;
-        public readonly string LogFile;
-
-        public Program()
+        public Program() : base("telmeria-backup-tests", LogLevel.DEBUG)
         {
-            foreach (string d in Directory.Exists(Home) ? Directory.GetDirectories(Home) : new string[0])
-                Directory.Delete(d, true);
+            Assert.True(SignIn());
+        }
+
+        protected override void BeforeStart()
+        {
             // Backup segments are 64 KiB here instead of 4 MiB (and large objects start there).
             Type constants = typeof(Telmeria.EvriLix.HubicAccountHandler).Assembly.GetType("Telmeria.EvriLix.Swift.SwiftConstants");
             foreach (string field in new[] { "DEFAULT_SEGMENT_SIZE", "MIN_BACKUP_SEGMENT_SIZE" })
                 constants.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 64L * 1024);
-            LogFile = Path.Combine(Miscellaneous.CONF_DIRECTORY, "application.log");
-            Log.Main.AddLogger(LogLevel.DEBUG, new FileLogger(LogFile));
-            Server = new HubicServer.Server(0, Email, Password).Start();
-            GlobalOptions.Instance.AccountApiUrl = Server.BaseAddress;
-            WindowsPlatformManager.Setup();
-            var password = new SecureString();
-            foreach (char c in Password)
-                password.AppendChar(c);
-            Assert.True(Model.NewLogin(new Identifiers(Email, password), false).Result);
-            var dir = Model.PathController.GetSynchronizedDirByName("default");
-            Directory.CreateDirectory(Model.DefaultSynchronizationFolder);
-            dir.LocalPath = Model.DefaultSynchronizationFolder;
-            dir.IsActive = true;
-            dir.Save();
-            Model.FinishNewLogin();
-        }
-
-        public Model Model { get { return Model.Instance; } }
-
-        /// <summary>A request as another client makes it; null for a 404.</summary>
-        public string Http(string method, string path, out WebHeaderCollection headers, string body = null, params string[] extraHeaders)
-        {
-            string userId = Server.Accounts.FindUser(Email).Id;
-            var req = (HttpWebRequest)WebRequest.Create(Server.BaseAddress + "/v1/AUTH_" + userId + "/" + path);
-            req.Method = method;
-            req.Headers["X-Auth-Token"] = Server.Store.IssueToken(userId);
-            for (int i = 0; i < extraHeaders.Length; i += 2)
-                req.Headers[extraHeaders[i]] = extraHeaders[i + 1];
-            if (body != null)
-                using (var s = req.GetRequestStream())
-                    s.Write(Encoding.UTF8.GetBytes(body), 0, Encoding.UTF8.GetByteCount(body));
-            try
-            {
-                using (var resp = (HttpWebResponse)req.GetResponse())
-                using (var reader = new StreamReader(resp.GetResponseStream()))
-                {
-                    headers = resp.Headers;
-                    return reader.ReadToEnd();
-                }
-            }
-            catch (WebException e) when (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.NotFound)
-            {
-                headers = null;
-                return null;
-            }
         }
 
         public string Meta(string container, string key)
@@ -92,36 +41,11 @@ namespace Backup.Tests
             return h["X-Container-Meta-" + key];
         }
 
-        /// <summary>An object's content as a GET gives it; null when absent.</summary>
-        public byte[] Read(string container, string name)
-        {
-            return Server.Store.Read(Server.Accounts.FindUser(Email).Id, container, name);
-        }
-
-        public string Get(string container, string name)
-        {
-            byte[] data = Read(container, name);
-            return data == null ? null : Encoding.UTF8.GetString(data);
-        }
-
         /// <summary>The names in a container (the account's containers for null).</summary>
         public string[] Names(string container = null)
         {
             WebHeaderCollection h;
             return (Http("GET", container ?? "", out h) ?? "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        public static void WaitFor(Func<bool> condition, string what)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(90); !condition(); Thread.Sleep(250))
-                if (DateTime.UtcNow > end)
-                    throw new TimeoutException(what);
-        }
-
-        public void Dispose()
-        {
-            Model.Dispose();
-            Server.Dispose();
         }
     }
 
@@ -276,7 +200,7 @@ namespace Backup.Tests
             // Another computer's backup, as its client left it.
             WebHeaderCollection h;
             const string c = "HubiC-DeskBackup_other";
-            _p.Http("PUT", c, out h, "", "X-Container-Meta-Hubic-DeskBackup-DeviceID", Guid.NewGuid().ToString(),
+            _p.Http("PUT", c, out h, "", null, "X-Container-Meta-Hubic-DeskBackup-DeviceID", Guid.NewGuid().ToString(),
                 "X-Container-Meta-Hubic-DeskBackup-Path", "C:/Users/other/Documents/", "X-Container-Meta-Hubic-DeskBackup-Frequency", "Daily");
             _p.Http("PUT", c + "/theirs.txt", out h, "from the other computer");
             M.TriggerResyncContainers();

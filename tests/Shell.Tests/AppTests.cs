@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security;
 using System.Threading;
 using Telmeria.API.Hubic;
 using Telmeria.Hubic.Interface;
@@ -13,85 +12,32 @@ using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Hubic.Sync.ShellExtension;
 using Telmeria.Hubic.Sync.ViewModel;
 using Telmeria.Hubic.Sync.ViewModel.SelectiveSync;
-using Telmeria.Hubic.Sync.Windows;
 using Telmeria.Utility;
+using Tests.Shared;
 using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
 using File = System.IO.File;
 using IPC = Telmeria.Hubic.Sync.IPC;
 
 namespace Shell.Tests
 {
     /// <summary>
-    /// The program as it starts (WindowsPlatformManager.Setup, Model.Instance, the wizard's classic
-    /// sign-in) against the local server stand-in, with the app's IPC server on the channel the
-    /// extension calls; HOME is a scratch folder (test.runsettings). Same set-up as Sync.Tests.
+    /// The program as it starts (Tests.Shared.ProgramFixture), HOME /tmp/telmeria-shell-tests, with
+    /// the app's IPC server on the channel the extension calls.
     /// </summary>
-    public sealed class App : IDisposable
+    public sealed class App : ProgramFixture
     {
-        const string Email = "user@example.com", Password = "secret";
-        public readonly HubicServer.Server Server;
         public readonly AppSide Side = new AppSide();
         readonly IpcServer _ipc;
 
-        public App()
+        public App() : base("telmeria-shell-tests", LogLevel.INFO)
         {
-            // A run starts from an empty scratch HOME (test.runsettings), whatever an earlier run left.
-            if (Home.EndsWith("telmeria-shell-tests"))
-                foreach (var entry in new DirectoryInfo(Home).GetFileSystemInfos().Where(d => d.Name != ".mono"))
-                    if (entry is DirectoryInfo) ((DirectoryInfo)entry).Delete(true); else entry.Delete();
-            Log.Main.AddLogger(LogLevel.INFO, new FileLogger(Path.Combine(Telmeria.Hubic.Sync.Library.Interface.Constant.Miscellaneous.CONF_DIRECTORY, "application.log")));
-            Server = new HubicServer.Server(0, Email, Password).Start();
-            GlobalOptions.Instance.AccountApiUrl = Server.BaseAddress;
-            WindowsPlatformManager.Setup();
             _ipc = new IpcServer(Side);
         }
 
-        public Model M { get { return Model.Instance; } }
-        public string Folder { get { return M.PathController.GetSynchronizedDirByName("default").LocalPath; } }
-        public string Home { get { return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); } }
-
-        public void EnsureSignedIn()
-        {
-            if (M.IsLogged)
-                return;
-            var password = new SecureString();
-            foreach (char c in Password)
-                password.AppendChar(c);
-            Assert.True(M.NewLogin(new Identifiers(Email, password), false).Result);
-            Directory.CreateDirectory(M.DefaultSynchronizationFolder);
-            var dir = M.PathController.GetSynchronizedDirByName("default");
-            dir.LocalPath = M.DefaultSynchronizationFolder;
-            dir.IsActive = true;
-            dir.Save();
-            M.FinishNewLogin();
-        }
-
-        /// <summary>Another client's PUT on the "default" container.</summary>
-        public void RemotePut(string name, string content)
-        {
-            var id = Server.Accounts.FindUser(Email).Id;
-            var req = (HttpWebRequest)WebRequest.Create(Server.BaseAddress + "/v1/AUTH_" + id + "/default/" + name);
-            req.Method = "PUT";
-            req.Headers["X-Auth-Token"] = Server.Store.IssueToken(id);
-            using (var w = new StreamWriter(req.GetRequestStream()))
-                w.Write(content);
-            req.GetResponse().Dispose();
-        }
-
-        public static void WaitFor(Func<bool> condition, string what)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(90); !condition(); Thread.Sleep(250))
-                if (DateTime.UtcNow > end)
-                    throw new TimeoutException(what);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             _ipc.Dispose();
-            M.Dispose();
-            Server.Dispose();
+            base.Dispose();
         }
     }
 
@@ -129,19 +75,11 @@ namespace Shell.Tests
         public void IncrementBackup(string absolutePath) { Ipc.IncrementBackup(absolutePath); }
     }
 
-    public class ByName : ITestCaseOrderer
-    {
-        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
-        {
-            return testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
-        }
-    }
-
-    [TestCaseOrderer("Shell.Tests.ByName", "Shell.Tests")]
+    [TestCaseOrderer("Tests.Shared.ByName", "Shell.Tests")]
     public class AppTests : IClassFixture<App>
     {
         readonly App _app;
-        Model M { get { return _app.M; } }
+        Model M { get { return _app.Model; } }
         static ShellExtensionIPCProxy Proxy { get { return ShellExtensionIPCProxy.Instance; } }
 
         public AppTests(App app)
@@ -166,9 +104,9 @@ namespace Shell.Tests
         public void A_PublicationRequestsWhileLoggedOutAreDropped()
         {
             Assert.Null(M.Publication);
-            _app.Side.Ipc.Publish(Path.Combine(_app.Home, "x.txt"));
-            _app.Side.Ipc.Unpublish(Path.Combine(_app.Home, "x.txt"));
-            Assert.Null(Proxy.GetPublishUrl(Path.Combine(_app.Home, "x.txt")));
+            _app.Side.Ipc.Publish(Path.Combine(App.Home, "x.txt"));
+            _app.Side.Ipc.Unpublish(Path.Combine(App.Home, "x.txt"));
+            Assert.Null(Proxy.GetPublishUrl(Path.Combine(App.Home, "x.txt")));
         }
 
         [Fact]
@@ -211,7 +149,7 @@ namespace Shell.Tests
             Assert.Equal(SyncStatus.none, excluded.Status);
             Assert.False(excluded.CanBePublished);
 
-            var plain = Path.Combine(_app.Home, "plain");
+            var plain = Path.Combine(App.Home, "plain");
             Directory.CreateDirectory(plain);
             App.WaitFor(() => M.StateManager.CurrentState == StateManager.State.Idle, "idle");
             var unmanaged = Proxy.GetItemStatus(plain + "/").Value;
@@ -232,7 +170,7 @@ namespace Shell.Tests
         {
             _app.EnsureSignedIn();
             App.WaitFor(() => M.StateManager.CurrentState == StateManager.State.Idle, "idle");
-            var docs = Path.Combine(_app.Home, "docs");
+            var docs = Path.Combine(App.Home, "docs");
             Directory.CreateDirectory(docs);
             var file = Path.Combine(docs, "v.txt");
             File.WriteAllText(file, "first");
@@ -256,7 +194,7 @@ namespace Shell.Tests
             Assert.Null(_app.Side.Ipc.GetOlderVersioDescriptor(older.Item1));
             Assert.Equal(older.Item2, again.Item2);
 
-            _app.Side.DownloadTarget = Path.Combine(_app.Home, "restored.txt");
+            _app.Side.DownloadTarget = Path.Combine(App.Home, "restored.txt");
             Proxy.DownloadOlderVersion(again.Item1);
             App.WaitFor(() => File.Exists(_app.Side.DownloadTarget) && File.ReadAllText(_app.Side.DownloadTarget) == "first", "older version downloaded");
         }
@@ -270,7 +208,7 @@ namespace Shell.Tests
             dir.Save();
             Directory.CreateDirectory(Local("tree/local/deep"));
             Directory.CreateDirectory(Local("tree/off/under"));
-            _app.RemotePut("tree/remote/r.txt", "remote only");
+            _app.RemoteCall("PUT", "tree/remote/r.txt", "remote only");
 
             var vm = new SelectiveSyncViewModel(dir);
             App.WaitFor(() => vm.HasFinishedListing || vm.HasFailedListing, "listing");

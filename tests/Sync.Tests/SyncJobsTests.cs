@@ -4,136 +4,58 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security;
-using System.Text;
 using System.Threading;
 using Registry = Microsoft.Win32.Registry;
 using Telmeria.Hubic.Sync;
-using Telmeria.Hubic.Sync.Library.Interface.Constant;
 using Telmeria.Hubic.Sync.Miscellaneous;
-using Telmeria.Hubic.Sync.Windows;
 using Telmeria.Utility;
+using Tests.Shared;
 using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
 using File = System.IO.File;
 
 namespace Sync.Tests
 {
     /// <summary>
-    /// The program as it starts (log file, WindowsPlatformManager.Setup, Model.Instance) against the
-    /// local server stand-in; HOME is a scratch folder (test.runsettings).
+    /// The program as it starts (Tests.Shared.ProgramFixture), HOME /tmp/telmeria-sync-tests; one run
+    /// at a time owns it.
     /// </summary>
-    public sealed class Program : IDisposable
+    public sealed class Program : ProgramFixture
     {
-        public const string Email = "user@example.com", Password = "secret";
-        public readonly HubicServer.Server Server;
-        public readonly string LogFile = Path.Combine(Miscellaneous.CONF_DIRECTORY, "application.log");
         private readonly TcpListener _lock = new TcpListener(IPAddress.Loopback, 47613);
 
-        public Program()
+        public Program() : base("telmeria-sync-tests", LogLevel.INFO)
         {
-            SynchronizationContext.SetSynchronizationContext(null);
-            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            if (Path.GetFileName(home) != "telmeria-sync-tests")
-                throw new InvalidOperationException("HOME must be the scratch folder of test.runsettings, not " + home);
+        }
+
+        protected override void BeforeStart()
+        {
             // One run at a time owns the scratch HOME: this port stays bound until the run ends.
             for (var end = DateTime.UtcNow.AddMinutes(10); ; Thread.Sleep(1000))
             {
                 try { _lock.Start(); break; }
                 catch (SocketException) when (DateTime.UtcNow < end) { }
             }
-            foreach (var dir in Directory.GetDirectories(Directory.CreateDirectory(home).FullName))
-                Directory.Delete(dir, true);
-            Log.Main.AddLogger(LogLevel.INFO, new FileLogger(LogFile));
-            Server = new HubicServer.Server(0, Email, Password).Start();
-            GlobalOptions.Instance.AccountApiUrl = Server.BaseAddress;
-            WindowsPlatformManager.Setup();
         }
-
-        public Model Model { get { return Model.Instance; } }
-        public string Folder { get { return Model.PathController.GetSynchronizedDirByName("default").LocalPath; } }
-
-        public static SecureString Secure(string text)
-        {
-            var s = new SecureString();
-            foreach (char c in text)
-                s.AppendChar(c);
-            return s;
-        }
-
-        /// <summary>The wizard's Classic choice: sign in, default folder, FinishNewLogin.</summary>
-        public bool SignIn()
-        {
-            if (!Model.NewLogin(new Identifiers(Email, Secure(Password)), false).Result)
-                return false;
-            string folder = Model.DefaultSynchronizationFolder;
-            Directory.CreateDirectory(folder);
-            var dir = Model.PathController.GetSynchronizedDirByName("default");
-            dir.LocalPath = folder;
-            dir.IsActive = true;
-            dir.Save();
-            Model.FinishNewLogin();
-            return true;
-        }
-
-        public void EnsureSignedIn()
-        {
-            if (!Model.IsLogged)
-                Assert.True(SignIn());
-        }
-
-        private string UserId { get { return Server.Accounts.FindUser(Email).Id; } }
 
         /// <summary>An object of the "default" container as another client reads it; null when absent.</summary>
         public string Remote(string name)
         {
-            var data = Server.Store.Read(UserId, "default", name);
-            return data == null ? null : Encoding.UTF8.GetString(data);
+            return Get("default", name);
         }
 
         public bool RemoteExists(string name)
         {
-            return Server.Store.Exists(UserId, "default", name, true);
+            return Server.Store.Exists(Server.Accounts.FindUser(Email).Id, "default", name, true);
         }
 
-        /// <summary>Another client's PUT or DELETE on the "default" container.</summary>
-        public void RemoteCall(string method, string name, string content = null, string contentType = null)
+        public override void Dispose()
         {
-            var req = (HttpWebRequest)WebRequest.Create(Server.BaseAddress + "/v1/AUTH_" + UserId + "/default/" + Uri.EscapeDataString(name).Replace("%2F", "/"));
-            req.Method = method;
-            req.Headers["X-Auth-Token"] = Server.Store.IssueToken(UserId);
-            req.ContentType = contentType;
-            if (content != null)
-                using (var s = req.GetRequestStream())
-                    s.Write(Encoding.UTF8.GetBytes(content), 0, Encoding.UTF8.GetByteCount(content));
-            req.GetResponse().Dispose();
-        }
-
-        public static void WaitFor(Func<bool> condition, string what)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(90); !condition(); Thread.Sleep(250))
-                if (DateTime.UtcNow > end)
-                    throw new TimeoutException(what);
-        }
-
-        public void Dispose()
-        {
-            Model.Dispose();
-            Server.Dispose();
+            base.Dispose();
             _lock.Stop();
         }
     }
 
-    public class ByName : ITestCaseOrderer
-    {
-        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase
-        {
-            return testCases.OrderBy(t => t.TestMethod.Method.Name, StringComparer.Ordinal);
-        }
-    }
-
-    [TestCaseOrderer("Sync.Tests.ByName", "Sync.Tests")]
+    [TestCaseOrderer("Tests.Shared.ByName", "Sync.Tests")]
     public class SyncJobsTests : IClassFixture<Program>
     {
         private readonly Program _p;
