@@ -9,7 +9,7 @@ dotnet build $BUILD -v q -nologo || exit 1
 [ "${1:-}" = test ] || exit 0
 out=$(mktemp); rc=0
 for t in tests/*/*.csproj; do
-  dotnet test "$t" --no-build -nologo 2>&1 | tee -a "$out"
+  dotnet test "$t" --no-build -nologo -- RunConfiguration.TreatNoTestsAsError=true 2>&1 | tee -a "$out"
   [ "${PIPESTATUS[0]}" = 0 ] || rc=1
 done
 passed=$(grep -oE 'Passed: +[0-9]+' "$out" | grep -oE '[0-9]+' | awk '{s+=$1} END {print s+0}')

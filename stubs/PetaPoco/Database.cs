@@ -19,7 +19,6 @@ namespace PetaPoco
         public string TableName { get; set; }
         public string PrimaryKey { get; set; }
         public bool AutoIncrement { get; set; }
-        public string SequenceName { get; set; }
     }
 
     /// <summary>

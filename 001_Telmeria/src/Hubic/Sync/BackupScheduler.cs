@@ -28,7 +28,7 @@ namespace Telmeria.Hubic.Sync
         /// </summary>
         public void ScheduleNextBackup(BackupDir backup)
         {
-            if (!backup.Owned || backup.Frequency == BackupFrequency.Never || !Enum.IsDefined(typeof(BackupFrequency), backup.Frequency))
+            if (!backup.Owned || backup.Frequency == BackupFrequency.Never)
             {
                 Cancel(backup.Name);
                 return;

@@ -154,7 +154,7 @@ namespace Telmeria.Hubic.Sync.AI
 					return true;
 				}
 				catch (StorageError ex) {
-					// Only a missing container is handled here; other storage errors are rethrown to
+					// Only a missing container or object is handled here; other storage errors are rethrown to
 					// InternalIndex.
 					if (ex.Kind == StorageError.ErrorKind.ContainerMissing || ex.Kind == StorageError.ErrorKind.FileNotFound) {
 						Model.Instance.TriggerResyncContainers();

@@ -313,9 +313,9 @@ namespace Telmeria.EvriLix.Swift
             if (type == SwiftConstants.TYPE_MOVING && headers.HasHeader(SwiftConstants.OBJECT_META + SwiftConstants.META_MOVETO))
             {
                 var moveTo = headers.GetHeader(SwiftConstants.OBJECT_META + SwiftConstants.META_MOVETO).Split(new[] { '/' }, 2);
+                EnsureSegments(c, cacheHelper, headers);
                 var dest = new SwiftStorableObject(moveTo[0] == Container.Name ? Container : new SwiftContainer(moveTo[0]), moveTo[1], Size, null, _segments);
                 Log.Main.Info("Resume the move of {0} to {1}.", ResourceName, dest.ResourceName);
-                EnsureSegments(c, cacheHelper, headers);
                 DynamicLargeObjectOperation.Instance.Move(this, dest, c, cacheHelper, headers, true);
                 return;
             }
