@@ -4,6 +4,9 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using HubicServer;
 using Telmeria.API.Hubic;
@@ -97,6 +100,30 @@ namespace Client.Tests
             var e = Assert.Throws<LoginException>(() => handler.Connect(ServerFixture.User, "wrong"));
             Assert.Equal(Translations.BAD_IDENTIFIERS, e.LocalizedMessage);
             Assert.Throws<LoginException>(() => handler.Reconnect(ServerFixture.User, "unknown-refresh-token"));
+        }
+
+        [Fact]
+        public void SignInThroughAProxyThatAsksForCredentials()
+        {
+            var previous = WebRequest.DefaultWebProxy;
+            using (var proxy = new BasicAuthProxy())
+            {
+                // As Model.InstallProxy sets it from the proxy settings. Loopback addresses never go
+                // through a proxy, so the account API is given a name that only the proxy knows.
+                WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", proxy.Port) { Credentials = new NetworkCredential("proxy-user", "proxy-pass") };
+                try
+                {
+                    var handler = new HubicAccountHandler("test-application-key", "http://account-api.test:" + new Uri(_f.Server.BaseAddress).Port) { EnableAnonymousReports = false };
+                    using (var acc = handler.Connect(ServerFixture.User, ServerFixture.Password))
+                        Assert.Equal(ServerFixture.User, acc.Email);
+                }
+                finally
+                {
+                    WebRequest.DefaultWebProxy = previous;
+                }
+                Assert.Contains("407 POST /oauth/token/", proxy.Seen);
+                Assert.Contains("Basic cHJveHktdXNlcjpwcm94eS1wYXNz POST /oauth/token/", proxy.Seen);
+            }
         }
 
         [Fact]
@@ -271,6 +298,94 @@ namespace Client.Tests
                 }
                 acc.Delete(Obj("throttled.bin"), None);
             }
+        }
+    }
+
+    /// <summary>
+    /// An HTTP proxy on 127.0.0.1 that answers 407 to a request without credentials and relays the
+    /// others to this machine, one request a connection; Seen has "407 METHOD path" or
+    /// "CREDENTIALS METHOD path" for each.
+    /// </summary>
+    public sealed class BasicAuthProxy : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        public readonly List<string> Seen = new List<string>();
+
+        public BasicAuthProxy()
+        {
+            _listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var client = _listener.AcceptTcpClient();
+                        ThreadPool.QueueUserWorkItem(_ => Serve(client));
+                    }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
+
+        private static string ReadLine(Stream s)
+        {
+            var line = new StringBuilder();
+            for (int b; (b = s.ReadByte()) != '\n'; line.Append((char)b))
+                if (b < 0)
+                    return null;
+            return line.ToString().TrimEnd('\r');
+        }
+
+        private void Serve(TcpClient client)
+        {
+            using (client)
+            using (var s = client.GetStream())
+            {
+                // A 407 keeps the connection open for the next try.
+                for (string first; (first = ReadLine(s)) != null; )
+                {
+                    string[] request = first.Split(' ');
+                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    for (string line; (line = ReadLine(s)) != ""; )
+                        headers[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 1).Trim();
+                    string length, credentials;
+                    var body = new byte[headers.TryGetValue("Content-Length", out length) ? int.Parse(length) : 0];
+                    for (int read = 0; read < body.Length; )
+                        read += s.Read(body, read, body.Length - read);
+                    var target = new Uri(request[1]);
+                    headers.TryGetValue("Proxy-Authorization", out credentials);
+                    lock (Seen)
+                        Seen.Add((credentials ?? "407") + " " + request[0] + " " + target.AbsolutePath);
+                    var head = new StringBuilder();
+                    if (credentials == null)
+                    {
+                        head.Append("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"\r\nContent-Length: 0\r\n\r\n");
+                        s.Write(Encoding.ASCII.GetBytes(head.ToString()), 0, head.Length);
+                        continue;
+                    }
+                    using (var server = new TcpClient("127.0.0.1", target.Port))
+                    using (var up = server.GetStream())
+                    {
+                        headers["Host"] = "127.0.0.1:" + target.Port;
+                        headers["Connection"] = "close";
+                        head.Append(request[0] + " " + target.PathAndQuery + " HTTP/1.1\r\n");
+                        foreach (var h in headers.Where(h => !h.Key.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase)))
+                            head.Append(h.Key + ": " + h.Value + "\r\n");
+                        up.Write(Encoding.ASCII.GetBytes(head.Append("\r\n").ToString()), 0, head.Length);
+                        up.Write(body, 0, body.Length);
+                        up.CopyTo(s);
+                    }
+                    return;
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
         }
     }
 }

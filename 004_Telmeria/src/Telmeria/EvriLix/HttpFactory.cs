@@ -96,9 +96,10 @@ namespace Telmeria.EvriLix
                     case "content-type": req.ContentType = h.Value; break;
                     case "content-length":
                         req.ContentLength = long.Parse(h.Value, CultureInfo.InvariantCulture);
-                        // A known length lets the body stream out at the throttled pace instead of
-                        // being buffered whole.
-                        req.AllowWriteStreamBuffering = false;
+                        // A known length lets an upload (PUT) stream out at the throttled pace
+                        // instead of being buffered whole; other bodies are small and stay buffered,
+                        // so they can be sent again (e.g. with a proxy's credentials after a 407).
+                        req.AllowWriteStreamBuffering = method != "PUT";
                         break;
                     case "accept": req.Accept = h.Value; break;
                     case "user-agent": req.UserAgent = h.Value; break;
