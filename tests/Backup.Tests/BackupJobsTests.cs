@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Interface.Constant;
+using Telmeria.Hubic.Interface.Exceptions;
 using Telmeria.Hubic.Sync;
 using Telmeria.Hubic.Sync.Miscellaneous;
 using Telmeria.Utility;
@@ -92,6 +93,8 @@ namespace Backup.Tests
         private void Update(string name)
         {
             var backup = (BackupDir)M.PathController.GetContainerByName("HubiC-DeskBackup_" + name);
+            if (!backup.Owned)
+                throw new RootPathController.SynchronizationDirNotFoundException(backup.Name);
             M.QueueSynchronization(backup.File);
             M.TriggerSynchronization();
         }
@@ -250,6 +253,28 @@ namespace Backup.Tests
             Assert.Throws<RootPathController.SynchronizationDirNotFoundException>(() => Update("no such backup"));
             Assert.Throws<RootPathController.SynchronizationDirNotFoundException>(() => Update("default"));
             Assert.Throws<InvalidCastException>(() => (BackupDir)M.PathController.GetContainerByName("default"));
+
+            // Another computer's backup, not attached here: left as it was.
+            WebHeaderCollection h;
+            _p.Http("PUT", "HubiC-DeskBackup_job6", out h, "", null, "X-Container-Meta-Hubic-DeskBackup-DeviceID", Guid.NewGuid().ToString());
+            M.TriggerResyncContainers();
+            Program.WaitFor(() => M.PathController.BackupDirs.Any(x => x.Name == "HubiC-DeskBackup_job6"), "other backup listed");
+            Assert.Throws<RootPathController.SynchronizationDirNotFoundException>(() => Update("job6"));
+            Assert.False(((BackupDir)M.PathController.GetContainerByName("HubiC-DeskBackup_job6")).InProgress);
+        }
+
+        [Fact]
+        public void Job7_CreateBackupUnderANameInUseIsRefused()
+        {
+            string first = Folder("job7", "a.txt", "first");
+            BackupDir b = Create("job7", BackupFrequency.Daily, 3, BackupDeletedFilesHandling.Keep, first);
+            string second = Folder(Path.Combine("disk", "job7"), "z.txt", "second");
+            var e = Assert.Throws<StorageError>(() => M.PathController.CreateBackup("job7", second, BackupFrequency.Daily, 3, BackupDeletedFilesHandling.Keep, None));
+            Assert.Equal(StorageError.ErrorKind.AlreadyExists, e.Kind);
+            Assert.Equal(first + "/", _p.Meta("HubiC-DeskBackup_job7", "Hubic-DeskBackup-Path"));
+            Assert.Null(_p.Get("HubiC-DeskBackup_job7", "z.txt"));
+            Assert.Same(b, M.PathController.BackupDirs.Single(x => x.DisplayName == "job7"));
+            Run(b, () => Update("job7"));
         }
     }
 }

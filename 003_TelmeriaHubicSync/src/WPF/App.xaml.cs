@@ -122,6 +122,9 @@ namespace Telmeria.Hubic.Sync.WPF
 				}
 				try {
 					var backup = (BackupDir)Model.Instance.PathController.GetContainerByName("HubiC-DeskBackup_" + name);
+					// A backup of another computer is left alone, as one that does not exist.
+					if (!backup.Owned)
+						throw new RootPathController.SynchronizationDirNotFoundException(backup.Name);
 					Model.Instance.QueueSynchronization(backup.File);
 					Model.Instance.TriggerSynchronization();
 				}

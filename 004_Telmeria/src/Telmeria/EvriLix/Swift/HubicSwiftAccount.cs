@@ -375,6 +375,11 @@ namespace Telmeria.EvriLix.Swift
 			ValidateContainerName(cont);
 
 			var c = _credentials.CreateClient(cancelToken);
+			// A name already taken in the account, by this computer or another, is refused before
+			// anything changes: Swift would accept the PUT and overwrite the existing metadata.
+			if (GetRawContainerList(c).Any(existing => existing.Name == cont.Name)) {
+				throw new StorageError(StorageError.ErrorKind.AlreadyExists, "Container " + cont.Name + " already exists");
+			}
 			var container = new SwiftContainer(cont.Name, cont.Kind, null);
 			// The companion containers are made before the main one, so a listed main container
 			// never lacks them because of this method.
