@@ -230,5 +230,21 @@ namespace Shell.Tests
             dir.ChangeFilters(new string[0]);
             dir.Save();
         }
+
+        [Fact]
+        public void F_RemoveALinkTheServiceNoLongerHas()
+        {
+            _app.EnsureSignedIn();
+            var path = Synced("pub/gone.txt", "gone");
+            Assert.True(M.Publication.Publish(path, PublicationTtlEnum._1));
+            // Gone from the service (expired, or removed by another client); the program still lists it.
+            _app.Server.Accounts.FindUser(App.Email).Links.Clear();
+
+            var messages = new List<CoreMessage>();
+            using (M.Messages.Subscribe(messages.Add))
+                Proxy.Unpublish(path);
+            Assert.Contains(messages, m => m.MessageKind == CoreMessage.WellKnownMessages.ObjectWasNotPublished);
+            App.WaitFor(() => !Proxy.GetItemStatus(path).Value.Published, "link list reloaded");
+        }
     }
 }

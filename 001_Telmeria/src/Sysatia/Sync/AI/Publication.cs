@@ -172,9 +172,9 @@ namespace Telmeria.Hubic.Sync.AI
             catch (Exception ex)
             {
                 var se = ex as StorageError;
-                // An ALREADY_EXISTS error here is treated as "was not published". The list refresh
+                // A FileNotFound error here is treated as "was not published". The list refresh
                 // is scheduled on the default scheduler so the caller does not wait for it.
-                if (se != null && se.Kind == StorageError.ErrorKind.AlreadyExists)
+                if (se != null && se.Kind == StorageError.ErrorKind.FileNotFound)
                 {
                     message = CoreMessage.Warning(String.Format(Translations.NOT_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectWasNotPublished, file);
                     System.Reactive.Concurrency.Scheduler.Default.Schedule(() => GetPublicationList());
