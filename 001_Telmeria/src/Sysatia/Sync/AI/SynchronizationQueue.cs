@@ -100,7 +100,10 @@ namespace Telmeria.Hubic.Sync.AI
                 }
             }
 
-            _pathSync.OnNext(obj); // push a request to start the timer
+            // Paths come from several threads (watcher, extension calls, timers); two OnNext at once
+            // can cancel the Throttle's last timer and leave the window open, so they are serialized.
+            lock (_pathSync)
+                _pathSync.OnNext(obj); // push a request to start the timer
         }
 
         public void FlushNow()
