@@ -376,6 +376,12 @@ namespace Client.Tests
                             head.Append(h.Key + ": " + h.Value + "\r\n");
                         up.Write(Encoding.ASCII.GetBytes(head.Append("\r\n").ToString()), 0, head.Length);
                         up.Write(body, 0, body.Length);
+                        // The reply says the connection closes, so the client never reuses it.
+                        head.Clear();
+                        for (string line; (line = ReadLine(up)) != ""; )
+                            if (!line.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase))
+                                head.Append(line + "\r\n");
+                        s.Write(Encoding.ASCII.GetBytes(head.Append("Connection: close\r\n\r\n").ToString()), 0, head.Length);
                         up.CopyTo(s);
                     }
                     return;
