@@ -52,7 +52,9 @@ namespace Platform.Tests
         public void CleanUserData_RemovesEachUsersData_PastUsersWithoutKeys()
         {
             AddUser("S-1-5-21-1-1000", hive: true, full: false);   // no settings key, no Run key
-            AddUser("S-1-5-21-1-1001", hive: false, full: false);  // not logged on
+            string away = AddUser("S-1-5-21-1-1001", hive: false, full: false);  // not logged on: only the profile is known
+            Directory.CreateDirectory(Path.Combine(away, "Links"));
+            File.WriteAllText(Path.Combine(away, @"Links\hubiC.lnk"), "link");
             string profile = AddUser("S-1-5-21-1-1002", hive: true, full: true);
             AddUser("S-1-5-21-1-1003", hive: true, full: false);
             var log = new StringWriter();
@@ -66,6 +68,7 @@ namespace Platform.Tests
             Assert.Null(Registry.Users.OpenSubKey(@"S-1-5-21-1-1002\Software\TELMERIA\hubiC-sync"));
             Assert.Null(Registry.Users.OpenSubKey(@"S-1-5-21-1-1002\" + Run).GetValue("hubiC"));
             Assert.Empty(Directory.GetFiles(profile, "*", SearchOption.AllDirectories));
+            Assert.Empty(Directory.GetFiles(away, "*", SearchOption.AllDirectories));
         }
     }
 }
