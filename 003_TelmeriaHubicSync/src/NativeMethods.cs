@@ -45,7 +45,7 @@ namespace Telmeria.Hubic.Sync
 		///
 		/// If the function fails, the return value is NULL.
 		/// </returns>
-		[DllImport("shell32.dll", EntryPoint = "CommandLineToArgvW", CharSet = CharSet.Unicode)]
+		[DllImport("shell32.dll", EntryPoint = "CommandLineToArgvW", CharSet = CharSet.Unicode, SetLastError = true)]
 		private static extern IntPtr _CommandLineToArgvW(
 			[MarshalAs(UnmanagedType.LPWStr)] string cmdLine,
 			out int numArgs);

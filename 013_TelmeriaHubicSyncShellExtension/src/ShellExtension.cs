@@ -422,9 +422,13 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             try
             {
                 var selectIsFolder = Directory.Exists(this.selectedFile);
-                // The service expects forward slashes, and folder paths end in '/'; this changes
+                // The service expects forward slashes, and folder paths end in one '/'; this changes
                 // selectedFile itself, so every later IPC call uses this form.
-                this.selectedFile = this.selectedFile.Replace("\\", "/") + (selectIsFolder ? "/" : "");
+                this.selectedFile = this.selectedFile.Replace("\\", "/").TrimEnd('/') + (selectIsFolder ? "/" : "");
+                // The shell may ask the same handler again: the menu is then built anew.
+                this.menuItemInfoList.Clear();
+                this.bitmapsToDraw.Clear();
+                this.IDM_DISPLAY = 0;
                 ShellExtensionIPCProxy.ItemStatus? status = ShellExtensionIPCProxy.Instance.GetItemStatus(this.selectedFile);
                 if (status.HasValue)
                 {

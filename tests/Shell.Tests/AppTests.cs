@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -73,6 +74,21 @@ namespace Shell.Tests
         public string GetPublishUrl(string absolutePath) { return Ipc.GetPublishUrl(absolutePath); }
         public void CreateBackup(string absolutePath) { throw new NotSupportedException("a WPF dialog"); }
         public void IncrementBackup(string absolutePath) { Ipc.IncrementBackup(absolutePath); }
+    }
+
+    /// <summary>A view's thread: what is posted to it runs when the test calls Run.</summary>
+    sealed class ViewThread : SynchronizationContext
+    {
+        readonly BlockingCollection<Action> _posted = new BlockingCollection<Action>();
+
+        public override void Post(SendOrPostCallback d, object state) { _posted.Add(() => d(state)); }
+
+        public void Run(int count)
+        {
+            for (Action posted; count-- > 0; posted())
+                if (!_posted.TryTake(out posted, TimeSpan.FromSeconds(90)))
+                    throw new TimeoutException("posted to the view");
+        }
     }
 
     [TestCaseOrderer("Tests.Shared.ByName", "Shell.Tests")]
@@ -210,9 +226,20 @@ namespace Shell.Tests
             Directory.CreateDirectory(Local("tree/off/under"));
             _app.RemoteCall("PUT", "tree/remote/r.txt", "remote only");
 
-            var vm = new SelectiveSyncViewModel(dir);
-            App.WaitFor(() => vm.HasFinishedListing || vm.HasFailedListing, "listing");
+            Directory.CreateDirectory(Path.Combine(App.Home, "elsewhere/only-here"));
+
+            // As in the wizard: made on the view's thread for one folder, then another is chosen.
+            var view = new ViewThread();
+            var runner = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(view);
+            var vm = new SelectiveSyncViewModel(dir, Path.Combine(App.Home, "elsewhere"));
+            vm.LocalPath = dir.LocalPath;
+            SynchronizationContext.SetSynchronizationContext(runner);
+            var treeSetOn = new List<int>();
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == "SynchronizationTree") treeSetOn.Add(Thread.CurrentThread.ManagedThreadId); };
+            view.Run(2);
             Assert.True(vm.HasFinishedListing, vm.StatusMessage);
+            Assert.Equal(new[] { Thread.CurrentThread.ManagedThreadId }, treeSetOn);
             var nodes = new Dictionary<string, FolderViewModel>();
             Action<FolderViewModel> walk = null;
             walk = n => { nodes[n.Path] = n; foreach (var c in n.Children ?? Enumerable.Empty<FolderViewModel>()) walk(c); };
@@ -223,6 +250,7 @@ namespace Shell.Tests
             Assert.False(nodes["tree/off"].Activated);
             Assert.False(nodes["tree/off/under"].Activated);
             Assert.Null(nodes["tree"].Activated);
+            Assert.False(nodes.ContainsKey("only-here"));
             nodes["tree/local"].Activated = false;
             vm.Apply();
             vm.Save();

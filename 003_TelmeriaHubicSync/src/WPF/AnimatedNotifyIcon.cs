@@ -70,6 +70,8 @@ namespace Telmeria.Hubic.Sync.WPF
 			Icon.Icon = icon;
 			DispatcherScheduler.Current.Schedule(duration, () =>
 			{
+				// The tray icon may have been disposed meanwhile.
+				if (Icon == null) return;
 				Icon.Icon = MasterIcon;
 				_isOverridden = false;
 			});

@@ -204,7 +204,9 @@ namespace Telmeria.Hubic.Sync.WPF
 					action.Invoke();
 				}
 				catch (System.Reflection.TargetInvocationException ex) {
-					Console.Error.WriteLine("Failed to run command: {0}", ex.InnerException);
+					// This instance freed its console at start: the failure goes to the log.
+					Log.Main.Error("Failed to run external command: {0}", ex.InnerException);
+					return false;
 				}
 			}
 			return true;

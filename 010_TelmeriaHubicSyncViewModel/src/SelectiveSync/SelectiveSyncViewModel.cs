@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Telmeria.Hubic.Sync.ViewModel.SelectiveSync
@@ -194,6 +195,7 @@ namespace Telmeria.Hubic.Sync.ViewModel.SelectiveSync
         string _localPath;
         List<string> _userFilters;
         SynchronizedDir _cont;
+        int _listing;
 
 
         public SelectiveSyncViewModel(SynchronizedDir cont, string localPathOverride = null)
@@ -205,9 +207,9 @@ namespace Telmeria.Hubic.Sync.ViewModel.SelectiveSync
         }
 
         /// <summary>
-        /// Runs as a continuation on the scheduler that was current when RefreshTree ran. A faulted
-        /// task's exceptions are all handled here so none go unobserved; the last one's message is
-        /// shown.
+        /// Runs as a continuation, for the latest listing only, on the synchronization context of
+        /// the thread that ran RefreshTree (the view's), or on the pool when it has none. A faulted
+        /// task's exceptions are all handled here; the last one's message is shown.
         /// </summary>
         void SetSynchronizationTree(Task<FolderViewModel> task)
         {
@@ -251,7 +253,10 @@ namespace Telmeria.Hubic.Sync.ViewModel.SelectiveSync
             // Clears any pending filters, so Save after a refresh and before Apply writes an empty
             // filter list.
             _userFilters = new List<string>();
-            Task.Factory.StartNew(BuildSynchronizationTree).ContinueWith(SetSynchronizationTree, TaskScheduler.Current);
+            // The listing runs on the pool; a listing that a later refresh replaced is dropped.
+            int listing = ++_listing;
+            var scheduler = SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default;
+            Task.Run(() => BuildSynchronizationTree()).ContinueWith(t => { if (listing == _listing) SetSynchronizationTree(t); }, scheduler);
         }
 
         public ObservableCollection<FolderViewModel> SynchronizationTree

@@ -62,7 +62,8 @@ namespace Telmeria.Hubic.Sync.WPF.UserControls
     /// </summary>
     public void Run(Task<IEnumerable<PrefetchedImage>> slideshowTask)
     {
-      slideshowTask.Wait();
+      // WaitAny, unlike Wait, does not throw for a faulted or canceled task.
+      Task.WaitAny(slideshowTask);
       if (slideshowTask.Status != TaskStatus.RanToCompletion)
       {
           if (slideshowTask.Exception != null) {
@@ -151,10 +152,11 @@ namespace Telmeria.Hubic.Sync.WPF.UserControls
       {
         Storyboard.SetTargetName(sb, "CurrentImage");
         Storyboard.SetTargetName(sb, "image");
-        // A handler is added on every call to the shared storyboard resource. Earlier handlers run
-        // again on each later Completed.
-        sb.Completed += (sender, args) =>
+        // The storyboard resource is shared, so the handler removes itself once it has run.
+        EventHandler completed = null;
+        completed = (sender, args) =>
                         {
+                          sb.Completed -= completed;
                           CurrentImage.Source = _slideshowImages[_currentImageIndex].Bitmap;
                           _doingAnimation = false;
 
@@ -163,6 +165,7 @@ namespace Telmeria.Hubic.Sync.WPF.UserControls
                           Timer.Interval = new TimeSpan(0, 0, (int)_slideshowImages[_currentImageIndex].Time).TotalMilliseconds;
                           Timer.Start();
                         };
+        sb.Completed += completed;
         sb.Begin();
       }));
     }
@@ -182,11 +185,14 @@ namespace Telmeria.Hubic.Sync.WPF.UserControls
       {
         Storyboard.SetTargetName(sb, "CurrentImage");
         Storyboard.SetTargetName(sb, "image");
-        sb.Completed += (sender, args) =>
+        EventHandler completed = null;
+        completed = (sender, args) =>
                         {
+                          sb.Completed -= completed;
                           CurrentImage.Source = _slideshowImages[_currentImageIndex].Bitmap;
                           _doingAnimation = false;
                         };
+        sb.Completed += completed;
         sb.Begin();
 
         // Going back restarts the timer at once, without waiting for the animation to finish.

@@ -37,7 +37,7 @@ namespace Telmeria.Hubic.Sync.WPF.View.Systray
     public SystrayContextMenu(MainWindowViewModel viewModel)
     {
       _viewModel = viewModel;
-      // Model events are subscribed and never removed, so the model keeps this menu alive.
+      // Model events are removed in Dispose, so the model does not keep this menu alive.
       Model.Instance.StateManager.StateChangedEvent += StateManager_StateChangedEvent;
       // Runs before _syncNow is created below; a container change raised synchronously here would
       // find it null.
@@ -109,7 +109,11 @@ namespace Telmeria.Hubic.Sync.WPF.View.Systray
 
     protected override void Dispose(bool disposing)
     {
-      // The state and quota handlers are not removed here; only the Rx subscription is disposed.
+      if (disposing)
+      {
+        Model.Instance.StateManager.StateChangedEvent -= StateManager_StateChangedEvent;
+        Model.Instance.QuotaEvent -= OnModelQuotaEvent;
+      }
       base.Dispose(disposing);
       _subscription.Dispose();
     }

@@ -571,7 +571,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
                 }
                 // Runs only when creation succeeded. Login reuses the same password box, so the
                 // box must still hold the password at this point.
-                _doLogin(new Identifiers(_mail, box.SecurePassword)).ContinueWith(subt =>
+                _doLogin(new Identifiers(_mail, box.SecurePassword), true).ContinueWith(subt =>
                 {
                     if (subt.Result)
                     {
@@ -654,7 +654,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
             return new Miscellaneous.RegexUtilities().IsValidEmail(_mail);
         }
 
-        private Task<bool> _doLogin(Identifiers ids = null)
+        private Task<bool> _doLogin(Identifiers ids = null, bool accountJustCreated = false)
         {
             Action<CoreMessage> updateInfos = m =>
             {
@@ -669,9 +669,9 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
             // the last error before the task ends is the one the user sees.
             var messages = Model.Instance.Messages.Where(m => m.Level >= CoreMessage.eLevel.Error).Subscribe(updateInfos);
             // With no identifiers this reuses the stored session (Reconnect path); with
-            // identifiers it performs a first login, flagged as new when the user came through
-            // account creation.
-            return ((ids == null) ? Model.Instance.Login() : Model.Instance.NewLogin(ids, ConnectMode == ConnectChoice.NewAccount)).ContinueWith(t =>
+            // identifiers it performs a first login, flagged as new when it follows the account's
+            // creation.
+            return ((ids == null) ? Model.Instance.Login() : Model.Instance.NewLogin(ids, accountJustCreated)).ContinueWith(t =>
             {
                 loadingOverride.Dispose();
                 messages.Dispose();
