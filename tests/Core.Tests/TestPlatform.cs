@@ -22,6 +22,8 @@ namespace Core.Tests
         /// <summary>HOME, set by Core.Tests.runsettings before the test host starts.</summary>
         public static readonly string Scratch = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
         public static readonly TestPlatform Current;
+        /// <summary>The last bug report sent to the backend.</summary>
+        public static string LastBugReport;
 
         static TestPlatform()
         {
@@ -65,7 +67,7 @@ namespace Core.Tests
             public bool EnableAnonymousReports { get; set; }
             public IAccount Connect(string login, string password) { throw new NotSupportedException(); }
             public IAccount Reconnect(string login, string refreshToken) { throw new NotSupportedException(); }
-            public void ReportBug(string customerUuid, string session, string reference, string reportType, string report, string customerComment) { }
+            public void ReportBug(string customerUuid, string session, string reference, string reportType, string report, string customerComment) { LastBugReport = report; }
             public void ReportEvent(string eventName) { }
             public void CreateAccount(string email, string name, string surname, string password, System.Globalization.RegionInfo country, System.Globalization.CultureInfo language) { throw new NotSupportedException(); }
             public void RecoverPasswordFromEmail(string email) { throw new NotSupportedException(); }

@@ -134,6 +134,10 @@ namespace Telmeria.Hubic.Sync.FileSystem
             {
                 Log.Main.Warn("Cannot find a sync dir for {0}.", cp.FullPath);
             }
+            catch (ObjectDisposedException)
+            {
+                // The handler was disposed while this change was processed on the pool.
+            }
         }
 
         public void Dispose()

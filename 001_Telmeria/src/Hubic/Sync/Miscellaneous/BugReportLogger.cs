@@ -2,6 +2,7 @@ using Telmeria.Hubic.Sync.Library.Interface.PlatformSpecific;
 using Telmeria.Utility;
 using System;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 
 namespace Telmeria.Hubic.Sync.Miscellaneous
@@ -29,8 +30,8 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
                 GlobalOptions.Instance.AllowBugReporting)
             {
                 string logMessages = String.Join("\n",
-                    _buffer.Select(e => $"<p>[<strong>{e.Level}</strong> | {e.Date} | {e.Method}]" +
-                                        $"<br/><pre>{e.Message}</pre></p>"));
+                    _buffer.Select(e => $"<p>[<strong>{e.Level}</strong> | {e.Date} | {WebUtility.HtmlEncode(e.Method)}]" +
+                                        $"<br/><pre>{WebUtility.HtmlEncode(e.Message)}</pre></p>"));
 
                 PlatformManager.Instance.MakeBackend()
                     .ReportBug (_customerUuid,

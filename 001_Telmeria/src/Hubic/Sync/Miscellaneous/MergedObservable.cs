@@ -59,7 +59,8 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
                     // Completion is sent only when completeWhenEmpty is set and the last remaining
                     // source ends.
                     if (!_parent._completeWhenEmpty || _parent._observables.Count != 0) return;
-                    foreach (var observer in _parent._observers.Keys)
+                    // A copy, since an observer may dispose its handle from its callback.
+                    foreach (var observer in new List<IObserver<T>>(_parent._observers.Keys))
                     {
                         observer.OnCompleted();
                     }
@@ -75,7 +76,9 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
             {
                 lock (_parent._gate)
                 {
-                    foreach (var observer in _parent._observers.Keys)
+                    // The failed source is over too, like a completed one.
+                    _parent._observables.Remove(_observed);
+                    foreach (var observer in new List<IObserver<T>>(_parent._observers.Keys))
                     {
                         observer.OnError(error);
                     }

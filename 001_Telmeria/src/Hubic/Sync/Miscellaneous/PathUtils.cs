@@ -120,7 +120,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
             {
                 var ph = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 var fullPath = new System.IO.FileInfo(input).FullName;
-                if (fullPath.StartsWith(ph))
+                if (fullPath.StartsWith(ph) && (fullPath.Length == ph.Length || fullPath[ph.Length] == System.IO.Path.DirectorySeparatorChar))
                     fullPath = Combine("%USERPROFILE%", fullPath.Substring(ph.Length));
                 return NormalizedPath(fullPath);
             }

@@ -172,8 +172,17 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
                     // synchronously re-enters the lock and finds the value to remove.
                     _runningValues = ArrayAdd(_runningValues, value);
                     // The selector runs while the gate is held. The shared token ends every inner
-                    // subscription when the subject is disposed.
-                    _observableSelector(value).Subscribe(new NestedObserver(this, value), _cts.Token);
+                    // subscription when the subject is disposed. If it throws, nothing will remove
+                    // the value, so it leaves the running set here.
+                    try
+                    {
+                        _observableSelector(value).Subscribe(new NestedObserver(this, value), _cts.Token);
+                    }
+                    catch
+                    {
+                        _runningValues = ArrayRemove(_runningValues, value);
+                        throw;
+                    }
                     os = _observers;
                 }
             }
@@ -251,14 +260,15 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
         }
 
         /// <summary>
-        /// Uses Equals on each element, and returns the same array when the value is absent.
+        /// Uses Equals on each element (null equals null), and returns the same array when the
+        /// value is absent.
         /// </summary>
         private static Titems[] ArrayRemove<Titems>(Titems[] data, Titems value)
         {
             int index = -1;
             for (index = 0; index < data.Length; index++)
             {
-                if (data[index].Equals(value))
+                if (Equals(data[index], value))
                     break;
             }
 
