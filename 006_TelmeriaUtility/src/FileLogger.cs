@@ -25,7 +25,7 @@ namespace Telmeria.Utility
             // a file.
             if (!File.Exists(path))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 File.Create(path).Close();
             }
 

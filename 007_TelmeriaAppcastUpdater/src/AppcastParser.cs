@@ -26,8 +26,8 @@ namespace Telmeria.AppcastUpdater
             // Get element whose language equals user current language.
             XElement element = elements.FirstOrDefault(e => { var attr = e.Attribute(ATTR_LANG); return attr != null && attr.Value == preferedLanguage; });
 
-            // If we don't have a matching element, then return element without language tag.
-            return (element ?? elements.First(e => e.Attribute(ATTR_LANG) == null)).Value;
+            // If we don't have a matching element, then return element without language tag, else the first one.
+            return (element ?? elements.FirstOrDefault(e => e.Attribute(ATTR_LANG) == null) ?? elements.First()).Value;
         }
 
         public static IEnumerable<ReleaseDescriptor> ParseFeed(Stream xml, Version currentVersion)
@@ -50,7 +50,7 @@ namespace Telmeria.AppcastUpdater
                         DateTime releaseDate;
                         DateTime.TryParseExact(
                             item.Descendants(NODE_RELEASE_DATE).First().Value.Trim(),
-                            CultureInfo.InvariantCulture.DateTimeFormat.RFC1123Pattern,
+                            new[] { CultureInfo.InvariantCulture.DateTimeFormat.RFC1123Pattern, "ddd, dd MMM yyyy HH':'mm':'ss zzz" },
                             CultureInfo.InvariantCulture,
                             DateTimeStyles.AdjustToUniversal,
                             out releaseDate);

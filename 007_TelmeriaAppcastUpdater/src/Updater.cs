@@ -211,7 +211,7 @@ namespace Telmeria.AppcastUpdater
             catch (Exception e)
             {
                 Log.Main.Error("Got unknown error while trying to download {0}: {1}", target.DownloadLink, e);
-                obs.OnError(new UpdateException(UpdateException.UpdateStatus.DownloadFailed, e.Message));
+                obs.OnError(new UpdateException(UpdateException.UpdateStatus.UnknownError, e.Message));
             }
 
             TryDelete(destination);

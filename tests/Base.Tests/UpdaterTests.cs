@@ -90,15 +90,17 @@ namespace Base.Tests
             Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-FR");
             try
             {
-                Check(offers, Item("2.1.0.5", "setup.exe"), Item("2.0.0.0", "setup.exe"));
+                // The last item has no title or notes in the UI language nor untagged: its first ones show.
+                Check(offers, Item("2.1.0.5", "setup.exe"), Item("2.0.0.0", "setup.exe"),
+                    Item("2.0.5.0", "setup.exe").Replace("<title>", "<title xml:lang=\"en\">").Replace("<description>", "<description xml:lang=\"en\">").Replace("\"fr\"", "\"de\""));
             }
             finally
             {
                 Thread.CurrentThread.CurrentUICulture = culture;
             }
             var offer = offers.Single();
-            Assert.Equal(new object[] { new Version(2, 1, 0, 5), Current, "Version 2.1.0.5 (fr)", "Notes (fr)", 1 },
-                new object[] { offer.NewVersion, offer.CurrentVersion, offer.ReleaseNotes.First().Title, offer.ReleaseNotes.First().ReleaseNotes, offer.ReleaseNotes.Count() });
+            Assert.Equal(new object[] { new Version(2, 1, 0, 5), Current, "Version 2.1.0.5 (fr)", "Notes (fr)", 2, "Version 2.0.5.0" },
+                new object[] { offer.NewVersion, offer.CurrentVersion, offer.ReleaseNotes.First().Title, offer.ReleaseNotes.First().ReleaseNotes, offer.ReleaseNotes.Count(), offer.ReleaseNotes.Last().Title });
 
             var result = Apply(offer);
             Assert.Null(result.Item2);

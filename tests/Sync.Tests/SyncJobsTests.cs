@@ -218,6 +218,9 @@ namespace Sync.Tests
                 Assert.Null(key.GetValue("hubiC"));
             using (var log = new FileStream(_p.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 Assert.Contains("Initializing Windows specific components", new StreamReader(log).ReadToEnd());
+            // A bare file name is a file in the current folder.
+            new FileLogger("bare.log").Dispose();
+            File.Delete("bare.log");
         }
     }
 }
