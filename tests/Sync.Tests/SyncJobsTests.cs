@@ -117,6 +117,26 @@ namespace Sync.Tests
         }
 
         [Fact]
+        public void Job2_MovedAndCopiedFilesKeepTheirDatabaseRows()
+        {
+            _p.EnsureSignedIn();
+            var dir = M.PathController.GetSynchronizedDirByName("default");
+            Directory.CreateDirectory(Local("job2b"));
+            File.WriteAllText(Local("job2b/big.bin"), new string('x', 200 * 1024)); // moves and copies are found above 128 KiB
+            Program.WaitFor(() => _p.RemoteExists("job2b/big.bin") && M.StateManager.CurrentState == StateManager.State.Idle, "uploaded");
+            File.Move(Local("job2b/big.bin"), Local("job2b/moved.bin"));
+            Program.WaitFor(() => _p.RemoteExists("job2b/moved.bin") && !_p.RemoteExists("job2b/big.bin"), "moved");
+            Program.WaitFor(() => M.StateManager.CurrentState == StateManager.State.Idle, "idle after the move");
+            Assert.Null(dir.GetFile("job2b/big.bin"));
+            Assert.NotNull(dir.GetFile("job2b/moved.bin"));
+            File.Copy(Local("job2b/moved.bin"), Local("job2b/copy.bin"));
+            Program.WaitFor(() => _p.RemoteExists("job2b/copy.bin"), "copied");
+            Program.WaitFor(() => M.StateManager.CurrentState == StateManager.State.Idle, "idle after the copy");
+            Assert.NotNull(dir.GetFile("job2b/copy.bin"));
+            Assert.NotNull(dir.GetFile("job2b/moved.bin"));
+        }
+
+        [Fact]
         public void Job3_CloudChangesReachTheFolder()
         {
             _p.EnsureSignedIn();

@@ -67,10 +67,11 @@ namespace Telmeria.Hubic.Sync.AI
 			if (local.Folder && remote.Folder)
 				return null;
 
-			// A kind mismatch (file vs folder) or a hash difference means re-upload; the delta is
-			// the size difference, e.g. local 300 over remote 100 gives 200.
+			// A kind mismatch (file vs folder) or a hash difference means re-upload, or a remote
+			// mkdir for a local folder; the delta is the size difference, e.g. local 300 over
+			// remote 100 gives 200.
 			if (local.Folder != remote.Folder || !local.Hash.Equals(remote.Hash))
-				return new Change(Change.ActionType.Upload, local, null, false, local.Size - remote.Size);
+				return new Change(local.Folder ? Change.ActionType.RemoteMkdir : Change.ActionType.Upload, local, null, false, local.Size - remote.Size);
 			else
 				return null;
 		}

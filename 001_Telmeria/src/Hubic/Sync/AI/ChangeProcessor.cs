@@ -951,22 +951,24 @@ namespace Telmeria.Hubic.Sync.AI
 
             // The subscription is made before Put so the completion of this exact change cannot be
             // missed; Take(1) reacts once, on either done or error.
-            _buffer.BufferModifications.Where(c => (c.Item1 & (ChangeGraph.ChangeKind.Done | ChangeGraph.ChangeKind.FailureFlag)) != 0 && c.Item2 == change).Take(1).Subscribe(
-                c =>
+            _buffer.BufferModifications.Where(c => (c.Item1 & (ChangeGraph.ChangeKind.Done | ChangeGraph.ChangeKind.FailureFlag)) != 0 && c.Item2 == change).Take(1).Finally(
+                () =>
                 {
-                    // Releasing the reservation lets the renamed path be downloaded under the new
-                    // name by the resync queued below.
+                    // Also run when the synchronization is cancelled before the rename ends, so the
+                    // paths never stay reserved and blocked; releasing the reservation lets the
+                    // resync queued on completion download the renamed path under its new name.
                     reservation.Dispose();
-
-                    _messageDispatcher.OnNext(message);
-                    Model.Instance.QueueSynchronization(destination);
-                    
                     lock (_runningConflicts)
                     {
                         _runningConflicts.Remove(f);
                         _runningConflicts.Remove(destination);
                         _conflictWhiteList.Remove(change.ChangeId);
                     }
+                }).Subscribe(
+                c =>
+                {
+                    _messageDispatcher.OnNext(message);
+                    Model.Instance.QueueSynchronization(destination);
                 }, _cancelToken);
 
             _buffer.Put(change);
