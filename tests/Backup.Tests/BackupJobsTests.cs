@@ -155,6 +155,32 @@ namespace Backup.Tests
             Program.WaitFor(() => _p.Meta(c, "Hubic-DeskBackup-DeleteHandling") == "Delete", "deleted-files metadata");
         }
 
+        [Fact]
+        public void Job2_AFileThatGrows_KeepsWithinTheSegmentLimit()
+        {
+            // Four segments at most a large object here.
+            FieldInfo max = typeof(Telmeria.EvriLix.HubicAccountHandler).Assembly.GetType("Telmeria.EvriLix.Swift.SwiftConstants").GetField("MAX_SEGMENTS_PER_SLO", BindingFlags.NonPublic | BindingFlags.Static);
+            object limit = max.GetValue(null);
+            max.SetValue(null, 4);
+            try
+            {
+                // Backed up whole at 300000 bytes, then grown just past four times that.
+                var data = new byte[4 * 300000 + 1];
+                new Random(8).NextBytes(data);
+                string dir = Folder("job2-grows", "small.txt", "s");
+                File.WriteAllBytes(Path.Combine(dir, "grows.bin"), data.Take(300000).ToArray());
+                BackupDir b = Create("job2-grows", BackupFrequency.Never, -1, BackupDeletedFilesHandling.Keep, dir);
+                File.WriteAllBytes(Path.Combine(dir, "grows.bin"), data);
+                Run(b, () => Update("job2-grows"));
+                Assert.Equal(data, _p.Read("HubiC-DeskBackup_job2-grows", "grows.bin"));
+                Assert.InRange(_p.Names("HubiC-DeskBackup_job2-grows_segments").Length, 0, 4);
+            }
+            finally
+            {
+                max.SetValue(null, limit);
+            }
+        }
+
         private string ReadLog()
         {
             using (var log = new FileStream(_p.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -8,9 +9,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using EvriLix.Swift.ObjectOperations;
 using HubicServer;
 using Telmeria.API.Hubic;
 using Telmeria.EvriLix;
+using Telmeria.EvriLix.Swift;
 using Telmeria.Hubic.Interface;
 using Telmeria.Hubic.Interface.Exceptions;
 using Telmeria.Hubic.Sync;
@@ -269,6 +273,62 @@ namespace Client.Tests
                 acc.DeleteContainerRecursively(backup, None);
                 Assert.DoesNotContain(acc.Containers(None, false), c => c.Name.StartsWith(backup.Name));
             }
+        }
+
+        [Fact]
+        public void BackupGarbageCollection_EndsWhenDeletesKeepFailing()
+        {
+            TestPlatform.Install();
+            string prefix = Path.Combine(Path.GetTempPath(), "client-tests-gc"), name = "HubiC-DeskBackup_GC";
+            File.Delete(BackupOperations.GetDbPath(prefix, name));
+            using (var ops = new BackupOperations(prefix, name))
+            {
+                // A hundred segments that no object uses, and a store that refuses every delete of them.
+                using (var db = new SQLiteConnection("Data Source=" + BackupOperations.GetDbPath(prefix, name)))
+                using (var insert = new SQLiteCommand("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 100) INSERT INTO Segments(MD5Hash, SHA256Hash, Size) SELECT randomblob(16), randomblob(32), i FROM n", db))
+                {
+                    db.Open();
+                    insert.ExecuteNonQuery();
+                }
+                var c = new SwiftCredentialsHolder(null, () => new Credentials("refused", _f.Server.BaseAddress + "/v1/AUTH_u1", null)).CreateClient(None);
+                var cont = new SwiftContainer(name, ContainerKind.DesktopBackup, null) { SegmentContainer = new SwiftContainer(name + "_segments") };
+                Assert.True(Task.Run(() => ops.Cleanup(c, cont, false)).Wait(TimeSpan.FromSeconds(60)), "the collection never ends");
+            }
+        }
+
+        [Fact]
+        public void BugReports_EachNewReferenceIsSentOnce()
+        {
+            // The reports' host is reached through this proxy, which notes each request line and hangs up.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var seen = new List<string>();
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                            lock (seen)
+                                seen.Add(new StreamReader(client.GetStream()).ReadLine());
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+            var previous = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            try
+            {
+                var handler = new HubicAccountHandler("test-application-key", _f.Server.BaseAddress);
+                foreach (var reference in new[] { "first", "second", "second" })
+                    handler.ReportBug("uuid", "session", reference, "error", "report", "");
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = previous;
+                listener.Stop();
+            }
+            lock (seen)
+                Assert.Equal(new[] { "CONNECT reports.example:9000 HTTP/1.1", "CONNECT reports.example:9000 HTTP/1.1" }, seen);
         }
 
         [Fact]

@@ -82,7 +82,7 @@ namespace Telmeria.EvriLix
                 // Zero means unlimited. The demand is granted whole and never blocks.
                 if (_maxSpeedLimit == 0)//Unlimited bandwidth: return all the demand
                 {
-                    _consumed += demand;
+                    Interlocked.Add(ref _consumed, demand);
                     return demand;
                 }
                 if (_bandwidthAvailable == 0)
@@ -107,20 +107,20 @@ namespace Telmeria.EvriLix
                 {
                     ret = _maxSpeedLimit / _streams.Count;
                 }
-                _bandwidthAvailable -= ret; 
-                _consumed += ret;
+                Interlocked.Add(ref _bandwidthAvailable, -ret);
+                Interlocked.Add(ref _consumed, ret);
             }
             return ret;
         }
         /// <summary>
         /// Runs once a second. It returns the last second's usage, refills the budget and wakes
-        /// blocked askers.
+        /// blocked askers. It cannot take the lock, which an asker holds while it waits for this
+        /// tick, so both counters change atomically on both sides.
         /// </summary>
         private long ResetBandwidth(long tick)
         { 
-            var ret = _consumed;
-            _consumed = 0;
-            _bandwidthAvailable = _maxSpeedLimit;
+            var ret = Interlocked.Exchange(ref _consumed, 0);
+            Interlocked.Exchange(ref _bandwidthAvailable, _maxSpeedLimit);
             _wait.Set();
             return ret;
         }

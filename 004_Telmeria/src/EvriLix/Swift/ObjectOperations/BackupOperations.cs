@@ -433,8 +433,9 @@ namespace EvriLix.Swift.ObjectOperations
                     PlainObjectOperation.Instance.Delete(obj, c, headers);
                     // Without versioning, the database record is dropped so the object's segments
                     // become collectable.
-                    _db.Execute("DELETE FROM Objects WHERE ContainerName=@0 AND ObjectName=@1",
-                        obj.Container.Name, obj.RelativePath);
+                    lock (_db)
+                        _db.Execute("DELETE FROM Objects WHERE ContainerName=@0 AND ObjectName=@1",
+                            obj.Container.Name, obj.RelativePath);
                 }
             }
         }

@@ -194,7 +194,7 @@ namespace EvriLix.Swift.ObjectOperations
             // data.
             List<KeyValuePair<string, string>> preMoveHeaders = sourceHeaders.Where((h) => 
                 h.Key.Equals("X-Object-Manifest",StringComparison.OrdinalIgnoreCase) || 
-                (h.Key.StartsWith("X-Object-Meta-",StringComparison.OrdinalIgnoreCase) && !h.Key.Equals("X-Object-Meta-Hubic-Moveto"))
+                (h.Key.StartsWith("X-Object-Meta-",StringComparison.OrdinalIgnoreCase) && !h.Key.Equals("X-Object-Meta-Hubic-Moveto",StringComparison.OrdinalIgnoreCase))
             ).Concat(new KeyValuePair<string, string>[]{
                 new KeyValuePair<string, string>("Content-Length","0")
             }).ToList();

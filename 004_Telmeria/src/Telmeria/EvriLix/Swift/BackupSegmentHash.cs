@@ -71,8 +71,9 @@ namespace Telmeria.EvriLix.Swift
                 segmentSize = referenceSizes.FirstOrDefault();
                 // Only a seekable stream can have its size known; otherwise DEFAULT_SEGMENT_SIZE
                 // is used. The first reference size is kept unless it is at or below
-                // MIN_BACKUP_SEGMENT_SIZE or would need more than MAX_SEGMENTS_PER_SLO segments.
-                if (segmentSize <= SwiftConstants.MIN_BACKUP_SEGMENT_SIZE || inputSize / segmentSize > SwiftConstants.MAX_SEGMENTS_PER_SLO)
+                // MIN_BACKUP_SEGMENT_SIZE or would need more than MAX_SEGMENTS_PER_SLO segments,
+                // a last partial segment included.
+                if (segmentSize <= SwiftConstants.MIN_BACKUP_SEGMENT_SIZE || (inputSize + segmentSize - 1) / segmentSize > SwiftConstants.MAX_SEGMENTS_PER_SLO)
                 {
                     // File too large, increase chunk size
                     segmentSize = Math.Max(inputSize * 10 / SwiftConstants.MAX_SEGMENTS_PER_SLO, SwiftConstants.MIN_BACKUP_SEGMENT_SIZE);

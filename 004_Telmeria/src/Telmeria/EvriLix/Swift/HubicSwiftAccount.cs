@@ -92,8 +92,13 @@ namespace Telmeria.EvriLix.Swift
 					});
 
 			// The container list is read once at start so Containers with the cache sees the
-			// account's containers at once.
-			UnprotectedInitializeContainers(_credentials.CreateClient(CancellationToken.None));
+			// account's containers at once; if that fails, the timer and the pool stop with it.
+			try {
+				UnprotectedInitializeContainers(_credentials.CreateClient(CancellationToken.None));
+			} catch {
+				Dispose();
+				throw;
+			}
 		}
 
 		private string GetWebappToken()
@@ -389,7 +394,10 @@ namespace Telmeria.EvriLix.Swift
 			}
 
 			container.Create(c, metadata);
-			_containers[container.Name] = container;
+			// As a refresh does, the map is replaced under the gate and never edited, so readers
+			// see either the old or the new map, and a refresh under way cannot drop this entry.
+			lock (_containersGate)
+				_containers = new Dictionary<string, SwiftContainer>(_containers) { [container.Name] = container };
 
 			if (cont.Kind == ContainerKind.DesktopBackup) {
 				// A new versioned container starts with no backup state left from an earlier
@@ -413,7 +421,8 @@ namespace Telmeria.EvriLix.Swift
 				}
 			}
 
-			_containers.Remove(cont.Name);
+			lock (_containersGate)
+				_containers = _containers.Where(p => p.Key != cont.Name).ToDictionary(p => p.Key, p => p.Value);
 		}
 
 		public void DeleteContainerRecursively(IContainer cont, CancellationToken cancelToken, IObserver<Progress> target = null)
@@ -425,7 +434,8 @@ namespace Telmeria.EvriLix.Swift
 				// Removing recursively also removes the version container, so its cache entry goes
 				// too.
 				if (container.VersionContainer != null)
-					_containers.Remove(container.VersionContainer.Name);
+					lock (_containersGate)
+						_containers = _containers.Where(p => p.Key != container.VersionContainer.Name).ToDictionary(p => p.Key, p => p.Value);
 				if (cont.Kind == ContainerKind.DesktopBackup) {
 					_backupOpsPool.DeleteFor(container);
 				}
@@ -435,7 +445,8 @@ namespace Telmeria.EvriLix.Swift
 				}
 			}
 
-			_containers.Remove(cont.Name);
+			lock (_containersGate)
+				_containers = _containers.Where(p => p.Key != cont.Name).ToDictionary(p => p.Key, p => p.Value);
 		}
 
 		public void CleanupContainer(IContainer cont, bool fullCleanup, CancellationToken cancelToken)

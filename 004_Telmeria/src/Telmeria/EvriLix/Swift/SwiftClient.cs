@@ -47,11 +47,13 @@ namespace Telmeria.EvriLix.Swift
             IEnumerable<KeyValuePair<string, string>> headers = null, bool compressResponse = false)
         {
             IHttpResponse resp = null;
-            // Up to five attempts; each 401 renews the credentials before the next try.
+            // Up to five attempts; each 401 renews the credentials before the next try, and only
+            // the last 401 is handed back undisposed.
             for (int i = 0; i < 5; i++)
             {
                 using (IHttpRequest req = Request(method, resource, query, headers, compressResponse))
                 {
+                    resp?.Dispose();
                     resp = req.GetResponse();
                     if (resp.StatusCode != 401) return resp;
                     Log.Main.Info("Got a unauthorized error, refresh Swift credentials and retry...");
@@ -73,6 +75,7 @@ namespace Telmeria.EvriLix.Swift
                             ? "X-Account-Object-Count"
                             : "X-Container-Object-Count"))
                     {
+                        resp.Dispose();
                         throw new StorageError(StorageError.ErrorKind.Unknown, "Wrong HTTP response. (0x00)");
                     }
                     return resp;

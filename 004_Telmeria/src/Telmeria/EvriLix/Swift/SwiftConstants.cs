@@ -50,7 +50,7 @@ namespace Telmeria.EvriLix.Swift
 		internal const string HEADER_COPY_FROM = "X-Copy-From";
 		internal const string HEADER_BYTES_USED = "X-Container-Bytes-Used";
 		internal const string HEADER_OBJECT_COUNT = "X-Container-Object-Count";
-		internal const string HEADER_CONTAINER_COUNT = "X-Account-Object-Count";
+		internal const string HEADER_CONTAINER_COUNT = "X-Account-Container-Count";
 		internal const string HEADER_QUOTA = "X-Account-Meta-Quota";
 		internal const string HEADER_USED = "X-Account-Bytes-Used";
 		internal const string HEADER_VERSION_LOCATION = "X-Versions-Location";
