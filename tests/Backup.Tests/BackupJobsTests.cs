@@ -134,10 +134,12 @@ namespace Backup.Tests
             File.WriteAllBytes(Path.Combine(dir, "big.bin"), big);
             File.WriteAllText(Path.Combine(dir, "keep.txt"), "k2");
             File.Delete(Path.Combine(dir, "gone.txt"));
-            // The preferences choose hourly for a backup last run two hours ago: the scheduler runs it now.
+            // The preferences choose daily, then hourly, for a backup last run two hours ago: the
+            // scheduler runs it now, and the last choice reaches the metadata.
             Run(b, () =>
             {
                 b.LastBackup = DateTime.UtcNow.AddHours(-2);
+                b.Frequency = BackupFrequency.Daily;
                 b.Frequency = BackupFrequency.Hourly;
             });
             Assert.Equal(segments + 1, _p.Names(c + "_segments").Length);

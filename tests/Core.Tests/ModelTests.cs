@@ -25,5 +25,16 @@ namespace Core.Tests
             model.SynchronizeNow();
             model.QueueEverything();
         }
+
+        [Fact]
+        public void LoginGoesOnWhenTheConnectivityTestThrows()
+        {
+            // The connectivity test throws, so the login assumes a connection and stops only at
+            // the greeting, which this backend cannot give either.
+            var messages = new System.Collections.Generic.List<CoreMessage>();
+            using (Model.Instance.Messages.Subscribe(messages.Add))
+                Assert.False(Model.Instance.Login().Result);
+            Assert.Equal(new NotSupportedException().Message, messages[messages.Count - 1].Message);
+        }
     }
 }

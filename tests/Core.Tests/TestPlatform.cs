@@ -74,7 +74,7 @@ namespace Core.Tests
             public Telmeria.API.Hubic.HubicAgreements GetHubicAgreements(System.Globalization.RegionInfo country) { throw new NotSupportedException(); }
             public Telmeria.API.Hubic.HubicGreeting GetGreetings(System.Globalization.CultureInfo culture) { throw new NotSupportedException(); }
             public Stream GetSlideshowManifest(System.Globalization.CultureInfo culture) { throw new NotSupportedException(); }
-            public bool TestInternetConnection(int timeoutSecs, System.Threading.CancellationToken token) { return false; }
+            public bool TestInternetConnection(int timeoutSecs, System.Threading.CancellationToken token) { throw new NotSupportedException(); }
         }
     }
 }

@@ -170,8 +170,12 @@ namespace Sync.Tests
         {
             _p.EnsureSignedIn();
             var dir = M.PathController.GetSynchronizedDirByName("default");
+            Directory.CreateDirectory(Local("job5"));
+            File.WriteAllText(Local("job5/excluded.txt"), "a sibling");
+            Program.WaitFor(() => _p.Remote("job5/excluded.txt") == "a sibling" && dir.GetFile("job5/excluded.txt") != null, "sibling synced");
             dir.ChangeFilters(new[] { "job5/excluded" });
             dir.Save();
+            Assert.NotNull(dir.GetFile("job5/excluded.txt"));
             Directory.CreateDirectory(Local("job5/excluded"));
             File.WriteAllText(Local("job5/excluded/local.txt"), "stays here");
             File.WriteAllText(Local("job5/Thumbs.db"), "thumbnails");
@@ -241,6 +245,24 @@ namespace Sync.Tests
             // A bare file name is a file in the current folder.
             new FileLogger("bare.log").Dispose();
             File.Delete("bare.log");
+        }
+
+        [Fact]
+        public void Job9_AnotherFolderGetsTheCloudFiles()
+        {
+            _p.EnsureSignedIn();
+            Directory.CreateDirectory(Local("job9"));
+            File.WriteAllText(Local("job9/f.txt"), "kept");
+            var dir = M.PathController.GetSynchronizedDirByName("default");
+            Program.WaitFor(() => _p.Remote("job9/f.txt") == "kept" && dir.GetFile("job9/f.txt") != null, "synced");
+            Program.WaitFor(() => M.StateManager.CurrentState == StateManager.State.Idle, "idle");
+            // Paused, the preferences get a new folder typed with its trailing '/'.
+            M.StateManager.IsPaused = true;
+            dir.LocalPath = Directory.CreateDirectory(Path.Combine(Program.Home, "other")).FullName + "/";
+            dir.Save();
+            M.StateManager.IsPaused = false;
+            Program.WaitFor(() => File.Exists(Local("job9/f.txt")) && File.ReadAllText(Local("job9/f.txt")) == "kept", "downloaded into the new folder");
+            Assert.Equal("kept", _p.Remote("job9/f.txt"));
         }
     }
 }

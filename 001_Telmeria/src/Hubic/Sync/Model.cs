@@ -466,7 +466,7 @@ namespace Telmeria.Hubic.Sync
                 catch (Exception ex)
                 {
                     Log.Main.Error("Cannot test for Internet connection, assume we're connected: {0}", ex);
-                    break;
+                    return true;
                 }
 
                 // Sleeps out the rest of the timeout so each attempt takes at least its timeout,
@@ -743,9 +743,16 @@ namespace Telmeria.Hubic.Sync
                     _coreMessages.OnNext(CoreMessage.Error(e.Message, CoreMessage.WellKnownMessages.LoginFailure));
                 }
 
-                // Every caught failure ends here, back in NotConnected and not logged in.
+                // Every caught failure ends here, back in NotConnected and not logged in, with the
+                // account created by this attempt unhooked and disposed.
                 StateManager.SetLoginState(StateManager.State.NotConnected);
                 IsLogged = false;
+                if (CurrentAccount != null)
+                {
+                    CurrentAccount.OnDisconnected -= CurrentAccount_OnDisconnected;
+                    CurrentAccount.Dispose();
+                    CurrentAccount = null;
+                }
                 return IsLogged;
             });
         }

@@ -232,13 +232,14 @@ namespace Telmeria.Hubic.Sync
             // Each filter "a/b" excludes everything under "/a/b/".
             UserFilters = new CompositeFilter(from f in Filters select(IChangeFilter)new RelativePathFilter("/" + f + "/*"));
 
-            // Stored records for each filtered path and everything below it are deleted so
-            // excluded files are no longer tracked.
+            // Stored records for each filtered path and everything below it (the '/' keeps
+            // siblings such as "a/bc" for "a/b") are deleted so excluded files are no longer
+            // tracked.
             foreach (string filter in Filters)
             {
                 Model.Instance.DBHandler.Delete<SyncFile>(Sql.Builder
                         .Where("SyncId = @0 AND (RelativePath = @1 OR RelativePath LIKE @2 ESCAPE '\\')",
-                        Id, filter, GenericDAO.LikePrefix(filter)));
+                        Id, filter, GenericDAO.LikePrefix(filter + '/')));
             }
 
             if (!IsLoading)

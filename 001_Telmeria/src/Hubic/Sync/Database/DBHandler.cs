@@ -54,17 +54,24 @@ namespace Telmeria.Hubic.Sync.Database
         }
 
         /// <summary>
-        /// Checkpoints the database before closing; runs once, since _db is nulled afterwards.
+        /// Checkpoints the database before closing; runs once, since _db is nulled afterwards,
+        /// and closes it even when the checkpoint fails.
         /// </summary>
         public void Dispose()
         {
             if (_db != null)
             {
-                // Merge write cache back into main db and discard wal file
-                _db.Execute("PRAGMA journal_mode = DELETE; " +
-                            "BEGIN EXCLUSIVE; COMMIT;");
-                _db.Dispose();
-                _db = null;
+                try
+                {
+                    // Merge write cache back into main db and discard wal file
+                    _db.Execute("PRAGMA journal_mode = DELETE; " +
+                                "BEGIN EXCLUSIVE; COMMIT;");
+                }
+                finally
+                {
+                    _db.Dispose();
+                    _db = null;
+                }
             }
         }
 
@@ -126,16 +133,19 @@ namespace Telmeria.Hubic.Sync.Database
         public void Clean<T>()
           where T : GenericDAO
         {
-            try
+            lock (_padlock)
             {
-                // The table name comes from the PetaPoco mapping of T, and is escaped before being
-                // concatenated into the SQL.
-                var tableName = PetaPoco.Database.PocoData.ForType(typeof(T)).TableInfo.TableName;
-                _db.Execute("DELETE FROM " + _db.EscapeTableName(tableName));
-            }
-            catch (Exception e)
-            {
-                HandleError(e);
+                try
+                {
+                    // The table name comes from the PetaPoco mapping of T, and is escaped before being
+                    // concatenated into the SQL.
+                    var tableName = PetaPoco.Database.PocoData.ForType(typeof(T)).TableInfo.TableName;
+                    _db.Execute("DELETE FROM " + _db.EscapeTableName(tableName));
+                }
+                catch (Exception e)
+                {
+                    HandleError(e);
+                }
             }
         }
 

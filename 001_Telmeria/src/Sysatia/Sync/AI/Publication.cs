@@ -241,10 +241,9 @@ namespace Telmeria.Hubic.Sync.AI
 
         public ICollection<Link> GetPublishedFiles()
         {
-            // This reads the dictionary without taking the lock. Because refreshes replace the
-            // dictionary rather than edit it, the list is a snapshot of whichever instance was
-            // current.
-            return _publishedFiles.Values.ToList();
+            // Taken under the lock, since Publish and Unpublish edit the dictionary in place.
+            lock (_lockable)
+                return _publishedFiles.Values.ToList();
         }
 
         private void GetPublicationList()
