@@ -78,6 +78,21 @@ namespace Engine.Tests
         }
 
         [Fact]
+        public void ACopyFromAFileWhoseUploadFailedIsStillQueued()
+        {
+            var buf = new ChangeBuffer(100, false);
+            var upload = F.Ch(A.Upload, F.File("x"));
+            buf.Put(upload);
+            Assert.Same(upload, buf.GetNextChange(All));
+            buf.FinishChange(upload, false);
+
+            var copy = F.Ch(A.RemoteCopy, F.File("x"), F.File("y"));
+            buf.Put(copy);
+            buf.FlushPending();
+            Assert.Same(copy, buf.GetNextChange(All));
+        }
+
+        [Fact]
         public void PrioritaryFirstThenSmallestAndLargeSlotsTakeTheBiggest()
         {
             var buf = new ChangeBuffer(100, false);

@@ -92,7 +92,11 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
 
         public bool AddDependency(Change a, Change b)
         {
-            var counter = _dependencyCounters[a];
+            int counter;
+            // A change that already left the graph (a failed one stays in the buffer's path index
+            // until the next flush) has nothing left to wait for.
+            if (!_dependencyCounters.TryGetValue(a, out counter))
+                return true;
 
             if (_failedItems.Contains(b))
             {
