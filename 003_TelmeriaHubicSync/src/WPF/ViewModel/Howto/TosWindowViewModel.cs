@@ -4,7 +4,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Telmeria.Hubic.Sync.Miscellaneous;
 
-namespace Telmeria.Hubic.Sync.WPF.ViewModel.Howto
+namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
 {
     /// <summary>
     /// Binds itself to the given window and fills Message with the text returned by the supplied

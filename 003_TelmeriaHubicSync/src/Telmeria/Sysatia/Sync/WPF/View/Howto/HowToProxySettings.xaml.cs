@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace Telmeria.Hubic.Sync.WPF.View.Howto
+namespace Telmeria.Hubic.Sync.WPF.View.HowTo
 {
     /// <summary>
     /// Logique d'interaction pour HowToProxySettings.xaml
