@@ -1,5 +1,5 @@
 // Stand-in for the mapping attributes of PetaPoco (a single-file micro-ORM not served by the
-// package registry); written from the callers in 001 and 004, called members only.
+// package registry); written from the callers in Telmeria.Hubic.Sync and Telmeria.EvriLix, called members only.
 using System;
 
 namespace PetaPoco

@@ -1,6 +1,6 @@
 // Stand-in for PetaPoco's Database, PocoData and TableInfo (PetaPoco, a single-file micro-ORM, is
-// not served by the package registry); written from the callers in 001, 004 and 009, called
-// members only, over plain ADO.NET.
+// not served by the package registry); written from the callers in Telmeria.Hubic.Sync,
+// Telmeria.EvriLix and DatabaseTools, called members only, over plain ADO.NET.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

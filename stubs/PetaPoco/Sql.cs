@@ -1,5 +1,5 @@
 // Stand-in for PetaPoco's Sql builder (PetaPoco is not served by the package registry); written
-// from the callers in 001 and 004: Builder, Where and OrderBy only.
+// from the callers in Telmeria.Hubic.Sync and Telmeria.EvriLix: Builder, Where and OrderBy only.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;

@@ -1,5 +1,5 @@
 // Stand-in for PetaPoco's Transaction (PetaPoco is not served by the package registry); written
-// from the callers in 001 and 004.
+// from the callers in Telmeria.Hubic.Sync and Telmeria.EvriLix.
 using System;
 
 namespace PetaPoco

@@ -1,4 +1,4 @@
-// Stand-in for the Win32 constants the Explorer extension (013) uses: HRESULT helpers (winerror.h),
+// Stand-in for the Win32 constants the Explorer extension uses: HRESULT helpers (winerror.h),
 // context-menu flags (shobjidl.h), the clipboard format, window messages and owner-draw types
 // (winuser.h) and the menu-item masks, types and states of MENUITEMINFO (winuser.h).
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for the Windows Shell COM interfaces IShellExtInit, IContextMenu, IContextMenu2 and
-// IContextMenu3 (shobjidl.h), declared for the Explorer extension (013) the way its context-menu
+// IContextMenu3 (shobjidl.h), declared for the Explorer extension the way its context-menu
 // handler implements them. A [ComImport] interface does not inherit its base's vtable slots, so
 // IContextMenu2 and IContextMenu3 redeclare every method of their bases, in vtable order.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the Win32 functions the Explorer extension (013) calls: DragQueryFileW (shell32),
+// Stand-in for the Win32 functions the Explorer extension calls: DragQueryFileW (shell32),
 // ReleaseStgMedium (ole32), CreatePopupMenu and InsertMenuItemW (user32), DeleteObject (gdi32).
 using System;
 using System.Runtime.InteropServices;

@@ -1,4 +1,4 @@
-// Stand-in for the Win32 structures the Explorer extension (013) passes to and reads from the
+// Stand-in for the Win32 structures the Explorer extension passes to and reads from the
 // shell: MENUITEMINFOW, DRAWITEMSTRUCT, MEASUREITEMSTRUCT, RECT (winuser.h, windef.h) and
 // CMINVOKECOMMANDINFO (shobjidl.h), with the native field order and pointer-sized handles.
 using System;

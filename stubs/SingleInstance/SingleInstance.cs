@@ -1,6 +1,6 @@
 // Stand-in for the single-instance helper the WPF program was built with (SingleInstance<T> and
 // ISingleInstanceApp), which no package registry serves. Written from its callers in
-// 003 App.xaml.cs: a per-user named mutex decides which process is the first one; a later process
+// App.xaml.cs: a per-user named mutex decides which process is the first one; a later process
 // hands its command line to the first one over a per-user IPC channel, and the first one runs it
 // through ISingleInstanceApp.SignalExternalCommandLineArgs on its WPF dispatcher.
 using System;

@@ -1,4 +1,4 @@
-/* Stand-in for the few kernel32.dll and shell32.dll functions WindowsFileSystem (008) imports,
+/* Stand-in for the few kernel32.dll and shell32.dll functions WindowsFileSystem imports,
  * used only off Windows: Mono maps those DLL names here through the dllmap in
  * Telmeria.Hubic.Sync.Windows.dll.config. Strings are UTF-16 as Windows passes them; a path may
  * use '\' or '/' and the "\\?\" prefix. Build: gcc -shared -fPIC -o libwinapi.so winapi.c */
