@@ -8,14 +8,14 @@ namespace NetworkTools {
     /// </summary>
     public class StreamPiece : Stream {
         readonly Stream _wrapped;
-        readonly long _initalPosition;
+        readonly long _initialPosition;
         readonly long _maxLength;
 
         public long BytesLeft { get; private set; }
 
         public StreamPiece(Stream wrapped, long bytesToRead) {
             _wrapped = wrapped;
-            _initalPosition = wrapped.CanSeek ? wrapped.Position : -1; // -1 Ok because we won't Seek to it ever
+            _initialPosition = wrapped.CanSeek ? wrapped.Position : -1; // -1 Ok because we won't Seek to it ever
             _maxLength = bytesToRead;
             BytesLeft = bytesToRead;
         }
@@ -29,17 +29,17 @@ namespace NetworkTools {
             {
                 // With 100 bytes allowed, starting at 40 in a 120-byte stream, this gives min(100,
                 // 80) = 80.
-                return Math.Min(_maxLength, _wrapped.Length - _initalPosition);
+                return Math.Min(_maxLength, _wrapped.Length - _initialPosition);
             }
         }
         public override long Position
         {
-            get { return _wrapped.Position - _initalPosition; }
+            get { return _wrapped.Position - _initialPosition; }
             set
             {
                 if (value < 0) throw new ArgumentOutOfRangeException();
                 long oldWrapPosition = _wrapped.Position;
-                long newWrapPosition = _initalPosition + value;
+                long newWrapPosition = _initialPosition + value;
                 _wrapped.Position = newWrapPosition;
                 // Moving back by N bytes restores N to BytesLeft; moving forward uses them up,
                 // possibly below zero.
@@ -69,13 +69,13 @@ namespace NetworkTools {
             long newWrapPosition = 0L;
             switch (origin)
             {
-                case SeekOrigin.Begin: newWrapPosition = _initalPosition + offset; break;
+                case SeekOrigin.Begin: newWrapPosition = _initialPosition + offset; break;
                 case SeekOrigin.Current: newWrapPosition = _wrapped.Position + offset; break;
                 // Length is clipped by the wrapped stream's end, so End means the nearer of the
                 // window end and the stream end.
-                case SeekOrigin.End: newWrapPosition = _initalPosition + this.Length + offset; break;
+                case SeekOrigin.End: newWrapPosition = _initialPosition + this.Length + offset; break;
             }
-            long newPosition = newWrapPosition - _initalPosition;
+            long newPosition = newWrapPosition - _initialPosition;
             if (newPosition < 0) throw new IOException("Attempted to Seek before the beginning of the stream");
 
             _wrapped.Position = newWrapPosition;
