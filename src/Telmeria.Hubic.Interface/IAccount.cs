@@ -243,7 +243,7 @@ namespace Telmeria.Hubic.Interface
         /// </summary>
         Telmeria.API.Account.Link Publish(IStorableObject obj, string comment, PublicationTtlEnum duration);
         void Unpublish(IStorableObject obj);
-        void ResendActicationEmail();
+        void ResendActivationEmail();
         void RefreshCredentials();
         /// <summary>
         /// Raised when the account loses its connection.

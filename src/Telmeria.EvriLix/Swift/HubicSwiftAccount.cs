@@ -602,7 +602,7 @@ namespace Telmeria.EvriLix.Swift
 			}
 		}
 
-		public void ResendActicationEmail()
+		public void ResendActivationEmail()
 		{
 			Log.Main.Info("Asking for a new activation email for {0}.", _account.Email);
 

@@ -229,7 +229,7 @@ namespace Telmeria.Hubic.Sync.WPF.View
 		{
 			try
 			{
-				Model.Instance.CurrentAccount.ResendActicationEmail();
+				Model.Instance.CurrentAccount.ResendActivationEmail();
 				System.Windows.Forms.MessageBox.Show(
 					Translations.ACTIVATION_MAIL_RESENT, Translations.APP_NAME, 
 					System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
