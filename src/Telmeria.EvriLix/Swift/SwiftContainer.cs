@@ -207,7 +207,7 @@ namespace Telmeria.EvriLix.Swift
             using (var r = c.RequestResponse("DELETE", Name))
             {
                 if (r.StatusCode == 409)
-                    throw new StorageError(StorageError.ErrorKind.ContanierNotEmpty, "Container " + Name + " is not empty");
+                    throw new StorageError(StorageError.ErrorKind.ContainerNotEmpty, "Container " + Name + " is not empty");
                 CheckContainerResponse(r, "deletion");
             }
         }

@@ -122,7 +122,7 @@ namespace Telmeria.Hubic.Interface.Exceptions
             QuotaExceeded,
             AlreadyExists,
             ContainerMissing,
-            ContanierNotEmpty,
+            ContainerNotEmpty,
             FileNotFound,
             OutdatedSoftware,
             IllegalName,
