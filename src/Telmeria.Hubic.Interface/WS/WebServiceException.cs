@@ -7,11 +7,11 @@ namespace Telmeria.WS
     /// </summary>
     public class WebServiceException : Exception
     {
-        public readonly WebserviceStatus Status;
+        public readonly WebServiceStatus Status;
 
         public readonly string WebService;
 
-        public WebServiceException(WebserviceStatus status, string message, string webService)
+        public WebServiceException(WebServiceStatus status, string message, string webService)
             : base(message)
         {
             Status = status;

@@ -78,13 +78,13 @@ namespace Telmeria.Hubic.Sync.AI
             {
                 switch (ex.Status)
                 {
-                    case WebserviceStatus.ALREADY_EXISTS:
+                    case WebServiceStatus.ALREADY_EXISTS:
                         _messagesSubject.OnNext(CoreMessage.Warning(string.Format(Translations.ALREADY_PUBLISHED, localFilename), CoreMessage.WellKnownMessages.ObjectAlreadyPublished, file));
                         // The server already knows this file as published, so the list is reloaded
                         // synchronously to bring the local cache in line.
                         GetPublicationList();
                         break;
-                    case WebserviceStatus.FUNCTION_DISABLED:
+                    case WebServiceStatus.FUNCTION_DISABLED:
                         _messagesSubject.OnNext(CoreMessage.Warning(Translations.ACCOUNT_NOT_ACTIVATED, CoreMessage.WellKnownMessages.PublicationNotAvailable));
                         break;
                     default:

@@ -3,7 +3,7 @@ namespace Telmeria.WS
     /// <summary>
     /// Same values as ErrorCode; the duplicate 460 and the out-of-order 551 and 552 apply here too.
     /// </summary>
-    public enum WebserviceStatus
+    public enum WebServiceStatus
     {
         SERVER_ERROR = -1,
         SUCCESS = 100,
