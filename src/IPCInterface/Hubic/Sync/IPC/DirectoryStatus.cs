@@ -14,7 +14,7 @@ namespace Telmeria.Hubic.Sync.IPC
         ///  => Not listed in DB  AND Not useful for the user
         ///  => Skipped from the beginning => Not created
         ///  => System folder for instance
-        CannotBeSyncronized,
+        CannotBeSynchronized,
         /// /!\ Following are for folders existing in the DB /!\
         ///  RootActive 
         ///  => DB.Directory.Status.Code == "active" and DB.Directory.Status.Type = "root"
