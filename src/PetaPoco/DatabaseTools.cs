@@ -23,11 +23,11 @@ namespace PetaPoco
 		/// <param name="expectedVersion">Expected schema version the application expect to use.</param>
 		/// <param name="sqlScriptContainer">Assembly wherefrom to get embedded schema creation and migration script. (will search for Migration.v#.sql where # is schema version number)</param>
 		/// <param name="creationScript">Script name for database creation.</param>
-		/// <param name="migrationScriptPattren">String.Format pattern of the file name wherefrom to get embedded scripts in order to migrate. (If null, a method will be searched instead)</param>
+		/// <param name="migrationScriptPattern">String.Format pattern of the file name wherefrom to get embedded scripts in order to migrate. (If null, a method will be searched instead)</param>
 		/// <param name="migrationMethodContainer">Container wherefrom to find method to migrate the database if not found in sqlScriptContainer</param>
 		/// <param name="migrationMethodPattern">MethodName pattern to find migration method</param>
 		/// <returns>An Open-Opened PetaPoco database object.</returns>
-		public static Database InitializeSchema(string dbPath, DbProviderFactory factory, int expectedVersion, Assembly sqlScriptContainer, string creationScript, string migrationScriptPattren, Type migrationMethodContainer = null, string migrationMethodPattern = null)
+		public static Database InitializeSchema(string dbPath, DbProviderFactory factory, int expectedVersion, Assembly sqlScriptContainer, string creationScript, string migrationScriptPattern, Type migrationMethodContainer = null, string migrationMethodPattern = null)
 		{
 			Database db = new Database("Data Source=" + dbPath + ";Version=3", factory);
 			#region check version and migrate
@@ -39,7 +39,7 @@ namespace PetaPoco
 				File.Delete(dbPath);
 				// The deleted file makes the recursive call see user_version 0 and run the
 				// creation script, so this recursion ends after one level.
-				return InitializeSchema(dbPath, factory, expectedVersion, sqlScriptContainer, creationScript, migrationScriptPattren, migrationMethodContainer, migrationMethodPattern);
+				return InitializeSchema(dbPath, factory, expectedVersion, sqlScriptContainer, creationScript, migrationScriptPattern, migrationMethodContainer, migrationMethodPattern);
 			}
 			else
 			{
@@ -65,7 +65,7 @@ namespace PetaPoco
 							Telmeria.Utility.Log.Main.Info("Migrate local database from version {0}.", version);
 							// Patterns get the current and next version, so version 2 expecting 4
 							// runs the 2-to-3 step, then the 3-to-4 step.
-							Migrate(db, sqlScriptContainer, string.IsNullOrEmpty(migrationScriptPattren) ? null : string.Format(migrationScriptPattren, version, version + 1), migrationMethodContainer, string.IsNullOrEmpty(migrationMethodPattern) ? null : string.Format(migrationMethodPattern, version, version + 1));
+							Migrate(db, sqlScriptContainer, string.IsNullOrEmpty(migrationScriptPattern) ? null : string.Format(migrationScriptPattern, version, version + 1), migrationMethodContainer, string.IsNullOrEmpty(migrationMethodPattern) ? null : string.Format(migrationMethodPattern, version, version + 1));
 							int newversion = db.ExecuteScalar<int>("PRAGMA user_version");
 							// A migration step that leaves user_version unchanged would loop
 							// forever, so it counts as a failure and triggers the drop-and-rebuild
@@ -83,7 +83,7 @@ namespace PetaPoco
 						db.Dispose();
 						File.Delete(dbPath);
 						// The schema is rebuilt from scratch, so any data in the old file is lost.
-						return InitializeSchema(dbPath, factory, expectedVersion, sqlScriptContainer, creationScript, migrationScriptPattren, migrationMethodContainer, migrationMethodPattern);
+						return InitializeSchema(dbPath, factory, expectedVersion, sqlScriptContainer, creationScript, migrationScriptPattern, migrationMethodContainer, migrationMethodPattern);
 					}
 				}
 			}
