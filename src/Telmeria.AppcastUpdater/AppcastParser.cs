@@ -21,10 +21,10 @@ namespace Telmeria.AppcastUpdater
         private static XName ATTR_URL = XName.Get("url");
         private static XName ATTR_LANG = XName.Get("lang", "http://www.w3.org/XML/1998/namespace");
 
-        private static string Localized(IEnumerable<XElement> elements, string preferedLanguage)
+        private static string Localized(IEnumerable<XElement> elements, string preferredLanguage)
         {
             // Get element whose language equals user current language.
-            XElement element = elements.FirstOrDefault(e => { var attr = e.Attribute(ATTR_LANG); return attr != null && attr.Value == preferedLanguage; });
+            XElement element = elements.FirstOrDefault(e => { var attr = e.Attribute(ATTR_LANG); return attr != null && attr.Value == preferredLanguage; });
 
             // If we don't have a matching element, then return element without language tag, else the first one.
             return (element ?? elements.FirstOrDefault(e => e.Attribute(ATTR_LANG) == null) ?? elements.First()).Value;
