@@ -18,9 +18,8 @@ namespace UserDataCleaner
         {
             using(var profileList = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
             {
-                var subKeys = profileList.GetSubKeyNames();
                 // Only SIDs with this prefix are kept, which drops the built-in service profiles.
-                var userkeys = subKeys.Where(k => k.StartsWith(@"S-1-5-21-", StringComparison.InvariantCultureIgnoreCase));
+                var userkeys = profileList.GetSubKeyNames().Where(k => k.StartsWith(@"S-1-5-21-", StringComparison.InvariantCultureIgnoreCase));
 
                 foreach (var user in userkeys)
                     using (var userKey = profileList.OpenSubKey(user))
