@@ -386,7 +386,7 @@ namespace Core.Windows
     /// This function will try to get the physical path matching this virtual path.
     /// Physical path has the correct case, can be use to open thing with a non case sensitive
     /// function.
-    /// NOTE: No I/O performed but required by sysatia API to fix the CTime depending of case.
+    /// NOTE: No I/O performed but required by Hubic API to fix the CTime depending of case.
     /// <param name="path">Path to match.</param>
     /// </summary>
     public string GetPhysicalPath(string path)
