@@ -400,23 +400,23 @@ namespace Core.Windows
       path = result.ToString();
 
       /// Retrieve path with normalized case.
-      uint lenght = NativeMethods.GetLongPathName(path, result, result.Capacity);
+      uint length = NativeMethods.GetLongPathName(path, result, result.Capacity);
 
       // On success the return value is the length written. When the buffer is too small it is the
       // size needed, which is larger than what the builder holds.
-      if (lenght > 0 && lenght <= result.Length)
+      if (length > 0 && length <= result.Length)
       {
         /// Success on first try.
-        return result.ToString(0, (int)lenght);
+        return result.ToString(0, (int)length);
       }
-      else if (lenght > 0)
+      else if (length > 0)
       {
         /// Need to retry with bigger buffer.
-        result = new StringBuilder((int)lenght);
-        lenght = NativeMethods.GetLongPathName(path, result, result.Capacity);
-        if (lenght > 0 && lenght <= result.Length)
+        result = new StringBuilder((int)length);
+        length = NativeMethods.GetLongPathName(path, result, result.Capacity);
+        if (length > 0 && length <= result.Length)
         {
-          return result.ToString(0, (int)lenght);
+          return result.ToString(0, (int)length);
         }
       }
 
