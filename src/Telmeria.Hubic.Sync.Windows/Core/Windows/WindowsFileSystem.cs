@@ -303,9 +303,9 @@ namespace Core.Windows
     /// <summary>
     /// Example: "\\?\C:\dir\name.txt" gives 8.
     /// </summary>
-    private static int GetFileNameLength(string p)
+    private static int GetFileNameLength(string path)
     {
-      return p.Length - (p.LastIndexOf('\\') + 1);
+      return path.Length - (path.LastIndexOf('\\') + 1);
     }
 
     /// <summary>
