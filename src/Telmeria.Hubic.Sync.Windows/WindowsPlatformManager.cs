@@ -22,7 +22,7 @@ namespace Telmeria.Hubic.Sync.Windows
     /// <summary>
     /// The internal UriParser flag that limits http and https URIs to the old DOS maximum length.
     /// </summary>
-    private const int MaxPathExceedsDosMax = 0x1000000;
+    private const int CanonicalizeAsFilePath = 0x1000000;
 
     private ILink _linkInstance;
     private IVirtualFileSystem _fs;
@@ -47,9 +47,9 @@ namespace Telmeria.Hubic.Sync.Windows
             if (parser != null)
             {
               int flags = (int)flagsField.GetValue(parser);
-              if ((flags & MaxPathExceedsDosMax) != 0)
+              if ((flags & CanonicalizeAsFilePath) != 0)
               {
-                flagsField.SetValue(parser, flags & ~MaxPathExceedsDosMax);
+                flagsField.SetValue(parser, flags & ~CanonicalizeAsFilePath);
               }
             }
           }
