@@ -20,7 +20,7 @@ namespace Telmeria.Hubic.Sync.Windows
     private const string API_APPLICATION_KEY = "YOUR_API_APPLICATION_KEY";
 
     /// <summary>
-    /// The internal UriParser flag that limits http and https URIs to the old DOS maximum length.
+    /// The internal UriParser flag that canonicalizes http and https paths as DOS file paths.
     /// </summary>
     private const int CanonicalizeAsFilePath = 0x1000000;
 
@@ -35,7 +35,7 @@ namespace Telmeria.Hubic.Sync.Windows
     {
       try
       {
-        // Add support for long URLs beyond 2083 characters.
+        // Keep http and https paths as given, not canonicalized as DOS file paths.
         MethodInfo getSyntaxMethod = typeof(UriParser).GetMethod("GetSyntax", BindingFlags.Static | BindingFlags.NonPublic);
         FieldInfo flagsField = typeof(UriParser).GetField("m_Flags", BindingFlags.Instance | BindingFlags.NonPublic);
         if (getSyntaxMethod != null && flagsField != null)
