@@ -757,8 +757,7 @@ namespace Core.Windows
             | NativeMethods.FILEOP_FLAGS.FOF_NOCONFIRMMKDIR | NativeMethods.FILEOP_FLAGS.FOF_NOERRORUI
       };
 
-      int ret = NativeMethods.SHFileOperation(ref fileop);
-      switch (ret)
+      switch (NativeMethods.SHFileOperation(ref fileop))
       {
         case 0:
         // A missing item counts as deleted.
