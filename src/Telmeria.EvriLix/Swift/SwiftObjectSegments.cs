@@ -46,10 +46,10 @@ namespace Telmeria.EvriLix.Swift
         // Segment information equality test
         public override bool Equals(object obj)
         {
-            return obj is SwiftObjectSegments && InernalEqual(this, (SwiftObjectSegments)obj);
+            return obj is SwiftObjectSegments && InternalEqual(this, (SwiftObjectSegments)obj);
         }
 
-        private static bool InernalEqual(SwiftObjectSegments a, SwiftObjectSegments b)
+        private static bool InternalEqual(SwiftObjectSegments a, SwiftObjectSegments b)
         {
             if (ReferenceEquals(a, b))
                 return true;

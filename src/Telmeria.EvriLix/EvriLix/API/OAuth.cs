@@ -306,12 +306,12 @@ namespace EvriLix.API
             public readonly ErrorDescriptionEnum Error;
             public readonly string ErrorDescription;
 
-            public OAuthError(int httpStatus, ErrorDescriptionEnum error, string errorDdescription)
-                : base($"{errorDdescription} [{httpStatus}:{error}]")
+            public OAuthError(int httpStatus, ErrorDescriptionEnum error, string errorDescription)
+                : base($"{errorDescription} [{httpStatus}:{error}]")
             {
                 this.HttpStatus = httpStatus;
                 this.Error = error;
-                this.ErrorDescription = errorDdescription;
+                this.ErrorDescription = errorDescription;
             }
         }
 
