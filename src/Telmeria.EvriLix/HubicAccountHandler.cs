@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Collections.Generic;
 using EvriLix.API;
@@ -148,12 +149,12 @@ namespace Telmeria.EvriLix
 				// No attempt to retry here because if this request fails it'll fail for next call as well
 				using (var response = HttpFactory.RequestResponse ("GET", url, headers, CancellationToken.None, false, -1)) {
 					switch (response.StatusCode) {
-						case 200:
+						case (int)HttpStatusCode.OK:
 							return response.AsMemoryStream();
 
 						default:
 							throw new NetworkError(NetworkError.ErrorKind.Unknown, String.Format("Unknown response code {0} for {1}", response.StatusCode, url), null, null);
-						case 404:
+						case (int)HttpStatusCode.NotFound:
 							continue;
 					}
 				}
@@ -164,7 +165,7 @@ namespace Telmeria.EvriLix
 				var url = new Uri(String.Format("https://www.storage.example/appStuff/slideshow/{0}/{1}.v2.xml", "en", PlatformUtils.OSName));
 
 				using (var response = HttpFactory.RequestResponse("GET", url, headers, CancellationToken.None, false, -1)) {
-					if (response.StatusCode == 200) {
+					if (response.StatusCode == (int)HttpStatusCode.OK) {
 						return response.AsMemoryStream();
 					}
 					throw new NetworkError(NetworkError.ErrorKind.Unknown, String.Format("Unknown response code {0} for {1}", response.StatusCode, url), null, null);

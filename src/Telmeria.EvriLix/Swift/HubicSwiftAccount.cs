@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
@@ -584,7 +585,7 @@ namespace Telmeria.EvriLix.Swift
 				// creating the link.
 				_api.CallApi<object>("DELETE", "account/links/" + HttpFactory.UrlEscape('/' + obj.RelativePath.Trim('/'), HttpFactory.EscapeRegularAndSlashAndSpace));
 			} catch (API.OAuth.APIException e) {
-				if (e.ResponseCode == 404) {
+				if (e.ResponseCode == (int)HttpStatusCode.NotFound) {
 					throw new StorageError(StorageError.ErrorKind.FileNotFound, e.Message);
 				}
 				throw;

@@ -55,7 +55,7 @@ namespace Telmeria.EvriLix.Swift
                 {
                     resp?.Dispose();
                     resp = req.GetResponse();
-                    if (resp.StatusCode != 401) return resp;
+                    if (resp.StatusCode != (int)HttpStatusCode.Unauthorized) return resp;
                     Log.Main.Info("Got a unauthorized error, refresh Swift credentials and retry...");
                     Credentials.RefreshCredentials();
                 }

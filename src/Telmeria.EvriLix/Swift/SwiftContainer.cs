@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Threading;
 using EvriLix.Swift.ObjectOperations;
@@ -141,9 +142,9 @@ namespace Telmeria.EvriLix.Swift
 
         private void CheckContainerResponse(IHttpResponse r, string what)
         {
-            if (r.StatusCode == 404)
+            if (r.StatusCode == (int)HttpStatusCode.NotFound)
                 throw new StorageError(StorageError.ErrorKind.ContainerMissing, "Container " + Name + " does not exist");
-            if (r.StatusCode == 413 || r.StatusCode == 507)
+            if (r.StatusCode == (int)HttpStatusCode.RequestEntityTooLarge || r.StatusCode == 507)
                 throw new StorageError(StorageError.ErrorKind.QuotaExceeded, "No space left to create " + Name);
             if (r.StatusCode / 100 != 2)
             {
@@ -206,7 +207,7 @@ namespace Telmeria.EvriLix.Swift
         {
             using (var r = c.RequestResponse("DELETE", Name))
             {
-                if (r.StatusCode == 409)
+                if (r.StatusCode == (int)HttpStatusCode.Conflict)
                     throw new StorageError(StorageError.ErrorKind.ContainerNotEmpty, "Container " + Name + " is not empty");
                 CheckContainerResponse(r, "deletion");
             }
@@ -228,7 +229,7 @@ namespace Telmeria.EvriLix.Swift
             {
                 c.CancelToken.ThrowIfCancellationRequested();
                 using (var r = c.RequestResponse("DELETE", obj.ResourceName))
-                    if (r.StatusCode / 100 != 2 && r.StatusCode != 404)
+                    if (r.StatusCode / 100 != 2 && r.StatusCode != (int)HttpStatusCode.NotFound)
                         r.LogError("deletion of " + obj.ResourceName);
                 if (target != null)
                     target.OnNext(new Progress(++done, objects.Count));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Linq;
 using System.Text;
 using EvriLix.Swift.ObjectOperations;
@@ -142,7 +143,7 @@ namespace Telmeria.EvriLix.Swift
                 return _headers;
             using (var r = c.RequestResponse("HEAD", ResourceName))
             {
-                if (r.StatusCode == 404)
+                if (r.StatusCode == (int)HttpStatusCode.NotFound)
                 {
                     _headers = null;
                     return null;
@@ -189,9 +190,9 @@ namespace Telmeria.EvriLix.Swift
         {
             using (var r = c.RequestResponse("GET", ResourceName))
             {
-                if (r.StatusCode == 404)
+                if (r.StatusCode == (int)HttpStatusCode.NotFound)
                     throw new StorageError(StorageError.ErrorKind.FileNotFound, "Cannot download " + ResourceName + ": not found");
-                if (r.StatusCode != 200)
+                if (r.StatusCode != (int)HttpStatusCode.OK)
                 {
                     r.LogError("download of " + ResourceName);
                     throw new StorageError(StorageError.ErrorKind.Unknown, $"Got unexpected HTTP status {r.StatusCode} downloading {ResourceName}");

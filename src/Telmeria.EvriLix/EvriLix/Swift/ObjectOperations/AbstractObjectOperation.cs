@@ -101,7 +101,7 @@ namespace EvriLix.Swift.ObjectOperations
                 case (int)HttpStatusCode.NotFound:
                     r.Dispose();
                     throw new StorageError(StorageError.ErrorKind.FileNotFound, "Cannot write " + resourceName);
-                case 413: // Request Entity Too Large: over quota
+                case (int)HttpStatusCode.RequestEntityTooLarge: // Request Entity Too Large: over quota
                 case 507: // Insufficient Storage
                     r.Dispose();
                     throw new StorageError(StorageError.ErrorKind.QuotaExceeded, "No space left for " + resourceName);

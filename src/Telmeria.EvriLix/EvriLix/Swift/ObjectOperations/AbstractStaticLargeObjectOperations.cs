@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Linq;
 using Newtonsoft.Json;
 using Telmeria.EvriLix;
@@ -35,9 +36,9 @@ namespace EvriLix.Swift.ObjectOperations
         {
             using (var r = c.RequestResponse("GET", obj.ResourceName, new[] { new KeyValuePair<string, string>("multipart-manifest", "get") }, null, false))
             {
-                if (r.StatusCode == 404)
+                if (r.StatusCode == (int)HttpStatusCode.NotFound)
                     throw new StorageError(StorageError.ErrorKind.FileNotFound, "No manifest for " + obj.ResourceName);
-                if (r.StatusCode != 200)
+                if (r.StatusCode != (int)HttpStatusCode.OK)
                 {
                     r.LogError("manifest of " + obj.ResourceName);
                     throw new StorageError(StorageError.ErrorKind.Unknown, $"Got unexpected HTTP status {r.StatusCode} reading the manifest of {obj.ResourceName}");
