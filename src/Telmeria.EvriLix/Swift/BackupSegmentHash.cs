@@ -41,7 +41,7 @@ namespace Telmeria.EvriLix.Swift
             if (data.Length < offset + 8 + MD5_SIZE + SHA256_SIZE)
                 throw new FormatException("Too long segment hash");
             Int64 length = BitConverter.ToInt64(data, offset);
-            if (length < 0 || length > 5368709120L)
+            if (length < 0 || length > SwiftConstants.MAX_SEGMENT_SIZE)
                 throw new FormatException("Wrong segment size");
             offset += 8;
             byte[] md5Hash = new byte[MD5_SIZE];
@@ -82,7 +82,7 @@ namespace Telmeria.EvriLix.Swift
                     segmentSize = (long)Math.Ceiling((double)segmentSize / SwiftConstants.MIN_BACKUP_SEGMENT_SIZE) * SwiftConstants.MIN_BACKUP_SEGMENT_SIZE;
                     // The 5368709120-byte cap matches the bound Deserialize enforces on segment
                     // lengths.
-                    segmentSize = Math.Min(segmentSize, 5368709120L);
+                    segmentSize = Math.Min(segmentSize, SwiftConstants.MAX_SEGMENT_SIZE);
                     // Even at the cap the file would need more segments than allowed.
                     if (segmentSize * SwiftConstants.MAX_SEGMENTS_PER_SLO < inputSize)
                         throw new StorageError(StorageError.ErrorKind.IncorrectSize, "File too large", null, null);

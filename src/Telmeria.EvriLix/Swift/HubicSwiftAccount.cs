@@ -571,7 +571,7 @@ namespace Telmeria.EvriLix.Swift
 				});
 			} catch (API.OAuth.APIException e) {
 				// Error code 213 from the link API is turned into a conflict.
-				if ((int)e.ErrorCode == 213) {
+				if (e.ErrorCode == ErrorCode.NOT_UNIQUE) {
 					throw new StorageError(StorageError.ErrorKind.AlreadyExists, e.Message, null, e);
 				}
 				throw;
@@ -667,7 +667,7 @@ namespace Telmeria.EvriLix.Swift
 			}
 
 			// The limit is 150 characters and 200 UTF-8 bytes, whichever is reached first.
-			if (disp.Length > 150 || Encoding.UTF8.GetByteCount(disp) > 200) {
+			if (disp.Length > SwiftConstants.MAX_CONTAINER_NAME_CHARS || Encoding.UTF8.GetByteCount(disp) > SwiftConstants.MAX_CONTAINER_NAME_BYTES) {
 				throw new StorageError(StorageError.ErrorKind.IllegalName, "Container name is invalid: too long");
 			}
 		}

@@ -49,7 +49,7 @@ namespace Telmeria.EvriLix.Swift
             IHttpResponse resp = null;
             // Up to five attempts; each 401 renews the credentials before the next try, and only
             // the last 401 is handed back undisposed.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < SwiftConstants.TOKEN_EXPIRED_RETRIES; i++)
             {
                 using (IHttpRequest req = Request(method, resource, query, headers, compressResponse))
                 {

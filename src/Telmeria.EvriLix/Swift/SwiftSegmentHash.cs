@@ -83,7 +83,7 @@ namespace Telmeria.EvriLix.Swift
             Int64 length = BitConverter.ToInt64(data, offset);
             // Segment lengths outside 0..5368709120 bytes are rejected as corrupt data before the
             // offset moves.
-            if (length < 0 || length > 5368709120L)
+            if (length < 0 || length > SwiftConstants.MAX_SEGMENT_SIZE)
                 throw new FormatException("Wrong segment size");
             offset += 8;
             Int32 hashLength = BitConverter.ToInt32(data, offset);
