@@ -119,7 +119,7 @@ namespace EvriLix.Swift.ObjectOperations
                         segments.Count != expectedSegmentsHash.Count ||
                         Enumerable.Range(0, segments.Count).Any((i) => !segments[i].Segments.Segments[0].Equals(expectedSegmentsHash[i]))))
                 {
-                    Log.Main.Warn("Copy of {0}: server hash for source is different.", ((IStorableObject)source).GetFullPath());
+                    Log.Main.Warn("Copy of {0}: server hash for source is different.", source.GetFullPath());
                     throw new StorageError(StorageError.ErrorKind.HashCheckFailed);
                 }
             }
@@ -243,7 +243,7 @@ namespace EvriLix.Swift.ObjectOperations
         /// <param name="onSegmentReuse">Action called for each segment already on the remote, may be null</param>
         private DateTime? MultiSegmentCreate(SwiftStorableObject obj, SwiftClient c, IEnumerable<KeyValuePair<string, string>> manifestHeaders, Action<string, SwiftSegmentHash, int> segmentWriter, Action<string, SwiftSegmentHash, int> onSegmentReuse)
         {
-            Log.Main.Debug("Going to upload {0} into {1} segments.", ((IStorableObject)obj).GetFullPath(), obj.Segments.Segments.Count);
+            Log.Main.Debug("Going to upload {0} into {1} segments.", obj.GetFullPath(), obj.Segments.Segments.Count);
             IEnumerable<KeyValuePair<string, string>> head = obj.DoHead(c, null, true);
 
             // Get remote version state
@@ -305,14 +305,14 @@ namespace EvriLix.Swift.ObjectOperations
                     remoteObjectName == remoteObject.ResourceName)
                 { // reuse segment
                     Log.Main.Debug("Segment {0}/{1} for {2} is already on remote ({3}), reuse it",
-                        i + 1, l, ((IStorableObject)obj).GetFullPath(), ((IStorableObject)remoteObject).GetFullPath());
+                        i + 1, l, obj.GetFullPath(), remoteObject.GetFullPath());
                 
                     if (onSegmentReuse != null)
                         onSegmentReuse(remoteObjectName, expectedHash, i);
                 }
                 else
                 {
-                    Log.Main.Debug("Write segment {0}/{1} for {2} as {3}", i + 1, l, ((IStorableObject)obj).GetFullPath(), remoteObjectName);
+                    Log.Main.Debug("Write segment {0}/{1} for {2} as {3}", i + 1, l, obj.GetFullPath(), remoteObjectName);
                     segmentWriter(remoteObjectName, expectedHash, i);
                 }
             }
@@ -321,7 +321,7 @@ namespace EvriLix.Swift.ObjectOperations
             for (int i = obj.Segments.Segments.Count; i < remoteSegments.Length; ++i)
             {
                 SwiftStorableObject remoteObject = remoteSegments[i];
-                Log.Main.Debug("Delete unneeded segment {0} for {1} ({2}).", i + 1, ((IStorableObject)obj).GetFullPath(), ((IStorableObject)remoteObject).GetFullPath());
+                Log.Main.Debug("Delete unneeded segment {0} for {1} ({2}).", i + 1, obj.GetFullPath(), remoteObject.GetFullPath());
                 // Delete responses are not checked here; a leftover extra segment does not stop
                 // the upload.
                 using (var r = c.RequestResponse("DELETE", remoteObject.ResourceName, null, null)) { }
