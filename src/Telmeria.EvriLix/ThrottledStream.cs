@@ -36,8 +36,7 @@ namespace Telmeria.EvriLix
             if (count == 0)
                 return 0;
             int granted = (int)Math.Max(1, Math.Min(count, _throttler.Ask(count)));
-            int read = _inner.Read(buffer, offset, granted);
-            return read;
+            return _inner.Read(buffer, offset, granted);
         }
 
         public override void Write(byte[] buffer, int offset, int count)

@@ -462,8 +462,7 @@ namespace Telmeria.EvriLix.Swift
 			var c = _credentials.CreateClient(cancelToken);
 			// Statistics and metadata skip the validity check, so they also work on containers
 			// this version cannot use.
-			var ret = UnprotectedGetContainer(c, container.Name, false);
-			return ret.GetStatistics(c);
+			return UnprotectedGetContainer(c, container.Name, false).GetStatistics(c);
 		}
 
 		public IDictionary<string, string> Metadata(IContainer container, CancellationToken cancelToken, bool useCache = true)

@@ -39,8 +39,7 @@ namespace Telmeria.EvriLix.Swift
             // The leading type byte is 1 when the first segment is a BackupSegmentHash and 0
             // otherwise; an empty list is written as 0 followed by nothing.
             byte type = Segments.Count > 0 && Segments[0] is BackupSegmentHash ? (byte)1 : (byte)0;
-            byte[] typeBytes = new byte[] { type };
-            return typeBytes.Concat(Segments.SelectMany(s => s.Serialize())).ToArray();
+            return new byte[] { type }.Concat(Segments.SelectMany(s => s.Serialize())).ToArray();
         }
 
         // Segment information equality test

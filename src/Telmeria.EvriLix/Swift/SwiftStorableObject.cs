@@ -309,8 +309,7 @@ namespace Telmeria.EvriLix.Swift
             if (headers == null)
                 return;
             var type = headers.GetHeaderOrDefault(SwiftConstants.HEADER_CONTENT_TYPE);
-            var lastModified = LastModified;
-            bool stale = DateTime.UtcNow - lastModified > SwiftConstants.FILE_CREATETAG_TIMEOUT;
+            bool stale = DateTime.UtcNow - LastModified > SwiftConstants.FILE_CREATETAG_TIMEOUT;
             if (type == SwiftConstants.TYPE_MOVING && headers.HasHeader(SwiftConstants.OBJECT_META + SwiftConstants.META_MOVETO))
             {
                 var moveTo = headers.GetHeader(SwiftConstants.OBJECT_META + SwiftConstants.META_MOVETO).Split(new[] { '/' }, 2);

@@ -430,8 +430,7 @@ namespace EvriLix.API
                             .Select(p => new KeyValuePair<string, string>(p.Name, (p.GetValue(bodyParams, null) ?? string.Empty).ToString()));
                         // A query-encoded body goes on the URL, so the request itself is sent
                         // without a body.
-                        var target2 = new Uri(target + "?" + HttpFactory.EncodeUriQuery(p1));
-                        return this.InternalCallApi<T>(method, target2, headers, token);
+                        return this.InternalCallApi<T>(method, new Uri(target + "?" + HttpFactory.EncodeUriQuery(p1)), headers, token);
                     case BodyEncoding.UrlEncoded:
                         // Generate the body when needed
                         contentType = "application/x-www-form-urlencoded";

@@ -68,8 +68,7 @@ namespace EvriLix.Swift.ObjectOperations
                         _db.Delete<BackupMappingRecord>(Sql.Builder.Where("1=1"));
                         foreach (var segment in cont.SegmentContainer.RawList(c))
                         {
-                            var rec = BackupSegmentRecord.FromSegmentName(segment.RelativePath);
-                            _db.Insert(rec);
+                            _db.Insert(BackupSegmentRecord.FromSegmentName(segment.RelativePath));
                         }
                         // Both current objects and kept versions are recorded, so segments used
                         // only by versions are not collected.
@@ -108,8 +107,7 @@ namespace EvriLix.Swift.ObjectOperations
                 existing = GetSegmentList(c, obj)
                     .Select(src =>
                          {
-                             var ret = BackupSegmentRecord.FromSegmentName(src.Name);
-                             return ret;
+                             return BackupSegmentRecord.FromSegmentName(src.Name);
                          })
                     .ToList();
 
