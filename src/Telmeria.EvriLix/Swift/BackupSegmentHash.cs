@@ -88,7 +88,7 @@ namespace Telmeria.EvriLix.Swift
                         throw new StorageError(StorageError.ErrorKind.IncorrectSize, "File too large", null, null);
                 }
             }
-            bool endReached = false;
+            bool anyYielded = false;
             // Every segment uses the same size, unlike the base class, which follows each
             // reference size.
             foreach (Int64 rawReferenceSize in Enumerable.Repeat(segmentSize, int.MaxValue))
@@ -113,10 +113,10 @@ namespace Telmeria.EvriLix.Swift
                     s.TransformFinalBlock(buf, 0, 0);
                     // An empty stream still yields one zero-length segment; a later empty read
                     // stops the loop.
-                    if (read > 0 || !endReached)
+                    if (read > 0 || !anyYielded)
                     {
                         yield return new BackupSegmentHash(read, h.Hash, s.Hash);
-                        endReached = true;
+                        anyYielded = true;
                     }
                     else
                         break;

@@ -546,13 +546,13 @@ namespace Telmeria.EvriLix.Swift
 		{
 			// For container "docs" and path "a/b.txt" this gives file "b.txt" and dir "docs/a".
 			var file = obj.IContainer.Name + '/' + obj.RelativePath;
-			var uri = file.Substring(file.LastIndexOf('/') + 1);
+			var fileName = file.Substring(file.LastIndexOf('/') + 1);
 			var path = file.Substring(0, file.LastIndexOf('/'));
 
 			return string.Format("https://webapp.example/home/logcheck.php?email={0}&token={1}&action=publication&file={2}&dir={3}#{3}",
 								 HttpFactory.UrlEscape(Email, HttpFactory.EscapeRegularAndSpace),
 								 HttpFactory.UrlEscape(GetWebappToken(), HttpFactory.EscapeRegularAndSpace),
-								 HttpFactory.UrlEscape(uri, HttpFactory.EscapeRegularAndSpace),
+								 HttpFactory.UrlEscape(fileName, HttpFactory.EscapeRegularAndSpace),
 								 HttpFactory.UrlEscape(path, HttpFactory.EscapeRegularAndSpace)
 							   );
 		}

@@ -225,15 +225,15 @@ namespace EvriLix.API
         {
             Uri target = GetUriForCall(path);
 
-            var headers1 = authenticate ? new[]
+            var headers = authenticate ? new[]
             {
                 new KeyValuePair<string, string>("Authorization",
                     $"Basic {this._applicationKey}"),
             } : new KeyValuePair<string, string>[0];
 
             return body == null
-                ? this.InternalCallApi<T>(method, target, headers1, CancellationToken.None)
-                : this.InternalCallApi<T>(method, target, headers1, body,
+                ? this.InternalCallApi<T>(method, target, headers, CancellationToken.None)
+                : this.InternalCallApi<T>(method, target, headers, body,
                     method == "GET" ? BodyEncoding.UriQuery : BodyEncoding.Json,
                     CancellationToken.None);
         }
@@ -426,20 +426,20 @@ namespace EvriLix.API
                     case BodyEncoding.UriQuery:
                         // Property names of the anonymous body become query keys; null values are
                         // sent as empty strings.
-                        var p1 = bodyParams.GetType().GetProperties()
+                        var queryParams = bodyParams.GetType().GetProperties()
                             .Select(p => new KeyValuePair<string, string>(p.Name, (p.GetValue(bodyParams, null) ?? string.Empty).ToString()));
                         // A query-encoded body goes on the URL, so the request itself is sent
                         // without a body.
-                        return this.InternalCallApi<T>(method, new Uri(target + "?" + HttpFactory.EncodeUriQuery(p1)), headers, token);
+                        return this.InternalCallApi<T>(method, new Uri(target + "?" + HttpFactory.EncodeUriQuery(queryParams)), headers, token);
                     case BodyEncoding.UrlEncoded:
                         // Generate the body when needed
                         contentType = "application/x-www-form-urlencoded";
-                        var p2 = bodyParams.GetType().GetProperties()
+                        var formParams = bodyParams.GetType().GetProperties()
                             .Select(p => new KeyValuePair<string, string>(p.Name, (p.GetValue(bodyParams, null) ?? string.Empty).ToString()));
                         // The writer is flushed but not disposed, because disposing it would close
                         // the memory stream that is read later.
                         var bodyTempWriter = new StreamWriter(bodyTempStream);
-                        bodyTempWriter.Write(HttpFactory.EncodeUriQuery(p2));
+                        bodyTempWriter.Write(HttpFactory.EncodeUriQuery(formParams));
                         bodyTempWriter.Flush();
                         break;
                     case BodyEncoding.Json:

@@ -160,11 +160,11 @@ namespace EvriLix.Swift.ObjectOperations
 
 
 
-        public BackupOperationsPool(string _cachePrefix)
+        public BackupOperationsPool(string cachePrefix)
 
         {
 
-            this._cachePrefix = _cachePrefix;
+            this._cachePrefix = cachePrefix;
 
             _pool = new Dictionary<string, BackupOperations>();
 

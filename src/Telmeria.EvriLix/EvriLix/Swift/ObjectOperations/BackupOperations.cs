@@ -164,7 +164,7 @@ namespace EvriLix.Swift.ObjectOperations
                 Log.Main.Debug("Going to upload {0} in {1} segments.", obj.GetFullPath(), segments.Count);
                 // Collects segment row ids in upload order, and their index becomes the mapping
                 // Sequence.
-                var segmentHashes = new List<long>(segments.Count);
+                var segmentIds = new List<long>(segments.Count);
                 long position = 0;
                 for (var i = 0; i < segments.Count; ++i)
                 {
@@ -184,7 +184,7 @@ namespace EvriLix.Swift.ObjectOperations
                     {
                         Log.Main.Debug("[{0}|{1}/{2}] Reuse existing segment at {3}.", obj.GetFullPath(), i + 1,
                             segments.Count, segmentName);
-                        segmentHashes.Add(existing.SegmentId);
+                        segmentIds.Add(existing.SegmentId);
                         // A reused segment is not read, so the source is skipped forward by its
                         // length. This keeps the next StreamPiece aligned with its segment, and
                         // the source must be seekable.
@@ -211,7 +211,7 @@ namespace EvriLix.Swift.ObjectOperations
                     lock (_db)
                         try
                         {
-                            segmentHashes.Add((long) _db.Insert(new BackupSegmentRecord()
+                            segmentIds.Add((long) _db.Insert(new BackupSegmentRecord()
                             {
                                 MD5Hash = segment.Hash,
                                 SHA256Hash = segment.SHA256Hash,
@@ -227,7 +227,7 @@ namespace EvriLix.Swift.ObjectOperations
                             {
                                 Log.Main.Warn("Got a concurrent upload for {0}. Use existing cache record.",
                                     obj.GetFullPath());
-                                segmentHashes.Add(existing.SegmentId);
+                                segmentIds.Add(existing.SegmentId);
                             }
                             else
                                 throw;
@@ -287,11 +287,11 @@ namespace EvriLix.Swift.ObjectOperations
                         // Read inside the same lock and transaction as the insert, so the id
                         // belongs to this row.
                         var obj_id = _db.ExecuteScalar<long>("SELECT last_insert_rowid()");
-                        for (var i = 0; i < segmentHashes.Count; ++i)
+                        for (var i = 0; i < segmentIds.Count; ++i)
                         {
                             _db.Execute(
                                 "INSERT OR REPLACE INTO Mapping(ObjectId, SegmentId, Sequence) VALUES (@0, @1, @2)",
-                                obj_id, segmentHashes[i], i);
+                                obj_id, segmentIds[i], i);
                         }
                         tr.Complete();
                     }

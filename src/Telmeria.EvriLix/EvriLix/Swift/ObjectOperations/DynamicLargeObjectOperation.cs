@@ -273,19 +273,19 @@ namespace EvriLix.Swift.ObjectOperations
 
             // Indicate new manifest before uploading new files
             {
-                var hashKeyPair = new KeyValuePair<string, string>("X-Object-Manifest", objManifest);
+                var manifestKeyPair = new KeyValuePair<string, string>("X-Object-Manifest", objManifest);
                 var preManifestHeaders = (new KeyValuePair<string, string>[] {
-                    new KeyValuePair<string,string>("Content-Length","0"),hashKeyPair
+                    new KeyValuePair<string,string>("Content-Length","0"),manifestKeyPair
                 });
                 manifestHeaders = manifestHeaders.Concat(preManifestHeaders);
             
                 // Mark object as a file being uploaded
-                var moveKeyPair = preManifestHeaders.Where((h) => !h.Key.Equals("Content-Type", StringComparison.InvariantCultureIgnoreCase));
-                var moveKeys = moveKeyPair.Concat(new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("Content-Type", "hubic/uploading") });
+                var markKeyPairs = preManifestHeaders.Where((h) => !h.Key.Equals("Content-Type", StringComparison.InvariantCultureIgnoreCase));
+                var uploadingKeys = markKeyPairs.Concat(new KeyValuePair<string, string>[] { new KeyValuePair<string, string>("Content-Type", "hubic/uploading") });
 
                 // The object is marked "hubic/uploading" with the manifest before any segment is
                 // written, so a broken upload is visible and its segments can be found again.
-                using (var r = c.RequestResponse("PUT", obj.ResourceName, null, moveKeys))
+                using (var r = c.RequestResponse("PUT", obj.ResourceName, null, uploadingKeys))
                     CheckUploadResponse(obj.ResourceName, r);
             }
             
