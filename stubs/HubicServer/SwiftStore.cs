@@ -337,17 +337,17 @@ namespace HubicServer
                 return Reply.Text(404, "Not found");
             StoredObject obj;
             c.Objects.TryGetValue(name, out obj);
-            string mm;
-            q.TryGetValue("multipart-manifest", out mm);
+            string multipartManifest;
+            q.TryGetValue("multipart-manifest", out multipartManifest);
             switch (method)
             {
                 case "PUT":
-                    return Put(id, acc, c, name, obj, mm, headers, body);
+                    return Put(id, acc, c, name, obj, multipartManifest, headers, body);
                 case "GET":
                 case "HEAD":
                     if (obj == null)
                         return Reply.Text(404, "Not found");
-                    if (mm == "get" && obj.Slo != null)
+                    if (multipartManifest == "get" && obj.Slo != null)
                         return Reply.Json(200, new JArray(obj.Slo.Select(s => new JObject
                         {
                             ["name"] = s.Key,
@@ -370,7 +370,7 @@ namespace HubicServer
                 case "DELETE":
                     if (obj == null)
                         return Reply.Text(404, "Not found");
-                    if (mm == "delete" && obj.Slo != null)
+                    if (multipartManifest == "delete" && obj.Slo != null)
                         foreach (var s in obj.Slo)
                         {
                             var p = s.Key.TrimStart('/').Split(new[] { '/' }, 2);
@@ -391,11 +391,11 @@ namespace HubicServer
             }
         }
 
-        private Reply Put(string id, SwiftAccount acc, Container c, string name, StoredObject old, string mm, NameValueCollection headers, byte[] body)
+        private Reply Put(string id, SwiftAccount acc, Container c, string name, StoredObject old, string multipartManifest, NameValueCollection headers, byte[] body)
         {
             var obj = new StoredObject { LastModified = Now(), ContentType = headers["Content-Type"] };
             var copyFrom = headers["X-Copy-From"];
-            if (mm == "put")
+            if (multipartManifest == "put")
             {
                 obj.Slo = new List<KeyValuePair<string, long>>();
                 var etags = new StringBuilder();
