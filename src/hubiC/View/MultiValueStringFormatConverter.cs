@@ -5,7 +5,7 @@ using System.Windows.Data;
 
 namespace Telmeria.Hubic.Sync.WPF.View
 {
-	public class MultiValueStringFormatConvertor : IMultiValueConverter
+	public class MultiValueStringFormatConverter : IMultiValueConverter
 	{
 
 		public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
