@@ -21,7 +21,7 @@ namespace Telmeria.Hubic.Sync.WPF
 			Icon[] icons,
 			string text,
 			string balloonTipTitle,
-			string ballonTipText,
+			string balloonTipText,
 			double framerate)
 		{
 			_masterIcon = masterIcon;
@@ -31,7 +31,7 @@ namespace Telmeria.Hubic.Sync.WPF
 			Icon.Text = text;
 
 			Icon.BalloonTipTitle = balloonTipTitle;
-			Icon.BalloonTipText = ballonTipText;
+			Icon.BalloonTipText = balloonTipText;
 
 			_framerate = TimeSpan.FromMilliseconds(framerate);
 

@@ -111,14 +111,14 @@ namespace Telmeria.Hubic.Sync.WPF.View
                 string errorMessage = null;
                 // Captures the last warning or error raised during login so the connect window can
                 // show why it failed; disposed once login ends.
-                var subscribtion = Model.Instance.Messages.Where(m => m.Level >= CoreMessage.eLevel.Warning)
+                var subscription = Model.Instance.Messages.Where(m => m.Level >= CoreMessage.eLevel.Warning)
                     .Subscribe(m => errorMessage = string.Format(Translations.CONNECTION_ERROR_MSG, m.Message));
 
                 // The continuation runs on the UI thread's synchronization context, so it may open
                 // windows directly.
                 Model.Instance.Login().ContinueWith(task =>
                 {
-                    subscribtion.Dispose();
+                    subscription.Dispose();
                     if (task.IsFaulted)
                     {
 						TaskUtils.HandleException(task);

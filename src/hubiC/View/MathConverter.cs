@@ -16,24 +16,24 @@ namespace Telmeria.Hubic.Sync.WPF.View
             string stringParam = (string)parameter;
             char operation = stringParam[0];
             // Parsed with the invariant culture, as XAML writes it.
-            double operande = Double.Parse(stringParam.Substring(1), CultureInfo.InvariantCulture);
+            double operand = Double.Parse(stringParam.Substring(1), CultureInfo.InvariantCulture);
             // An unknown operator leaves the value unchanged.
             switch (operation)
             {
                 case '+':
-                    doubleValue += operande;
+                    doubleValue += operand;
                     break;
 
                 case '-':
-                    doubleValue -= operande;
+                    doubleValue -= operand;
                     break;
 
                 case '*':
-                    doubleValue *= operande;
+                    doubleValue *= operand;
                     break;
 
                 case '/':
-                    doubleValue /= operande;
+                    doubleValue /= operand;
                     break;
             }
             return doubleValue;

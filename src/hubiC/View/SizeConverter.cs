@@ -10,7 +10,7 @@ namespace Telmeria.Hubic.Sync.WPF.View
     {
         public SizeConverter()
         {
-            UnknownTreshold = -1;
+            UnknownThreshold = -1;
             UnknownString = "-";
         }
 
@@ -18,7 +18,7 @@ namespace Telmeria.Hubic.Sync.WPF.View
         {
             // Unboxes straight to long, so a bound int or other type throws; values at or below -1
             // show "-".
-            if ((long)value <= UnknownTreshold)
+            if ((long)value <= UnknownThreshold)
                 return UnknownString;
 
             string unit = parameter as string;
@@ -30,7 +30,7 @@ namespace Telmeria.Hubic.Sync.WPF.View
             throw new NotImplementedException();
         }
 
-        public long UnknownTreshold
+        public long UnknownThreshold
         {
             get;
             set;

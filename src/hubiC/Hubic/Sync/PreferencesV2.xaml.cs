@@ -24,9 +24,9 @@ namespace Telmeria.Hubic.Sync
             Backups
         }
 
-        public PreferencesV2(MainWindowViewModel mainWindowsVM)
+        public PreferencesV2(MainWindowViewModel mainWindowVM)
         {
-            // The view model gets this window, not mainWindowsVM, which this constructor never
+            // The view model gets this window, not mainWindowVM, which this constructor never
             // uses.
             DataContext = new PreferencesViewModel(this);
 

@@ -54,7 +54,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
                 .Subscribe(e => { NotifyPropertyChanged(e.PropertyName); }));
         }
 
-        private void ChildPropertyChangedFowarder(object sender, PropertyChangedEventArgs e)
+        private void ChildPropertyChangedForwarder(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "IsValid" || e.PropertyName == "Error")
                 NotifyPropertyChanged(e.PropertyName);
