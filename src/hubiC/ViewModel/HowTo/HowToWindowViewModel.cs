@@ -904,7 +904,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
             var tosWindow = new ToSWindow();
             // The agreement is fetched lazily through a delegate, for the country selected at the
             // moment the window asks for it.
-            new TosWindowViewModel(tosWindow, () => _ws.GetHubicAgreements(Country).Agreement);
+            new ToSWindowViewModel(tosWindow, () => _ws.GetHubicAgreements(Country).Agreement);
             tosWindow.ShowDialog();
         }
 

@@ -10,7 +10,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
     /// Binds itself to the given window and fills Message with the text returned by the supplied
     /// function, loaded in the background.
     /// </summary>
-    class TosWindowViewModel : AViewModel
+    class ToSWindowViewModel : AViewModel
     {
         public string Message
         {
@@ -36,7 +36,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
         private string _message;
         private string _title;
 
-        public TosWindowViewModel(ToSWindow w, Func<string> a)
+        public ToSWindowViewModel(ToSWindow w, Func<string> a)
         {
             Window = w;
 
