@@ -10,16 +10,16 @@ namespace Telmeria.Hubic.Sync.WPF.Validator
     /// </summary>
     internal class CallbackValidator : ValidationRule
     {
-        public Func<object, string> _validator { get; set; }
+        public Func<object, string> Callback { get; set; }
 
         public CallbackValidator(Func<object, string> validator)
         {
-            _validator = validator;
+            Callback = validator;
         }
 
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            string validationResult = _validator(value);
+            string validationResult = Callback(value);
 
             // Only null counts as valid, so an empty string is reported as an error with empty
             // content.

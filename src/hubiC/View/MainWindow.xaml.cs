@@ -43,7 +43,7 @@ namespace Telmeria.Hubic.Sync.WPF.View
 		    _animatedIcon.Icon.BalloonTipClicked -= Icon_BalloonTipClicked;
 		    _animatedIcon.Icon.MouseClick -= Systray_MouseClick;
 		    _animatedIcon.Icon.MouseDoubleClick -= Systray_MouseClick;
-		    Closing -= MainWindow_Closed;
+		    Closing -= MainWindow_Closing;
 		    _mainWindowViewModel.Dispose();
 		    _animatedIcon.Dispose();
 		    _subscriptions.Dispose();
@@ -134,7 +134,7 @@ namespace Telmeria.Hubic.Sync.WPF.View
 					
 			// Hooked up only after startup so closing the window hides it instead of ending the
 			// app.
-			Closing += MainWindow_Closed;
+			Closing += MainWindow_Closing;
 			Model.Instance.ConnectionRequested += delegate(object s, EventArgs _e)
 			{
 				HowTo.HowToWindow.SpawnWindow();
@@ -180,7 +180,7 @@ namespace Telmeria.Hubic.Sync.WPF.View
 			Systray_MouseClick(null, new MouseEventArgs(MouseButtons.Left, 0, 0, 0, 0));
 		}
 
-		private void MainWindow_Closed(object sender, System.ComponentModel.CancelEventArgs e)
+		private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			HideWindow();
 			// Cancelling the close keeps the window object alive for reuse.

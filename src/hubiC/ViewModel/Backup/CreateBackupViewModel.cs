@@ -146,9 +146,9 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Backup
         /// </summary>
         void DoCancelBackup(object o)
         {
-            var windows = (Window) o;
+            var window = (Window) o;
             _cts.Cancel();
-            windows.Close();
+            window.Close();
         }
 
 
@@ -159,8 +159,8 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Backup
         {
             // The command parameter must be the dialog Window. It is disabled so the form can't be
             // edited or submitted twice while the task runs.
-            var windows = (Window) o;
-            windows.IsEnabled = false;
+            var window = (Window) o;
+            window.IsEnabled = false;
             StatusMessage = Translations.BACKUP_CREATING;
             System.Threading.Tasks.Task.Factory.StartNew(() =>
                                                          {
@@ -185,8 +185,8 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Backup
                                                 switch(task.Status)
                                                 {
                                                     case System.Threading.Tasks.TaskStatus.RanToCompletion:
-                                                        windows.DialogResult = true;
-                                                        windows.Close();
+                                                        window.DialogResult = true;
+                                                        window.Close();
                                                         break;
                                                     case System.Threading.Tasks.TaskStatus.Faulted:
                                                         // Each inner exception is shown in its own message
@@ -202,17 +202,17 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Backup
                                                                                      errorMsg = Translations.BACKUP_ALREADY_EXISTS;
                                                                                  if (e is StorageError && ((StorageError)e).Kind == StorageError.ErrorKind.IllegalName)
                                                                                      errorMsg = Translations.CONTAINER_NAME_ILLEGAL;
-                                                                                 MessageBox.Show(windows, errorMsg, Translations.APP_NAME, MessageBoxButton.OK, MessageBoxImage.Error);
+                                                                                 MessageBox.Show(window, errorMsg, Translations.APP_NAME, MessageBoxButton.OK, MessageBoxImage.Error);
                                                                                  return true;
                                                                              });
                                                         StatusMessage = string.Empty;
                                                         // On failure the dialog stays open and is re-enabled
                                                         // so the user can correct the input and try again.
-                                                        windows.IsEnabled = true;
+                                                        window.IsEnabled = true;
                                                         break;
                                                     case System.Threading.Tasks.TaskStatus.Canceled:
-                                                        windows.DialogResult = false;
-                                                        windows.Close();
+                                                        window.DialogResult = false;
+                                                        window.Close();
                                                         break;
                                                 }
                                             }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());

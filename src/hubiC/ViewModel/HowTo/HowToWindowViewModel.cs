@@ -511,7 +511,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
                     // Reconnect skips the wizard pages: the window closes only if login returns
                     // true, and the continuation runs on the UI thread so Close is called from the
                     // dispatcher thread.
-                    _doLogin().ContinueWith(t => { if (t.Result) _window.Close(); }, TaskScheduler.FromCurrentSynchronizationContext());
+                    DoLogin().ContinueWith(t => { if (t.Result) _window.Close(); }, TaskScheduler.FromCurrentSynchronizationContext());
                     break;
             }
         }
@@ -569,7 +569,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
                 }
                 // Runs only when creation succeeded. Login reuses the same password box, so the
                 // box must still hold the password at this point.
-                _doLogin(new Identifiers(_mail, box.SecurePassword), true).ContinueWith(subt =>
+                DoLogin(new Identifiers(_mail, box.SecurePassword), true).ContinueWith(subt =>
                 {
                     if (subt.Result)
                     {
@@ -652,7 +652,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
             return new Miscellaneous.RegexUtilities().IsValidEmail(_mail);
         }
 
-        private Task<bool> _doLogin(Identifiers ids = null, bool accountJustCreated = false)
+        private Task<bool> DoLogin(Identifiers ids = null, bool accountJustCreated = false)
         {
             Action<CoreMessage> updateInfos = m =>
             {
@@ -704,7 +704,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
 
         private void ActionLogin(PasswordBox box)
         {
-            _doLogin(new Identifiers(_mail, box.SecurePassword)).ContinueWith(t =>
+            DoLogin(new Identifiers(_mail, box.SecurePassword)).ContinueWith(t =>
             {
                 if (t.Result)
                 {
@@ -945,7 +945,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
         /// <summary>
         /// Reference-counted busy state: only the first caller sets the wait cursor and disables
         /// the window, and only the last dispose restores them. Nested calls (account creation
-        /// starts loading, then _doLogin starts its own) therefore keep the window locked until
+        /// starts loading, then DoLogin starts its own) therefore keep the window locked until
         /// both finish. Every returned handle must be disposed exactly once, or the window stays
         /// disabled; a second dispose of the same handle would drop the count below the real number
         /// of holders.

@@ -36,7 +36,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
         private string _message;
         private string _title;
 
-        public ToSWindowViewModel(ToSWindow w, Func<string> a)
+        public ToSWindowViewModel(ToSWindow w, Func<string> loadMessage)
         {
             Window = w;
 
@@ -53,7 +53,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
             // The loader runs on a pool thread; the continuation is scheduled on the captured UI
             // context so Message can be set from it. This requires the constructor to run on the
             // UI thread.
-            Task<string> task = Task<string>.Factory.StartNew(a);
+            Task<string> task = Task<string>.Factory.StartNew(loadMessage);
             task.ContinueWith(
                 (t) =>
                 {
