@@ -162,7 +162,7 @@ namespace Telmeria.Hubic.Sync.WPF
 			AppDomain.CurrentDomain.AssemblyResolve += EmbeddedResourcesLoader.AssemblyResolveHandler;
 			AttachConsole(-1);
 			Console.SetError(Console.Out);
-			string copyright = ((AssemblyCopyrightAttribute)Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true).Cast<AssemblyCopyrightAttribute>().First()).Copyright;
+			string copyright = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyCopyrightAttribute), true).Cast<AssemblyCopyrightAttribute>().First().Copyright;
 
 			var app = new App();
 			app.Parser = new ArgParse(v => Telmeria.Hubic.Sync.WPF.Translations.ResourceManager.GetString(v));

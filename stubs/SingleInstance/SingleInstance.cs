@@ -99,7 +99,7 @@ namespace Telmeria.Hubic.Sync
                 var app = Application.Current as TApplication;
                 if (app == null)
                     return false;
-                return (bool)app.Dispatcher.Invoke(new Func<bool>(() => app.SignalExternalCommandLineArgs(args)));
+                return app.Dispatcher.Invoke(new Func<bool>(() => app.SignalExternalCommandLineArgs(args)));
             };
         }
 
