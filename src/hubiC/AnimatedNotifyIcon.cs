@@ -97,8 +97,7 @@ namespace Telmeria.Hubic.Sync.WPF
 		{
 			if (_isOverridden) return;
 
-			int count = _icons.Length;
-			Icon.Icon = _icons[index % count];
+			Icon.Icon = _icons[index % _icons.Length];
 		}
 
 		public NotifyIcon Icon { get; private set; }

@@ -100,7 +100,7 @@ namespace Telmeria.Hubic.Sync.WPF
 		public void SetSpeed([CommandParameter(Kind = ParamKind.Option, Description = "OPT_SPEED_UPLOAD")] long? upload = null, 
 			[CommandParameter(Kind = ParamKind.Option, Description = "OPT_SPEED_DOWNLOAD")] long? download = null)
 		{
-			Action f = () =>
+			InvokeIPCCommand(() =>
 			{
 				if (upload != null) {
 					GlobalOptions.Instance.UploadSpeedLimit = upload.Value;
@@ -108,14 +108,13 @@ namespace Telmeria.Hubic.Sync.WPF
 				if (download != null) {
 					GlobalOptions.Instance.DownloadSpeedLimit = download.Value;
 				}
-			};
-			InvokeIPCCommand(f);
+			});
 		}
 
 		[CommandAction("update", Description = "OPT_UPDATE_DESC")]
 		public void UpdateBackup([CommandParameter(Description = "OPT_UPDATE_NAME")] string name) 
 		{
-			Action f = () => {
+			InvokeIPCCommand(() => {
 				if (Model.Instance.StateManager.IsPaused == true) {
 					Log.Main.Warn("Cannot update backup {0} while hubiC is paused.", name);
 					return;
@@ -134,26 +133,23 @@ namespace Telmeria.Hubic.Sync.WPF
 				catch (InvalidCastException) {
 					Log.Main.Warn("Cannot update backup {0}: this is not a backup.", name);
 				}
-			};
-			InvokeIPCCommand(f);
+			});
 		}
 
 		[CommandAction("pause", Description = "OPT_PAUSE_DESC")]
 		public void Pause()
 		{
-			Action f = () => {
+			InvokeIPCCommand(() => {
 				Model.Instance.StateManager.IsPaused = true;
-			};
-			InvokeIPCCommand(f);
+			});
 		}
 
 		[CommandAction("resume", Description = "OPT_RESUME_DESC")]
 		public void Resume()
 		{
-			Action f = () => {
+			InvokeIPCCommand(() => {
 				Model.Instance.StateManager.IsPaused = false;
-			};
-			InvokeIPCCommand(f);
+			});
 		}
 
 		[STAThread]

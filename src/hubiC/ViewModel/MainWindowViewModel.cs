@@ -230,7 +230,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel
                 body = Translations.ABOUT_COPYRIGHT + "\n\n" + str.ReadToEnd();
             }
 
-            var win = new AboutWindow(new
+            new AboutWindow(new
             {
                 Title = name + " v" + version,
                 Copyright = copyright,
@@ -239,8 +239,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Translations.TERMS_AND_CONDITIONS_URL));
                 })
-            });
-            win.ShowDialog();
+            }).ShowDialog();
         }
 
         #endregion

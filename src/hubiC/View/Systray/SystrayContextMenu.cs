@@ -131,8 +131,7 @@ namespace Telmeria.Hubic.Sync.WPF.View.Systray
     /// </summary>
     private static T GetAssemblyAttribute<T>() where T : class
     {
-      Assembly asm = Assembly.GetExecutingAssembly();
-      object[] attributes = asm.GetCustomAttributes(typeof(T), false);
+      object[] attributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(T), false);
       if (attributes.Length > 0)
         return attributes[0] as T;
       else

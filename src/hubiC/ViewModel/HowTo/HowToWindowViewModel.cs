@@ -586,9 +586,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
 
         private void ActionOpenHubicWebsite(object o)
         {
-            var ps = new ProcessStartInfo("https://www.storage.example");
-
-            Process.Start(ps);
+            Process.Start(new ProcessStartInfo("https://www.storage.example"));
         }
 
         private void ActionAccountCreatedNextStep(object o)

@@ -53,8 +53,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.HowTo
             // The loader runs on a pool thread; the continuation is scheduled on the captured UI
             // context so Message can be set from it. This requires the constructor to run on the
             // UI thread.
-            Task<string> task = Task<string>.Factory.StartNew(loadMessage);
-            task.ContinueWith(
+            Task<string>.Factory.StartNew(loadMessage).ContinueWith(
                 (t) =>
                 {
                     // A failed load shows an error text pointing at the terms URL instead of

@@ -278,8 +278,7 @@ namespace Telmeria.Hubic.Sync.WPF.ViewModel.Preferences
             try
             {
                 // Opens the stored path, not an unsaved pending one.
-                var info = new System.Diagnostics.ProcessStartInfo("file://" + Backup.LocalPath);
-                System.Diagnostics.Process.Start(info);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("file://" + Backup.LocalPath));
             }
             catch (Exception ex)
             {
