@@ -30,7 +30,7 @@ namespace Telmeria.Hubic.Sync.ViewModel.ProxySettings
             this.AddValidator("Port", new ConditionalValidator(needValidationValidator, new IntegerValidator
             {
                 MinValue = 1,
-                MaxValue = 65535,
+                MaxValue = System.Net.IPEndPoint.MaxPort,
                 ErrorMessage = Translations.NETWORK_PORT_INVALID
             }));
 
