@@ -31,11 +31,11 @@ namespace Telmeria.Hubic.Sync.ViewModel
     /// <summary>
     /// Splits text with b, i and a tags into atoms that carry the styles active at each text node.
     /// </summary>
-    public class FormatedTextParser : IEnumerable<TextAtom>
+    public class FormattedTextParser : IEnumerable<TextAtom>
     {
         readonly string Input;
 
-        public FormatedTextParser(string input)
+        public FormattedTextParser(string input)
         {
             Input = input;
         }
