@@ -20,9 +20,9 @@ namespace Telmeria.Hubic.Sync.ViewModel
         public readonly TextAttributes Attributes;
         public readonly Uri Target;
 
-        public TextAtom(string p, TextAttributes textAttributes, Uri hyperlinkTarget)
+        public TextAtom(string content, TextAttributes textAttributes, Uri hyperlinkTarget)
         {
-            Content = p;
+            Content = content;
             Attributes = textAttributes;
             Target = hyperlinkTarget;
         }
