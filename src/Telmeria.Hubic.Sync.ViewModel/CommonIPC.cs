@@ -209,7 +209,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
         /// The id must come from the latest GetOlderVersions call; ids of earlier calls are no
         /// longer valid. Returns null for unknown ids.
         /// </summary>
-        public Tuple<FrozenFile, FrozenFile> GetOlderVersioDescriptor(long id)
+        public Tuple<FrozenFile, FrozenFile> GetOlderVersionDescriptor(long id)
         {
             if (_lastOlderVersions != null && id >= _versionIdBase && id - _versionIdBase < _lastOlderVersions.Count)
                 return _lastOlderVersions[(int)(id - _versionIdBase)];

@@ -68,7 +68,7 @@ namespace Telmeria.Hubic.Sync.WPF
 		private void DoDownloadOlderVersion(long versionId)
 		{
 			Log.Main.Info("Going to download version ID {0}", versionId);
-			var retFiles = IPCAPI.GetOlderVersioDescriptor(versionId);
+			var retFiles = IPCAPI.GetOlderVersionDescriptor(versionId);
 			if (retFiles == null) {
 				((MainWindow)Application.Current.MainWindow).ShowBalloonTip(
 					WPF.Translations.APP_NAME, WPF.Translations.DOWNLOAD_NOT_FOUND, ToolTipIcon.Error);

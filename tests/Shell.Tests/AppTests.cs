@@ -64,7 +64,7 @@ namespace Shell.Tests
 
         public void DownloadOlderVersion(long versionId)
         {
-            var version = Ipc.GetOlderVersioDescriptor(versionId);
+            var version = Ipc.GetOlderVersionDescriptor(versionId);
             if (version != null)
                 Model.Instance.DownloadOlderVersion(version.Item2, DownloadTarget);
         }
@@ -207,7 +207,7 @@ namespace Shell.Tests
             var older = Proxy.GetOlderVersions(file).Single();
             // A later listing numbers its versions anew: the earlier id names none.
             var again = Proxy.GetOlderVersions(file).Single();
-            Assert.Null(_app.Side.Ipc.GetOlderVersioDescriptor(older.Item1));
+            Assert.Null(_app.Side.Ipc.GetOlderVersionDescriptor(older.Item1));
             Assert.Equal(older.Item2, again.Item2);
 
             _app.Side.DownloadTarget = Path.Combine(App.Home, "restored.txt");
