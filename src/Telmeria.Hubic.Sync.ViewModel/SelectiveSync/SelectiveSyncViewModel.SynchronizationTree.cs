@@ -32,7 +32,7 @@ namespace Telmeria.Hubic.Sync.ViewModel.SelectiveSync
             foreach (var path in paths.OrderBy(p => p.Count(c => c == '/')).ThenBy(p => p, StringComparer.Ordinal))
             {
                 bool excluded = filters.Any(f => path == f || path.StartsWith(f + "/", StringComparison.Ordinal));
-                nodes[path] = nodes[PathUtils.GetDirectoryName(path)].AddChildren(path, !excluded);
+                nodes[path] = nodes[PathUtils.GetDirectoryName(path)].AddChild(path, !excluded);
             }
             return new FolderViewModel(nodes[""]);
         }

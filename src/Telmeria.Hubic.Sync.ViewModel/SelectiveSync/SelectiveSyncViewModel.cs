@@ -22,7 +22,7 @@ namespace Telmeria.Hubic.Sync.ViewModel.SelectiveSync
         public bool Enabled;
         public List<Folder> Children;
 
-        public Folder AddChildren(string path, bool enabled)
+        public Folder AddChild(string path, bool enabled)
         {
             if (Children == null)
                 Children = new List<Folder>();
