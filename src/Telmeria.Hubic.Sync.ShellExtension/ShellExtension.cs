@@ -63,17 +63,17 @@ namespace Telmeria.Hubic.Sync.ShellExtension
         {
             try
             {
-                Size iconSixe = System.Windows.Forms.SystemInformation.SmallIconSize;
+                Size iconSize = System.Windows.Forms.SystemInformation.SmallIconSize;
 
                 // Create 64 bit ARGB image with background set to the menu bar colour
-                Bitmap IconBitmap = new Bitmap(iconSixe.Width, iconSixe.Height, PixelFormat.Format64bppArgb);
+                Bitmap IconBitmap = new Bitmap(iconSize.Width, iconSize.Height, PixelFormat.Format64bppArgb);
 
                 using (Graphics Graph = Graphics.FromImage(IconBitmap))
                 {
                     // Filling with the menu bar colour first keeps transparent pixels from showing
                     // as black on the menu.
                     Graph.Clear(System.Drawing.SystemColors.MenuBar);
-                    Rectangle rectIcon = new Rectangle(0,0, iconSixe.Width, iconSixe.Height);
+                    Rectangle rectIcon = new Rectangle(0,0, iconSize.Width, iconSize.Height);
                     Graph.DrawImage(toconvert, rectIcon, rectIcon, GraphicsUnit.Pixel);
                 }
 
