@@ -309,7 +309,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             ShellExtensionIPCProxy.Instance.Publish(this.selectedFile);
         }
 
-        public void UnPublish()
+        public void Unpublish()
         {
             ShellExtensionIPCProxy.Instance.Unpublish(this.selectedFile);
         }
@@ -366,7 +366,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
                 {
                     if (this.itemStatus.Published)
                     {
-                        this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.REMOVE_PUBLICATION, this.UnPublish, Icons.Unpublish);
+                        this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.REMOVE_PUBLICATION, this.Unpublish, Icons.Unpublish);
                         this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.COPY_PUB_LINK, this.CopyLinkUrl, Icons.NoIcon);
                         this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.SHOW_PUB, this.WatchUrl, Icons.NoIcon);
                     }
