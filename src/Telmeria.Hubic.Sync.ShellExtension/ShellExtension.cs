@@ -384,7 +384,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
                     case BackupStatus.outOfDate:
                         // Create Backup is enabled for a plain backup item and disabled when the
                         // backup is out of date.
-                        enableState = (itemStatus.BackupStatus == BackupStatus.backup) ? (CSShellExtContextMenuHandler.MFS)0 : CSShellExtContextMenuHandler.MFS.MFS_DISABLED;
+                        enableState = (itemStatus.BackupStatus == BackupStatus.backup) ? CSShellExtContextMenuHandler.MFS.MFS_ENABLED : CSShellExtContextMenuHandler.MFS.MFS_DISABLED;
                         this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.CREATE_BACKUP, this.CreateBackup, Icons.NoIcon, enableState);
                         break;
                     case BackupStatus.root:
