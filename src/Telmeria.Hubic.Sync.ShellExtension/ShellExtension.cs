@@ -437,7 +437,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
                     // menu is built.
                     if (CSShellExtContextMenuHandler.CFlags.CMF_DEFAULTONLY == (uFlags & CSShellExtContextMenuHandler.CFlags.CMF_DEFAULTONLY))
                     {
-                        return CSShellExtContextMenuHandler.WinError.MAKE_HRESULT(CSShellExtContextMenuHandler.WinError.SEVERITY_SUCCESS, 0, (uint)0);
+                        return CSShellExtContextMenuHandler.WinError.MAKE_HRESULT(CSShellExtContextMenuHandler.WinError.SEVERITY_SUCCESS, 0, 0);
                     }
                     this.AdaptMenuToFileState(hMenu, iMenu, idCmdFirst);
                 }
@@ -448,7 +448,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             }
             // The HRESULT code holds the count of ids used, which is the highest used offset plus
             // one; this is 0 when nothing was added.
-            return CSShellExtContextMenuHandler.WinError.MAKE_HRESULT((uint)CSShellExtContextMenuHandler.WinError.SEVERITY_SUCCESS, 0, (uint)this.IDM_DISPLAY);
+            return CSShellExtContextMenuHandler.WinError.MAKE_HRESULT(CSShellExtContextMenuHandler.WinError.SEVERITY_SUCCESS, 0, this.IDM_DISPLAY);
         }
 
 
