@@ -91,7 +91,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
         private List<MenuItemDesc> menuItemInfoList;
         private IDictionary<uint, Icons> bitmapsToDraw;
 
-        private uint IDM_DISPLAY;
+        private uint nextCommandId;
 
         ~ContextMenuHandler()
         {
@@ -135,7 +135,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             this.menuItemInfoList = new List<MenuItemDesc>();
             this.bitmapsToDraw = new Dictionary<uint, Icons>();
 
-            this.IDM_DISPLAY = 0;
+            this.nextCommandId = 0;
         }
 
         private void DeleteObject(ref IntPtr obj)
@@ -278,9 +278,9 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             var parentInfo = new CSShellExtContextMenuHandler.MENUITEMINFO();
             parentInfo.cbSize = (uint)Marshal.SizeOf(parentInfo);
             parentInfo.fMask = CSShellExtContextMenuHandler.MIIM.MIIM_ID | CSShellExtContextMenuHandler.MIIM.MIIM_SUBMENU | CSShellExtContextMenuHandler.MIIM.MIIM_DATA | CSShellExtContextMenuHandler.MIIM.MIIM_STRING | CSShellExtContextMenuHandler.MIIM.MIIM_FTYPE;
-            // The submenu parent takes the current offset, and IDM_DISPLAY is then moved past it;
+            // The submenu parent takes the current offset, and nextCommandId is then moved past it;
             // that offset is already counted in the value QueryContextMenu returns.
-            parentInfo.wID = idCmdFirst + this.IDM_DISPLAY;
+            parentInfo.wID = idCmdFirst + this.nextCommandId;
             parentInfo.fType = CSShellExtContextMenuHandler.MFT.MFT_STRING;
             parentInfo.dwTypeData = Translations.APP_NAME;
             parentInfo.fState = CSShellExtContextMenuHandler.MFS.MFS_ENABLED;
@@ -288,7 +288,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
 
             SetItemIcon(ref parentInfo, Icons.Hubic);
 
-            ++this.IDM_DISPLAY;
+            ++this.nextCommandId;
 
             // Creating the menu. 
 
@@ -366,13 +366,13 @@ namespace Telmeria.Hubic.Sync.ShellExtension
                 {
                     if (this.itemStatus.Published)
                     {
-                        this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.REMOVE_PUBLICATION, this.Unpublish, Icons.Unpublish);
-                        this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.COPY_PUB_LINK, this.CopyLinkUrl, Icons.NoIcon);
-                        this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.SHOW_PUB, this.WatchUrl, Icons.NoIcon);
+                        this.AddCommand(this.nextCommandId++, idCmdFirst, Translations.REMOVE_PUBLICATION, this.Unpublish, Icons.Unpublish);
+                        this.AddCommand(this.nextCommandId++, idCmdFirst, Translations.COPY_PUB_LINK, this.CopyLinkUrl, Icons.NoIcon);
+                        this.AddCommand(this.nextCommandId++, idCmdFirst, Translations.SHOW_PUB, this.WatchUrl, Icons.NoIcon);
                     }
                     else
                     {
-                        this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.PUBLISH, this.Publish, Icons.Publish);
+                        this.AddCommand(this.nextCommandId++, idCmdFirst, Translations.PUBLISH, this.Publish, Icons.Publish);
                     }
                 }
 
@@ -385,10 +385,10 @@ namespace Telmeria.Hubic.Sync.ShellExtension
                         // Create Backup is enabled for a plain backup item and disabled when the
                         // backup is out of date.
                         enableState = (itemStatus.BackupStatus == BackupStatus.backup) ? CSShellExtContextMenuHandler.MFS.MFS_ENABLED : CSShellExtContextMenuHandler.MFS.MFS_DISABLED;
-                        this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.CREATE_BACKUP, this.CreateBackup, Icons.NoIcon, enableState);
+                        this.AddCommand(this.nextCommandId++, idCmdFirst, Translations.CREATE_BACKUP, this.CreateBackup, Icons.NoIcon, enableState);
                         break;
                     case BackupStatus.root:
-                        this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.INCREMENT_BACKUP, this.IncrementBackup, Icons.NoIcon);
+                        this.AddCommand(this.nextCommandId++, idCmdFirst, Translations.INCREMENT_BACKUP, this.IncrementBackup, Icons.NoIcon);
                         break;
                     case BackupStatus.version:
                         Tuple<long, DateTime>[] versions = ShellExtensionIPCProxy.Instance.GetOlderVersions(this.selectedFile);
@@ -399,11 +399,11 @@ namespace Telmeria.Hubic.Sync.ShellExtension
                             foreach (Tuple<long, DateTime> t in versions)
                             {
                                 string versionName = String.Format(Translations.BACKUP_DOWNLOAD_PREVIOUS_VERSION, t.Item2.ToLocalTime().ToString("g"));
-                                this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, versionName, this.GenerateDownloadOlderVersionAction(t.Item1), Icons.NoIcon);
+                                this.AddCommand(this.nextCommandId++, idCmdFirst, versionName, this.GenerateDownloadOlderVersionAction(t.Item1), Icons.NoIcon);
                             }
                         } else
                         {
-                            this.AddCommand(this.IDM_DISPLAY++, idCmdFirst, Translations.BACKUP_NO_PREVIOUS_VERSION, () => { }, Icons.NoIcon);
+                            this.AddCommand(this.nextCommandId++, idCmdFirst, Translations.BACKUP_NO_PREVIOUS_VERSION, () => { }, Icons.NoIcon);
                         }
                         break;
                 }
@@ -428,7 +428,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
                 // The shell may ask the same handler again: the menu is then built anew.
                 this.menuItemInfoList.Clear();
                 this.bitmapsToDraw.Clear();
-                this.IDM_DISPLAY = 0;
+                this.nextCommandId = 0;
                 ShellExtensionIPCProxy.ItemStatus? status = ShellExtensionIPCProxy.Instance.GetItemStatus(this.selectedFile);
                 if (status.HasValue)
                 {
@@ -448,7 +448,7 @@ namespace Telmeria.Hubic.Sync.ShellExtension
             }
             // The HRESULT code holds the count of ids used, which is the highest used offset plus
             // one; this is 0 when nothing was added.
-            return CSShellExtContextMenuHandler.WinError.MAKE_HRESULT(CSShellExtContextMenuHandler.WinError.SEVERITY_SUCCESS, 0, this.IDM_DISPLAY);
+            return CSShellExtContextMenuHandler.WinError.MAKE_HRESULT(CSShellExtContextMenuHandler.WinError.SEVERITY_SUCCESS, 0, this.nextCommandId);
         }
 
 
