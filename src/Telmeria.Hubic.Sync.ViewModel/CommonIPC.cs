@@ -77,8 +77,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
                     }
                     else if (cont.Kind == ContainerKind.Synchronization)
                     {
-                        var c = (SynchronizedDir)cont;
-                        if (!c.IsActive)
+                        if (!((SynchronizedDir)cont).IsActive)
                             status = IPC.SyncStatus.None;
                         else if (Model.Instance.SystemFilters.IsMatch(file.RelativePath))
                             status = IPC.SyncStatus.None;

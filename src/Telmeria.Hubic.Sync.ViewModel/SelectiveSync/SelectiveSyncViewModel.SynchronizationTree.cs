@@ -17,8 +17,7 @@ namespace Telmeria.Hubic.Sync.ViewModel.SelectiveSync
         FolderViewModel BuildSynchronizationTree()
         {
             var paths = new HashSet<string>(StringComparer.Ordinal);
-            var fs = PlatformManager.Instance.FileSystem;
-            if (fs.Exists(_localPath))
+            if (PlatformManager.Instance.FileSystem.Exists(_localPath))
                 AddLocalFolders(_localPath, "", paths);
             foreach (var obj in Model.Instance.CurrentAccount.List(_cont.File, CancellationToken.None))
             {
