@@ -17,12 +17,12 @@ namespace Telmeria.Hubic.Sync
 		/// <summary>
 		/// Argument order is uploads, downloads, misc, then upload bytes before download bytes.
 		/// </summary>
-		public QueueStatus(int qu,int qd,int qm,long qbu,long qbd){
-			QueuedUploads=qu;
-			QueuedDownloads=qd;
-			QueuedMisc=qm;
-			QueuedBytesToDownload=qbd;
-			QueuedBytesToUpload=qbu;
+		public QueueStatus(int queuedUploads,int queuedDownloads,int queuedMisc,long queuedBytesToUpload,long queuedBytesToDownload){
+			QueuedUploads=queuedUploads;
+			QueuedDownloads=queuedDownloads;
+			QueuedMisc=queuedMisc;
+			QueuedBytesToDownload=queuedBytesToDownload;
+			QueuedBytesToUpload=queuedBytesToUpload;
 		}
 	}
 
