@@ -26,9 +26,9 @@ namespace Telmeria.Hubic.Sync.AI
 			public LookAheadEnumerator<IFileInfo> Entries;
 		}
 
-		public Indexer(Synchronizer snychronizer, ICacheHelper cache, IObserver<CoreMessage> messagesDispatcher)
+		public Indexer(Synchronizer synchronizer, ICacheHelper cache, IObserver<CoreMessage> messagesDispatcher)
 		{
-			_synchronizer = snychronizer;
+			_synchronizer = synchronizer;
 			_localCacheHelper = cache;
 			_messagesDispatcher = messagesDispatcher;
 		}

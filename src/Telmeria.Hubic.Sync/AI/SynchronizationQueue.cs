@@ -68,7 +68,7 @@ namespace Telmeria.Hubic.Sync.AI
             DisablePeriodicSynchronization();
             // The interval is clamped to 1–9999 minutes, so 0 becomes 1. Calling this again
             // replaces the previous timer instead of adding a second one.
-            _syncInterval = Observable.Interval(TimeSpan.FromMinutes(RegistryOptions.Bound(minutes, 1u, 9999u))).Subscribe(_ => QueueEveything());
+            _syncInterval = Observable.Interval(TimeSpan.FromMinutes(RegistryOptions.Bound(minutes, 1u, 9999u))).Subscribe(_ => QueueEverything());
         }
 
         public void DisablePeriodicSynchronization()
@@ -111,7 +111,7 @@ namespace Telmeria.Hubic.Sync.AI
             _immediateSync.OnNext(Unit.Default);
         }
 
-        private void QueueEveything()
+        private void QueueEverything()
         {
             // SynchronizedDirs is locked while it is enumerated, so the collection cannot change
             // during the walk. Each root folder is queued, not every file in it.

@@ -25,7 +25,7 @@ namespace Telmeria.Hubic.Sync.FileSystem
     /// </summary>
     internal sealed class FSHandler : IDisposable
     {
-        private IDisposable _containerChangesSubsciption;
+        private IDisposable _containerChangesSubscription;
         private Dictionary<SynchronizedDir, Tuple<IFSWatcher, IDisposable>> _watcherList;
         private Subject<IStorableObject> _subject;
         /// <summary>
@@ -44,7 +44,7 @@ namespace Telmeria.Hubic.Sync.FileSystem
                     AddWatcher(sync);
                 }
             }
-            _containerChangesSubsciption = Model.Instance.PathController.ContainerChanges
+            _containerChangesSubscription = Model.Instance.PathController.ContainerChanges
                 .Where(e => e.Container is SynchronizedDir)
                 .Subscribe(e => PathController_SynchronizedDirChanged(e.Container as SynchronizedDir, e.Kind));
         }
@@ -77,13 +77,13 @@ namespace Telmeria.Hubic.Sync.FileSystem
                 return;
             var watcher = PlatformManager.Instance.MakeFSWatcher(sync.LocalPath);
 
-            var subsciption = Observable.FromEventPattern<FileSystemChangedEventArgs>(watcher, "Changed")
+            var subscription = Observable.FromEventPattern<FileSystemChangedEventArgs>(watcher, "Changed")
                 .ObserveOn(Scheduler.Default)
                 .Subscribe(ProcessChange);
             lock (_watcherList)
             {
                 // Dictionary.Add throws if this dir already has a watcher.
-                _watcherList.Add(sync, Tuple.Create(watcher, subsciption));
+                _watcherList.Add(sync, Tuple.Create(watcher, subscription));
             }
         }
 
@@ -97,7 +97,7 @@ namespace Telmeria.Hubic.Sync.FileSystem
                 _watcherList.Remove(sync);
                 // The subscription is disposed before the watcher so no event reaches
                 // ProcessChange during disposal.
-                log.Item2.Dispose(); // subsciption
+                log.Item2.Dispose(); // subscription
                 log.Item1.Dispose(); // watcher
             }
         }
@@ -142,7 +142,7 @@ namespace Telmeria.Hubic.Sync.FileSystem
 
         public void Dispose()
         {
-            _containerChangesSubsciption.Dispose();
+            _containerChangesSubscription.Dispose();
             foreach (var watcher in _watcherList.Values)
             {
                 watcher.Item2.Dispose();

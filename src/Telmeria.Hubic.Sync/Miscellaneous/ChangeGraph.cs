@@ -258,19 +258,19 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
             _failedItems.Clear();
         }
 
-        void IncrementProcessableCounter(Change c, int howMunch)
+        void IncrementProcessableCounter(Change c, int howMuch)
         {
             switch (c.Action)
             {
             case Change.ActionType.Upload:
-                _processableUploads += howMunch;
+                _processableUploads += howMuch;
                 break;
             case Change.ActionType.Download:
             case Change.ActionType.DownloadInto:
-                _processableDownloads += howMunch;
+                _processableDownloads += howMuch;
                 break;
             default:
-                _processableMisc += howMunch;
+                _processableMisc += howMuch;
                 break;
             }
         }
