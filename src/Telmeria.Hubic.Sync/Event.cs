@@ -115,7 +115,7 @@ namespace Telmeria.Hubic.Sync
         public enum WellKnownMessages
         {
             Unknown,
-            FirstLoginSuccedded,
+            FirstLoginSucceeded,
             LoginFailure, Disconnected,
             ObjectPublished, ObjectAlreadyPublished, PublicationNotAvailable, PublicationError,
             ObjectUnpublished, ObjectWasNotPublished,

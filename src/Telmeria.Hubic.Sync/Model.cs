@@ -543,7 +543,7 @@ namespace Telmeria.Hubic.Sync
                 StateManager.SetLoginState(StateManager.State.Idle);
 
                 if (CurrentAccount.Activated || _isFirstConnection)
-                    _coreMessages.OnNext(CoreMessage.Info(Translations.FIRST_LOGIN, CoreMessage.WellKnownMessages.FirstLoginSuccedded));
+                    _coreMessages.OnNext(CoreMessage.Info(Translations.FIRST_LOGIN, CoreMessage.WellKnownMessages.FirstLoginSucceeded));
                 else
                     _coreMessages.OnNext(CoreMessage.Warning(Translations.ACCOUNT_NOT_ACTIVATED, CoreMessage.WellKnownMessages.PublicationNotAvailable));
             }

@@ -52,7 +52,7 @@ namespace Telmeria.Hubic.Sync
             }
         }
 
-        public bool HasMultipleContaniers { get; private set; }
+        public bool HasMultipleContainers { get; private set; }
 
         internal virtual void RaiseContainerChangedEvent(LocalContainer sync, ContainerChangedEvent.EventKind kind, string field = null)
         {
