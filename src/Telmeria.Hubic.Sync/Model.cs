@@ -353,10 +353,10 @@ namespace Telmeria.Hubic.Sync
             // A channel set in the global options overrides the platform default.
             string updateChannel = GlobalOptions.Instance.UpdateChannel ?? PlatformManager.Instance.UpdateChannel;
             UpdateNotifications = Observable.Never<NewVersionDescriptor>();
-            Assembly a = Assembly.GetEntryAssembly();
+            Assembly entryAssembly = Assembly.GetEntryAssembly();
             // Updates need both a channel and an entry assembly, whose version is compared against
             // published releases.
-            if (!String.IsNullOrEmpty(updateChannel) && a != null)
+            if (!String.IsNullOrEmpty(updateChannel) && entryAssembly != null)
             {
                 string pubKey; using (StreamReader s = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("Telmeria.Hubic.Sync.Resources.dsa_pub.xml"))) pubKey = s.ReadToEnd();
 
@@ -364,7 +364,7 @@ namespace Telmeria.Hubic.Sync
                 {
                     // Checks every 12 hours, and releases are verified against the embedded DSA
                     // public key. Any setup failure disables updates instead of failing startup.
-                    _updater = new Updater(new Uri(updateChannel), a.GetName().Version, GlobalOptions.Instance, TimeSpan.FromHours(12), pubKey, false);
+                    _updater = new Updater(new Uri(updateChannel), entryAssembly.GetName().Version, GlobalOptions.Instance, TimeSpan.FromHours(12), pubKey, false);
 
                     UpdateNotifications = _updater.NewVersions;
                 }

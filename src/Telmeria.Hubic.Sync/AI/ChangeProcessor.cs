@@ -512,10 +512,10 @@ namespace Telmeria.Hubic.Sync.AI
                 {
                     //When deleted from Hubic (virtual change), it may also be because an already existing file
                     // with the same name exists where we want to create our folder...
-                    var isFolder = _backend.Exists(change.Source, token);
+                    var existing = _backend.Exists(change.Source, token);
                     // Exists returns null when nothing is there; a non-folder in the way aborts
                     // silently and a resync is queued instead of overwriting the file.
-                    if (isFolder != null && !isFolder.Folder)
+                    if (existing != null && !existing.Folder)
                     {
                         var message = $"Cannot create {change.Source.GetFullPath()} folder on remote because it would overwrite an existing file !";
                         Model.Instance.QueueSynchronization(change.Source);

@@ -82,17 +82,17 @@ namespace Telmeria.Hubic.Sync.AI
         /// </summary>
         internal int TryDispatchNextChange(Change.ActionType kind)
         {
-            int excepted = 0;
+            int dispatched = 0;
             if ((kind & Change.ActionType.Upload) != 0)
-                excepted += TryDispatchOnChannel(Change.ActionType.Upload, _uploadSlots) ? 1 : 0;
+                dispatched += TryDispatchOnChannel(Change.ActionType.Upload, _uploadSlots) ? 1 : 0;
 
             if ((kind & (Change.ActionType.Download | Change.ActionType.DownloadInto)) != 0)
-                excepted += TryDispatchOnChannel(Change.ActionType.Download | Change.ActionType.DownloadInto, _downloadSlots) ? 1 : 0;
+                dispatched += TryDispatchOnChannel(Change.ActionType.Download | Change.ActionType.DownloadInto, _downloadSlots) ? 1 : 0;
 
             if ((kind & Change.ActionType.LightweightChangeMask) != 0)
-                excepted += TryDispatchOnChannel(Change.ActionType.LightweightChangeMask, _miscSlots) ? 1 : 0;
+                dispatched += TryDispatchOnChannel(Change.ActionType.LightweightChangeMask, _miscSlots) ? 1 : 0;
 
-            return excepted;
+            return dispatched;
         }
 
         private bool TryDispatchOnChannel(Change.ActionType flags, SlotCollection slots)

@@ -89,16 +89,16 @@ namespace Telmeria.Hubic.Sync.FileSystem
 
         private void RemoveWatcher(SynchronizedDir sync)
         {
-            Tuple<IFSWatcher, IDisposable> log;
+            Tuple<IFSWatcher, IDisposable> watcher;
             lock (_watcherList)
             {
-                if (!_watcherList.TryGetValue(sync, out log))
+                if (!_watcherList.TryGetValue(sync, out watcher))
                     return;
                 _watcherList.Remove(sync);
                 // The subscription is disposed before the watcher so no event reaches
                 // ProcessChange during disposal.
-                log.Item2.Dispose(); // subscription
-                log.Item1.Dispose(); // watcher
+                watcher.Item2.Dispose(); // subscription
+                watcher.Item1.Dispose(); // watcher
             }
         }
 

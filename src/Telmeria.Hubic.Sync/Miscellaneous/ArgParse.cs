@@ -115,14 +115,14 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
             // Sorted by kind (flags, options, positionals), then by declaration order, so
             // TakeWhile/SkipWhile split optional switches from positional values.
             var prms = _getParameters(cmd).OrderBy(a => a, new ParamComparer());
-            var optInputParams = prms.TakeWhile(a => a.Item2.Kind != ParamKind.Positional);
-            var optOutputParams = prms.SkipWhile(a => a.Item2.Kind != ParamKind.Positional);
+            var optionParams = prms.TakeWhile(a => a.Item2.Kind != ParamKind.Positional);
+            var positionalParams = prms.SkipWhile(a => a.Item2.Kind != ParamKind.Positional);
             var args = cmd.Meta.Path.Concat(
-                                       optInputParams.Select(a => _formatArg(a.Item1, a.Item2))
+                                       optionParams.Select(a => _formatArg(a.Item1, a.Item2))
                            ).Concat(
-                                       optInputParams.Any() && optOutputParams.Any() ? new[] { "[--]" } : Enumerable.Empty<string>()
+                                       optionParams.Any() && positionalParams.Any() ? new[] { "[--]" } : Enumerable.Empty<string>()
                            ).Concat(
-                                       optOutputParams.Select(a => _formatArg(a.Item1, a.Item2))
+                                       positionalParams.Select(a => _formatArg(a.Item1, a.Item2))
                            );
             output.WriteLine(string.Join(" ", args));
 

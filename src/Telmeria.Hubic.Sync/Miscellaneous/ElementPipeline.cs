@@ -23,16 +23,16 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
 
         public bool PushChanges(IEnumerable<Change> changes)
         {
-            var elementsToProcessesChanges = changes.ToList();
+            var changesToProcess = changes.ToList();
             foreach (var element in _elements)
             {
                 // Checked before each stage, so emptying the list at the last stage still returns
                 // true; with no stages, even empty input returns true.
-                if (elementsToProcessesChanges.Count == 0)
+                if (changesToProcess.Count == 0)
                     return false;
 
                 // ToList makes each stage run over all changes before the next stage starts.
-                elementsToProcessesChanges = elementsToProcessesChanges
+                changesToProcess = changesToProcess
                     .SelectMany(ch => element.ProcessChange(ch))
                     .ToList();
             }
