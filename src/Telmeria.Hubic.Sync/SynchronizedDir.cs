@@ -230,7 +230,7 @@ namespace Telmeria.Hubic.Sync
             Filters = newFilters.ToArray();
 
             // Each filter "a/b" excludes everything under "/a/b/".
-            UserFilters = new CompositeFilter(from f in Filters select(IChangeFilter)new RelativePathFilter("/" + f + "/*"));
+            UserFilters = new CompositeFilter(from f in Filters select new RelativePathFilter("/" + f + "/*"));
 
             // Stored records for each filtered path and everything below it (the '/' keeps
             // siblings such as "a/bc" for "a/b") are deleted so excluded files are no longer

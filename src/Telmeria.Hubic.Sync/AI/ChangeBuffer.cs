@@ -65,8 +65,8 @@ namespace Telmeria.Hubic.Sync.AI
 			{
 				if (x.Destination == y.Destination)
 					return true;
-				else if (StringComparer.Ordinal.Equals((x.Destination == null) ? (string)null : x.Destination.RelativePath, (y.Destination == null) ? (string)null : y.Destination.RelativePath))
-					return StringComparer.Ordinal.Equals((x.Destination == null) ? (string)null : x.Destination.IContainer.Name, (y.Destination == null) ? (string)null : y.Destination.IContainer.Name);
+				else if (StringComparer.Ordinal.Equals((x.Destination == null) ? null : x.Destination.RelativePath, (y.Destination == null) ? null : y.Destination.RelativePath))
+					return StringComparer.Ordinal.Equals((x.Destination == null) ? null : x.Destination.IContainer.Name, (y.Destination == null) ? null : y.Destination.IContainer.Name);
 				else
 					return false;
 			}

@@ -191,7 +191,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
                 }
             }
 
-            var kind = (ChangeKind)(counter == -1 ? ChangeKind.Done : ChangeKind.Removed);
+            var kind = counter == -1 ? ChangeKind.Done : ChangeKind.Removed;
 
             _dependencyCounters.Remove(c);
             _reverseDependencies.Remove(c);
@@ -216,7 +216,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
                 }
 
                 int counter = _dependencyCounters[c];
-                var kind    = (ChangeKind)(counter == -1 ? ChangeKind.Failed : ChangeKind.RemovedFailed);
+                var kind    = counter == -1 ? ChangeKind.Failed : ChangeKind.RemovedFailed;
                 if (_processableItems.Remove(c))
                 {
                     if (counter == 0)
