@@ -688,8 +688,7 @@ namespace Telmeria.Hubic.Sync
             // Results are produced lazily, one frozen entry per container covering the path.
             return SplitPath(absPath).Select(p =>
             {
-                FrozenFile result = new FrozenFile(p.Item2, p.Item1.Freeze(), null, -1, actualIsDirectory, mimeType, DateTime.MinValue, default(DateTime));
-                return result;
+                return new FrozenFile(p.Item2, p.Item1.Freeze(), null, -1, actualIsDirectory, mimeType, DateTime.MinValue, default(DateTime));
             });
         }
 

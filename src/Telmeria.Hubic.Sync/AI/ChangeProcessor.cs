@@ -97,10 +97,9 @@ namespace Telmeria.Hubic.Sync.AI
             Exception lastError = null;
             while (maxTries-- > 0)
             {
-                var cancellationToken = _cancelToken;
                 // Checked before each attempt so cancellation stops retries rather than being
                 // swallowed by the catch-all handler below.
-                cancellationToken.ThrowIfCancellationRequested();
+                _cancelToken.ThrowIfCancellationRequested();
 
                 try
                 {

@@ -35,16 +35,14 @@ namespace Telmeria.Hubic.Sync.AI
         {
             if (ApplyMark(ch.Source))
             {
-                bool sofar = true;
-                yield return new Change(Change.ActionType.SetSyncTag, ch.Source, null, true, 0, sofar);
+                yield return new Change(Change.ActionType.SetSyncTag, ch.Source, null, true, 0, true);
             }
 
             // Source and destination are checked separately, so a change between two containers
             // can emit two tag changes.
             if (ApplyMark(ch.Destination))
             {
-                bool sofar = true;
-                yield return new Change(Change.ActionType.SetSyncTag, ch.Destination, null, true, 0, sofar);
+                yield return new Change(Change.ActionType.SetSyncTag, ch.Destination, null, true, 0, true);
             }
 
             yield return ch;

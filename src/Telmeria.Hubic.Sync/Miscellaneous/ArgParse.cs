@@ -276,8 +276,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
                 }
                 // Invocation is deferred. The caller decides when to run it, and a null return
                 // means parsing failed and help was printed.
-                Action res = () => cmd.Info.Invoke(cmd.Target, cmdArgs);
-                return res;
+                return () => cmd.Info.Invoke(cmd.Target, cmdArgs);
             }
             catch (ArgumentException e)
             {
