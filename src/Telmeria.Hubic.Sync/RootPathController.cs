@@ -408,8 +408,7 @@ namespace Telmeria.Hubic.Sync
             string deleting;
 
             DateTime? lastBackupDate = null;
-            // -1 is not a defined BackupFrequency. The log message below treats it as "never".
-            BackupFrequency frequency = (BackupFrequency)(-1);
+            BackupFrequency frequency = BackupFrequency.Never;
             BackupDeletedFilesHandling deletedFileHandling = BackupDeletedFilesHandling.Keep;
             int versionsKept;
 
@@ -447,7 +446,7 @@ namespace Telmeria.Hubic.Sync
             if (!Enum.TryParse(metadata.GetDefault("Hubic-DeskBackup-Frequency", string.Empty), out frequency) || !Enum.IsDefined(typeof(BackupFrequency), frequency))
             {
                 Telmeria.Utility.Log.Main.Error("Didn't found valid backup frequency for {0}. Assume never.", cont.Name);
-                frequency = (BackupFrequency)(-1);
+                frequency = BackupFrequency.Never;
             }
 
             if (!Enum.TryParse(metadata.GetDefault("Hubic-DeskBackup-DeleteHandling", string.Empty), out deletedFileHandling) || !Enum.IsDefined(typeof(BackupDeletedFilesHandling), deletedFileHandling))
