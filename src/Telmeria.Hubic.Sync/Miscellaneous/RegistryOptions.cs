@@ -12,7 +12,7 @@ namespace Telmeria.Hubic.Sync.Miscellaneous
     /// <summary>
     /// General surcharge of options management behavior, entirely usable from GUI.
     /// </summary>
-    public abstract class RegistryOptions : AViewModel, IResetable
+    public abstract class RegistryOptions : AViewModel, IResettable
     {
         #region Attributes
 

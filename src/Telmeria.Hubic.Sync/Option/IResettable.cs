@@ -3,7 +3,7 @@ namespace Telmeria.Hubic.Sync.Option
     /// <summary>
     /// Implementers return themselves to an initial state through Reset.
     /// </summary>
-    interface IResetable
+    interface IResettable
     {
         void Reset();
     }
