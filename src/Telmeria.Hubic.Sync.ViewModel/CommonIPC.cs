@@ -54,8 +54,8 @@ namespace Telmeria.Hubic.Sync.ViewModel
         /// </summary>
         public ItemStatus GetItemStatus(string absolutePath)
         {
-            IPC.SyncStatus status = IPC.SyncStatus.Unknown;
-            IPC.BackupStatus backupStatus = IPC.BackupStatus.None;
+            IPC.SyncStatus status = IPC.SyncStatus.Error;
+            IPC.BackupStatus backupStatus = IPC.BackupStatus.NoStatus;
             bool isPublished = false, canBePublished = false, unmanaged = false;
             try
             {
@@ -68,23 +68,23 @@ namespace Telmeria.Hubic.Sync.ViewModel
                     {
                         // An empty relative path means the path is the container root itself.
                         if (String.IsNullOrEmpty(file.RelativePath))
-                            backupStatus = IPC.BackupStatus.BackupRoot;
+                            backupStatus = IPC.BackupStatus.IsBackupRoot;
                         else if (file.Folder)
-                            backupStatus = IPC.BackupStatus.None;
+                            backupStatus = IPC.BackupStatus.NoStatus;
                         else
-                            backupStatus = IPC.BackupStatus.BackupFile;
-                        status = IPC.SyncStatus.None;
+                            backupStatus = IPC.BackupStatus.IsBackupContent;
+                        status = IPC.SyncStatus.NoStatus;
                     }
                     else if (cont.Kind == ContainerKind.Synchronization)
                     {
                         if (!((SynchronizedDir)cont).IsActive)
-                            status = IPC.SyncStatus.None;
+                            status = IPC.SyncStatus.NoStatus;
                         else if (Model.Instance.SystemFilters.IsMatch(file.RelativePath))
-                            status = IPC.SyncStatus.None;
+                            status = IPC.SyncStatus.NoStatus;
                         else if (cont.Kind == ContainerKind.Synchronization && ((SynchronizedDir)cont).UserFilters.IsMatch(file.RelativePath))
-                            status = IPC.SyncStatus.None;
+                            status = IPC.SyncStatus.NoStatus;
                         else if (Model.Instance.DirtyObjects.IsDirty(file))
-                            status = IPC.SyncStatus.Synchronizing;
+                            status = IPC.SyncStatus.Unsynchronized;
                         else
                         {
                             var localFile = cont.GetFile(file.RelativePath);
@@ -95,18 +95,18 @@ namespace Telmeria.Hubic.Sync.ViewModel
                             {
                                 if (PlatformManager.Instance.FileSystem.Exists(absolutePath))
                                 {
-                                    status = IPC.SyncStatus.Synchronizing;
+                                    status = IPC.SyncStatus.Unsynchronized;
                                     Model.Instance.DirtyObjects.MarkAsDirty(file);
                                     Model.Instance.QueueSynchronization(file);
                                 }
                                 else
-                                    status = IPC.SyncStatus.None;
+                                    status = IPC.SyncStatus.NoStatus;
                             }
                             else
-                                status = IPC.SyncStatus.FullySynchronized;
+                                status = IPC.SyncStatus.Synchronized;
                         }
 
-                        if (status != IPC.SyncStatus.None)
+                        if (status != IPC.SyncStatus.NoStatus)
                         {
                             // The container root cannot be published; only items under it can.
                             canBePublished = !String.IsNullOrEmpty(file.RelativePath);
@@ -117,15 +117,15 @@ namespace Telmeria.Hubic.Sync.ViewModel
 
                 // Unknown here means no container matched the path, so the item is reported as
                 // outside any managed folder.
-                if (status == IPC.SyncStatus.Unknown)
+                if (status == IPC.SyncStatus.Error)
                 {
-                    status = IPC.SyncStatus.None;
+                    status = IPC.SyncStatus.NoStatus;
                     canBePublished = false;
-                    backupStatus = IPC.BackupStatus.None;
+                    backupStatus = IPC.BackupStatus.NoStatus;
                     unmanaged = true;
                 }
 
-                if (backupStatus == IPC.BackupStatus.None)
+                if (backupStatus == IPC.BackupStatus.NoStatus)
                 {
                     var info = PlatformManager.Instance.FileSystem.Info(absolutePath);
                     var state = Model.Instance.StateManager.CurrentState;
@@ -133,7 +133,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
                     // manager is busy beyond Idle; an idle folder outside any container can be
                     // backed up.
                     if (state > StateManager.State.Idle && info.Exists && info.Folder)
-                        backupStatus = IPC.BackupStatus.SyncHasChanges;
+                        backupStatus = IPC.BackupStatus.CannotCreateBackup;
                     else if (unmanaged && state == StateManager.State.Idle && info.Exists && info.Folder)
                         backupStatus = IPC.BackupStatus.CanCreateBackup;
                 }
@@ -141,13 +141,13 @@ namespace Telmeria.Hubic.Sync.ViewModel
             catch (Exception ex)
             {
                 Log.Main.Error("Cannot give status for file {0}: {1}", absolutePath, ex);
-                status = IPC.SyncStatus.Unknown;
+                status = IPC.SyncStatus.Error;
                 canBePublished = false;
             }
 
             // With overlays turned off the sync status is hidden, but backup and publication data
             // are still returned.
-            return new ItemStatus(_displayStatus ? status : IPC.SyncStatus.None, backupStatus, isPublished, canBePublished);
+            return new ItemStatus(_displayStatus ? status : IPC.SyncStatus.NoStatus, backupStatus, isPublished, canBePublished);
         }
         /// <summary>
         /// Sorts by descending Kind value, then ordinal local path, so ties resolve the same way on

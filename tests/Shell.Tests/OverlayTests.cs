@@ -29,10 +29,10 @@ namespace Shell.Tests
         public void EachHandlerShowsItsOverlayFromTheAppStatus()
         {
             var app = new StatusTable();
-            app.Items["C:/sync/a.txt"] = Tuple.Create(IPC.SyncStatus.FullySynchronized, IPC.BackupStatus.None, false);
-            app.Items["C:/sync/pub.txt"] = Tuple.Create(IPC.SyncStatus.FullySynchronized, IPC.BackupStatus.None, true);
-            app.Items["C:/sync/new.txt"] = Tuple.Create(IPC.SyncStatus.Synchronizing, IPC.BackupStatus.None, false);
-            app.Items["C:/docs"] = Tuple.Create(IPC.SyncStatus.None, IPC.BackupStatus.BackupRoot, false);
+            app.Items["C:/sync/a.txt"] = Tuple.Create(IPC.SyncStatus.Synchronized, IPC.BackupStatus.NoStatus, false);
+            app.Items["C:/sync/pub.txt"] = Tuple.Create(IPC.SyncStatus.Synchronized, IPC.BackupStatus.NoStatus, true);
+            app.Items["C:/sync/new.txt"] = Tuple.Create(IPC.SyncStatus.Unsynchronized, IPC.BackupStatus.NoStatus, false);
+            app.Items["C:/docs"] = Tuple.Create(IPC.SyncStatus.NoStatus, IPC.BackupStatus.IsBackupRoot, false);
             using (new IpcServer(app))
             {
                 // Explorer passes Windows paths; the handlers ask the app with forward slashes.

@@ -16,14 +16,6 @@ namespace Telmeria.Hubic.Sync.IPC
         CanCreateBackup,
         IsBackupRoot,
         IsBackupContent,
-        CannotCreateBackup,
-        /// <summary>
-        /// The names the core's CommonIPC uses, given the values above so the integers sent over
-        /// the channel keep one order; a folder with changes pending cannot be backed up now.
-        /// </summary>
-        None = NoStatus,
-        BackupRoot = IsBackupRoot,
-        BackupFile = IsBackupContent,
-        SyncHasChanges = CannotCreateBackup
+        CannotCreateBackup
     };
 }

@@ -11,14 +11,6 @@ namespace Telmeria.Hubic.Sync.IPC
         NoStatus,
         Synchronized,
         Unsynchronized,
-        Error,
-        /// <summary>
-        /// The names the core's CommonIPC uses, given the values above so the integers sent over
-        /// the channel keep one order: not managed, up to date, pending changes, no answer.
-        /// </summary>
-        None = NoStatus,
-        FullySynchronized = Synchronized,
-        Synchronizing = Unsynchronized,
-        Unknown = Error
+        Error
     };
 }
