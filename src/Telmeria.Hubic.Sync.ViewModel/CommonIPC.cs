@@ -49,7 +49,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
 
         /// <summary>
         /// A path can belong to several containers; they are visited in ContainerComparer order,
-        /// and later containers overwrite values set by earlier ones. Any exception yields Unknown
+        /// and later containers overwrite values set by earlier ones. Any exception yields Error
         /// sync status and no publish option.
         /// </summary>
         public ItemStatus GetItemStatus(string absolutePath)
@@ -89,8 +89,8 @@ namespace Telmeria.Hubic.Sync.ViewModel
                         {
                             var localFile = cont.GetFile(file.RelativePath);
                             // A file on disk but not in the local index has not been seen yet, so
-                            // it is reported as Synchronizing and queued instead of left
-                            // unsynchronized.
+                            // it is reported as Unsynchronized (pending) and queued, so it does not
+                            // stay out of sync.
                             if (localFile == null && !String.IsNullOrEmpty(file.RelativePath))
                             {
                                 if (PlatformManager.Instance.FileSystem.Exists(absolutePath))
@@ -115,7 +115,7 @@ namespace Telmeria.Hubic.Sync.ViewModel
                     }
                 }
 
-                // Unknown here means no container matched the path, so the item is reported as
+                // Error here means no container matched the path, so the item is reported as
                 // outside any managed folder.
                 if (status == IPC.SyncStatus.Error)
                 {

@@ -35,7 +35,7 @@ namespace Telmeria.Hubic.Sync.Windows
     {
       try
       {
-        // Keep http and https paths as given, not canonicalized as DOS file paths.
+        // Keep http and https paths from being canonicalized as DOS file paths.
         MethodInfo getSyntaxMethod = typeof(UriParser).GetMethod("GetSyntax", BindingFlags.Static | BindingFlags.NonPublic);
         FieldInfo flagsField = typeof(UriParser).GetField("m_Flags", BindingFlags.Instance | BindingFlags.NonPublic);
         if (getSyntaxMethod != null && flagsField != null)
